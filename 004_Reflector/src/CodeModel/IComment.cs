@@ -1,0 +1,10 @@
+namespace Reflector.CodeModel
+{
+    /// <summary>
+    /// Plain text of a source comment.
+    /// </summary>
+    public interface IComment
+    {
+        string Text { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Reflector.CodeModel
+{
+    /// <summary>
+    /// Marks whether a local variable is declared dynamic.
+    /// </summary>
+    public interface IDynamicVariableDeclaration
+    {
+        bool Dynamic { get; set; }
+    }
+}

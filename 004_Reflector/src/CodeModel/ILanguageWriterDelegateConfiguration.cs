@@ -1,0 +1,10 @@
+namespace Reflector.CodeModel
+{
+    /// <summary>
+    /// Settings that supply a writer delegate to receive callbacks.
+    /// </summary>
+    public interface ILanguageWriterDelegateConfiguration
+    {
+        ILanguageWriterDelegate WriterDelegate { get; }
+    }
+}

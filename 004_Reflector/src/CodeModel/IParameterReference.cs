@@ -1,0 +1,12 @@
+namespace Reflector.CodeModel
+{
+    /// <summary>
+    /// Parameter by name; Resolve yields its declaration.
+    /// </summary>
+    public interface IParameterReference
+    {
+        string Name { get; set; }
+        IParameterDeclaration Resolve();
+    }
+
+}

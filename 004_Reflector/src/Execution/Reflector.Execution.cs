@@ -1,0 +1,19 @@
+namespace Reflector.Execution {
+    /// <summary>
+    /// Runs the query of the owning form and sends its results to output.
+    /// </summary>
+    internal class RunQueryCommand : Reflector.NS064.QueryCommandBase {
+        public RunQueryCommand(Reflector.NS058.FrmQuery owner, ICommandBarButton[] buttons) : base(owner, buttons) {
+        }
+        public override void Run() {
+            // Runs another registered command first when the DLL path is missing or the owner
+            // reports so.
+            if (!System.IO.File.Exists(Owner.m00070f().DllPath) || Owner.m000712()) {
+                QueryCommandRegistry.m0003f1().Run();
+            }
+            Owner.m00070d();
+            Owner.m00071c();
+            Reflector.Output.QueryCommandInitializer.Execute(Owner.m00070f());
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Reflector
+{
+    /// <summary>
+    /// Looks up a named configuration section.
+    /// </summary>
+    public interface IConfigurationManager
+    {
+        IConfiguration this[string name] { get; }
+    }
+}

@@ -1,0 +1,74 @@
+using System;
+using Reflector.Images;
+using Reflector.NS056;
+using Reflector.NS058;
+using Reflector.Output;
+using Reflector.Execution;
+
+namespace Reflector.NS057 {
+	
+	internal class QueryEditor : AssemblyCommandItem {
+
+		private FrmQuery queryForm;
+		private QueryCommandState commandState;
+
+		/// <summary>
+		/// The forms and all query commands are created at construction. Keys in the registry must
+		/// be unique, and later lookups depend on these names.
+		/// </summary>
+		public QueryEditor(IServiceProvider serviceProvider) : base(serviceProvider, "QueryEditor") {
+			QueryCommandInitializer.m0000fc(serviceProvider);
+			this.queryForm = new FrmQuery(serviceProvider);
+			this.queryForm.m00007a();
+			QueryCommandRegistry.m0007ad().Add("New", new NewQueryCommand(this.queryForm, CommonImageList.New, new ICommandBarButton[0]));
+			QueryCommandRegistry.m0007ad().Add("Open", new OpenQueryCommand(this.queryForm, CommonImageList.Open, new ICommandBarButton[0]));
+			QueryCommandRegistry.m0007ad().Add("Save", new SaveQueryCommand2(this.queryForm, CommonImageList.Save, new ICommandBarButton[0]));
+			QueryCommandRegistry.m0007ad().Add("QueryEditor", new ShowQueryEditorCommand(this.queryForm, CommonImageList.QueryEditor, new ICommandBarButton[0]));
+			QueryCommandRegistry.m0007ad().Add("Start", new RunQueryCommand(this.queryForm, new ICommandBarButton[0]));
+			QueryCommandRegistry.m0007ad().Add("Configure", new SaveQueryCommand(this.queryForm, new ICommandBarButton[0]));
+			QueryCommandRegistry.m0007ad().Add("Build", new BuildQueryCommand(this.queryForm, new ICommandBarButton[0]));
+			QueryCommandRegistry.m0007ad().Add("Import", new ImportQueryCommand(this.queryForm, new ICommandBarButton[0]));
+			QueryCommandRegistry.m0007ad().Add("Export", new ExportQueryCommand(this.queryForm, new ICommandBarButton[0]));
+			this.commandState = new QueryCommandState(serviceProvider);
+		}
+
+		protected override void UpdateCommandState() {
+			// Enables or disables the dependent query commands to match this item before the base
+			// updates its own state.
+			if (base.Enabled) {
+				this.commandState.m0007c8();
+			} else {
+				this.commandState.m0007cb();
+			}
+			base.UpdateCommandState();
+		}
+
+		internal override void OnCommandExecuted(object sender, EventArgs e) {
+			UsageTracker.m000811("QueryEditor");
+			ICommandBarButton button = sender as ICommandBarButton;
+			if (button != null) {
+				// Dispatch is by the button's visible caption, so renaming a caption breaks its
+				// routing. Unknown captions do nothing.
+				if (button.Text == "Display Query Editor") {
+					QueryCommandRegistry.m0007af().Run();
+					return;
+				}
+				if (button.Text == "Open Query") {
+					QueryCommandRegistry.m000753().Run();
+					return;
+				}
+				if (button.Text == "New Query") {
+					QueryCommandRegistry.m000752().Run();
+					return;
+				}
+				if (button.Text == "Import Query") {
+					QueryCommandRegistry.m0007b0().Run();
+					return;
+				}
+				if (button.Text == "Export Query") {
+					QueryCommandRegistry.m0007b1().Run();
+				}
+			}
+		}
+	}
+}
