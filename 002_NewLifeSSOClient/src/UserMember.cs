@@ -49,7 +49,10 @@ namespace NewLife.SSOClient
             if (String.IsNullOrEmpty(account)) throw new ArgumentNullException("account");
             if (String.IsNullOrEmpty(password)) throw new ArgumentNullException("password");
 
-            return null;
+            String xml = null;
+            new UserMember().RemoteInvoke((service) => { xml = service.Reg(account, password, nickName, SSOClientConfig.Current.AppID); });
+
+            return Load(xml);
         }
 
         /// <summary>注册</summary>
@@ -74,7 +77,7 @@ namespace NewLife.SSOClient
             if (String.IsNullOrEmpty(account)) throw new ArgumentNullException("account");
             if (String.IsNullOrEmpty(password)) throw new ArgumentNullException("password");
 
-            return null;
+            return Login(account, password, hashTimes, SSOClientConfig.Current.AppID);
         }
 
         /// <summary>登录</summary>
@@ -84,7 +87,18 @@ namespace NewLife.SSOClient
         /// <returns></returns>
         public static UserMember Login(String account, String password, Int32 hashTimes, Int32 appID)
         {
-            return null;
+            String xml = null;
+            UserMember user = new UserMember();
+            user.RemoteInvoke((service) =>
+            {
+                // The server takes the application from the header, so the header is signed again for appID.
+                SSOAuthHeader header = service.SSOAuthHeaderValue;
+                header.AppID = appID;
+                header.Sign = SSORSA.SignData(user.GetData(header), SSOClientConfig.Current.PrivateKey);
+                xml = service.Login(account, password, hashTimes);
+            });
+
+            return Load(xml);
         }
         #endregion
         #endregion
