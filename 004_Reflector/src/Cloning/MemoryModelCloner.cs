@@ -387,8 +387,7 @@ namespace Reflector.Cloning
 			{
 				declaration.Documentation=p0.Documentation  ;
 			}
-			// The copy is never added to fieldTable, so the lookup above only finds entries added
-			// elsewhere, and a field visited twice is copied twice.
+			this.fieldTable.Add(p0, declaration);
 			return declaration;
 		}
 
@@ -702,15 +701,12 @@ namespace Reflector.Cloning
 			return clonedStatement;
 		}
 
-		/// <summary>
-		/// Unlike the other statements, IlOffset is not copied, so the copy keeps its default
-		/// offset.
-		/// </summary>
 		public override IStatement VisitUsingStatement(IUsingStatement p0)
 		{
 			IUsingStatement statement = new Reflector.CodeModel.Memory.UsingStatement();
 			statement.Expression = this.VisitExpression(p0.Expression);
 			statement.Body = (IBlockStatement) this.VisitBlockStatement(p0.Body);
+			statement.IlOffset=p0.IlOffset;
 			return statement;
 		}
 
@@ -1086,11 +1082,9 @@ namespace Reflector.Cloning
 
 		public override IExpression VisitFieldReferenceExpression(IFieldReferenceExpression p0)
 		{
-			// Field and Target are shared with the source rather than visited, so the copied
-			// expression and the source share subtrees.
 			IExpression expression = new Reflector.CodeModel.Memory.FieldReferenceExpression();
-			((IFieldReferenceExpression) expression).Field=p0.Field;
-			((IFieldReferenceExpression) expression).Target=p0.Target;
+			((IFieldReferenceExpression) expression).Field = this.VisitFieldReference(p0.Field);
+			((IFieldReferenceExpression) expression).Target = this.VisitExpression(p0.Target);
 			expression.IlOffset=p0.IlOffset;
 			return expression;
 		}
@@ -1414,7 +1408,7 @@ namespace Reflector.Cloning
 		{
 			// A variable declared earlier in the method being cloned maps to its copy; any other
 			// variable resolves to the source declaration and is shared.
-			return new Reflector.CodeModel.Memory.VariableReference((this.variableTable.Contains(p0)) ? (IVariableDeclaration) this.variableTable[p0] : p0.Resolve());
+			return new Reflector.CodeModel.Memory.VariableReference((this.variableTable.Contains(p0.Resolve())) ? (IVariableDeclaration) this.variableTable[p0.Resolve()] : p0.Resolve());
 		}
 
 		public override IType VisitOptionalModifier(IOptionalModifier p0)

@@ -63,7 +63,7 @@ namespace Reflector.Metadata
 		/// </summary>
 		private static DocumentationProvider _DocumentationProvider = new DocumentationProvider();
 
-		internal string DescribeObject(object value)
+		internal string FormatObject(object value)
 		{
 			return _DocumentationProvider.GetDocumentation(value);
 		}
@@ -104,7 +104,7 @@ namespace Reflector.Metadata
 		/// Grows the array by one element per call and keeps attributes in the order they were
 		/// added.
 		/// </summary>
-		internal void AddAttribute(ICustomAttribute attribute)
+		internal void AddCustomAttribute(ICustomAttribute attribute)
 		{
 			if (_Attributes == null)
 			{

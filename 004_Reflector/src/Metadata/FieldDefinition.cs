@@ -80,7 +80,7 @@ namespace Reflector.Metadata
 		/// <summary>
 		/// Grows the array by one on each call. Adding n attributes copies O(n²) elements.
 		/// </summary>
-		internal void AddAttribute(ICustomAttribute customAttribute)
+		internal void AddCustomAttribute(ICustomAttribute customAttribute)
 		{
 			if (this.customAttributes == null)
 			{		

@@ -35,6 +35,15 @@ namespace Reflector.Metadata
             return this.offset;
         }
 
+        /// <summary>
+        /// The offset read as a relative virtual address, as the PE data directories and the CLI
+        /// header store it.
+        /// </summary>
+        public uint GetVirtualAddress()
+        {
+            return this.offset;
+        }
+
         public void SetOffset(uint value)
         {
             this.offset = value;

@@ -275,7 +275,7 @@ internal class MetadataModule : IModule2, IModule, ICustomAttributeProvider, IMo
 	internal Guid GetGuid(int offset) {
 		if (offset != 0) {
 			offset--;
-			return new Guid(BlobReader2.ReadBlob(m_guidHeap, offset >> 4, 16));
+			return new Guid(BlobReader2.ReadBlob(m_guidHeap, offset << 4, 16));
 		} else {
 			return Guid.Empty;
 		}
@@ -2676,7 +2676,7 @@ internal class MetadataModule : IModule2, IModule, ICustomAttributeProvider, IMo
 			case 0x12: {
 				int token  = data.ReadCompressedInt();
 				if (token != 0x00) {
-					int table          = CodedIndexInfo.GetCodedTokenTable(0x40)[token & 0x03];
+					int table          = CodedIndexBuilder.GetCodedTokenTable(0x40)[token & 0x03];
 					int row = (token >> 2) - 1;
 					if (table == 0x02) {
 						int size = sizes[row];
@@ -3106,7 +3106,7 @@ internal class MetadataModule : IModule2, IModule, ICustomAttributeProvider, IMo
 	private ITypeReference ReadTypeDefOrRef(BlobReader data, IGenericArgumentProvider typeArguments, IGenericArgumentProvider methodArguments) {
 		int value     = data.ReadCompressedInt();
 		if (value != 0x00000000) {
-			int table = CodedIndexInfo.GetCodedTokenTable(0x40)[value & 0x03] << 24;
+			int table = CodedIndexBuilder.GetCodedTokenTable(0x40)[value & 0x03] << 24;
 			int row  = value >> 2;
 			return (ITypeReference)ResolveTypeToken(table | row, typeArguments, methodArguments);
 		}

@@ -26,8 +26,10 @@ namespace Reflector.Metadata
             this.reader = new BlobReader(binaryReader, this.Count * rowSize);
             // Each heap index is 4 bytes when the stream reports that size, and 2 bytes otherwise.
             this.largeStrings = tableStream.GetStringIndexSize() == 4;
-            this.largeGuids = tableStream.GetGuidIndexSize() == 4;
-            this.largeBlobs = tableStream.GetBlobIndexSize() == 4;
+            // MetadataTableStream's GetBlobIndexSize returns the GUID index size and GetGuidIndexSize
+            // the blob one (its row sizes rely on that), hence the crossed calls.
+            this.largeGuids = tableStream.GetBlobIndexSize() == 4;
+            this.largeBlobs = tableStream.GetGuidIndexSize() == 4;
         }
 
         public ushort ReadUInt16() =>
@@ -52,7 +54,7 @@ namespace Reflector.Metadata
         /// Returns a token with the table in the top byte and the row below it. The row index is 2
         /// bytes when that table has at most 65535 rows. Example: table 2, row 5 gives 0x02000005.
         /// </summary>
-        public int ReadToken(int table) => 
+        public int ReadTableIndex(int table) => 
             ((table << 0x18) | ((this.tableStream.GetRowCount(table) <= 0xffff) ? this.reader.ReadUInt16() : this.reader.ReadInt32()));
 
         public int ReadGuidIndex()
@@ -82,8 +84,8 @@ namespace Reflector.Metadata
             int num = (this.tableStream.GetCodedIndexSize(codedIndexType) == 4) ? this.reader.ReadInt32() : this.reader.ReadUInt16();
             if (num != 0)
             {
-                int[] iArray = struct000580.GetCodedTokenTable(codedIndexType);
-                int nvisBits = struct000580.GetCodedTokenBits(iArray.Length);
+                int[] iArray = CodedIndexBuilder.GetCodedTokenTable(codedIndexType);
+                int nvisBits = CodedIndexBuilder.GetCodedTokenBits(iArray.Length);
                 // The low bits select the table and the rest is the row. Example: with 2 tag bits,
                 // 0x0D is tag 1, row 3.
                 int index = num & ~(-1 << (nvisBits & 0x1f));
@@ -108,7 +110,7 @@ namespace Reflector.Metadata
         {
             // Set in rows, not bytes. Example: rowSize 6 and row 3 puts the reader at byte 18.
             set => 
-                (this.reader.Position = value * this.rowSize);
+                this.reader.Position = value * this.rowSize;
         }
     }
 }

@@ -144,7 +144,7 @@ namespace Reflector.Metadata
 			int size = this.indexSizes[index];
 			if (size == 0)
 			{
-				int[] indices = CodedIndex.GetCodedTokenTable(index);
+				int[] indices = CodedIndexBuilder.GetCodedTokenTable(index);
 				int maximum = 0;
 				for (int position = 0; position < indices.Length; position++)
 				{
@@ -160,7 +160,7 @@ namespace Reflector.Metadata
 				}
 				// The tag bits take room from the index. For example, with 2 tag bits and at most
 				// 20000 rows, 20000 << 2 = 80000 exceeds 65535, so the index needs 4 bytes.
-				maximum = maximum << CodedIndex.GetCodedTokenBits(indices.Length);
+				maximum = maximum << CodedIndexBuilder.GetCodedTokenBits(indices.Length);
 				this.indexSizes[index] = size = maximum <= 65535 ? 2 : 4;
 			}
 			return size;

@@ -498,7 +498,7 @@ namespace Reflector.Metadata
 
 		/// <summary>
 		/// Writes one method body to the code stream: a tiny or fat header, the IL, padding to 4
-		/// bytes, then any exception-handling section. Operand encodings follow OpCodeTable's
+		/// bytes, then any exception-handling section. Operand encodings follow OperandClass's
 		/// operand class for each opcode.
 		/// </summary>
 		private void WriteMethodBody(IMethodBody body)
@@ -538,7 +538,7 @@ namespace Reflector.Metadata
 					writer.WriteByte(254);
 				}
 				writer.WriteByte((byte)(opCode & 0xFF));
-				switch (OpCodeTable.GetCharacterClass(opCode))
+				switch (OperandClass.GetCharacterClass(opCode))
 				{
 				case 0:
 				{
@@ -1172,7 +1172,7 @@ namespace Reflector.Metadata
 			int size = indexSizes[codedIndex];
 			if (size == 0)
 			{
-				int[] tableIds = CodedIndexTable.GetCodedTokenTable(codedIndex);
+				int[] tableIds = CodedIndexBuilder.GetCodedTokenTable(codedIndex);
 				int maxRows = 0;
 				for (int i = 0; i < tableIds.Length; i++)
 				{
@@ -1185,7 +1185,7 @@ namespace Reflector.Metadata
 						}
 					}
 				}
-				maxRows <<= CodedIndexTable.GetCodedTokenBits(tableIds.Length);
+				maxRows <<= CodedIndexBuilder.GetCodedTokenBits(tableIds.Length);
 				size = ((maxRows <= 65535) ? 2 : 4);
 				indexSizes[codedIndex] = size;
 			}
@@ -2611,8 +2611,8 @@ namespace Reflector.Metadata
 			{
 				int row = token & 0xFFFFFF;
 				int table = token >> 24;
-				int[] tableIds = CodedIndexTable.GetCodedTokenTable(codedIndex);
-				int bits = CodedIndexTable.GetCodedTokenBits(tableIds.Length);
+				int[] tableIds = CodedIndexBuilder.GetCodedTokenTable(codedIndex);
+				int bits = CodedIndexBuilder.GetCodedTokenBits(tableIds.Length);
 				int tag = Array.IndexOf(tableIds, table);
 				if (codedIndex == -1)
 				{

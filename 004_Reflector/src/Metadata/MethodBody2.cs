@@ -42,7 +42,7 @@ namespace Reflector.Metadata
 			{
 				opcode = (ushort) (reader.ReadByte() | 0xFE00);
 			}
-			switch ((OperandType) OperandTypeTable.GetCharacterClass(opcode))
+			switch ((OperandType) OperandClass.GetCharacterClass(opcode))
 			{
 				case OperandType.InlineBrTarget:
 					// Branch offsets are relative to the end of the instruction, so the reader
@@ -456,7 +456,7 @@ namespace Reflector.Metadata
 		#region Nested Types
 
 		/// <summary>
-		/// Values match the operand classes returned by OperandTypeTable. The value 8 is not
+		/// Values match the operand classes returned by OperandClass. The value 8 is not
 		/// present in this enum.
 		/// </summary>
 		private enum OperandType

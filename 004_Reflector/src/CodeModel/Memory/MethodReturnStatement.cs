@@ -71,7 +71,7 @@ namespace Reflector.CodeModel.Memory
             get => 
                 this.expression;
             set => 
-                (this.expression = value);
+                this.expression = value;
         }
 
         /// <summary>

@@ -110,7 +110,7 @@ namespace Reflector.CodeModel.Memory
             get => 
                 this.items[index];
             set => 
-                (this.items[index] = value);
+                this.items[index] = value;
         }
 
         /// <summary>

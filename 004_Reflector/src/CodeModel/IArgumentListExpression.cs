@@ -1,0 +1,6 @@
+namespace Reflector.CodeModel
+{
+    public interface IArgumentListExpression : IExpression, IHasIlOffset
+    {
+    }
+}

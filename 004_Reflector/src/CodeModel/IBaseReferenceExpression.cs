@@ -1,0 +1,6 @@
+namespace Reflector.CodeModel
+{
+    public interface IBaseReferenceExpression : IExpression, IHasIlOffset
+    {
+    }
+}

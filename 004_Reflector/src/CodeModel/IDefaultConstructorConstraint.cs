@@ -1,0 +1,11 @@
+using System;
+
+namespace Reflector.CodeModel
+{
+    /// <summary>
+    /// Special generic constraint, held among a parameter's constraint types.
+    /// </summary>
+    public interface IDefaultConstructorConstraint : IType, IComparable
+    {
+    }
+}

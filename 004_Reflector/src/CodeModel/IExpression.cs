@@ -1,0 +1,9 @@
+namespace Reflector.CodeModel
+{
+    /// <summary>
+    /// Base of every expression node.
+    /// </summary>
+    public interface IExpression : IHasIlOffset
+    {
+    }
+}

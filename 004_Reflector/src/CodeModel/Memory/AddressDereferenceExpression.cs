@@ -1,0 +1,33 @@
+namespace Reflector.CodeModel.Memory
+{
+	public class AddressDereferenceExpression : Expression, IAddressDereferenceExpression
+	{
+		public IExpression Expression { get; set; }
+
+		public override int StartIlOffset
+		{
+			get { return NodeHelper.Earliest(base.StartIlOffset, this.Expression); }
+		}
+
+		public override bool Equals(object obj)
+		{
+			if (object.ReferenceEquals(this, obj))
+			{
+				return true;
+			}
+			IAddressDereferenceExpression other = obj as IAddressDereferenceExpression;
+			return (other != null)
+				&& object.Equals(this.Expression, other.Expression);
+		}
+
+		public override int GetHashCode()
+		{
+			return NodeHelper.Hash(this.Expression);
+		}
+
+		public override string ToString()
+		{
+			return "*(" + this.Expression + ")";
+		}
+	}
+}

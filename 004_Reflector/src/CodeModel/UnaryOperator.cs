@@ -1,0 +1,13 @@
+namespace Reflector.CodeModel
+{
+    public enum UnaryOperator
+    {
+        Negate,
+        BooleanNot,
+        BitwiseNot,
+        PreIncrement,
+        PreDecrement,
+        PostIncrement,
+        PostDecrement
+    }
+}
