@@ -53,6 +53,8 @@ namespace Reflector.Metadata {
                             PdbReader.ISymbolBinder binder1 = (PdbReader.ISymbolBinder)(object)legacyBinder;
                             result = (uint)binder1.OpenReader(importer, fileName, null, out reader);
                         }
+                    } catch (DllNotFoundException) {
+                        // Without COM (not Windows) there is no binder: no reader, no names.
                     }
                     // This result code is reported as an out-of-date .pdb, but only while the .pdb
                     // still exists.

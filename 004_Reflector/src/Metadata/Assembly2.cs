@@ -4,7 +4,6 @@ using System.Collections;
 using System.Globalization;
 using Reflector;
 using Reflector.CodeModel;
-using Reflector.CodeModel.IL;
 using Reflector.CodeModel.Memory;
 
 namespace Reflector.Metadata

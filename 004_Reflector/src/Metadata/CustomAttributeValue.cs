@@ -75,7 +75,7 @@ namespace Reflector.Metadata {
 			switch ( etype )	{
 				// 0x53 builds a field initializer. Its value is read with the field's own type.
 				case 0x53: {
-					IFieldReference field = new FieldReference( );
+					IFieldReference field = new CodeModel.Memory.FieldReference( );
 
 					field.DeclaringType = Constructor.DeclaringType;
 					field.FieldType = type;
@@ -91,7 +91,7 @@ namespace Reflector.Metadata {
 				// 0x54 builds a property initializer. Unlike the field case, it gets the IlOffset
 				// -2 marker that literals also carry.
 				case 0x54: {
-					IPropertyReference property = new PropertyReference( );
+					IPropertyReference property = new CodeModel.Memory.PropertyReference( );
 
 					property.DeclaringType = Constructor.DeclaringType;
 					property.PropertyType = type;

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using Reflector.CodeModel;
 using Reflector.CodeModel.Memory;
-using Reflector.NS053;
 using ElementType = Reflector.CodeModel.Assembly.ElementType;
 
 namespace Reflector.Metadata {

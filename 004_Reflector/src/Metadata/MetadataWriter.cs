@@ -440,13 +440,13 @@ namespace Reflector.Metadata
 			userStringHeap.WriteByte(0);
 			blobHeap.WriteByte(0);
 			string targetRuntimeVersion = module.TargetRuntimeVersion;
-			// A runtime string such as "v4.0.30319" sets the schema major version from its second
-			// character. '4' - '0' = 4, shifted into the high byte, gives 0x0400. The check needs
-			// at least three characters and a '.' at the third. Otherwise the 2.0 default (512)
-			// stays.
+			// A runtime string such as "v1.0.3705" sets the schema major version from its second
+			// character, at most 2: runtimes from 2.0 on (v4.0.30319 too) all use schema 2.0. The
+			// check needs at least three characters and a '.' at the third. Otherwise the 2.0
+			// default (512) stays.
 			if (targetRuntimeVersion != null && targetRuntimeVersion[0] == 'v' && targetRuntimeVersion[2] == '.')
 			{
-				schemaVersion = (ushort)(targetRuntimeVersion[1] - 48 << 8);
+				schemaVersion = (ushort)(Math.Min(targetRuntimeVersion[1] - 48, 2) << 8);
 			}
 			validTables = 0uL;
 			// The sorted-table bit mask depends on the schema version. 257 is version 1.1.
@@ -1011,7 +1011,7 @@ namespace Reflector.Metadata
 				{
 					index = stringHeap.Position;
 					strings.Add(value, index);
-					byte[] bytes = Encoding.UTF8.GetBytes(value);
+					byte[] bytes = System.Text.Encoding.UTF8.GetBytes(value);
 					stringHeap.WriteBytes(bytes);
 					stringHeap.WriteByte(0);
 				}
@@ -2003,7 +2003,7 @@ namespace Reflector.Metadata
 					case "String":
 					{
 						string text = (string)literal.Value;
-						byte[] bytes = Encoding.UTF8.GetBytes(text);
+						byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
 						writer.WriteVarInt(bytes.Length);
 						writer.WriteBytes(bytes);
 						return;
@@ -2037,7 +2037,7 @@ namespace Reflector.Metadata
 				writer.WriteByte(83);
 				WriteType(fieldReference.FieldType, pinned: false, writer);
 				writer.WriteVarInt(fieldReference.Name.Length);
-				writer.WriteBytes(Encoding.UTF8.GetBytes(fieldReference.Name));
+				writer.WriteBytes(System.Text.Encoding.UTF8.GetBytes(fieldReference.Name));
 				WriteCustomAttributeArgument(namedArgument.Value, fieldReference.FieldType, writer);
 			}
 			else
@@ -2049,7 +2049,7 @@ namespace Reflector.Metadata
 				writer.WriteByte(84);
 				WriteType(propertyReference.PropertyType, pinned: false, writer);
 				writer.WriteVarInt(propertyReference.Name.Length);
-				writer.WriteBytes(Encoding.UTF8.GetBytes(propertyReference.Name));
+				writer.WriteBytes(System.Text.Encoding.UTF8.GetBytes(propertyReference.Name));
 				WriteCustomAttributeArgument(namedArgument.Value, propertyReference.PropertyType, writer);
 			}
 		}

@@ -176,7 +176,7 @@ namespace Reflector.Metadata
 					else
 					{
 						byte[] buffer = reader.ReadBytes(3);
-						length = (buffer[2] << 12) | (buffer[1] << 8) | buffer[0];
+						length = (buffer[2] << 16) | (buffer[1] << 8) | buffer[0];
 					}
                     // Small sections are always treated as exception tables. A fat section is read
                     // as clauses only when its 0x01 flag is set, and any other section is skipped
@@ -281,7 +281,7 @@ namespace Reflector.Metadata
                     }
                     else
                     {
-                        reader.Position += length;
+                        reader.Position += length - 4;
                     }
 				}
 				while ((head & 0x80) != 0);

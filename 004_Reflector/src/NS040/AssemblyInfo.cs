@@ -5,7 +5,7 @@ namespace Reflector.NS040 {
 	/// <summary>
 	/// Builds title strings from attributes on the executing assembly.
 	/// </summary>
-	internal sealed class AssemblyInfo {
+	internal sealed class AssemblyTitleInfo {
 		public static string GetVersionedTitle() {
 			Assembly assembly = Assembly.GetExecutingAssembly();
 			if (assembly != null) {

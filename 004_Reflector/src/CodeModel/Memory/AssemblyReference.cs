@@ -63,7 +63,7 @@ namespace Reflector.CodeModel.Memory
         public IAssembly Resolve()
         {
             IAssemblyManager manager = this.GetAssemblyManager();
-            return (manager != null) ? manager.Load(this, this.context.Location) : null;
+            return (manager != null) ? manager.Load(this, System.IO.Path.GetDirectoryName(this.context.Location)) : null;
         }
 
         public override string ToString()
@@ -110,9 +110,26 @@ namespace Reflector.CodeModel.Memory
             set { this.publicKey = value; }
         }
 
+        /// <summary>
+        /// Without a token of its own, a reference that has a public key (an assembly's own
+        /// identity) gives the token of that key: the last 8 bytes of its SHA-1 hash, reversed.
+        /// </summary>
         public byte[] PublicKeyToken
         {
-            get { return this.publicKeyToken; }
+            get
+            {
+                if ((this.publicKeyToken == null) && (this.publicKey != null))
+                {
+                    byte[] hash = (this.publicKey.Length != 0) ? new System.Security.Cryptography.SHA1Managed().ComputeHash(this.publicKey) : new byte[0];
+                    byte[] token = new byte[System.Math.Min(8, hash.Length)];
+                    for (int i = 0; i < token.Length; i++)
+                    {
+                        token[i] = hash[hash.Length - 1 - i];
+                    }
+                    return token;
+                }
+                return this.publicKeyToken;
+            }
             set { this.publicKeyToken = value; }
         }
 

@@ -3,52 +3,16 @@ using System;
 namespace Reflector.CodeModel.Memory
 {
     /// <summary>
-    /// A resource whose bytes are stored in the module. Resources sort by name.
+    /// A resource whose bytes are stored in the module.
     /// </summary>
-    public class EmbeddedResource : IEmbeddedResource
+    public class EmbeddedResource : Resource, IEmbeddedResource
     {
-        private IModule module;
-        private string name;
-        private ResourceVisibility visibility;
         private byte[] value;
 
         public byte[] Value
         {
             get { return this.value; }
             set { this.value = value; }
-        }
-
-        public int CompareTo(object obj)
-        {
-            IResource resource = obj as IResource;
-            if (resource == null)
-            {
-                throw new ArgumentException("Argument must be a resource.", "obj");
-            }
-            return string.Compare(this.name, resource.Name, StringComparison.Ordinal);
-        }
-
-        public override string ToString()
-        {
-            return this.name;
-        }
-
-        public IModule Module
-        {
-            get { return this.module; }
-            set { this.module = value; }
-        }
-
-        public string Name
-        {
-            get { return this.name; }
-            set { this.name = value; }
-        }
-
-        public ResourceVisibility Visibility
-        {
-            get { return this.visibility; }
-            set { this.visibility = value; }
         }
     }
 }

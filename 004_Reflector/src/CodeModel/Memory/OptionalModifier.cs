@@ -1,56 +1,20 @@
 using System;
-using Reflector.Comparison;
 
 namespace Reflector.CodeModel.Memory
 {
-    /// <summary>
-    /// An element type with a custom optional modifier, printed as "modopt(Modifier) ElementType".
-    /// </summary>
-    public class OptionalModifier : IOptionalModifier
+    public class OptionalModifier : CustomModifier, IOptionalModifier
     {
-        private IType elementType;
-        private ITypeReference modifier;
+        public OptionalModifier() : base("modopt")
+        {
+        }
 
         /// <summary>
-        /// Orders by element type, then by modifier; any other kind of object sorts after this one.
+        /// Any other kind of object sorts after this one.
         /// </summary>
         public int CompareTo(object obj)
         {
             IOptionalModifier type = obj as IOptionalModifier;
-            if (type == null)
-            {
-                return -1;
-            }
-            int result = this.elementType.CompareTo(type.ElementType);
-            return (result != 0) ? result : this.modifier.CompareTo(type.Modifier);
-        }
-
-        public override bool Equals(object obj)
-        {
-            IType type = obj as IType;
-            return ((type != null) && TypeEquivalence.AreTypesEquivalent(this, type));
-        }
-
-        public override int GetHashCode()
-        {
-            return this.elementType.GetHashCode();
-        }
-
-        public override string ToString()
-        {
-            return "modopt(" + this.modifier.ToString() + ") " + this.elementType.ToString();
-        }
-
-        public IType ElementType
-        {
-            get { return this.elementType; }
-            set { this.elementType = value; }
-        }
-
-        public ITypeReference Modifier
-        {
-            get { return this.modifier; }
-            set { this.modifier = value; }
+            return (type != null) ? this.CompareTo(type.ElementType, type.Modifier) : -1;
         }
     }
 }

@@ -64,16 +64,7 @@ namespace Reflector.CodeModel.Memory
 
         public override string ToString()
         {
-            if (this.GenericArguments.Count == 0)
-            {
-                return this.name;
-            }
-            string[] arguments = new string[this.genericArguments.Count];
-            for (int i = 0; i < arguments.Length; i++)
-            {
-                arguments[i] = this.genericArguments[i].ToString();
-            }
-            return this.name + "<" + string.Join(",", arguments) + ">";
+            return TypeReference.ToString(this);
         }
 
         public bool Abstract

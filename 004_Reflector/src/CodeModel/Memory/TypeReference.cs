@@ -49,15 +49,20 @@ namespace Reflector.CodeModel.Memory
             return TypeEquivalence.ResolveTypeDeclaration(this);
         }
 
+        public override string ToString()
+        {
+            return ToString(this);
+        }
+
         /// <summary>
         /// The name, followed by the generic arguments in angle brackets when there are any.
         /// </summary>
-        public override string ToString()
+        internal static string ToString(ITypeReference value)
         {
-            ITypeCollection arguments = this.GenericArguments;
+            ITypeCollection arguments = value.GenericArguments;
             if (arguments.Count == 0)
             {
-                return this.name;
+                return value.Name;
             }
             using (StringWriter writer = new StringWriter(CultureInfo.InvariantCulture))
             {
@@ -69,7 +74,7 @@ namespace Reflector.CodeModel.Memory
                     }
                     writer.Write((arguments[i] != null) ? arguments[i].ToString() : "?");
                 }
-                return this.name + "<" + writer.ToString() + ">";
+                return value.Name + "<" + writer.ToString() + ">";
             }
         }
 
