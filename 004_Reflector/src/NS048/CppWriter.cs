@@ -922,7 +922,7 @@ namespace Reflector.NS048 {
 		/// <summary>
 		/// A case condition "a || b" stands for two labels.
 		/// </summary>
-		private ArrayList SplitCaseLabels(IExpression value, ArrayList labels) {
+		internal static ArrayList SplitCaseLabels(IExpression value, ArrayList labels) {
 			IBinaryExpression be = value as IBinaryExpression;
 			if ((be != null) && (be.Operator == BinaryOperator.BooleanOr)) {
 				SplitCaseLabels(be.Left, labels);
@@ -1551,12 +1551,12 @@ namespace Reflector.NS048 {
 			return (i < 0) ? name : name.Substring(0, i);
 		}
 
-		private static bool IsType(IType value, string ns, string name) {
+		internal static bool IsType(IType value, string ns, string name) {
 			ITypeReference tr = value as ITypeReference;
 			return (tr != null) && (tr.Namespace == ns) && (tr.Name == name);
 		}
 
-		private static bool IsValueType(IType value) {
+		internal static bool IsValueType(IType value) {
 			ITypeReference tr = value as ITypeReference;
 			return (tr != null) && (tr.ValueType || (BuiltIn(tr) != null));
 		}
@@ -1565,12 +1565,12 @@ namespace Reflector.NS048 {
 			return TypeDeclarationFilter.IsEnum(value);
 		}
 
-		private static bool IsDelegate(ITypeDeclaration value) {
+		internal static bool IsDelegate(ITypeDeclaration value) {
 			ITypeReference bt = value.BaseType;
 			return (bt != null) && (bt.Namespace == "System") && (bt.Name == "MulticastDelegate") && !IsType(value, "System", "Delegate");
 		}
 
-		private static IMethodDeclaration FindMethod(ITypeDeclaration value, string name) {
+		internal static IMethodDeclaration FindMethod(ITypeDeclaration value, string name) {
 			foreach (IMethodDeclaration md in value.Methods) {
 				if (md.Name == name) {
 					return md;
@@ -1579,7 +1579,7 @@ namespace Reflector.NS048 {
 			return null;
 		}
 
-		private static IFieldDeclaration FindField(ITypeDeclaration value, string name) {
+		internal static IFieldDeclaration FindField(ITypeDeclaration value, string name) {
 			foreach (IFieldDeclaration fd in value.Fields) {
 				if (fd.Name == name) {
 					return fd;
@@ -1588,12 +1588,12 @@ namespace Reflector.NS048 {
 			return null;
 		}
 
-		private static IMethodDeclaration Accessor(IMethodReference first, IMethodReference second) {
+		internal static IMethodDeclaration Accessor(IMethodReference first, IMethodReference second) {
 			IMethodReference mr = (first != null) ? first : second;
 			return (mr != null) ? mr.Resolve() : null;
 		}
 
-		private static bool IsAccessor(IMethodDeclaration value, ArrayList accessors) {
+		internal static bool IsAccessor(IMethodDeclaration value, ArrayList accessors) {
 			foreach (IMethodReference mr in accessors) {
 				if ((mr != null) && ((mr == value) || ((mr.Name == value.Name) && (mr.Parameters.Count == value.Parameters.Count)))) {
 					return true;
@@ -1602,7 +1602,7 @@ namespace Reflector.NS048 {
 			return false;
 		}
 
-		private static bool HasBody(IMethodDeclaration value) {
+		internal static bool HasBody(IMethodDeclaration value) {
 			return (value != null) && (value.Body is IBlockStatement);
 		}
 
@@ -1636,6 +1636,10 @@ namespace Reflector.NS048 {
 		/// configuration everything is shown.
 		/// </summary>
 		private bool IsVisible(int visibility) {
+			return IsVisible(configuration, visibility);
+		}
+
+		internal static bool IsVisible(ILanguageWriterConfiguration configuration, int visibility) {
 			IVisibilityConfiguration v = (configuration != null) ? configuration.Visibility : null;
 			if (v == null) {
 				return true;
@@ -1657,21 +1661,25 @@ namespace Reflector.NS048 {
 		}
 
 		private bool IsVisible(ITypeDeclaration value) {
+			return IsVisible(configuration, value);
+		}
+
+		internal static bool IsVisible(ILanguageWriterConfiguration configuration, ITypeDeclaration value) {
 			switch (value.Visibility) {
 				case TypeVisibility.Public:
 				case TypeVisibility.NestedPublic:
-					return IsVisible((int) MethodVisibility.Public);
+					return IsVisible(configuration, (int) MethodVisibility.Public);
 				case TypeVisibility.NestedFamily:
-					return IsVisible((int) MethodVisibility.Family);
+					return IsVisible(configuration, (int) MethodVisibility.Family);
 				case TypeVisibility.NestedFamilyAndAssembly:
-					return IsVisible((int) MethodVisibility.FamilyAndAssembly);
+					return IsVisible(configuration, (int) MethodVisibility.FamilyAndAssembly);
 				case TypeVisibility.NestedFamilyOrAssembly:
-					return IsVisible((int) MethodVisibility.FamilyOrAssembly);
+					return IsVisible(configuration, (int) MethodVisibility.FamilyOrAssembly);
 				case TypeVisibility.Private:
 				case TypeVisibility.NestedAssembly:
-					return IsVisible((int) MethodVisibility.Assembly);
+					return IsVisible(configuration, (int) MethodVisibility.Assembly);
 				default:
-					return IsVisible((int) MethodVisibility.Private);
+					return IsVisible(configuration, (int) MethodVisibility.Private);
 			}
 		}
 
@@ -1683,17 +1691,17 @@ namespace Reflector.NS048 {
 			return ((value.Namespace != null) && (value.Namespace.Length > 0)) ? value.Namespace + "." + value.Name : value.Name;
 		}
 
-		private static string FieldDescription(IFieldReference value) {
+		internal static string FieldDescription(IFieldReference value) {
 			ITypeReference owner = value.DeclaringType as ITypeReference;
 			return ((owner != null) ? TypeDescription(owner) + "." : "") + value.Name;
 		}
 
-		private static string PropertyDescription(IPropertyReference value) {
+		internal static string PropertyDescription(IPropertyReference value) {
 			ITypeReference owner = value.DeclaringType as ITypeReference;
 			return ((owner != null) ? TypeDescription(owner) + "." : "") + value.Name;
 		}
 
-		private static string MethodDescription(IMethodReference value) {
+		internal static string MethodDescription(IMethodReference value) {
 			ITypeReference owner = value.DeclaringType as ITypeReference;
 			return ((owner != null) ? TypeDescription(owner) + "." : "") + value.Name;
 		}
