@@ -42,6 +42,9 @@ namespace NewLife.SSOServer
                     }
                     System.Web.HttpContext.Current.Response.Redirect("Login.aspx");
                     break;
+                case SSO.SSOAction.Change:
+                    System.Web.HttpContext.Current.Response.Redirect("Change.aspx");
+                    break;
                 default:
                     EndAuth(SSO.SSOResult.AppInvalid);
                     break;
