@@ -5,7 +5,6 @@ using System.Security;
 using System.Security.Permissions;
 using System.Windows.Forms;
 using Reflector;
-using Reflector.Application.AddInManagement;
 
 namespace Reflector {
     public class ApplicationManager : IDisposable, IServiceProvider {

@@ -7,6 +7,7 @@ namespace Reflector.Browser {
 	using Reflector.Documentation;
 	using Reflector.EventSupport;
 	using Reflector.Images;
+	using Reflector.Review.Data;
 
 	/// <summary>
 	/// Tree of loaded assemblies that is also a command target. It answers the back, forward and
@@ -53,7 +54,7 @@ namespace Reflector.Browser {
 			AddCommandButton((ICommandBar) commandBar, CommandBarImages.GetIcon28(), "&Decompile", Keys.None, "ActiveItem.ShowDisassembler");
 			// Analyze takes its icon from the resource images of the assembly that holds
 			// CommandTarget, looked up by resource name rather than through CommandBarImages.
-			AddCommandButton((ICommandBar) commandBar, ResourceImages.m000419(typeof(CommandTarget).Assembly)["Reflector.Images.analyze_16.png"], "&Analyze", Keys.Control | Keys.R, "ActiveItem.ShowAnalyzer");
+			AddCommandButton((ICommandBar) commandBar, ResourceImages.ForAssembly(typeof(CommandTarget).Assembly)["Reflector.Images.analyze_16.png"], "&Analyze", Keys.Control | Keys.R, "ActiveItem.ShowAnalyzer");
 			AddCommandButton((ICommandBar) commandBar, CommandBarImages.GetIcon2(), "E&xport Assembly Source Code...", Keys.None, "ActiveItem.FileDisassembler");
 			AddCommandButton((ICommandBar) commandBar, null, "Go To &Entry Point", Keys.None, "ActiveItem.GoToEntryPoint");
 			// Delete is shown as the shortcut here. ProcessDialogKey also closes an assembly on
@@ -83,7 +84,7 @@ namespace Reflector.Browser {
 			
 			commandBar.Items.AddSeparator();
 			AddCommandButton((ICommandBar) commandBar, CommandBarImages.GetIcon28(), "&Decompile", Keys.None, "ActiveItem.ShowDisassembler");
-			AddCommandButton((ICommandBar) commandBar, ResourceImages.m000419(typeof(CommandTarget).Assembly)["Reflector.Images.analyze_16.png"], "&Analyze", Keys.Control | Keys.R, "ActiveItem.ShowAnalyzer");
+			AddCommandButton((ICommandBar) commandBar, ResourceImages.ForAssembly(typeof(CommandTarget).Assembly)["Reflector.Images.analyze_16.png"], "&Analyze", Keys.Control | Keys.R, "ActiveItem.ShowAnalyzer");
 
 			// Browser.ModuleReference
 			commandBar = manager.CommandBars.AddContextMenu("Browser.ModuleReference");
@@ -118,7 +119,7 @@ namespace Reflector.Browser {
 			
 			commandBar.Items.AddSeparator();
 			AddCommandButton((ICommandBar) commandBar, CommandBarImages.GetIcon28(), "&Decompile", Keys.None, "ActiveItem.ShowDisassembler");
-			AddCommandButton((ICommandBar) commandBar, ResourceImages.m000419(typeof(CommandTarget).Assembly)["Reflector.Images.analyze_16.png"], "&Analyze", Keys.Control | Keys.R, "ActiveItem.ShowAnalyzer");
+			AddCommandButton((ICommandBar) commandBar, ResourceImages.ForAssembly(typeof(CommandTarget).Assembly)["Reflector.Images.analyze_16.png"], "&Analyze", Keys.Control | Keys.R, "ActiveItem.ShowAnalyzer");
 			AddCommandButton((ICommandBar) commandBar, null, "Search &MSDN", Keys.Control | Keys.M, "ActiveItem.SearchMsdn");
 			
 			// Browser.TypeDeclaration
@@ -134,7 +135,7 @@ namespace Reflector.Browser {
 			
 			commandBar.Items.AddSeparator();
 			AddCommandButton((ICommandBar) commandBar, CommandBarImages.GetIcon28(), "&Decompile", Keys.None, "ActiveItem.ShowDisassembler");
-			AddCommandButton((ICommandBar) commandBar, ResourceImages.m000419(typeof(CommandTarget).Assembly)["Reflector.Images.analyze_16.png"], "&Analyze", Keys.Control | Keys.R, "ActiveItem.ShowAnalyzer");
+			AddCommandButton((ICommandBar) commandBar, ResourceImages.ForAssembly(typeof(CommandTarget).Assembly)["Reflector.Images.analyze_16.png"], "&Analyze", Keys.Control | Keys.R, "ActiveItem.ShowAnalyzer");
 			AddCommandButton((ICommandBar) commandBar, null, "Search &MSDN", Keys.Control | Keys.M, "ActiveItem.SearchMsdn");
 			
 			commandBar.Items.AddSeparator();
@@ -167,7 +168,7 @@ namespace Reflector.Browser {
 			
 			commandBar.Items.AddSeparator();
 			AddCommandButton((ICommandBar) commandBar, CommandBarImages.GetIcon28(), "&Decompile", Keys.None, "ActiveItem.ShowDisassembler");
-			AddCommandButton((ICommandBar) commandBar, ResourceImages.m000419(typeof(CommandTarget).Assembly)["Reflector.Images.analyze_16.png"], "&Analyze", Keys.Control | Keys.R, "ActiveItem.ShowAnalyzer");
+			AddCommandButton((ICommandBar) commandBar, ResourceImages.ForAssembly(typeof(CommandTarget).Assembly)["Reflector.Images.analyze_16.png"], "&Analyze", Keys.Control | Keys.R, "ActiveItem.ShowAnalyzer");
 			AddCommandButton((ICommandBar) commandBar, null, "Search &MSDN", Keys.Control | Keys.M, "ActiveItem.SearchMsdn");
 
 			// Browser.MethodReference
@@ -194,7 +195,7 @@ namespace Reflector.Browser {
 			
 			commandBar.Items.AddSeparator();
 			AddCommandButton((ICommandBar) commandBar, CommandBarImages.GetIcon28(), "&Decompile", Keys.None, "ActiveItem.ShowDisassembler");
-			AddCommandButton((ICommandBar) commandBar, ResourceImages.m000419(typeof(CommandTarget).Assembly)["Reflector.Images.analyze_16.png"], "&Analyze", Keys.Control | Keys.R, "ActiveItem.ShowAnalyzer");
+			AddCommandButton((ICommandBar) commandBar, ResourceImages.ForAssembly(typeof(CommandTarget).Assembly)["Reflector.Images.analyze_16.png"], "&Analyze", Keys.Control | Keys.R, "ActiveItem.ShowAnalyzer");
 			AddCommandButton((ICommandBar) commandBar, null, "Search &MSDN", Keys.Control | Keys.M, "ActiveItem.SearchMsdn");
 			
 			commandBar.Items.AddSeparator();
@@ -213,7 +214,7 @@ namespace Reflector.Browser {
 			
 			commandBar.Items.AddSeparator();
 			AddCommandButton((ICommandBar) commandBar, CommandBarImages.GetIcon28(), "&Decompile", Keys.None, "ActiveItem.ShowDisassembler");
-			AddCommandButton((ICommandBar) commandBar, ResourceImages.m000419(typeof(CommandTarget).Assembly)["Reflector.Images.analyze_16.png"], "&Analyze", Keys.Control | Keys.R, "ActiveItem.ShowAnalyzer");
+			AddCommandButton((ICommandBar) commandBar, ResourceImages.ForAssembly(typeof(CommandTarget).Assembly)["Reflector.Images.analyze_16.png"], "&Analyze", Keys.Control | Keys.R, "ActiveItem.ShowAnalyzer");
 			AddCommandButton((ICommandBar) commandBar, null, "Search &MSDN", Keys.Control | Keys.M, "ActiveItem.SearchMsdn");
 			
 			commandBar.Items.AddSeparator();
@@ -232,7 +233,7 @@ namespace Reflector.Browser {
 			
 			commandBar.Items.AddSeparator();
 			AddCommandButton((ICommandBar) commandBar, CommandBarImages.GetIcon28(), "&Decompile", Keys.None, "ActiveItem.ShowDisassembler");
-			AddCommandButton((ICommandBar) commandBar, ResourceImages.m000419(typeof(CommandTarget).Assembly)["Reflector.Images.analyze_16.png"], "&Analyze", Keys.Control | Keys.R, "ActiveItem.ShowAnalyzer");
+			AddCommandButton((ICommandBar) commandBar, ResourceImages.ForAssembly(typeof(CommandTarget).Assembly)["Reflector.Images.analyze_16.png"], "&Analyze", Keys.Control | Keys.R, "ActiveItem.ShowAnalyzer");
 			AddCommandButton((ICommandBar) commandBar, null, "Search &MSDN", Keys.Control | Keys.M, "ActiveItem.SearchMsdn");
 			
 			commandBar.Items.AddSeparator();

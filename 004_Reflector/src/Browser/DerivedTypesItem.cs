@@ -86,7 +86,7 @@ namespace Reflector.Browser
 			catch (NotSupportedException exception)
 			{
 				ErrorItem node = new ErrorItem();
-				node.m000595(exception.Message);
+				node.SetMessage(exception.Message);
 				Nodes.Add(node);
 			}
 			finally

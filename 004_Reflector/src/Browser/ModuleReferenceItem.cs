@@ -3,7 +3,6 @@ using System.CodeDom.Compiler;
 using System.Windows.Forms;
 
 using Reflector.NS013;
-using Reflector.NS021;
 using Reflector.Browser;
 using Reflector.Application.Browser;
 

@@ -53,7 +53,7 @@ namespace Reflector.Browser {
 		}
 		
 		private void GoToPropertyType() {
-			Reflector.Diagnostics.XTrace.WriteLog(309);
+			Reflector.NS013.XTrace.WriteLog(309);
 			IAssemblyBrowser assemblyBrowser = (IAssemblyBrowser)this.GetService(typeof(IAssemblyBrowser));
 			assemblyBrowser.ActiveItem = this.GetPropertyDeclaration().PropertyType;
 		}

@@ -230,7 +230,7 @@ namespace Reflector.Browser
                     else
                     {
                         errorItem = new ErrorItem();
-                        errorItem.m000595("Cannot resolve base type.");
+                        errorItem.SetMessage("Cannot resolve base type.");
                         list.Add(errorItem);
                     }
                 }
@@ -276,7 +276,7 @@ namespace Reflector.Browser
                     else
                     {
                         errorItem = new ErrorItem();
-                        errorItem.m000595("Cannot resolve base type.");
+                        errorItem.SetMessage("Cannot resolve base type.");
                         list.Add(errorItem);
                     }
                 }
@@ -320,7 +320,7 @@ namespace Reflector.Browser
                     else
                     {
                         errorItem = new ErrorItem();
-                        errorItem.m000595("Cannot resolve base type.");
+                        errorItem.SetMessage("Cannot resolve base type.");
                         list.Add(errorItem);
                     }
                 }
@@ -364,7 +364,7 @@ namespace Reflector.Browser
                     else
                     {
                         errorItem = new ErrorItem();
-                        errorItem.m000595("Cannot resolve base type.");
+                        errorItem.SetMessage("Cannot resolve base type.");
                         list.Add(errorItem);
                     }
                 }

@@ -21,5 +21,13 @@ namespace Reflector.CodeModel
         {
             return IsEnum(value);
         }
+
+        /// <summary>
+        /// Returns the declaration when the enum tools handle it, else null.
+        /// </summary>
+        public static ITypeDeclaration Filter(ITypeDeclaration value)
+        {
+            return ((value != null) && IsSupported(value)) ? value : null;
+        }
     }
 }

@@ -1201,7 +1201,7 @@ namespace Reflector.Common {
       }
 
       private void OpenFile() {
-         Reflector.Tracing.XTrace.WriteLog(282U);
+         Reflector.NS013.XTrace.WriteLog(282U);
          Reflector.CodeModel.IAssemblyManager2 assemblyManager = (Reflector.CodeModel.IAssemblyManager2)this.GetService(typeof(Reflector.CodeModel.IAssemblyManager));
          assemblyManager = new CommandTarget.MyAssemblyManager(assemblyManager, this);
          System.Windows.Forms.OpenFileDialog dialog = new System.Windows.Forms.OpenFileDialog();
@@ -1227,7 +1227,7 @@ namespace Reflector.Common {
       }
 
       private void OpenCache() {
-         Reflector.Tracing.XTrace.WriteLog(283U);
+         Reflector.NS013.XTrace.WriteLog(283U);
          Reflector.CodeModel.IAssemblyCache assemblyCache = (Reflector.CodeModel.IAssemblyCache)this.GetService(typeof(Reflector.CodeModel.IAssemblyCache));
          Reflector.Documentation.FrmGlobalAssemblyCache dialog = new Reflector.Documentation.FrmGlobalAssemblyCache(assemblyCache);
          if (dialog.ShowDialog(this.frm as System.Windows.Forms.IWin32Window) == System.Windows.Forms.DialogResult.OK) {
@@ -1240,7 +1240,7 @@ namespace Reflector.Common {
       }
 
       private void OpenList() {
-         Reflector.Tracing.XTrace.WriteLog(284U);
+         Reflector.NS013.XTrace.WriteLog(284U);
          this.SaveAssemblies();
          AssemblyCollection assemblyCollection = new AssemblyCollection();
          assemblyCollection.Load(this.configurationManager);
@@ -1259,7 +1259,7 @@ namespace Reflector.Common {
       }
 
       private void CloseFile() {
-         Reflector.Tracing.XTrace.WriteLog(285U);
+         Reflector.NS013.XTrace.WriteLog(285U);
          Reflector.CodeModel.IAssemblyManager assemblyManager = (Reflector.CodeModel.IAssemblyManager)this.GetService(typeof(Reflector.CodeModel.IAssemblyManager));
          Reflector.Documentation.FrmUnloadAssembly dialog = new Reflector.Documentation.FrmUnloadAssembly(assemblyManager);
          if (dialog.ShowDialog(this.frm as System.Windows.Forms.IWin32Window) == System.Windows.Forms.DialogResult.OK) {
@@ -1270,20 +1270,20 @@ namespace Reflector.Common {
       }
 
       internal void ExitApplication() {
-         Reflector.Tracing.XTrace.WriteLog(286U);
+         Reflector.NS013.XTrace.WriteLog(286U);
          if (this.frm != null) {
             this.frm.Close();
          }
       }
 
       private void ShowSearch() {
-         Reflector.Tracing.XTrace.WriteLog(234U);
+         Reflector.NS013.XTrace.WriteLog(234U);
          this.frm.Windows["SearchWindow"].Visible = true;
          ((Reflector.Documentation.SearchPanel)this.frm.Windows["SearchWindow"].Content).Activate();
       }
 
       private void ShowBookmarks() {
-         Reflector.Tracing.XTrace.WriteLog(235U);
+         Reflector.NS013.XTrace.WriteLog(235U);
          this.frm.Windows["BookmarkWindow"].Visible = true;
       }
 
@@ -1293,7 +1293,7 @@ namespace Reflector.Common {
       /// the assemblies are loaded again.
       /// </summary>
       private void RefreshAll() {
-         Reflector.Tracing.XTrace.WriteLog(287U);
+         Reflector.NS013.XTrace.WriteLog(287U);
          this.refreshEnabled = false;
          this.BeginQueueingMessages();
          Reflector.Documentation.DisassemblerPanel disassemblerPanel = null;
@@ -1331,7 +1331,7 @@ namespace Reflector.Common {
       /// by its code identifier. On Cancel, the options are discarded.
       /// </summary>
       private void ShowOptions() {
-         Reflector.Tracing.XTrace.WriteLog(288U);
+         Reflector.NS013.XTrace.WriteLog(288U);
          IPropertyPageManager propertyPageManager = (IPropertyPageManager)this.GetService(typeof(IPropertyPageManager));
          Reflector.CodeModel.IAssemblyManager assemblyManager = (Reflector.CodeModel.IAssemblyManager)this.GetService(typeof(Reflector.CodeModel.IAssemblyManager));
          IAssemblyBrowser browser = (IAssemblyBrowser)this.GetService(typeof(IAssemblyBrowser));
@@ -1385,7 +1385,7 @@ namespace Reflector.Common {
       /// for it and no add-in is installed.
       /// </summary>
       private bool ShowIntegration(bool reportNotInstalled) {
-         Reflector.Tracing.XTrace.WriteLog(236U);
+         Reflector.NS013.XTrace.WriteLog(236U);
          Reflector.Encoding.IAddinInstaller addinInstaller = (Reflector.Encoding.IAddinInstaller)this.GetService(typeof(Reflector.Encoding.IAddinInstaller));
          int installedBefore = addinInstaller.GetInstalledCount();
          System.Windows.Forms.DialogResult result = new Reflector.Documentation.FrmVSIntegration(addinInstaller).ShowDialog(this.frm as System.Windows.Forms.IWin32Window);
@@ -1402,7 +1402,7 @@ namespace Reflector.Common {
       }
 
       private void ShowAddIns() {
-         Reflector.Tracing.XTrace.WriteLog(289U);
+         Reflector.NS013.XTrace.WriteLog(289U);
          if (this.distributionMode == Reflector.NS040.DistributionMode.Global) {
             FrmAddIn dialog = new FrmAddIn();
             dialog.SetPluginManager((IPluginManager)this.GetService(typeof(IPluginManager)));
@@ -1411,7 +1411,7 @@ namespace Reflector.Common {
       }
 
       private void ShowHelpTopics() {
-         Reflector.Tracing.XTrace.WriteLog(290U);
+         Reflector.NS013.XTrace.WriteLog(290U);
          try {
             Reflector.NS040.HelpLauncher.ShowHelpTopic(10501L);
          }
@@ -1421,12 +1421,12 @@ namespace Reflector.Common {
       }
 
       private void ShowSupportForum() {
-         Reflector.Tracing.XTrace.WriteLog(291U);
-         Reflector.NS040.ForumLauncher.Open();
+         Reflector.NS013.XTrace.WriteLog(291U);
+         Reflector.NS040.WebLinks.OpenForum();
       }
 
       private void ShowAbout() {
-         Reflector.Tracing.XTrace.WriteLog(293U);
+         Reflector.NS013.XTrace.WriteLog(293U);
          new Reflector.Documentation.FrmAbout().ShowDialog(this.frm as System.Windows.Forms.IWin32Window);
       }
 
@@ -1538,7 +1538,7 @@ namespace Reflector.Common {
       /// runs.
       /// </summary>
       public void Run() {
-         Reflector.Tracing.XTrace.WriteLog(244U);
+         Reflector.NS013.XTrace.WriteLog(244U);
          Reflector.Encoding.IAddinInstaller addinInstaller = this.GetService(typeof(Reflector.Encoding.IAddinInstaller)) as Reflector.Encoding.IAddinInstaller;
          if (addinInstaller != null) {
             addinInstaller.Initialize();

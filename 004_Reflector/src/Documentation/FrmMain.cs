@@ -225,7 +225,7 @@ namespace Reflector.Documentation
 			// Focus moves to the content and pending messages are pumped before the frame is
 			// removed, so focus is not left on a control about to be detached.
 			this.Content.Focus();
-			Application.DoEvents();
+			System.Windows.Forms.Application.DoEvents();
 			IWindow window = this.windows[identifier];
 			// Visible has already been set to false by WindowItem before this call, so a visible
 			// window here is a misuse.

@@ -248,7 +248,7 @@ namespace Reflector.Documentation
                     {
                         using (XmlTextWriter xmlWriter = new XmlTextWriter(streamWriter))
                         {
-                            xmlWriter.Formatting = Formatting.Indented;
+                            xmlWriter.Formatting = System.Xml.Formatting.Indented;
 
                             xmlWriter.WriteStartElement("Tabs");
 

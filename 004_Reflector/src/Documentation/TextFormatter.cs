@@ -10,9 +10,9 @@ using Reflector.Common;
 
 namespace Reflector.Documentation
 {
-	internal class TextFormatter : Control, IFontFormatter, IFormatter
+	internal class PlainTextView : Control, IFontFormatter, IFormatter
 	{
-		private ProgressEventHandler progressHandler;
+		private ItemSelectionEventHandler progressHandler;
 		private TextBox textBox;
 		private bool bold;
 		private bool indentPending;
@@ -22,7 +22,7 @@ namespace Reflector.Documentation
 		private string indentText = string.Empty;
 		private ArrayList properties = new ArrayList();
 
-		public TextFormatter()
+		public PlainTextView()
 		{
 			base.Dock = DockStyle.Fill;
 			base.TabStop = false;
@@ -76,7 +76,7 @@ namespace Reflector.Documentation
 		}
 
 		[MethodImpl(MethodImplOptions.Synchronized)]
-		public void AddProgressHandler(ProgressEventHandler handler)
+		public void AddProgressHandler(ItemSelectionEventHandler handler)
 		{
 			this.progressHandler += handler;
 		}

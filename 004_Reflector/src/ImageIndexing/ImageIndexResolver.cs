@@ -4,8 +4,9 @@ using System.Drawing;
 using System.Reflection;
 using System.Globalization;
 using Reflector.CodeModel;
+using Reflector.ImageIndexing;
 
-namespace Reflector.ImageIndexing
+namespace Reflector.Common
 {
 	internal sealed class ImageIndexResolver
 	{
@@ -319,7 +320,7 @@ namespace Reflector.ImageIndexing
 		/// Members visible only inside the assembly are drawn in the blended colour; ones visible
 		/// outside it use the normal text colour.
 		/// </summary>
-		internal static int GetMemberColor(IMemberReference member)
+		internal static int GetMemberColorIndex(IMemberReference member)
 		{
 			if (member is IFieldReference)
 			{
@@ -346,7 +347,7 @@ namespace Reflector.ImageIndexing
 				if ((member as IMethodReference).DeclaringType is IArrayType)
 				{
 					// Array methods take the colour of the element type.
-					return GetTypeColor(((member as IMethodReference).DeclaringType as IArrayType).ElementType as ITypeReference);
+					return GetTypeColorIndex(((member as IMethodReference).DeclaringType as IArrayType).ElementType as ITypeReference);
 				}
 				IMethodDeclaration iMethodDeclaration = (member as IMethodReference).Resolve();
 				if (iMethodDeclaration == null)
@@ -400,7 +401,7 @@ namespace Reflector.ImageIndexing
 			throw new NotSupportedException();
 		}
 
-		internal static int GetTypeColor(ITypeReference type)
+		internal static int GetTypeColorIndex(ITypeReference type)
 		{
 			ITypeDeclaration iTypeDeclaration = type.Resolve();
 			if (iTypeDeclaration == null)
@@ -426,32 +427,32 @@ namespace Reflector.ImageIndexing
 		/// <summary>
 		/// A member inside a dimmed type is dimmed as well, whatever its own visibility.
 		/// </summary>
-		internal static int GetMemberAccessColor(IMemberReference member)
+		internal static int GetEffectiveMemberColorIndex(IMemberReference member)
 		{
 			if ((member.DeclaringType as ITypeReference) != null)
 			{
-				int color = GetTypeAccessColor(member.DeclaringType as ITypeReference);
+				int color = GetEffectiveTypeColorIndex(member.DeclaringType as ITypeReference);
 				if (color == ImageIndexResolver.ColorPalette.GetBlendedColor())
 				{
 					return color;
 				}
 			}
-			return GetMemberColor(member);
+			return GetMemberColorIndex(member);
 		}
 
 		/// <summary>
 		/// Walks the enclosing types outward, so any hidden enclosing type dims every type nested
 		/// in it.
 		/// </summary>
-		internal static int GetTypeAccessColor(ITypeReference type)
+		internal static int GetEffectiveTypeColorIndex(ITypeReference type)
 		{
 			if (type.Owner is ITypeReference)
 			{
-				int color = GetTypeAccessColor(type.Owner as ITypeReference);
+				int color = GetEffectiveTypeColorIndex(type.Owner as ITypeReference);
 				if (color == ImageIndexResolver.ColorPalette.GetBlendedColor())
 					return color;
 			}
-			return GetTypeColor(type);
+			return GetTypeColorIndex(type);
 		}
 
 		private static bool IsEnumValueField(IFieldReference field)

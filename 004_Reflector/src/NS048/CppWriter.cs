@@ -129,7 +129,7 @@ namespace Reflector.NS048 {
 				formatter.WriteKeyword("delegate");
 				formatter.Write(" ");
 				if (invoke != null) {
-					WriteType(invoke.ReturnType.Type, true);
+					WriteType(CppWriter.ReturnTypeOf(invoke.ReturnType), true);
 					formatter.Write(" ");
 				}
 				formatter.WriteDeclaration(StripArity(value.Name), value);
@@ -342,12 +342,13 @@ namespace Reflector.NS048 {
 				formatter.WriteKeyword("static");
 				formatter.Write(" ");
 			}
-			if (value.Virtual) {
+			bool modifiers = value.Virtual && !IsInterfaceMember(value);
+			if (modifiers) {
 				formatter.WriteKeyword("virtual");
 				formatter.Write(" ");
 			}
 			if (!ctor) {
-				WriteType(value.ReturnType.Type, true);
+				WriteType(CppWriter.ReturnTypeOf(value.ReturnType), true);
 				formatter.Write(" ");
 			}
 			string name = value.Name;
@@ -367,7 +368,7 @@ namespace Reflector.NS048 {
 				formatter.Write((value.Parameters.Count > 0) ? ", ..." : "...");
 			}
 			formatter.Write(")");
-			if (value.Virtual) {
+			if (modifiers) {
 				if (value.Abstract) {
 					formatter.Write(" ");
 					formatter.WriteKeyword("abstract");
@@ -441,7 +442,9 @@ namespace Reflector.NS048 {
 			formatter.Write(" ");
 			WriteType(value.PropertyType, true);
 			formatter.Write(" ");
-			formatter.WriteDeclaration(value.Name, value);
+			// An explicit interface implementation is named by the interface and the name;
+			// C++/CLI declares it by its own name.
+			formatter.WriteDeclaration(value.Name.Substring(value.Name.LastIndexOf('.') + 1), value);
 			if (value.Parameters.Count > 0) {
 				formatter.Write("[");
 				for (int i = 0; i < value.Parameters.Count; i++) {
@@ -1197,7 +1200,7 @@ namespace Reflector.NS048 {
 				formatter.Write("(");
 				WriteExpressionList(oce.Arguments);
 				formatter.Write(")");
-				if (oce.Initializer != null) {
+				if ((oce.Initializer != null) && (oce.Initializer.Expressions.Count > 0)) {
 					formatter.Write(" ");
 					WriteExpressionCore(oce.Initializer);
 				}
@@ -1496,6 +1499,14 @@ namespace Reflector.NS048 {
 				formatter.WriteLiteral(((uint) value).ToString(CultureInfo.InvariantCulture) + "U");
 			} else if (value is IFormattable) {
 				formatter.WriteLiteral(((IFormattable) value).ToString(null, CultureInfo.InvariantCulture));
+			} else if (value is Array) {
+				formatter.Write("{");
+				int i = 0;
+				foreach (object item in (Array) value) {
+					formatter.Write((i++ > 0) ? ", " : "");
+					WriteLiteral(item);
+				}
+				formatter.Write("}");
 			} else {
 				formatter.WriteLiteral(value.ToString());
 			}
@@ -1558,7 +1569,7 @@ namespace Reflector.NS048 {
 
 		internal static bool IsValueType(IType value) {
 			ITypeReference tr = value as ITypeReference;
-			return (tr != null) && (tr.ValueType || (BuiltIn(tr) != null));
+			return (tr != null) && (tr.ValueType || (BuiltIn(tr) != null) || IsType(tr, "System", "IntPtr") || IsType(tr, "System", "UIntPtr"));
 		}
 
 		private static bool IsEnum(ITypeDeclaration value) {
@@ -1600,6 +1611,23 @@ namespace Reflector.NS048 {
 				}
 			}
 			return false;
+		}
+
+		/// <summary>
+		/// The type a signature returns; a missing return type is void.
+		/// </summary>
+		internal static IType ReturnTypeOf(IMethodReturnType value) {
+			return (value != null) ? value.Type : null;
+		}
+
+		/// <summary>
+		/// Methods of an interface are written without virtual and abstract, as they are
+		/// declared.
+		/// </summary>
+		internal static bool IsInterfaceMember(IMethodDeclaration value) {
+			ITypeReference owner = value.DeclaringType as ITypeReference;
+			ITypeDeclaration td = (owner != null) ? owner.Resolve() : null;
+			return (td != null) && td.Interface;
 		}
 
 		internal static bool HasBody(IMethodDeclaration value) {
@@ -1742,14 +1770,16 @@ namespace Reflector.NS048 {
 				}
 				ITypeReference owner = tr.Owner as ITypeReference;
 				if (owner != null) {
-					WriteType(owner, false);
+					// The generic arguments of a nested type reference are its own and its
+					// owner's together; they are written once, after the nested name.
+					formatter.WriteReference(StripArity(owner.Name), TypeDescription(owner), owner);
 					formatter.Write("::");
 				}
 				formatter.WriteReference(StripArity(tr.Name), TypeDescription(tr), tr);
 				if (!(tr is ITypeDeclaration)) {
 					WriteGenericArguments(tr.GenericArguments);
 				}
-				if (handle && !tr.ValueType) {
+				if (handle && !IsValueType(tr)) {
 					formatter.Write("^");
 				}
 			} else if (value is IArrayType) {
@@ -1794,7 +1824,7 @@ namespace Reflector.NS048 {
 				}
 			} else if (value is IFunctionPointer) {
 				IFunctionPointer fp = (IFunctionPointer) value;
-				WriteType(fp.ReturnType.Type, true);
+				WriteType(CppWriter.ReturnTypeOf(fp.ReturnType), true);
 				formatter.Write(" (*)(");
 				for (int i = 0; i < fp.Parameters.Count; i++) {
 					if (i > 0) {

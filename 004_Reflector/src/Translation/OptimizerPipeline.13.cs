@@ -406,11 +406,11 @@ namespace Reflector.Translation
                                                         // string.
                                                         if ((buffer.Length > 1) && (buffer[buffer.Length - 2] == 0))
                                                         {
-                                                            value2 = Encoding.Unicode.GetString(buffer, 0, buffer.Length - 2);
+                                                            value2 = System.Text.Encoding.Unicode.GetString(buffer, 0, buffer.Length - 2);
                                                         }
                                                         else
                                                         {
-                                                            value2 = Encoding.UTF8.GetString(buffer, 0, buffer.Length - 1);
+                                                            value2 = System.Text.Encoding.UTF8.GetString(buffer, 0, buffer.Length - 1);
                                                         }
 
                                                         return TranslateHelper.CreateLitExp(value2);

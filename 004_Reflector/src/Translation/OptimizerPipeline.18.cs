@@ -51,8 +51,8 @@ namespace Reflector.Translation {
 					if (referenceType != null) {
 						targetType = referenceType.ElementType;
 					}
-					IType thenType = this.ResolveTypeOrDefault(expression.Then, GetContainingType(), targetType);
-					IType elseType = this.ResolveTypeOrDefault(expression.Else, GetContainingType(), targetType);
+					IType thenType = ResolveTypeOrDefault(expression.Then, GetContainingType(), targetType);
+					IType elseType = ResolveTypeOrDefault(expression.Else, GetContainingType(), targetType);
 					// When neither branch converts to the other, both are cast to the target.
 					// Otherwise only a branch the target cannot take is cast. For example, int and
 					// string branches both get a cast.

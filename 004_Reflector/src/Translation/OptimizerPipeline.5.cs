@@ -31,7 +31,7 @@ namespace Reflector.Translation
 				// final null.
 				if (variableRef != null && this.lambdaVariables != null)
 				{
-					return this.ResolveCapturedVariable(variableRef, this.lambdaVariables);
+					return ResolveCapturedVariable(variableRef, this.lambdaVariables);
 				}
 				
 				// Assignments follow the same rule as variable references: they are rewritten only
@@ -39,7 +39,7 @@ namespace Reflector.Translation
 				IAssignExpression assignmentExpression = p0 as IAssignExpression;
 				if (assignmentExpression != null && this.lambdaVariables != null)
 				{
-					return this.ResolveAssignedVariable(assignmentExpression, this.lambdaVariables);
+					return ResolveAssignedVariable(assignmentExpression, this.lambdaVariables);
 				}
 				
 				IMethodInvokeExpression invoke = p0 as IMethodInvokeExpression;
@@ -606,7 +606,7 @@ namespace Reflector.Translation
 					{
 						// If the parameter array cannot be read as variable references, the lambda
 						// is left unrecognized.
-						IVariableReferenceExpression[] parameters = this.ToVariableReferences(invoke.Arguments[1]);
+						IVariableReferenceExpression[] parameters = ToVariableReferences(invoke.Arguments[1]);
 						if (parameters != null)
 						{
 							// Create new parameters with different names than previous anonymous method parameter names.
@@ -616,18 +616,18 @@ namespace Reflector.Translation
 							}
 							
 							LambdaScope parameterTranslator = new LambdaScope(parameters);
-							parameterTranslator.SetNextVariableId(this.nextVariableId);
+							parameterTranslator.SetDeclarationCounter(this.nextVariableId);
 							// The scope visits both the body and the parameter array before the
 							// counter is read back. The next lambda then continues after every
 							// name assigned here.
 							parameterTranslator.VisitExpression(invoke.Arguments[0]);
 							parameterTranslator.VisitExpression(invoke.Arguments[1]);
-							this.nextVariableId = parameterTranslator.GetNextVariableId();
+							this.nextVariableId = parameterTranslator.GetDeclarationCounter();
 							
-							IVariableDeclarationCollection methodParameters = parameterTranslator.GetParameters();
+							IVariableDeclarationCollection methodParameters = parameterTranslator.GetVariableDeclarations();
 							if (methodParameters != null)
 							{
-								IDictionary methodLocals = parameterTranslator.GetVariableMap();
+								IDictionary methodLocals = parameterTranslator.GetVariableReplacements();
 								// The lambda's variables must be registered before the body is
 								// rebuilt, so references inside it resolve. They are unregistered
 								// right after, whether or not the body was rebuilt, so they never

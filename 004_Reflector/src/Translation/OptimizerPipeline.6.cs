@@ -128,7 +128,7 @@ namespace Reflector.Translation
 										// The back-jump must be the only reference to L in the
 										// whole method, because L ends up inside the loop body and
 										// any other jump to it would enter the loop.
-										if (((conditionGoto != null) && label.Name.Equals(conditionGoto.Name)) && (this.CountJumpsTo(label, method) == 1))
+										if (((conditionGoto != null) && label.Name.Equals(conditionGoto.Name)) && (CountJumpsTo(label, method) == 1))
 										{
 											if (conditionLabel.Name.Equals(gotoStatement.Name))
 											{
@@ -216,7 +216,7 @@ namespace Reflector.Translation
 							IGotoStatement gotoStatement = block.Statements[k] as IGotoStatement;
 							// The label is dropped by this rewrite, so this goto must be its only
 							// reference in the method.
-							if (((gotoStatement != null) && (gotoStatement.Name == label.Name)) && (this.CountJumpsTo(label, method) == 1))
+							if (((gotoStatement != null) && (gotoStatement.Name == label.Name)) && (CountJumpsTo(label, method) == 1))
 							{
 								block.Statements[i] = label.Statement;
 								ILiteralExpression trueLiteral = TranslateHelper.CreateLitExp(true, -2);

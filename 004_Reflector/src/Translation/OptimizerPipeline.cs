@@ -133,7 +133,7 @@ namespace Reflector.Translation {
                 DebugOutput.LogInfo("Optimizer.OuterChangeCopy");
                 // The deep clone is the snapshot that the end of the outer loop compares against.
                 // It has to be a separate copy, because some passes edit the body in place
-                // (OptimizeIterators returns nothing). If this were a shared reference, the
+                // (InlineProxyBody returns nothing). If this were a shared reference, the
                 // comparison would always see "unchanged". A method without a body leaves the
                 // snapshot null, so the outer loop runs exactly once.
                 Reflector.CodeModel.IStatement outerCopy = method.Body == null ? null : new Reflector.Cloning.MemoryModelCloner().VisitBlockStatement((Reflector.CodeModel.IBlockStatement)method.Body);
@@ -142,9 +142,9 @@ namespace Reflector.Translation {
                 if (this.config.Iterators) {
                     OptimizerTrace.BeginPass("OptimizerIterators", method);
                     DebugOutput.LogInfo("OptimizerIterators");
-                    // OptimizeIterators returns nothing and works on the method object directly.
+                    // InlineProxyBody returns nothing and works on the method object directly.
                     // That is why the outer snapshot is taken before it runs, not after.
-                    this.OptimizeIterators(method);
+                    this.InlineProxyBody(method);
                     DebugOutput.LogWarning("OptimizerIterators");
                     OptimizerTrace.EndPass(method);
                 }

@@ -521,10 +521,10 @@ namespace Reflector.Translation
                                     {
                                         // AreCaseValuesOrdered must accept A's case values against
                                         // k, and both switches must switch on v.
-                                        if (this.AreCaseValuesOrdered(switchStatement9, binaryExpression8.Right) && variableReferenceExpression5.Equals(switchStatement9.Expression))
+                                        if (AreCaseValuesOrdered(switchStatement9, binaryExpression8.Right) && variableReferenceExpression5.Equals(switchStatement9.Expression))
                                         {
                                             ISwitchStatement switchStatement10 = block.Statements[num11 + 1] as ISwitchStatement;
-                                            if (switchStatement10 != null && !this.HasOverlappingConditions(switchStatement9, switchStatement10) && variableReferenceExpression5.Equals(switchStatement10.Expression) && !TranslateHelper.HasDefaultCase(switchStatement10) && this.AreEquivalentJumps(conditionStatement8.Then.Statements[1], block.Statements[num11 + 2]))
+                                            if (switchStatement10 != null && !HasOverlappingConditions(switchStatement9, switchStatement10) && variableReferenceExpression5.Equals(switchStatement10.Expression) && !TranslateHelper.HasDefaultCase(switchStatement10) && AreEquivalentJumps(conditionStatement8.Then.Statements[1], block.Statements[num11 + 2]))
                                             {
                                                 switchStatement10.Cases.AddRange(switchStatement9.Cases);
                                                 // After the if is removed, B and its jump sit at
@@ -563,9 +563,9 @@ namespace Reflector.Translation
                                             IType variableType3 = TranslateHelper.GetExpressionType(variableReferenceExpression6, this.GetContainingType());
                                             if (TranslateHelper.IsPrimitiveOrString(variableType3) || TranslateHelper.IsEnumType(variableType3))
                                             {
-                                                if (this.AreCaseValuesOrdered(switchStatement11, binaryExpression9.Right) && variableReferenceExpression6.Equals(switchStatement11.Expression) && variableReferenceExpression6.Equals(switchStatement12.Expression))
+                                                if (AreCaseValuesOrdered(switchStatement11, binaryExpression9.Right) && variableReferenceExpression6.Equals(switchStatement11.Expression) && variableReferenceExpression6.Equals(switchStatement12.Expression))
                                                 {
-                                                    if (!this.HasOverlappingConditions(switchStatement11, switchStatement12))
+                                                    if (!HasOverlappingConditions(switchStatement11, switchStatement12))
                                                     {
                                                         switchStatement11.Cases.AddRange(switchStatement12.Cases);
                                                         block.Statements[num12] = switchStatement11;
@@ -591,7 +591,7 @@ namespace Reflector.Translation
                         {
                             if (!TranslateHelper.HasDefaultCase(switchStatement13) && !TranslateHelper.HasDefaultCase(switchStatement14))
                             {
-                                if (!this.HasOverlappingConditions(switchStatement13, switchStatement14))
+                                if (!HasOverlappingConditions(switchStatement13, switchStatement14))
                                 {
                                     switchStatement13.Cases.AddRange(switchStatement14.Cases);
                                     block.Statements.RemoveAt(num13 + 1);

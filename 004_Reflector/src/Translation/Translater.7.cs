@@ -4,7 +4,6 @@ using System.Collections;
 using System.Globalization;
 using Reflector.CodeModel;
 using Reflector.CodeModel.Memory;
-using Reflector.CodeModel.Memory.Visitor;
 using Reflector.Cloning;
 
 namespace Reflector.Translation

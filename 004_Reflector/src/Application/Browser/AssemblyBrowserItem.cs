@@ -4,6 +4,7 @@ namespace Reflector.Application.Browser
     using Reflector.CodeModel;
     using Reflector.Common;
     using Reflector.NS013;
+    using Reflector.Review.Data;
     using System;
     using System.Runtime.CompilerServices;
     using System.Windows.Forms;

@@ -240,7 +240,7 @@ namespace Reflector.Application.Browser
 		    {
                 ErrorItem statusItem = new ErrorItem();
                 Nodes.Add(statusItem);
-                statusItem.SetStatus(Assembly.Status);
+                statusItem.SetMessage(Assembly.Status);
 		    }
 
 			base.OnExpandItem(e);

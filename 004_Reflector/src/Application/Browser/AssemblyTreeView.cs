@@ -8,7 +8,7 @@ namespace Reflector.Application.Browser
 	using Reflector.Browser;
 	using System.Windows.Forms;
 	using Reflector.NS013;
-	using Reflector.NS053;
+	using Reflector.Collections;
 	using System.Collections;
 	using System.Globalization;
 

@@ -5,7 +5,7 @@ using System.IO;
 
 namespace Reflector.CodeModel.Memory
 {
-	public class DynamicBinaryExpression : Expression, IDynamicBinaryExpression
+	public class DynamicBinaryExpression : Expression, IDynamicBinaryExpression, IElidedOffsetInfo
 	{
 		private int[] compileTimeTypePositions;
 		private IExpression left;

@@ -26,6 +26,24 @@ namespace Reflector.CodeModel.Memory
             return this.name;
         }
 
+        /// <summary>
+        /// Identifier, name, type and pinned state must match, as for a variable read from
+        /// metadata, so a cloned body equals its source. A reference is compared by the
+        /// declaration it resolves to.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            IVariableReference reference = obj as IVariableReference;
+            IVariableDeclaration other = (reference != null) ? reference.Resolve() : null;
+            return (other != null) && (this.identifier == other.Identifier) && (this.name == other.Name)
+                && object.Equals(this.variableType, other.VariableType) && (this.pinned == other.Pinned);
+        }
+
+        public override int GetHashCode()
+        {
+            return (this.name == null) ? 0 : this.name.GetHashCode();
+        }
+
         public bool Dynamic
         {
             get { return this.dynamic; }

@@ -1,0 +1,265 @@
+using System;
+using System.CodeDom.Compiler;
+using System.IO;
+using System.Linq;
+using Microsoft.CSharp;
+using Reflector.CodeModel;
+using Reflector.CodeModel.Memory;
+using Reflector.Common;
+using Reflector.Formatting;
+using Reflector.Metadata;
+using Reflector.NS048;
+using Xunit;
+
+namespace Reflector.Tests
+{
+    /// <summary>
+    /// The C# language writes code-model objects through GetWriter to the plain-text formatter;
+    /// the language manager switches, reports, saves and restores the active language.
+    /// </summary>
+    public class LanguageTests
+    {
+        private static readonly TypeReference Int32 = new TypeReference { Namespace = "System", Name = "Int32", ValueType = true };
+        private static readonly TypeReference Void = new TypeReference { Namespace = "System", Name = "Void", ValueType = true };
+        private static readonly TypeReference String = new TypeReference { Namespace = "System", Name = "String" };
+        private static readonly TypeReference Console = new TypeReference { Namespace = "System", Name = "Console" };
+        private static readonly TypeReference Object = new TypeReference { Namespace = "System", Name = "Object" };
+
+        private static string Write(bool typeBody, bool methodBody, Action<ILanguageWriter> write)
+        {
+            DefaultFormatter formatter = new DefaultFormatter();
+            LanguageWriterConfiguration configuration = new LanguageWriterConfiguration();
+            configuration["ShowTypeDeclarationBody"] = typeBody ? "true" : "false";
+            configuration["ShowMethodDeclarationBody"] = methodBody ? "true" : "false";
+            write(new CSharp().GetWriter(formatter, configuration));
+            return formatter.ToString().Replace("\r\n", "\n");
+        }
+
+        private static LiteralExpression Literal(object value) => new LiteralExpression { Value = value };
+
+        private static BinaryExpression Binary(IExpression left, BinaryOperator op, IExpression right) =>
+            new BinaryExpression { Left = left, Operator = op, Right = right };
+
+        private static BlockStatement Block(params IStatement[] statements)
+        {
+            BlockStatement block = new BlockStatement();
+            block.Statements.AddRange(statements);
+            return block;
+        }
+
+        private static ExpressionStatement Assign(IExpression target, IExpression value) =>
+            new ExpressionStatement { Expression = new AssignExpression { Target = target, Expression = value } };
+
+        private static MethodDeclaration Method(TypeDeclaration owner, string name, IType returnType, params ParameterDeclaration[] parameters)
+        {
+            MethodDeclaration method = new MethodDeclaration { Name = name, DeclaringType = owner, Visibility = MethodVisibility.Public, ReturnType = new MethodReturnType { Type = returnType } };
+            method.Parameters.AddRange(parameters);
+            return method;
+        }
+
+        // public static int Sum(int count)
+        // {
+        //     int total = 0;
+        //     for (int i = 0; i < count; i++) { if ((i + 1) * 2 == 4 || i > 2 && !(i < 7)) { total = total - (i - 1); } }
+        //     Console.WriteLine("done \"\n");
+        //     return total;
+        // }
+        private static MethodDeclaration Sum()
+        {
+            TypeDeclaration demo = new TypeDeclaration { Namespace = "Demo", Name = "Demo", Visibility = TypeVisibility.Public };
+            ParameterDeclaration count = new ParameterDeclaration { Name = "count", ParameterType = Int32 };
+            VariableDeclaration total = new VariableDeclaration { Name = "total", VariableType = Int32 };
+            VariableDeclaration i = new VariableDeclaration { Name = "i", VariableType = Int32 };
+            IExpression I() => new VariableReferenceExpression { Variable = new VariableReference(i) };
+            IExpression Total() => new VariableReferenceExpression { Variable = new VariableReference(total) };
+
+            IExpression firstTest = Binary(Binary(Binary(I(), BinaryOperator.Add, Literal(1)), BinaryOperator.Multiply, Literal(2)), BinaryOperator.ValueEquality, Literal(4));
+            IExpression secondTest = Binary(Binary(I(), BinaryOperator.GreaterThan, Literal(2)), BinaryOperator.BooleanAnd,
+                new UnaryExpression { Operator = UnaryOperator.BooleanNot, Expression = Binary(I(), BinaryOperator.LessThan, Literal(7)) });
+            ConditionStatement test = new ConditionStatement
+            {
+                Condition = Binary(firstTest, BinaryOperator.BooleanOr, secondTest),
+                Then = Block(Assign(Total(), Binary(Total(), BinaryOperator.Subtract, Binary(I(), BinaryOperator.Subtract, Literal(1))))),
+                Else = Block(),
+            };
+            ForStatement loop = new ForStatement
+            {
+                Initializer = Assign(new VariableDeclarationExpression { Variable = i }, Literal(0)),
+                Condition = Binary(I(), BinaryOperator.LessThan, new ArgumentReferenceExpression { Parameter = count }),
+                Increment = new ExpressionStatement { Expression = new UnaryExpression { Operator = UnaryOperator.PostIncrement, Expression = I() } },
+                Body = Block(test),
+            };
+            MethodReference writeLine = new MethodReference { Name = "WriteLine", DeclaringType = Console, ReturnType = new MethodReturnType { Type = Void } };
+            writeLine.Parameters.Add(new ParameterDeclaration { ParameterType = String });
+            MethodInvokeExpression call = new MethodInvokeExpression { Method = new MethodReferenceExpression { Method = writeLine, Target = new TypeReferenceExpression { Type = Console } } };
+            call.Arguments.Add(Literal("done \"\n"));
+
+            MethodDeclaration sum = Method(demo, "Sum", Int32, count);
+            sum.Static = true;
+            sum.Body = Block(
+                Assign(new VariableDeclarationExpression { Variable = total }, Literal(0)),
+                loop,
+                new ExpressionStatement { Expression = call },
+                new MethodReturnStatement { Expression = Total() });
+            return sum;
+        }
+
+        // public sealed class Point : IComparable { private int x; public Point(int x); public override string ToString(); public int X { get; private set; } }
+        private static TypeDeclaration Point()
+        {
+            TypeDeclaration point = new TypeDeclaration { Namespace = "Demo", Name = "Point", Visibility = TypeVisibility.Public, BaseType = Object, Sealed = true };
+            point.Interfaces.Add(new TypeReference { Namespace = "System", Name = "IComparable" });
+            point.Fields.Add(new FieldDeclaration { Name = "x", FieldType = Int32, Visibility = FieldVisibility.Private, DeclaringType = point });
+            MethodDeclaration ctor = Method(point, ".ctor", Void, new ParameterDeclaration { Name = "x", ParameterType = Int32 });
+            ctor.HasThis = true;
+            ctor.SpecialName = true;
+            MethodDeclaration toString = Method(point, "ToString", String);
+            toString.HasThis = true;
+            toString.Virtual = true;
+            MethodDeclaration getX = Method(point, "get_X", Int32);
+            getX.SpecialName = true;
+            MethodDeclaration setX = Method(point, "set_X", Void, new ParameterDeclaration { Name = "value", ParameterType = Int32 });
+            setX.SpecialName = true;
+            setX.Visibility = MethodVisibility.Private;
+            point.Methods.Add(ctor);
+            point.Methods.Add(toString);
+            point.Methods.Add(getX);
+            point.Methods.Add(setX);
+            point.Properties.Add(new PropertyDeclaration { Name = "X", PropertyType = Int32, GetMethod = getX, SetMethod = setX, DeclaringType = point });
+            return point;
+        }
+
+        [Fact]
+        public void CSharpWritesMethodAndType()
+        {
+            // Parentheses only where priority needs them; the string literal is escaped.
+            Assert.Equal(
+                "public static int Sum(int count)\n" +
+                "{\n" +
+                "    int total = 0;\n" +
+                "    for (int i = 0; i < count; i++)\n" +
+                "    {\n" +
+                "        if ((i + 1) * 2 == 4 || i > 2 && !(i < 7))\n" +
+                "        {\n" +
+                "            total = total - (i - 1);\n" +
+                "        }\n" +
+                "    }\n" +
+                "    Console.WriteLine(\"done \\\"\\n\");\n" +
+                "    return total;\n" +
+                "}\n",
+                Write(false, true, w => w.WriteMethodDeclaration(Sum())));
+
+            // Accessors are written inside their property, the narrower setter with its own
+            // visibility; a virtual method that is not a new slot is an override.
+            Assert.Equal(
+                "public sealed class Point : IComparable\n" +
+                "{\n" +
+                "    private int x;\n" +
+                "\n" +
+                "    public Point(int x);\n" +
+                "\n" +
+                "    public override string ToString();\n" +
+                "\n" +
+                "    public int X { get; private set; }\n" +
+                "}\n",
+                Write(true, false, w => w.WriteTypeDeclaration(Point())));
+        }
+
+        private const string SampleSource = @"
+namespace Sample {
+    public class Counter {
+        private int total;
+        public int Add(int[] values) {
+            for (int i = 0; i < values.Length; i++) {
+                if (values[i] > 10) {
+                    total += values[i];
+                }
+            }
+            System.Console.WriteLine(""sum"");
+            return total;
+        }
+    }
+}";
+
+        // Compiles the sample with the C# compiler, loads it with the metadata reader and
+        // translates Counter with the decompiler.
+        private static ITypeDeclaration DecompiledCounter()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "LanguageTests" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string output = Path.Combine(folder, "Sample.dll");
+            CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { OutputAssembly = output, CompilerOptions = "/optimize+" }, SampleSource);
+            Assert.False(results.Errors.HasErrors, string.Join("\n", results.Errors.Cast<CompilerError>()));
+            IAssembly assembly = new AssemblyManager2().LoadFile(output);
+            ITypeDeclaration counter = assembly.Modules[0].Types.Cast<ITypeDeclaration>().Single(t => t.Name == "Counter");
+            return new Reflector.Translation.Translator(new Reflector.Translation.TranslateConfig("4.0"), true, false).TranslateTypeDeclaration(counter, true, true);
+        }
+
+        [Fact]
+        public void CSharpWritesDecompiledType()
+        {
+            // Without a symbol file the local gets the decompiler's name and is declared first;
+            // the compiler's default constructor is left out.
+            Assert.Equal(
+                "public class Counter\n" +
+                "{\n" +
+                "    private int total;\n" +
+                "\n" +
+                "    public int Add(int[] values)\n" +
+                "    {\n" +
+                "        int num;\n" +
+                "        for (num = 0; num < values.Length; num++)\n" +
+                "        {\n" +
+                "            if (values[num] > 10)\n" +
+                "            {\n" +
+                "                this.total = this.total + values[num];\n" +
+                "            }\n" +
+                "        }\n" +
+                "        Console.WriteLine(\"sum\");\n" +
+                "        return this.total;\n" +
+                "    }\n" +
+                "}\n",
+                Write(true, true, w => w.WriteTypeDeclaration(DecompiledCounter())));
+        }
+
+        [Fact]
+        public void LanguageManagerRaisesChangeAndRestoresSavedLanguage()
+        {
+            LanguageManager manager = new LanguageManager();
+            CSharp csharp = new CSharp();
+            FSharp fsharp = new FSharp();
+            int added = 0;
+            int changed = 0;
+            manager.AddLanguageAdded((s, e) => added++);
+            manager.ActiveLanguageChanged += (s, e) => changed++;
+            manager.RegisterLanguage(csharp);
+            manager.RegisterLanguage(fsharp);
+            manager.ActiveLanguage = csharp;
+            manager.ActiveLanguage = csharp;
+            manager.ActiveLanguage = fsharp;
+            Assert.Equal(2, added);
+            Assert.Equal(2, changed);
+
+            // Saved as CommandTarget.SaveLanguage does, loaded into a fresh store and manager as
+            // CommandTarget.LoadLanguage does.
+            ConfigurationStore store = new ConfigurationStore();
+            store["LanguageManager"].SetProperty("ActiveLanguage", manager.ActiveLanguage.Name);
+            MemoryStream stream = new MemoryStream();
+            store.Save(stream);
+            ConfigurationStore loaded = new ConfigurationStore();
+            loaded.Load(new MemoryStream(stream.ToArray()));
+            LanguageManager restored = new LanguageManager();
+            restored.RegisterLanguage(new CSharp());
+            restored.RegisterLanguage(new FSharp());
+            restored.ActiveLanguage = restored.Languages[0];
+            string name = loaded["LanguageManager"].GetProperty("ActiveLanguage");
+            restored.ActiveLanguage = restored.Languages.Single(l => l.Name == name);
+            Assert.Equal("F#", restored.ActiveLanguage.Name);
+
+            // Removing the active language falls back to the first one left.
+            manager.UnregisterLanguage(fsharp);
+            Assert.Same(csharp, manager.ActiveLanguage);
+            Assert.Equal(3, changed);
+        }
+    }
+}
