@@ -196,6 +196,66 @@ namespace Reflector.Tests
         }
 
         [Fact]
+        public void DelphiWritesStatementsItHasNoSyntaxFor()
+        {
+            VariableDeclaration x = new VariableDeclaration { Name = "x", VariableType = Int32 };
+            VariableDeclaration i = new VariableDeclaration { Name = "i", VariableType = Int32 };
+            IExpression X() => new VariableReferenceExpression { Variable = new VariableReference(x) };
+            IExpression I() => new VariableReferenceExpression { Variable = new VariableReference(i) };
+
+            // switch (x) { case 1: case 2: x = 1; break; default: x = 2; break; }
+            SwitchStatement choice = new SwitchStatement { Expression = X() };
+            choice.Cases.Add(new ConditionCase { Condition = Binary(Literal(1), BinaryOperator.BooleanOr, Literal(2)), Body = Block(Assign(X(), Literal(1)), new BreakStatement()) });
+            choice.Cases.Add(new DefaultCase { Body = Block(Assign(X(), Literal(2)), new BreakStatement()) });
+            // try { x = 1; } catch (Exception e) { x = 2; } finally { x = 3; }
+            TryCatchFinallyStatement guarded = new TryCatchFinallyStatement { Try = Block(Assign(X(), Literal(1))), Finally = Block(Assign(X(), Literal(3))) };
+            guarded.CatchClauses.Add(new CatchClause { Variable = new VariableDeclaration { Name = "e", VariableType = new TypeReference { Namespace = "System", Name = "Exception" } }, Body = Block(Assign(X(), Literal(2))) });
+            // for (i = 10; i != 0; i--) { x = x + i; }
+            ForStatement countdown = new ForStatement
+            {
+                Initializer = Assign(I(), Literal(10)),
+                Condition = Binary(I(), BinaryOperator.ValueInequality, Literal(0)),
+                Increment = new ExpressionStatement { Expression = new UnaryExpression { Operator = UnaryOperator.PostDecrement, Expression = I() } },
+                Body = Block(Assign(X(), Binary(X(), BinaryOperator.Add, I()))),
+            };
+
+            // A case branch ends without Break (which would leave a loop), try..except sits
+            // in try..finally, a for loop that does not count is a while loop, i-- is Dec(i).
+            Assert.Equal(
+                "begin\n" +
+                "    case x of\n" +
+                "        1, 2:\n" +
+                "        begin\n" +
+                "            x := 1;\n" +
+                "        end;\n" +
+                "    else\n" +
+                "        begin\n" +
+                "            x := 2;\n" +
+                "        end;\n" +
+                "    end;\n" +
+                "    try\n" +
+                "        try\n" +
+                "            x := 1;\n" +
+                "        except\n" +
+                "            on e: Exception do\n" +
+                "            begin\n" +
+                "                x := 2;\n" +
+                "            end;\n" +
+                "        end;\n" +
+                "    finally\n" +
+                "        x := 3;\n" +
+                "    end;\n" +
+                "    i := 10;\n" +
+                "    while (i <> 0) do\n" +
+                "    begin\n" +
+                "        x := x + i;\n" +
+                "        Dec(i);\n" +
+                "    end;\n" +
+                "end;\n",
+                Write(new Delphi(), false, true, w => w.WriteStatement(Block(choice, guarded, countdown))));
+        }
+
+        [Fact]
         public void ILWritesInstructionsLocalsAndTryBlocks()
         {
             // .locals (int32 n); try { n = 1; Console.WriteLine("x"); leave } finally { endfinally } ret

@@ -7,7 +7,6 @@ using Reflector.CodeModel;
 using Reflector.CodeModel.Memory;
 using Reflector.Common;
 using Reflector.Formatting;
-using Reflector.Metadata;
 using Reflector.NS048;
 using Xunit;
 
@@ -165,6 +164,114 @@ namespace Reflector.Tests
                 Write(true, false, w => w.WriteTypeDeclaration(Point())));
         }
 
+        [Fact]
+        public void CSharpWritesStatementFormsAndLiterals()
+        {
+            ParameterDeclaration o = new ParameterDeclaration { Name = "o", ParameterType = Object };
+            VariableDeclaration k = new VariableDeclaration { Name = "k", VariableType = Int32 };
+            VariableDeclaration value = new VariableDeclaration { Name = "value", VariableType = Object };
+            VariableDeclaration e = new VariableDeclaration { Name = "e", VariableType = new TypeReference { Namespace = "System", Name = "Exception" } };
+            IExpression O() => new ArgumentReferenceExpression { Parameter = o };
+            IExpression K() => new VariableReferenceExpression { Variable = new VariableReference(k) };
+            IExpression Value() => new VariableReferenceExpression { Variable = new VariableReference(value) };
+
+            // List<string>.Enumerator: the nested type carries its declaring type's argument.
+            TypeReference list = new TypeReference { Namespace = "System.Collections.Generic", Name = "List`1" };
+            list.GenericArguments.Add(new GenericParameter { Name = "T" });
+            TypeReference enumerator = new TypeReference { Name = "Enumerator", Owner = list, ValueType = true };
+            enumerator.GenericArguments.Add(String);
+
+            ObjectCreateExpression exception = new ObjectCreateExpression { Type = new TypeReference { Namespace = "System", Name = "ArgumentNullException" } };
+            exception.Arguments.Add(Literal("o"));
+            PropertyReference length = new PropertyReference { Name = "Length", DeclaringType = String, PropertyType = Int32 };
+            ConditionStatement test = new ConditionStatement
+            {
+                Condition = new CanCastExpression { Expression = O(), TargetType = String },
+                Then = Block(new MethodReturnStatement { Expression = new PropertyReferenceExpression { Property = length, Target = new CastExpression { Expression = O(), TargetType = String } } }),
+                Else = Block(new ConditionStatement
+                {
+                    Condition = Binary(O(), BinaryOperator.IdentityEquality, Literal(null)),
+                    Then = Block(new ThrowExceptionStatement { Expression = exception }),
+                    Else = Block(new ExpressionStatement { Expression = new VariableDeclarationExpression { Variable = new VariableDeclaration { Name = "class", VariableType = enumerator } } }),
+                }),
+            };
+            SwitchStatement choose = new SwitchStatement { Expression = K() };
+            choose.Cases.Add(new ConditionCase { Condition = Binary(Literal(1), BinaryOperator.BooleanOr, Literal(2)), Body = Block(new MethodReturnStatement { Expression = Literal('\'') }) });
+            choose.Cases.Add(new DefaultCase { Body = Block(new BreakStatement()) });
+            TryCatchFinallyStatement guard = new TryCatchFinallyStatement
+            {
+                Try = Block(Assign(K(), new UnaryExpression { Operator = UnaryOperator.Negate, Expression = Binary(K(), BinaryOperator.Subtract, Literal(1)) })),
+                Finally = Block(Assign(Value(), Literal(5000000000L))),
+            };
+            guard.CatchClauses.Add(new CatchClause
+            {
+                Variable = e,
+                Condition = Binary(new VariableReferenceExpression { Variable = new VariableReference(e) }, BinaryOperator.IdentityInequality, Literal(null)),
+                Body = Block(),
+            });
+            IExpression choice = new ConditionExpression { Condition = Binary(K(), BinaryOperator.GreaterThan, Literal(0)), Then = Literal(1.5f), Else = Literal(-2.0) };
+
+            Assert.Equal(
+                "if (o is string)\n" +
+                "{\n" +
+                "    return ((string) o).Length;\n" +
+                "}\n" +
+                "else if (o == null)\n" +
+                "{\n" +
+                "    throw new ArgumentNullException(\"o\");\n" +
+                "}\n" +
+                "else\n" +
+                "{\n" +
+                "    List<string>.Enumerator @class;\n" +
+                "}\n" +
+                "object value = k > 0 ? 1.5f : -2.0;\n" +
+                "switch (k)\n" +
+                "{\n" +
+                "    case 1:\n" +
+                "    case 2:\n" +
+                "        return '\\'';\n" +
+                "    default:\n" +
+                "        break;\n" +
+                "}\n" +
+                "try\n" +
+                "{\n" +
+                "    k = -(k - 1);\n" +
+                "}\n" +
+                "catch (Exception e) when (e != null)\n" +
+                "{\n" +
+                "}\n" +
+                "finally\n" +
+                "{\n" +
+                "    value = 5000000000L;\n" +
+                "}\n",
+                Write(false, true, w => w.WriteStatement(Block(test, Assign(new VariableDeclarationExpression { Variable = value }, choice), choose, guard))));
+        }
+
+        [Fact]
+        public void NameFormatterNamesMembersAndListsVisibleOnes()
+        {
+            TypeDeclaration point = Point();
+            IMethodDeclaration ctor = point.Methods[0];
+            Assert.Equal(".ctor(int) : void", NameFormatter.GetMemberName(ctor));
+            Assert.Equal("Demo.Point.X : int", NameFormatter.GetMemberFullName(point.Properties[0]));
+            TypeReference list = new TypeReference { Namespace = "System.Collections.Generic", Name = "List`1" };
+            list.GenericArguments.Add(new GenericParameter { Name = "T" });
+            TypeReference enumerator = new TypeReference { Name = "Enumerator", Owner = list };
+            enumerator.GenericArguments.Add(String);
+            Assert.Equal("System.Collections.Generic.List<string>+Enumerator", NameFormatter.GetFullName(enumerator));
+
+            // Accessors are left out of the method list, which is sorted by name; with public
+            // members only, the private field and setter are hidden and the property stays.
+            Assert.Equal(new[] { ".ctor", "ToString" }, NameFormatter.m0005b3(point, null).Cast<IMethodDeclaration>().Select(m => m.Name));
+            ConfigurationStore store = new ConfigurationStore();
+            store["Visibility"].SetProperty("Visibility", "PublicOnly");
+            VisibilityConfiguration publicOnly = new VisibilityConfiguration();
+            publicOnly.SetConfiguration(store["Visibility"]);
+            Assert.Empty(NameFormatter.m0005b2(point, publicOnly));
+            Assert.False(NameFormatter.IsVisible(point.Methods[3], publicOnly));
+            Assert.Single(NameFormatter.m0005b4(point, publicOnly));
+        }
+
         private const string SampleSource = @"
 namespace Sample {
     public class Counter {
@@ -190,7 +297,7 @@ namespace Sample {
             string output = Path.Combine(folder, "Sample.dll");
             CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { OutputAssembly = output, CompilerOptions = "/optimize+" }, SampleSource);
             Assert.False(results.Errors.HasErrors, string.Join("\n", results.Errors.Cast<CompilerError>()));
-            IAssembly assembly = new AssemblyManager2().LoadFile(output);
+            IAssembly assembly = new Reflector.Metadata.AssemblyManager2().LoadFile(output);
             ITypeDeclaration counter = assembly.Modules[0].Types.Cast<ITypeDeclaration>().Single(t => t.Name == "Counter");
             return new Reflector.Translation.Translator(new Reflector.Translation.TranslateConfig("4.0"), true, false).TranslateTypeDeclaration(counter, true, true);
         }

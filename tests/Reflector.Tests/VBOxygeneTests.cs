@@ -154,5 +154,32 @@ namespace Reflector.Tests
                 "end;\n",
                 Write(oxygene, w => w.WriteTypeDeclaration(CounterType())));
         }
+
+        // for (x = 10; x != 0; x--) { if (x == 5) { continue; } switch (x) { case 1: case 2: x = 3; break; } }
+        // has no counting form: the loop turns into a while loop, and its continue must run the
+        // decrement first; the break that ends the case is dropped.
+        [Fact]
+        public void ForLoopWithoutCountingFormKeepsIncrementBeforeContinue()
+        {
+            VariableDeclaration x = new VariableDeclaration { Name = "x", VariableType = Int32 };
+            IExpression X() => new VariableReferenceExpression { Variable = x };
+            SwitchStatement select = new SwitchStatement { Expression = X() };
+            select.Cases.Add(new ConditionCase { Condition = Binary(Literal(1), BinaryOperator.BooleanOr, Literal(2)), Body = Block(Assign(X(), Literal(3)), new BreakStatement()) });
+            ForStatement loop = new ForStatement
+            {
+                Initializer = Assign(X(), Literal(10)),
+                Condition = Binary(X(), BinaryOperator.ValueInequality, Literal(0)),
+                Increment = new ExpressionStatement { Expression = new UnaryExpression { Operator = UnaryOperator.PostDecrement, Expression = X() } },
+                Body = Block(new ConditionStatement { Condition = Binary(X(), BinaryOperator.ValueEquality, Literal(5)), Then = Block(new ContinueStatement()) }, select)
+            };
+            Assert.Equal(
+                "x = 10\nDo While x <> 0\n    If x = 5 Then\n        x -= 1\n        Continue Do\n    End If\n" +
+                "    Select Case x\n        Case 1, 2\n            x = 3\n    End Select\n    x -= 1\nLoop\n",
+                Write(new VB(), w => w.WriteStatement(loop)));
+            Assert.Equal(
+                "x := 10;\nwhile x <> 0 do begin\n    if x = 5 then begin\n        dec(x);\n        continue;\n    end;\n" +
+                "    case x of\n        1, 2: begin\n            x := 3;\n        end;\n    end;\n    dec(x);\nend;\n",
+                Write(new Oxygene(), w => w.WriteStatement(loop)));
+        }
     }
 }

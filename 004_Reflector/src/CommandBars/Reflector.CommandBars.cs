@@ -34,8 +34,8 @@ namespace Reflector.CommandBars {
                 commandItem.Enabled = true;
                 commandItem.ImageName = menuItem.ImageName;
                 PlaceMenuItem(menuItem, commandItem);
-                commandItem.m00069e(this);
-                commandItem.m000699();
+                commandItem.SetCommandBar(this);
+                commandItem.RefreshState();
             }
         }
         public void RemoveAllItems() {

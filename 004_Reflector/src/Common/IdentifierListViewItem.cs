@@ -4,6 +4,7 @@ namespace Reflector.Common
     using System.Windows.Forms;
     using Reflector;
     using Reflector.CodeModel;
+    using Reflector.Review.Data;
 
     /// <summary>
     /// Bookmark row whose Tag holds a code identifier string; the text and icon come from resolving

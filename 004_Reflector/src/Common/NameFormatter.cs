@@ -108,13 +108,35 @@ namespace Reflector.Common
 			{
 				return string.Empty;
 			}
+			ArrayList arguments = new ArrayList();
+			ITypeCollection list = value.GenericArguments;
+			for (int i = 0; (list != null) && (i < list.Count); i++)
+			{
+				arguments.Add(list[i]);
+			}
+			return TypeName(value, full, arguments);
+		}
+
+		/// <summary>
+		/// A nested type's argument list starts with its outer types' arguments: those go on the
+		/// outer type ("Outer&lt;string&gt;+Inner"), and only a full name shows the outer type.
+		/// </summary>
+		private static string TypeName(ITypeReference value, bool full, IList arguments)
+		{
 			StringBuilder builder = new StringBuilder();
 			ITypeReference owner = value.Owner as ITypeReference;
+			int skip = 0;
 			if (owner != null)
 			{
+				skip = Math.Min(owner.GenericArguments.Count, arguments.Count);
 				if (full)
 				{
-					builder.Append(TypeName(owner, true));
+					ArrayList ownerArguments = new ArrayList();
+					for (int i = 0; i < skip; i++)
+					{
+						ownerArguments.Add(arguments[i]);
+					}
+					builder.Append(TypeName(owner, true, ownerArguments));
 					builder.Append('+');
 				}
 			}
@@ -124,10 +146,7 @@ namespace Reflector.Common
 				builder.Append('.');
 			}
 			builder.Append(StripArity(value.Name));
-			// A nested type's list holds its outer types' parameters first; only its own are shown.
-			int skip = (owner != null) ? owner.GenericArguments.Count : 0;
-			ITypeCollection arguments = value.GenericArguments;
-			if ((arguments != null) && (arguments.Count > skip))
+			if (arguments.Count > skip)
 			{
 				builder.Append('<');
 				for (int i = skip; i < arguments.Count; i++)
@@ -136,7 +155,7 @@ namespace Reflector.Common
 					{
 						builder.Append(", ");
 					}
-					builder.Append(TypeText(arguments[i], false));
+					builder.Append(TypeText((IType)arguments[i], false));
 				}
 				builder.Append('>');
 			}
@@ -245,7 +264,7 @@ namespace Reflector.Common
 			IMethodReference methodReference = value as IMethodReference;
 			if (methodReference != null)
 			{
-				return GetNameWithParameters(methodReference) + " : " + TypeText(methodReference.ReturnType.Type, false);
+				return GetNameWithParameters(methodReference) + " : " + TypeText((methodReference.ReturnType != null) ? methodReference.ReturnType.Type : null, false);
 			}
 			IFieldReference fieldReference = value as IFieldReference;
 			if (fieldReference != null)
@@ -388,7 +407,7 @@ namespace Reflector.Common
 			if ((left.Name != right.Name) || (left.Parameters.Count != right.Parameters.Count)
 				|| (left.GenericArguments.Count != right.GenericArguments.Count)
 				|| (TypeText(left.DeclaringType, true) != TypeText(right.DeclaringType, true))
-				|| (TypeText(left.ReturnType.Type, true) != TypeText(right.ReturnType.Type, true)))
+				|| (ReturnText(left) != ReturnText(right)))
 			{
 				return false;
 			}
@@ -400,6 +419,11 @@ namespace Reflector.Common
 				}
 			}
 			return true;
+		}
+
+		private static string ReturnText(IMethodReference value)
+		{
+			return (value.ReturnType != null) ? TypeText(value.ReturnType.Type, true) : string.Empty;
 		}
 
 		#endregion

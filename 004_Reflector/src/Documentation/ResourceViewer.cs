@@ -284,7 +284,7 @@ namespace Reflector.Documentation
 							{
 								if (index < value.Length)
 								{
-									char[] chars = Encoding.ASCII.GetChars(new byte[1] { value[index] });
+									char[] chars = System.Text.Encoding.ASCII.GetChars(new byte[1] { value[index] });
 									writer.Write(char.IsControl(chars[0]) ? '.' : chars[0]);
 								}
 							}

@@ -8,12 +8,12 @@ namespace Reflector.Execution {
         public override void Run() {
             // Runs another registered command first when the DLL path is missing or the owner
             // reports so.
-            if (!System.IO.File.Exists(Owner.m00070f().DllPath) || Owner.m000712()) {
-                QueryCommandRegistry.m0003f1().Run();
+            if (!System.IO.File.Exists(Owner.GetQuery().DllPath) || Owner.m000712()) {
+                QueryCommandRegistry.GetBuildCommand().Run();
             }
             Owner.m00070d();
             Owner.m00071c();
-            Reflector.Output.QueryCommandInitializer.Execute(Owner.m00070f());
+            Reflector.Output.QueryCommandInitializer.Execute(Owner.GetQuery());
         }
     }
 }

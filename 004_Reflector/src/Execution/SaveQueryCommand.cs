@@ -15,10 +15,10 @@ namespace Reflector.Execution
         /// </summary>
         public override void Run()
         {
-            FrmSaveQuery dialog = new FrmSaveQuery(this.Owner.GetCurrentConfig());
-            dialog.LoadQuery();
+            FrmSaveQuery dialog = new FrmSaveQuery(this.Owner.GetQuery());
+            dialog.ConfigureMenuOnly();
             if (dialog.ShowDialog() == DialogResult.OK)
-                this.Owner.Save(dialog.GetCurrentConfig());
+                this.Owner.Save(dialog.GetQuery());
         }
     }
 }

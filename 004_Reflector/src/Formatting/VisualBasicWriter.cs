@@ -20,7 +20,7 @@ namespace Reflector.Formatting
 
         public override void WriteTypeDeclaration(ITypeDeclaration value)
         {
-            this.WriteFrom(TypeDeclarationFilter.IsEnum(value) ? value : null);
+            this.WriteFrom(TypeDeclarationFilter.Filter(value));
             if (value.Attributes.Count > 0)
             {
                 this.WriteAttributes(value);

@@ -69,14 +69,15 @@ namespace Reflector.NS048 {
 		public void WriteNamespace(INamespace value) {
 			string[] parts = (value.Name == null) ? new string[0] : value.Name.Split('.');
 			if (value.Name != null && value.Name.Length > 0) {
-				foreach (string part in parts) {
+				for (int i = 0; i < parts.Length; i++) {
+					formatter.Write((i > 0) ? " " : "");
 					formatter.WriteKeyword("namespace");
 					formatter.Write(" ");
-					formatter.WriteDeclaration(part);
+					formatter.WriteDeclaration(parts[i]);
 					formatter.Write(" {");
 				}
+				formatter.WriteLine();
 			}
-			formatter.WriteLine();
 			if (Show("ShowNamespaceBody")) {
 				formatter.WriteIndent();
 				bool first = true;
@@ -101,7 +102,11 @@ namespace Reflector.NS048 {
 			WriteDocumentation(value);
 			WriteAttributes(value.Attributes, "");
 			WriteGenericHeader(value.GenericArguments);
-			switch (value.Visibility) {
+			// A nested type in a type body takes its access from the label above it.
+			bool labelled = (currentAccess != null) && (value.Owner is ITypeReference);
+			switch (labelled ? (TypeVisibility) (-1) : value.Visibility) {
+				case (TypeVisibility) (-1):
+					break;
 				case TypeVisibility.Public:
 				case TypeVisibility.NestedPublic:
 					formatter.WriteKeyword("public");
@@ -122,7 +127,9 @@ namespace Reflector.NS048 {
 					formatter.WriteKeyword("private");
 					break;
 			}
-			formatter.Write(" ");
+			if (!labelled) {
+				formatter.Write(" ");
+			}
 
 			if (IsDelegate(value)) {
 				IMethodDeclaration invoke = FindMethod(value, "Invoke");
@@ -262,7 +269,7 @@ namespace Reflector.NS048 {
 			}
 			foreach (ITypeDeclaration nested in value.NestedTypes) {
 				if (IsVisible(nested)) {
-					WriteMember(nested, null);
+					WriteMember(nested, NestedAccessName(nested.Visibility));
 				}
 			}
 			currentAccess = saved;
@@ -509,6 +516,10 @@ namespace Reflector.NS048 {
 		/// value)", then ";" or its body.
 		/// </summary>
 		private void WriteAccessor(IMethodDeclaration method, IType returnType, string name, IParameterDeclarationCollection indices, IType valueType) {
+			bool modifiers = (method != null) && method.Virtual && !IsInterfaceMember(method);
+			if (modifiers) {
+				WriteKeywordSpace("virtual");
+			}
 			if (returnType != null) {
 				WriteType(returnType, true);
 			} else {
@@ -535,6 +546,13 @@ namespace Reflector.NS048 {
 				formatter.Write(" value");
 			}
 			formatter.Write(")");
+			if (modifiers && method.Abstract) {
+				formatter.Write(" ");
+				formatter.WriteKeyword("abstract");
+			} else if (modifiers && !method.NewSlot) {
+				formatter.Write(" ");
+				formatter.WriteKeyword("override");
+			}
 			WriteMethodBody((method != null) ? method.Body as IBlockStatement : null, method);
 		}
 
@@ -664,11 +682,9 @@ namespace Reflector.NS048 {
 				formatter.WriteLine();
 			} else if (value is ILabeledStatement) {
 				ILabeledStatement ls = (ILabeledStatement) value;
-				formatter.WriteOutdent();
 				formatter.WriteDeclaration(ls.Name);
 				formatter.Write(":");
 				formatter.WriteLine();
-				formatter.WriteIndent();
 				if (ls.Statement != null) {
 					WriteStatementLine(ls.Statement);
 				}
@@ -1381,87 +1397,9 @@ namespace Reflector.NS048 {
 				WriteExpression(((ITypedReferenceCreateExpression) value).Expression);
 				formatter.Write(")");
 			} else if (value is IQueryExpression) {
-				WriteQuery((IQueryExpression) value);
+				new QueryWriter(formatter, WriteExpression, "=", "orderby", "descending").WriteQuery((IQueryExpression) value);
 			} else {
 				formatter.WriteComment("/* " + value.GetType().Name + " */");
-			}
-		}
-
-		/// <summary>
-		/// C++/CLI has no query syntax: the clauses are written in their query keywords, which is
-		/// how a reader knows the expression.
-		/// </summary>
-		private void WriteQuery(IQueryExpression value) {
-			formatter.WriteKeyword("from");
-			formatter.Write(" ");
-			WriteVariableDeclaration(value.From.Variable);
-			formatter.Write(" ");
-			WriteKeywordSpace("in");
-			WriteExpression(value.From.Expression);
-			WriteQueryBody(value.Body);
-		}
-
-		private void WriteQueryBody(IQueryBody body) {
-			foreach (IQueryClause clause in body.Clauses) {
-				formatter.Write(" ");
-				if (clause is IWhereClause) {
-					WriteKeywordSpace("where");
-					WriteExpression(((IWhereClause) clause).Expression);
-				} else if (clause is ILetClause) {
-					WriteKeywordSpace("let");
-					formatter.Write(((ILetClause) clause).Variable.Name + " = ");
-					WriteExpression(((ILetClause) clause).Expression);
-				} else if (clause is IFromClause) {
-					WriteKeywordSpace("from");
-					WriteVariableDeclaration(((IFromClause) clause).Variable);
-					formatter.Write(" ");
-					WriteKeywordSpace("in");
-					WriteExpression(((IFromClause) clause).Expression);
-				} else if (clause is IJoinClause) {
-					IJoinClause jc = (IJoinClause) clause;
-					WriteKeywordSpace("join");
-					WriteVariableDeclaration(jc.Variable);
-					formatter.Write(" ");
-					WriteKeywordSpace("in");
-					WriteExpression(jc.In);
-					formatter.Write(" ");
-					WriteKeywordSpace("on");
-					WriteExpression(jc.On);
-					formatter.Write(" ");
-					WriteKeywordSpace("equals");
-					WriteExpression(jc.Equality);
-					if (jc.Into != null) {
-						formatter.Write(" ");
-						WriteKeywordSpace("into");
-						formatter.Write(jc.Into.Name);
-					}
-				} else if (clause is IOrderClause) {
-					IOrderClause oc = (IOrderClause) clause;
-					WriteKeywordSpace("orderby");
-					WriteExpression(oc.Expression);
-					if (oc.Direction == OrderDirection.Descending) {
-						formatter.Write(" ");
-						formatter.WriteKeyword("descending");
-					}
-				}
-			}
-			formatter.Write(" ");
-			if (body.Operation is ISelectOperation) {
-				WriteKeywordSpace("select");
-				WriteExpression(((ISelectOperation) body.Operation).Expression);
-			} else if (body.Operation is IGroupOperation) {
-				IGroupOperation go = (IGroupOperation) body.Operation;
-				WriteKeywordSpace("group");
-				WriteExpression(go.Item);
-				formatter.Write(" ");
-				WriteKeywordSpace("by");
-				WriteExpression(go.Key);
-			}
-			if (body.Continuation != null) {
-				formatter.Write(" ");
-				WriteKeywordSpace("into");
-				formatter.Write(body.Continuation.Variable.Name);
-				WriteQueryBody(body.Continuation.Body);
 			}
 		}
 
@@ -1485,7 +1423,12 @@ namespace Reflector.NS048 {
 			} else if (value is string) {
 				formatter.WriteLiteral("\"" + Escape((string) value, '"') + "\"");
 			} else if (value is char) {
-				formatter.WriteLiteral("'" + Escape(value.ToString(), '\'') + "'");
+				formatter.WriteLiteral("L'" + Escape(value.ToString(), '\'') + "'");
+			} else if (((value is float) || (value is double)) && (double.IsNaN(Convert.ToDouble(value)) || double.IsInfinity(Convert.ToDouble(value)))) {
+				// No literal spells these: the constants of Single or Double name them.
+				double d = Convert.ToDouble(value);
+				formatter.Write((value is float) ? "Single::" : "Double::");
+				formatter.Write(double.IsNaN(d) ? "NaN" : ((d > 0) ? "PositiveInfinity" : "NegativeInfinity"));
 			} else if (value is float) {
 				formatter.WriteLiteral(((float) value).ToString("R", CultureInfo.InvariantCulture) + "f");
 			} else if (value is double) {
@@ -1648,6 +1591,23 @@ namespace Reflector.NS048 {
 					return "public protected";
 				default:
 					return "private";
+			}
+		}
+
+		private static string NestedAccessName(TypeVisibility visibility) {
+			switch (visibility) {
+				case TypeVisibility.NestedPublic:
+					return AccessName((int) MethodVisibility.Public);
+				case TypeVisibility.NestedFamily:
+					return AccessName((int) MethodVisibility.Family);
+				case TypeVisibility.NestedAssembly:
+					return AccessName((int) MethodVisibility.Assembly);
+				case TypeVisibility.NestedFamilyAndAssembly:
+					return AccessName((int) MethodVisibility.FamilyAndAssembly);
+				case TypeVisibility.NestedFamilyOrAssembly:
+					return AccessName((int) MethodVisibility.FamilyOrAssembly);
+				default:
+					return AccessName((int) MethodVisibility.Private);
 			}
 		}
 

@@ -129,7 +129,7 @@ namespace Reflector.NS048 {
 			WriteDocumentation(value);
 			WriteAttributes(value.Attributes, null);
 			formatter.WriteDeclaration(CppWriter.StripArity(value.Name), value);
-			WriteGenericArguments(value.GenericArguments);
+			WriteGenericParameters(value.GenericArguments);
 			formatter.Write(" = ");
 
 			if (CppWriter.IsDelegate(value)) {
@@ -186,7 +186,8 @@ namespace Reflector.NS048 {
 					formatter.Write(" ");
 					formatter.WriteKeyword("sealed");
 				}
-				if ((value.BaseType != null) && !CppWriter.IsType(value.BaseType, "System", "Object")) {
+				// The ancestor class comes first; TObject is named only before interfaces.
+				if ((value.BaseType != null) && (!CppWriter.IsType(value.BaseType, "System", "Object") || (value.Interfaces.Count > 0))) {
 					bases.Add(value.BaseType);
 				}
 			}
@@ -201,7 +202,6 @@ namespace Reflector.NS048 {
 				}
 				formatter.Write(")");
 			}
-			WriteGenericConstraints(value.GenericArguments);
 
 			if (!Show("ShowTypeDeclarationBody")) {
 				formatter.Write(";");
@@ -363,9 +363,10 @@ namespace Reflector.NS048 {
 				formatter.WriteReference(CppWriter.StripArity(owner.Name), CppWriter.TypeDescription(owner), owner);
 				formatter.Write(".");
 			}
-			string name = ctor ? "Create" : value.Name;
+			// An explicit interface implementation is declared by its own name.
+			string name = ctor ? "Create" : value.Name.Substring(value.Name.LastIndexOf('.') + 1);
 			formatter.WriteDeclaration(name, value);
-			WriteGenericArguments(value.GenericArguments);
+			WriteGenericParameters(value.GenericArguments);
 			WriteParameterList(value.Parameters, value.CallingConvention);
 			if (function) {
 				formatter.Write(": ");
@@ -484,7 +485,7 @@ namespace Reflector.NS048 {
 				WriteKeywordSpace("class");
 			}
 			WriteKeywordSpace("property");
-			formatter.WriteDeclaration(value.Name, value);
+			formatter.WriteDeclaration(value.Name.Substring(value.Name.LastIndexOf('.') + 1), value);
 			if (value.Parameters.Count > 0) {
 				formatter.Write("[");
 				WriteParameters(value.Parameters);
@@ -495,12 +496,12 @@ namespace Reflector.NS048 {
 			if (value.GetMethod != null) {
 				formatter.Write(" ");
 				WriteKeywordSpace("read");
-				formatter.WriteReference(value.GetMethod.Name, CppWriter.MethodDescription(value.GetMethod), value.GetMethod);
+				formatter.WriteReference(value.GetMethod.Name.Substring(value.GetMethod.Name.LastIndexOf('.') + 1), CppWriter.MethodDescription(value.GetMethod), value.GetMethod);
 			}
 			if (value.SetMethod != null) {
 				formatter.Write(" ");
 				WriteKeywordSpace("write");
-				formatter.WriteReference(value.SetMethod.Name, CppWriter.MethodDescription(value.SetMethod), value.SetMethod);
+				formatter.WriteReference(value.SetMethod.Name.Substring(value.SetMethod.Name.LastIndexOf('.') + 1), CppWriter.MethodDescription(value.SetMethod), value.SetMethod);
 			}
 			formatter.Write(";");
 			formatter.WriteLine();
@@ -520,12 +521,12 @@ namespace Reflector.NS048 {
 			if (value.AddMethod != null) {
 				formatter.Write(" ");
 				WriteKeywordSpace("add");
-				formatter.WriteReference(value.AddMethod.Name, CppWriter.MethodDescription(value.AddMethod), value.AddMethod);
+				formatter.WriteReference(value.AddMethod.Name.Substring(value.AddMethod.Name.LastIndexOf('.') + 1), CppWriter.MethodDescription(value.AddMethod), value.AddMethod);
 			}
 			if (value.RemoveMethod != null) {
 				formatter.Write(" ");
 				WriteKeywordSpace("remove");
-				formatter.WriteReference(value.RemoveMethod.Name, CppWriter.MethodDescription(value.RemoveMethod), value.RemoveMethod);
+				formatter.WriteReference(value.RemoveMethod.Name.Substring(value.RemoveMethod.Name.LastIndexOf('.') + 1), CppWriter.MethodDescription(value.RemoveMethod), value.RemoveMethod);
 			}
 			formatter.Write(";");
 			formatter.WriteLine();
@@ -658,11 +659,9 @@ namespace Reflector.NS048 {
 				EndStatement();
 			} else if (value is ILabeledStatement) {
 				ILabeledStatement ls = (ILabeledStatement) value;
-				formatter.WriteOutdent();
 				formatter.WriteDeclaration(ls.Name);
 				formatter.Write(":");
 				formatter.WriteLine();
-				formatter.WriteIndent();
 				if (ls.Statement != null) {
 					WriteStatementLine(ls.Statement);
 				}
@@ -1485,83 +1484,9 @@ namespace Reflector.NS048 {
 				WriteExpression(((ITypedReferenceCreateExpression) value).Expression);
 				formatter.Write(")");
 			} else if (value is IQueryExpression) {
-				WriteQuery((IQueryExpression) value);
+				new QueryWriter(formatter, WriteExpression, ":=", "order by", "desc").WriteQuery((IQueryExpression) value);
 			} else {
 				formatter.WriteComment("{ " + value.GetType().Name + " }");
-			}
-		}
-
-		/// <summary>
-		/// Delphi has no query syntax: the clauses are written in their query keywords, which is
-		/// how a reader knows the expression.
-		/// </summary>
-		private void WriteQuery(IQueryExpression value) {
-			WriteKeywordSpace("from");
-			formatter.Write(value.From.Variable.Name + " ");
-			WriteKeywordSpace("in");
-			WriteExpression(value.From.Expression);
-			WriteQueryBody(value.Body);
-		}
-
-		private void WriteQueryBody(IQueryBody body) {
-			foreach (IQueryClause clause in body.Clauses) {
-				formatter.Write(" ");
-				if (clause is IWhereClause) {
-					WriteKeywordSpace("where");
-					WriteExpression(((IWhereClause) clause).Expression);
-				} else if (clause is ILetClause) {
-					WriteKeywordSpace("let");
-					formatter.Write(((ILetClause) clause).Variable.Name + " := ");
-					WriteExpression(((ILetClause) clause).Expression);
-				} else if (clause is IFromClause) {
-					WriteKeywordSpace("from");
-					formatter.Write(((IFromClause) clause).Variable.Name + " ");
-					WriteKeywordSpace("in");
-					WriteExpression(((IFromClause) clause).Expression);
-				} else if (clause is IJoinClause) {
-					IJoinClause jc = (IJoinClause) clause;
-					WriteKeywordSpace("join");
-					formatter.Write(jc.Variable.Name + " ");
-					WriteKeywordSpace("in");
-					WriteExpression(jc.In);
-					formatter.Write(" ");
-					WriteKeywordSpace("on");
-					WriteExpression(jc.On);
-					formatter.Write(" ");
-					WriteKeywordSpace("equals");
-					WriteExpression(jc.Equality);
-					if (jc.Into != null) {
-						formatter.Write(" ");
-						WriteKeywordSpace("into");
-						formatter.Write(jc.Into.Name);
-					}
-				} else if (clause is IOrderClause) {
-					IOrderClause oc = (IOrderClause) clause;
-					WriteKeywordSpace("order by");
-					WriteExpression(oc.Expression);
-					if (oc.Direction == OrderDirection.Descending) {
-						formatter.Write(" ");
-						formatter.WriteKeyword("desc");
-					}
-				}
-			}
-			formatter.Write(" ");
-			if (body.Operation is ISelectOperation) {
-				WriteKeywordSpace("select");
-				WriteExpression(((ISelectOperation) body.Operation).Expression);
-			} else if (body.Operation is IGroupOperation) {
-				IGroupOperation go = (IGroupOperation) body.Operation;
-				WriteKeywordSpace("group");
-				WriteExpression(go.Item);
-				formatter.Write(" ");
-				WriteKeywordSpace("by");
-				WriteExpression(go.Key);
-			}
-			if (body.Continuation != null) {
-				formatter.Write(" ");
-				WriteKeywordSpace("into");
-				formatter.Write(body.Continuation.Variable.Name);
-				WriteQueryBody(body.Continuation.Body);
 			}
 		}
 
@@ -1737,17 +1662,32 @@ namespace Reflector.NS048 {
 			formatter.Write(">");
 		}
 
-		private void WriteGenericConstraints(ITypeCollection values) {
-			if (values == null) {
+		/// <summary>
+		/// The generic parameters of a declaration with their constraints: "&lt;T: class,
+		/// constructor, IComparable&gt;".
+		/// </summary>
+		private void WriteGenericParameters(ITypeCollection values) {
+			if ((values == null) || (values.Count == 0)) {
 				return;
 			}
-			foreach (IType t in values) {
-				IGenericParameter gp = t as IGenericParameter;
+			formatter.Write("<");
+			for (int i = 0; i < values.Count; i++) {
+				if (i > 0) {
+					formatter.Write("; ");
+				}
+				WriteType(values[i]);
+				IGenericParameter gp = values[i] as IGenericParameter;
 				if ((gp != null) && (gp.Constraints.Count > 0)) {
-					formatter.Write(" ");
-					formatter.WriteComment("{ " + gp.Name + ": " + gp.Constraints.Count.ToString(CultureInfo.InvariantCulture) + " constraint(s) }");
+					formatter.Write(": ");
+					for (int j = 0; j < gp.Constraints.Count; j++) {
+						if (j > 0) {
+							formatter.Write(", ");
+						}
+						WriteType(gp.Constraints[j]);
+					}
 				}
 			}
+			formatter.Write(">");
 		}
 
 		/// <summary>

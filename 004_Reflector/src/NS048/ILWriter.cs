@@ -474,7 +474,7 @@ namespace Reflector.NS048 {
 				formatter.WriteLine();
 			}
 			if (showBody) {
-				if ((value.DeclaringType is ITypeReference) && (value.Name == ".ctor" || value.Name == "Main") && IsEntryPoint(value)) {
+				if (IsEntryPoint(value)) {
 					formatter.WriteKeyword(".entrypoint");
 					formatter.WriteLine();
 				}
@@ -485,10 +485,18 @@ namespace Reflector.NS048 {
 			CloseBlock();
 		}
 
+		/// <summary>
+		/// The method is the entry point of the assembly of its module (the module owns the
+		/// outermost declaring type).
+		/// </summary>
 		private static bool IsEntryPoint(IMethodDeclaration value) {
-			ITypeDeclaration td = value.DeclaringType as ITypeDeclaration;
-			IModule module = (td != null) ? td.Owner as IModule : null;
-			return (module != null) && (module.Assembly != null) && (module.Assembly.EntryPoint == value);
+			ITypeReference owner = value.DeclaringType as ITypeReference;
+			while ((owner != null) && (owner.Owner is ITypeReference)) {
+				owner = (ITypeReference) owner.Owner;
+			}
+			IModule module = (owner != null) ? owner.Owner as IModule : null;
+			IMethodDeclaration entry = ((module != null) && (module.Assembly != null)) ? module.Assembly.EntryPoint : null;
+			return (entry != null) && ((entry == value) || ((entry.Token != 0) && (entry.Token == value.Token)));
 		}
 
 		private void WriteCallingConvention(IMethodSignature value) {
@@ -1035,6 +1043,11 @@ namespace Reflector.NS048 {
 		/// names [mscorlib]System.String, not string.
 		/// </summary>
 		private void WriteDeclaringType(IType value) {
+			// A generic instance stands as a type signature: "class List`1<int32>".
+			ITypeReference tr = value as ITypeReference;
+			if ((tr != null) && !(tr is ITypeDeclaration) && (tr.GenericArguments.Count > 0) && !(tr.GenericArguments[0] is IGenericParameter)) {
+				WriteKeywordSpace(tr.ValueType ? "valuetype" : "class");
+			}
 			WriteTypeName(value, false);
 		}
 

@@ -4,6 +4,8 @@ using System.Globalization;
 using System.Text;
 using Reflector;
 using Reflector.CodeModel;
+using Reflector.Common;
+using static Reflector.NS048.LanguageWriterHelper;
 
 namespace Reflector.NS048 {
 	/// <summary>
@@ -16,12 +18,20 @@ namespace Reflector.NS048 {
 		public OxygeneWriter(IFormatter formatter, ILanguageWriterConfiguration configuration) {
 			this.formatter = formatter;
 			this.configuration = configuration;
+			ILanguageWriterDelegateConfiguration delegateConfiguration = configuration as ILanguageWriterDelegateConfiguration;
+			if ((delegateConfiguration != null) && (delegateConfiguration.WriterDelegate != null)) {
+				this.writerDelegate = new LanguageWriterDelegateWrap(delegateConfiguration.WriterDelegate);
+			}
 		}
 
 		private readonly IFormatter formatter;
 		private readonly ILanguageWriterConfiguration configuration;
+		private readonly LanguageWriterDelegateWrap writerDelegate;
 		// Depth of type declarations being written: members inside one need no "Type." prefix.
 		private int typeDepth;
+		// Enclosing loops, innermost last: the increment of a for loop written as a while loop
+		// (which a continue must run first), null for other loops.
+		private readonly ArrayList loops = new ArrayList();
 
 		/// <summary>
 		/// An option counts as set only when its text is "true"; a missing configuration or option
@@ -33,21 +43,6 @@ namespace Reflector.NS048 {
 		}
 
 		#region Types and names
-
-		private static string Clean(string name) {
-			int index = name.IndexOf('`');
-			return (index < 0) ? name : name.Substring(0, index);
-		}
-
-		private static string Describe(ITypeReference value) {
-			string name = (value.Owner is ITypeReference) ? Describe((ITypeReference) value.Owner) + "." + value.Name : value.Name;
-			return String.IsNullOrEmpty(value.Namespace) ? name : value.Namespace + "." + name;
-		}
-
-		private static string Describe(IMemberReference value) {
-			ITypeReference type = value.DeclaringType as ITypeReference;
-			return (type != null) ? Describe(type) + "." + value.Name : value.Name;
-		}
 
 		private static string PrimitiveName(ITypeReference value) {
 			if ((value.Namespace != "System") || (value.Owner is ITypeReference)) {
@@ -73,17 +68,12 @@ namespace Reflector.NS048 {
 			return null;
 		}
 
-		private static bool IsVoid(IType value) {
-			ITypeReference type = value as ITypeReference;
-			return (value == null) || ((type != null) && (type.Name == "Void") && (type.Namespace == "System"));
-		}
-
 		private void WriteType(IType value) {
 			ITypeReference typeReference = value as ITypeReference;
 			if (typeReference != null) {
 				string primitive = PrimitiveName(typeReference);
 				if (primitive != null) {
-					formatter.WriteReference(primitive, Describe(typeReference), typeReference);
+					formatter.WriteReference(primitive, NameFormatter.GetFullName(typeReference), typeReference);
 					return;
 				}
 				int skip = 0;
@@ -93,7 +83,7 @@ namespace Reflector.NS048 {
 					formatter.Write(".");
 					skip = owner.GenericArguments.Count;
 				}
-				formatter.WriteReference(Clean(typeReference.Name), Describe(typeReference), typeReference);
+				formatter.WriteReference(Clean(typeReference.Name), NameFormatter.GetFullName(typeReference), typeReference);
 				WriteGenericArguments(typeReference.GenericArguments, skip);
 				return;
 			}
@@ -232,22 +222,13 @@ namespace Reflector.NS048 {
 			}
 		}
 
-		private static bool IsBaseType(ITypeDeclaration value, string name) {
-			ITypeReference baseType = value.BaseType;
-			return (baseType != null) && (baseType.Name == name) && (baseType.Namespace == "System");
-		}
-
-		private static bool IsDelegate(ITypeDeclaration value) {
-			return IsBaseType(value, "MulticastDelegate") && !((value.Name == "Delegate") && (value.Namespace == "System"));
-		}
-
-		private static bool IsValueType(ITypeDeclaration value) {
-			return IsBaseType(value, "ValueType") && !((value.Name == "Enum") && (value.Namespace == "System"));
-		}
-
 		#endregion
 
 		#region Modifiers, attributes, documentation
+
+		private IDisposable Scope(object value) {
+			return LanguageWriterHelper.Scope(writerDelegate, value);
+		}
 
 		private static string Visibility(MethodVisibility value) {
 			switch (value) {
@@ -272,35 +253,8 @@ namespace Reflector.NS048 {
 			}
 		}
 
-		/// <summary>
-		/// Field visibility uses the same numbers as method visibility.
-		/// </summary>
-		private static MethodVisibility ToMethodVisibility(FieldVisibility value) {
-			return (MethodVisibility) (int) value;
-		}
-
-		private bool IsVisible(MethodVisibility value) {
-			IVisibilityConfiguration visibility = (configuration != null) ? configuration.Visibility : null;
-			if (visibility == null) {
-				return true;
-			}
-			switch (value) {
-				case MethodVisibility.Public: return visibility.Public;
-				case MethodVisibility.Family: return visibility.Family;
-				case MethodVisibility.Assembly: return visibility.Assembly;
-				case MethodVisibility.FamilyOrAssembly: return visibility.FamilyOrAssembly;
-				case MethodVisibility.FamilyAndAssembly: return visibility.FamilyAndAssembly;
-				default: return visibility.Private;
-			}
-		}
-
-		private static IMethodDeclaration Resolve(IMethodReference value) {
-			return (value != null) ? value.Resolve() : null;
-		}
-
-		private static bool InInterface(IMemberReference value) {
-			ITypeDeclaration type = value.DeclaringType as ITypeDeclaration;
-			return (type != null) && type.Interface;
+		private bool Shows(object value) {
+			return NameFormatter.IsVisible(value, (configuration != null) ? configuration.Visibility : null);
 		}
 
 		private void WriteDocumentation(IDocumentationProvider value) {
@@ -334,7 +288,7 @@ namespace Reflector.NS048 {
 				if (name.EndsWith("Attribute") && (name.Length > 9)) {
 					name = name.Substring(0, name.Length - 9);
 				}
-				formatter.WriteReference(name, (type != null) ? Describe(type) : name, attribute.Constructor);
+				formatter.WriteReference(name, (type != null) ? NameFormatter.GetFullName(type) : name, attribute.Constructor);
 				if (attribute.Arguments.Count > 0) {
 					formatter.Write("(");
 					for (int i = 0; i < attribute.Arguments.Count; i++) {
@@ -400,23 +354,6 @@ namespace Reflector.NS048 {
 		#endregion
 
 		#region ILanguageWriter Members
-
-		private static string FullName(IAssemblyReference value) {
-			StringBuilder text = new StringBuilder(value.Name);
-			if (value.Version != null) {
-				text.Append(", Version=").Append(value.Version);
-			}
-			text.Append(", Culture=").Append(String.IsNullOrEmpty(value.Culture) ? "neutral" : value.Culture);
-			text.Append(", PublicKeyToken=");
-			if ((value.PublicKeyToken == null) || (value.PublicKeyToken.Length == 0)) {
-				text.Append("null");
-			} else {
-				foreach (byte b in value.PublicKeyToken) {
-					text.Append(b.ToString("x2", CultureInfo.InvariantCulture));
-				}
-			}
-			return text.ToString();
-		}
 
 		public void WriteAssembly(IAssembly value) {
 			formatter.WriteComment("// Assembly ");
@@ -539,6 +476,12 @@ namespace Reflector.NS048 {
 		/// by "end;". Nested types follow the type as "nested in" declarations.
 		/// </summary>
 		public void WriteTypeDeclaration(ITypeDeclaration value) {
+			using (Scope(value)) {
+				WriteDeclaration(value);
+			}
+		}
+
+		private void WriteDeclaration(ITypeDeclaration value) {
 			WriteDocumentation(value);
 			WriteAttributes(value, null);
 			ITypeReference owner = value.Owner as ITypeReference;
@@ -548,7 +491,7 @@ namespace Reflector.NS048 {
 			formatter.Write(" = ");
 			formatter.WriteKeyword(Visibility(value.Visibility));
 			formatter.Write(" ");
-			if (IsDelegate(value)) {
+			if (NameFormatter.IsDelegate(value)) {
 				WriteDelegate(value);
 				return;
 			}
@@ -656,26 +599,11 @@ namespace Reflector.NS048 {
 		/// </summary>
 		private void WriteMembers(ITypeDeclaration value) {
 			ArrayList members = new ArrayList();
-			foreach (IFieldDeclaration item in value.Fields) {
-				if (IsVisible(ToMethodVisibility(item.Visibility))) {
-					members.Add(item);
-				}
-			}
-			foreach (IMethodDeclaration item in value.Methods) {
-				if (IsVisible(item.Visibility)) {
-					members.Add(item);
-				}
-			}
-			foreach (IPropertyDeclaration item in value.Properties) {
-				IMethodDeclaration accessor = Resolve(item.GetMethod) ?? Resolve(item.SetMethod);
-				if ((accessor == null) || IsVisible(accessor.Visibility)) {
-					members.Add(item);
-				}
-			}
-			foreach (IEventDeclaration item in value.Events) {
-				IMethodDeclaration accessor = Resolve(item.AddMethod);
-				if ((accessor == null) || IsVisible(accessor.Visibility)) {
-					members.Add(item);
+			foreach (ICollection items in new ICollection[] { value.Fields, value.Methods, value.Properties, value.Events }) {
+				foreach (object item in items) {
+					if (Shows(item)) {
+						members.Add(item);
+					}
 				}
 			}
 			string section = null;
@@ -707,8 +635,7 @@ namespace Reflector.NS048 {
 			if (member is IMethodDeclaration) {
 				return Visibility(((IMethodDeclaration) member).Visibility);
 			}
-			IMethodDeclaration accessor = (member is IPropertyDeclaration) ? Resolve(((IPropertyDeclaration) member).GetMethod) ?? Resolve(((IPropertyDeclaration) member).SetMethod) : Resolve(((IEventDeclaration) member).AddMethod);
-			return (accessor != null) ? Visibility(accessor.Visibility) : "public";
+			return Visibility(NameFormatter.m000769(member));
 		}
 
 		private static string OperatorName(string name) {
@@ -738,6 +665,12 @@ namespace Reflector.NS048 {
 		/// Outside a type declaration the name carries its type: "method Counter.Add".
 		/// </summary>
 		public void WriteMethodDeclaration(IMethodDeclaration value) {
+			using (Scope(value)) {
+				WriteDeclaration(value);
+			}
+		}
+
+		private void WriteDeclaration(IMethodDeclaration value) {
 			WriteDocumentation(value);
 			WriteAttributes(value, null);
 			bool inInterface = InInterface(value);
@@ -798,7 +731,7 @@ namespace Reflector.NS048 {
 							WriteType(target.DeclaringType);
 							formatter.Write(".");
 						}
-						formatter.WriteReference(target.Name, Describe(target), target);
+						formatter.WriteReference(target.Name, NameFormatter.GetFullName(target), target);
 					}
 					formatter.Write(";");
 				}
@@ -832,6 +765,12 @@ namespace Reflector.NS048 {
 		}
 
 		public void WriteFieldDeclaration(IFieldDeclaration value) {
+			using (Scope(value)) {
+				WriteDeclaration(value);
+			}
+		}
+
+		private void WriteDeclaration(IFieldDeclaration value) {
 			WriteDocumentation(value);
 			WriteAttributes(value, null);
 			ITypeDeclaration type = value.DeclaringType as ITypeDeclaration;
@@ -870,6 +809,12 @@ namespace Reflector.NS048 {
 		/// accessor methods, which the type writes as methods.
 		/// </summary>
 		public void WritePropertyDeclaration(IPropertyDeclaration value) {
+			using (Scope(value)) {
+				WriteDeclaration(value);
+			}
+		}
+
+		private void WriteDeclaration(IPropertyDeclaration value) {
 			WriteDocumentation(value);
 			WriteAttributes(value, null);
 			IMethodDeclaration accessor = Resolve(value.GetMethod) ?? Resolve(value.SetMethod);
@@ -890,13 +835,13 @@ namespace Reflector.NS048 {
 				formatter.Write(" ");
 				formatter.WriteKeyword("read");
 				formatter.Write(" ");
-				formatter.WriteReference(value.GetMethod.Name, Describe(value.GetMethod), value.GetMethod);
+				formatter.WriteReference(value.GetMethod.Name, NameFormatter.GetFullName(value.GetMethod), value.GetMethod);
 			}
 			if (value.SetMethod != null) {
 				formatter.Write(" ");
 				formatter.WriteKeyword("write");
 				formatter.Write(" ");
-				formatter.WriteReference(value.SetMethod.Name, Describe(value.SetMethod), value.SetMethod);
+				formatter.WriteReference(value.SetMethod.Name, NameFormatter.GetFullName(value.SetMethod), value.SetMethod);
 			}
 			if (value.Initializer != null) {
 				formatter.Write(" := ");
@@ -923,6 +868,12 @@ namespace Reflector.NS048 {
 		}
 
 		public void WriteEventDeclaration(IEventDeclaration value) {
+			using (Scope(value)) {
+				WriteDeclaration(value);
+			}
+		}
+
+		private void WriteDeclaration(IEventDeclaration value) {
 			WriteDocumentation(value);
 			WriteAttributes(value, null);
 			IMethodDeclaration adder = Resolve(value.AddMethod);
@@ -946,7 +897,16 @@ namespace Reflector.NS048 {
 			WriteExpression(value, 0);
 		}
 
+		/// <summary>
+		/// Statements other than blocks report their IL offset to the writer delegate, if any.
+		/// </summary>
 		public void WriteStatement(IStatement value) {
+			using ((value is IBlockStatement) ? null : Scope(value)) {
+				WriteStatementLine(value);
+			}
+		}
+
+		private void WriteStatementLine(IStatement value) {
 			if (value == null) {
 				return;
 			}
@@ -981,19 +941,21 @@ namespace Reflector.NS048 {
 				formatter.WriteKeyword("in");
 				formatter.Write(" ");
 				WriteExpression(statement.Expression, 0);
-				WriteDoBlock(statement.Body);
+				WriteLoopBlock(statement.Body);
 			} else if (value is IWhileStatement) {
 				IWhileStatement statement = (IWhileStatement) value;
 				formatter.WriteKeyword("while");
 				formatter.Write(" ");
 				WriteExpression(statement.Condition, 0);
-				WriteDoBlock(statement.Body);
+				WriteLoopBlock(statement.Body);
 			} else if (value is IDoStatement) {
 				IDoStatement statement = (IDoStatement) value;
 				formatter.WriteKeyword("repeat");
 				formatter.WriteLine();
 				formatter.WriteIndent();
+				loops.Add(null);
 				WriteStatement(statement.Body);
+				loops.RemoveAt(loops.Count - 1);
 				formatter.WriteOutdent();
 				formatter.WriteKeyword("until");
 				formatter.Write(" ");
@@ -1005,6 +967,7 @@ namespace Reflector.NS048 {
 				formatter.WriteKeyword("break");
 				EndStatement();
 			} else if (value is IContinueStatement) {
+				WriteStatement((loops.Count > 0) ? loops[loops.Count - 1] as IStatement : null);
 				formatter.WriteKeyword("continue");
 				EndStatement();
 			} else if (value is ISwitchStatement) {
@@ -1121,6 +1084,12 @@ namespace Reflector.NS048 {
 			EndStatement();
 		}
 
+		private void WriteLoopBlock(IBlockStatement body) {
+			loops.Add(null);
+			WriteDoBlock(body);
+			loops.RemoveAt(loops.Count - 1);
+		}
+
 		private void WriteCall(string name, params IExpression[] arguments) {
 			formatter.Write(name + "(");
 			for (int i = 0; i < arguments.Length; i++) {
@@ -1174,45 +1143,21 @@ namespace Reflector.NS048 {
 			EndStatement();
 		}
 
-		private static IVariableDeclaration LoopVariable(IExpression value) {
-			if (value is IVariableDeclarationExpression) {
-				return ((IVariableDeclarationExpression) value).Variable;
-			}
-			if (value is IVariableReferenceExpression) {
-				return ((IVariableReferenceExpression) value).Variable.Resolve();
-			}
-			return null;
-		}
-
 		/// <summary>
-		/// Step of "i += k", "i = i + k", "i++" or "i--" on the loop variable, 0 when the increment
-		/// has another shape.
+		/// The last value of a counted loop: a constant limit is folded ("To 9"), any other gets
+		/// "- 1" or "+ 1" written after it, inside an operator of the given rank.
 		/// </summary>
-		private static int LoopStep(IStatement increment, IVariableDeclaration variable) {
-			IExpressionStatement statement = increment as IExpressionStatement;
-			if (statement == null) {
-				return 0;
+		private void WriteLimit(CountingLoop loop, int rank) {
+			ILiteralExpression limit = loop.Limit as ILiteralExpression;
+			if ((loop.Offset != 0) && (limit != null) && (limit.Value is int)) {
+				formatter.WriteLiteral(((int) limit.Value + loop.Offset).ToString(CultureInfo.InvariantCulture));
+				return;
 			}
-			IUnaryExpression unary = statement.Expression as IUnaryExpression;
-			if ((unary != null) && (LoopVariable(unary.Expression) == variable)) {
-				switch (unary.Operator) {
-					case UnaryOperator.PreIncrement:
-					case UnaryOperator.PostIncrement: return 1;
-					case UnaryOperator.PreDecrement:
-					case UnaryOperator.PostDecrement: return -1;
-				}
-				return 0;
+			WriteExpression(loop.Limit, (loop.Offset != 0) ? rank : 0);
+			if (loop.Offset != 0) {
+				formatter.Write((loop.Offset < 0) ? " - " : " + ");
+				formatter.WriteLiteral("1");
 			}
-			IAssignExpression assign = statement.Expression as IAssignExpression;
-			IBinaryExpression binary = (assign != null) ? assign.Expression as IBinaryExpression : null;
-			if ((binary == null) || (LoopVariable(assign.Target) != variable) || (LoopVariable(binary.Left) != variable) || !(binary.Right is ILiteralExpression)) {
-				return 0;
-			}
-			object step = ((ILiteralExpression) binary.Right).Value;
-			if (!(step is int)) {
-				return 0;
-			}
-			return (binary.Operator == BinaryOperator.Add) ? (int) step : (binary.Operator == BinaryOperator.Subtract) ? -(int) step : 0;
 		}
 
 		/// <summary>
@@ -1221,54 +1166,30 @@ namespace Reflector.NS048 {
 		/// loop with the increment last.
 		/// </summary>
 		private void WriteForStatement(IForStatement value) {
-			IExpressionStatement initializer = value.Initializer as IExpressionStatement;
-			IAssignExpression start = (initializer != null) ? initializer.Expression as IAssignExpression : null;
-			IVariableDeclaration variable = (start != null) ? LoopVariable(start.Target) : null;
-			IBinaryExpression condition = value.Condition as IBinaryExpression;
-			int step = (variable != null) ? LoopStep(value.Increment, variable) : 0;
-			if ((step != 0) && (condition != null) && (LoopVariable(condition.Left) == variable)) {
-				int offset;
-				switch (condition.Operator) {
-					case BinaryOperator.LessThan: offset = -1; break;
-					case BinaryOperator.GreaterThan: offset = 1; break;
-					case BinaryOperator.LessThanOrEqual:
-					case BinaryOperator.GreaterThanOrEqual: offset = 0; break;
-					default: offset = 2; break;
+			CountingLoop loop = CountingLoop.Match(value);
+			if (loop != null) {
+				formatter.WriteKeyword("for");
+				formatter.Write(" ");
+				if (loop.Declares) {
+					formatter.WriteDeclaration(loop.Variable.Name, loop.Variable);
+					WriteOfType(loop.Variable.VariableType);
+				} else {
+					formatter.Write(loop.Variable.Name);
 				}
-				bool upward = (condition.Operator == BinaryOperator.LessThan) || (condition.Operator == BinaryOperator.LessThanOrEqual);
-				if ((offset != 2) && (upward == (step > 0))) {
-					formatter.WriteKeyword("for");
+				formatter.Write(" := ");
+				WriteExpression(loop.Start, 0);
+				formatter.Write(" ");
+				formatter.WriteKeyword((loop.Step > 0) ? "to" : "downto");
+				formatter.Write(" ");
+				WriteLimit(loop, 3);
+				if (Math.Abs(loop.Step) != 1) {
 					formatter.Write(" ");
-					if (start.Target is IVariableDeclarationExpression) {
-						formatter.WriteDeclaration(variable.Name, variable);
-						WriteOfType(variable.VariableType);
-					} else {
-						formatter.Write(variable.Name);
-					}
-					formatter.Write(" := ");
-					WriteExpression(start.Expression, 0);
+					formatter.WriteKeyword("step");
 					formatter.Write(" ");
-					formatter.WriteKeyword(upward ? "to" : "downto");
-					formatter.Write(" ");
-					ILiteralExpression limit = condition.Right as ILiteralExpression;
-					if ((offset != 0) && (limit != null) && (limit.Value is int)) {
-						formatter.WriteLiteral(((int) limit.Value + offset).ToString(CultureInfo.InvariantCulture));
-					} else {
-						WriteExpression(condition.Right, 3);
-						if (offset != 0) {
-							formatter.Write((offset < 0) ? " - " : " + ");
-							formatter.WriteLiteral("1");
-						}
-					}
-					if ((step != 1) && (step != -1)) {
-						formatter.Write(" ");
-						formatter.WriteKeyword("step");
-						formatter.Write(" ");
-						formatter.WriteLiteral(Math.Abs(step).ToString(CultureInfo.InvariantCulture));
-					}
-					WriteDoBlock(value.Body);
-					return;
+					formatter.WriteLiteral(Math.Abs(loop.Step).ToString(CultureInfo.InvariantCulture));
 				}
+				WriteLoopBlock(value.Body);
+				return;
 			}
 			WriteStatement(value.Initializer);
 			formatter.WriteKeyword("while");
@@ -1284,7 +1205,9 @@ namespace Reflector.NS048 {
 			formatter.WriteKeyword("begin");
 			formatter.WriteLine();
 			formatter.WriteIndent();
+			loops.Add(value.Increment);
 			WriteStatement(value.Body);
+			loops.RemoveAt(loops.Count - 1);
 			WriteStatement(value.Increment);
 			formatter.WriteOutdent();
 			formatter.WriteKeyword("end");
@@ -1584,7 +1507,7 @@ namespace Reflector.NS048 {
 				return;
 			}
 			WriteTarget(value.Target);
-			formatter.WriteReference(method.Name, Describe(method), method);
+			formatter.WriteReference(method.Name, NameFormatter.GetFullName(method), method);
 			if (method.GenericMethod != null) {
 				WriteGenericArguments(method.GenericArguments, 0);
 			}
@@ -1727,11 +1650,11 @@ namespace Reflector.NS048 {
 			} else if (value is IFieldReferenceExpression) {
 				IFieldReferenceExpression field = (IFieldReferenceExpression) value;
 				WriteTarget(field.Target);
-				formatter.WriteReference(field.Field.Name, Describe(field.Field), field.Field);
+				formatter.WriteReference(field.Field.Name, NameFormatter.GetFullName(field.Field), field.Field);
 			} else if (value is IPropertyReferenceExpression) {
 				IPropertyReferenceExpression property = (IPropertyReferenceExpression) value;
 				WriteTarget(property.Target);
-				formatter.WriteReference(property.Property.Name, Describe(property.Property), property.Property);
+				formatter.WriteReference(property.Property.Name, NameFormatter.GetFullName(property.Property), property.Property);
 			} else if (value is IPropertyIndexerExpression) {
 				IPropertyIndexerExpression indexer = (IPropertyIndexerExpression) value;
 				if ((indexer.Target.Property.Name == "Item") && (indexer.Target.Target != null)) {
@@ -1743,7 +1666,7 @@ namespace Reflector.NS048 {
 			} else if (value is IEventReferenceExpression) {
 				IEventReferenceExpression eventReference = (IEventReferenceExpression) value;
 				WriteTarget(eventReference.Target);
-				formatter.WriteReference(eventReference.Event.Name, Describe(eventReference.Event), eventReference.Event);
+				formatter.WriteReference(eventReference.Event.Name, NameFormatter.GetFullName(eventReference.Event), eventReference.Event);
 			} else if (value is IMethodReferenceExpression) {
 				WriteMethodReference((IMethodReferenceExpression) value);
 			} else if (value is IMethodInvokeExpression) {
@@ -1758,7 +1681,7 @@ namespace Reflector.NS048 {
 				IDelegateCreateExpression create = (IDelegateCreateExpression) value;
 				formatter.Write("@");
 				WriteTarget(create.Target);
-				formatter.WriteReference(create.Method.Name, Describe(create.Method), create.Method);
+				formatter.WriteReference(create.Method.Name, NameFormatter.GetFullName(create.Method), create.Method);
 			} else if (value is IObjectCreateExpression) {
 				IObjectCreateExpression create = (IObjectCreateExpression) value;
 				formatter.WriteKeyword("new");
@@ -1781,7 +1704,7 @@ namespace Reflector.NS048 {
 				}
 			} else if (value is IMemberInitializerExpression) {
 				IMemberInitializerExpression initializer = (IMemberInitializerExpression) value;
-				formatter.WriteReference(initializer.Member.Name, Describe(initializer.Member), initializer.Member);
+				formatter.WriteReference(initializer.Member.Name, NameFormatter.GetFullName(initializer.Member), initializer.Member);
 				formatter.Write(" := ");
 				WriteExpression(initializer.Value, 0);
 			} else if (value is IArrayCreateExpression) {
@@ -1893,7 +1816,7 @@ namespace Reflector.NS048 {
 				formatter.Write("(");
 				WriteType(field.Field.DeclaringType);
 				formatter.Write(".");
-				formatter.WriteReference(field.Field.Name, Describe(field.Field), field.Field);
+				formatter.WriteReference(field.Field.Name, NameFormatter.GetFullName(field.Field), field.Field);
 				formatter.Write(")");
 			} else if (value is IMethodOfExpression) {
 				IMethodOfExpression method = (IMethodOfExpression) value;
@@ -1901,7 +1824,7 @@ namespace Reflector.NS048 {
 				formatter.Write("(");
 				WriteType(method.Method.DeclaringType);
 				formatter.Write(".");
-				formatter.WriteReference(method.Method.Name, Describe(method.Method), method.Method);
+				formatter.WriteReference(method.Method.Name, NameFormatter.GetFullName(method.Method), method.Method);
 				formatter.Write(")");
 			} else if (value is ITypedReferenceCreateExpression) {
 				WriteCall("__makeref", ((ITypedReferenceCreateExpression) value).Expression);

@@ -4,6 +4,8 @@ using System.Globalization;
 using System.Text;
 using Reflector;
 using Reflector.CodeModel;
+using Reflector.Common;
+using static Reflector.NS048.LanguageWriterHelper;
 
 namespace Reflector.NS048 {
 	/// <summary>
@@ -15,11 +17,17 @@ namespace Reflector.NS048 {
 		public VBWriter(IFormatter formatter, ILanguageWriterConfiguration configuration) {
 			this.formatter = formatter;
 			this.configuration = configuration;
+			ILanguageWriterDelegateConfiguration delegateConfiguration = configuration as ILanguageWriterDelegateConfiguration;
+			if ((delegateConfiguration != null) && (delegateConfiguration.WriterDelegate != null)) {
+				this.writerDelegate = new LanguageWriterDelegateWrap(delegateConfiguration.WriterDelegate);
+			}
 		}
 
 		private readonly IFormatter formatter;
 		private readonly ILanguageWriterConfiguration configuration;
-		// Innermost construct last: "For", "Do" or "Select", for Exit and Continue.
+		private readonly LanguageWriterDelegateWrap writerDelegate;
+		// Innermost construct last: "For", "Do" or "Select", for Exit and Continue; a for loop
+		// written as Do While stands as its increment, which a Continue must run first.
 		private readonly ArrayList blocks = new ArrayList();
 
 		/// <summary>
@@ -32,21 +40,6 @@ namespace Reflector.NS048 {
 		}
 
 		#region Types and names
-
-		private static string Clean(string name) {
-			int index = name.IndexOf('`');
-			return (index < 0) ? name : name.Substring(0, index);
-		}
-
-		private static string Describe(ITypeReference value) {
-			string name = (value.Owner is ITypeReference) ? Describe((ITypeReference) value.Owner) + "." + value.Name : value.Name;
-			return String.IsNullOrEmpty(value.Namespace) ? name : value.Namespace + "." + name;
-		}
-
-		private static string Describe(IMemberReference value) {
-			ITypeReference type = value.DeclaringType as ITypeReference;
-			return (type != null) ? Describe(type) + "." + value.Name : value.Name;
-		}
 
 		private static string PrimitiveName(ITypeReference value) {
 			if ((value.Namespace != "System") || (value.Owner is ITypeReference)) {
@@ -74,17 +67,12 @@ namespace Reflector.NS048 {
 			return null;
 		}
 
-		private static bool IsVoid(IType value) {
-			ITypeReference type = value as ITypeReference;
-			return (value == null) || ((type != null) && (type.Name == "Void") && (type.Namespace == "System"));
-		}
-
 		private void WriteType(IType value) {
 			ITypeReference typeReference = value as ITypeReference;
 			if (typeReference != null) {
 				string primitive = PrimitiveName(typeReference);
 				if (primitive != null) {
-					formatter.WriteReference(primitive, Describe(typeReference), typeReference);
+					formatter.WriteReference(primitive, NameFormatter.GetFullName(typeReference), typeReference);
 					return;
 				}
 				int skip = 0;
@@ -94,7 +82,7 @@ namespace Reflector.NS048 {
 					formatter.Write(".");
 					skip = owner.GenericArguments.Count;
 				}
-				formatter.WriteReference(Clean(typeReference.Name), Describe(typeReference), typeReference);
+				formatter.WriteReference(Clean(typeReference.Name), NameFormatter.GetFullName(typeReference), typeReference);
 				WriteGenericArguments(typeReference.GenericArguments, skip);
 				return;
 			}
@@ -224,22 +212,13 @@ namespace Reflector.NS048 {
 			formatter.Write(")");
 		}
 
-		private static bool IsBaseType(ITypeDeclaration value, string name) {
-			ITypeReference baseType = value.BaseType;
-			return (baseType != null) && (baseType.Name == name) && (baseType.Namespace == "System");
-		}
-
-		private static bool IsDelegate(ITypeDeclaration value) {
-			return IsBaseType(value, "MulticastDelegate") && !((value.Name == "Delegate") && (value.Namespace == "System"));
-		}
-
-		private static bool IsValueType(ITypeDeclaration value) {
-			return IsBaseType(value, "ValueType") && !((value.Name == "Enum") && (value.Namespace == "System"));
-		}
-
 		#endregion
 
 		#region Modifiers, attributes, documentation
+
+		private IDisposable Scope(object value) {
+			return LanguageWriterHelper.Scope(writerDelegate, value);
+		}
 
 		private void WriteKeywords(params string[] keywords) {
 			foreach (string keyword in keywords) {
@@ -273,35 +252,8 @@ namespace Reflector.NS048 {
 			}
 		}
 
-		/// <summary>
-		/// Field visibility uses the same numbers as method visibility.
-		/// </summary>
-		private static MethodVisibility ToMethodVisibility(FieldVisibility value) {
-			return (MethodVisibility) (int) value;
-		}
-
-		private bool IsVisible(MethodVisibility value) {
-			IVisibilityConfiguration visibility = (configuration != null) ? configuration.Visibility : null;
-			if (visibility == null) {
-				return true;
-			}
-			switch (value) {
-				case MethodVisibility.Public: return visibility.Public;
-				case MethodVisibility.Family: return visibility.Family;
-				case MethodVisibility.Assembly: return visibility.Assembly;
-				case MethodVisibility.FamilyOrAssembly: return visibility.FamilyOrAssembly;
-				case MethodVisibility.FamilyAndAssembly: return visibility.FamilyAndAssembly;
-				default: return visibility.Private;
-			}
-		}
-
-		private static IMethodDeclaration Resolve(IMethodReference value) {
-			return (value != null) ? value.Resolve() : null;
-		}
-
-		private static bool InInterface(IMemberReference value) {
-			ITypeDeclaration type = value.DeclaringType as ITypeDeclaration;
-			return (type != null) && type.Interface;
+		private bool Shows(object value) {
+			return NameFormatter.IsVisible(value, (configuration != null) ? configuration.Visibility : null);
 		}
 
 		private void WriteDocumentation(IDocumentationProvider value) {
@@ -342,7 +294,7 @@ namespace Reflector.NS048 {
 			if (name.EndsWith("Attribute") && (name.Length > 9)) {
 				name = name.Substring(0, name.Length - 9);
 			}
-			formatter.WriteReference(name, (type != null) ? Describe(type) : name, value.Constructor);
+			formatter.WriteReference(name, (type != null) ? NameFormatter.GetFullName(type) : name, value.Constructor);
 			if (value.Arguments.Count > 0) {
 				formatter.Write("(");
 				for (int i = 0; i < value.Arguments.Count; i++) {
@@ -351,7 +303,7 @@ namespace Reflector.NS048 {
 					}
 					IMemberInitializerExpression named = value.Arguments[i] as IMemberInitializerExpression;
 					if (named != null) {
-						formatter.WriteReference(named.Member.Name, Describe(named.Member), named.Member);
+						formatter.WriteReference(named.Member.Name, NameFormatter.GetFullName(named.Member), named.Member);
 						formatter.Write(":=");
 						WriteExpression(named.Value, 0);
 					} else {
@@ -399,23 +351,6 @@ namespace Reflector.NS048 {
 		#endregion
 
 		#region ILanguageWriter Members
-
-		private static string FullName(IAssemblyReference value) {
-			StringBuilder text = new StringBuilder(value.Name);
-			if (value.Version != null) {
-				text.Append(", Version=").Append(value.Version);
-			}
-			text.Append(", Culture=").Append(String.IsNullOrEmpty(value.Culture) ? "neutral" : value.Culture);
-			text.Append(", PublicKeyToken=");
-			if ((value.PublicKeyToken == null) || (value.PublicKeyToken.Length == 0)) {
-				text.Append("null");
-			} else {
-				foreach (byte b in value.PublicKeyToken) {
-					text.Append(b.ToString("x2", CultureInfo.InvariantCulture));
-				}
-			}
-			return text.ToString();
-		}
 
 		private void WriteCommentLine(string text) {
 			formatter.WriteComment("' " + text);
@@ -536,9 +471,15 @@ namespace Reflector.NS048 {
 		}
 
 		public void WriteTypeDeclaration(ITypeDeclaration value) {
+			using (Scope(value)) {
+				WriteDeclaration(value);
+			}
+		}
+
+		private void WriteDeclaration(ITypeDeclaration value) {
 			WriteDocumentation(value);
 			WriteAttributes(value, null);
-			if (IsDelegate(value)) {
+			if (NameFormatter.IsDelegate(value)) {
 				WriteDelegate(value);
 				return;
 			}
@@ -586,6 +527,9 @@ namespace Reflector.NS048 {
 				}
 				formatter.WriteLine();
 			}
+			if ((kind != "Enum") && ((value.Interfaces.Count > 0) || ((kind == "Class") && (value.BaseType != null) && !IsBaseType(value, "Object")))) {
+				formatter.WriteLine();
+			}
 			if (kind == "Enum") {
 				foreach (IFieldDeclaration field in value.Fields) {
 					if (!field.SpecialName && !field.RuntimeSpecialName && (field.Name != "value__")) {
@@ -607,46 +551,36 @@ namespace Reflector.NS048 {
 		/// </summary>
 		private void WriteMembers(ITypeDeclaration value) {
 			ArrayList accessors = new ArrayList();
-			ArrayList events = new ArrayList();
 			foreach (IEventDeclaration item in value.Events) {
 				accessors.Add(Resolve(item.AddMethod));
 				accessors.Add(Resolve(item.RemoveMethod));
 				accessors.Add(Resolve(item.InvokeMethod));
-				IMethodDeclaration adder = Resolve(item.AddMethod);
-				if ((adder == null) || IsVisible(adder.Visibility)) {
-					events.Add(item);
-				}
 			}
-			ArrayList properties = new ArrayList();
 			foreach (IPropertyDeclaration item in value.Properties) {
 				accessors.Add(Resolve(item.GetMethod));
 				accessors.Add(Resolve(item.SetMethod));
-				IMethodDeclaration accessor = Resolve(item.GetMethod) ?? Resolve(item.SetMethod);
-				if ((accessor == null) || IsVisible(accessor.Visibility)) {
-					properties.Add(item);
-				}
 			}
 			ArrayList methods = new ArrayList();
 			foreach (IMethodDeclaration item in value.Methods) {
-				if (!accessors.Contains(item) && IsVisible(item.Visibility)) {
+				if (!accessors.Contains(item)) {
 					methods.Add(item);
 				}
 			}
-			ArrayList fields = new ArrayList();
-			foreach (IFieldDeclaration item in value.Fields) {
-				if (IsVisible(ToMethodVisibility(item.Visibility))) {
-					fields.Add(item);
-				}
-			}
 			bool first = true;
-			first = WriteGroup("Events", events, first);
+			first = WriteGroup("Events", value.Events, first);
 			first = WriteGroup("Methods", methods, first);
-			first = WriteGroup("Properties", properties, first);
-			first = WriteGroup("Fields", fields, first);
-			WriteGroup("Nested Types", new ArrayList(value.NestedTypes), first);
+			first = WriteGroup("Properties", value.Properties, first);
+			first = WriteGroup("Fields", value.Fields, first);
+			WriteGroup("Nested Types", value.NestedTypes, first);
 		}
 
-		private bool WriteGroup(string title, ArrayList members, bool first) {
+		private bool WriteGroup(string title, ICollection items, bool first) {
+			ArrayList members = new ArrayList();
+			foreach (object item in items) {
+				if (Shows(item)) {
+					members.Add(item);
+				}
+			}
 			if (members.Count == 0) {
 				return first;
 			}
@@ -732,6 +666,12 @@ namespace Reflector.NS048 {
 		/// line. Constructors are "Sub New", operators "Operator".
 		/// </summary>
 		public void WriteMethodDeclaration(IMethodDeclaration value) {
+			using (Scope(value)) {
+				WriteDeclaration(value);
+			}
+		}
+
+		private void WriteDeclaration(IMethodDeclaration value) {
 			WriteDocumentation(value);
 			WriteAttributes(value, null);
 			bool inInterface = InInterface(value);
@@ -783,7 +723,7 @@ namespace Reflector.NS048 {
 						WriteType(target.DeclaringType);
 						formatter.Write(".");
 					}
-					formatter.WriteReference(target.Name, Describe(target), target);
+					formatter.WriteReference(target.Name, NameFormatter.GetFullName(target), target);
 				}
 			}
 			formatter.WriteLine();
@@ -813,6 +753,12 @@ namespace Reflector.NS048 {
 		}
 
 		public void WriteFieldDeclaration(IFieldDeclaration value) {
+			using (Scope(value)) {
+				WriteDeclaration(value);
+			}
+		}
+
+		private void WriteDeclaration(IFieldDeclaration value) {
 			WriteDocumentation(value);
 			WriteAttributes(value, null);
 			ITypeDeclaration type = value.DeclaringType as ITypeDeclaration;
@@ -845,6 +791,12 @@ namespace Reflector.NS048 {
 		/// parameters named Item is the Default one.
 		/// </summary>
 		public void WritePropertyDeclaration(IPropertyDeclaration value) {
+			using (Scope(value)) {
+				WriteDeclaration(value);
+			}
+		}
+
+		private void WriteDeclaration(IPropertyDeclaration value) {
 			WriteDocumentation(value);
 			WriteAttributes(value, null);
 			IMethodDeclaration getter = Resolve(value.GetMethod);
@@ -916,6 +868,12 @@ namespace Reflector.NS048 {
 		}
 
 		public void WriteEventDeclaration(IEventDeclaration value) {
+			using (Scope(value)) {
+				WriteDeclaration(value);
+			}
+		}
+
+		private void WriteDeclaration(IEventDeclaration value) {
 			WriteDocumentation(value);
 			WriteAttributes(value, null);
 			IMethodDeclaration adder = Resolve(value.AddMethod);
@@ -933,7 +891,16 @@ namespace Reflector.NS048 {
 			WriteExpression(value, 0);
 		}
 
+		/// <summary>
+		/// Statements other than blocks report their IL offset to the writer delegate, if any.
+		/// </summary>
 		public void WriteStatement(IStatement value) {
+			using ((value is IBlockStatement) ? null : Scope(value)) {
+				WriteStatementLine(value);
+			}
+		}
+
+		private void WriteStatementLine(IStatement value) {
 			if (value == null) {
 				return;
 			}
@@ -990,6 +957,7 @@ namespace Reflector.NS048 {
 				formatter.WriteKeyword("Exit " + InnermostBlock(true));
 				formatter.WriteLine();
 			} else if (value is IContinueStatement) {
+				WriteStatement(InnermostLoop() as IStatement);
 				formatter.WriteKeyword("Continue " + InnermostBlock(false));
 				formatter.WriteLine();
 			} else if (value is ISwitchStatement) {
@@ -1069,13 +1037,18 @@ namespace Reflector.NS048 {
 
 		#region Statements
 
-		private string InnermostBlock(bool exit) {
+		private object InnermostLoop() {
 			for (int i = blocks.Count - 1; i >= 0; i--) {
-				if (exit || ((string) blocks[i] != "Select")) {
-					return (string) blocks[i];
+				if ((blocks[i] as string) != "Select") {
+					return blocks[i];
 				}
 			}
-			return exit ? "Sub" : "Do";
+			return null;
+		}
+
+		private string InnermostBlock(bool exit) {
+			object block = exit ? ((blocks.Count > 0) ? blocks[blocks.Count - 1] : "Sub") : InnermostLoop();
+			return (block as string) ?? "Do";
 		}
 
 		private void WriteLoopBody(string kind, IBlockStatement body, string end) {
@@ -1193,45 +1166,21 @@ namespace Reflector.NS048 {
 			formatter.WriteLine();
 		}
 
-		private static IVariableDeclaration LoopVariable(IExpression value) {
-			if (value is IVariableDeclarationExpression) {
-				return ((IVariableDeclarationExpression) value).Variable;
-			}
-			if (value is IVariableReferenceExpression) {
-				return ((IVariableReferenceExpression) value).Variable.Resolve();
-			}
-			return null;
-		}
-
 		/// <summary>
-		/// Step of "i += k", "i = i + k", "i++" or "i--" on the loop variable, 0 when the increment
-		/// has another shape.
+		/// The last value of a counted loop: a constant limit is folded ("To 9"), any other gets
+		/// "- 1" or "+ 1" written after it, inside an operator of the given rank.
 		/// </summary>
-		private static int LoopStep(IStatement increment, IVariableDeclaration variable) {
-			IExpressionStatement statement = increment as IExpressionStatement;
-			if (statement == null) {
-				return 0;
+		private void WriteLimit(CountingLoop loop, int rank) {
+			ILiteralExpression limit = loop.Limit as ILiteralExpression;
+			if ((loop.Offset != 0) && (limit != null) && (limit.Value is int)) {
+				formatter.WriteLiteral(((int) limit.Value + loop.Offset).ToString(CultureInfo.InvariantCulture));
+				return;
 			}
-			IUnaryExpression unary = statement.Expression as IUnaryExpression;
-			if ((unary != null) && (LoopVariable(unary.Expression) == variable)) {
-				switch (unary.Operator) {
-					case UnaryOperator.PreIncrement:
-					case UnaryOperator.PostIncrement: return 1;
-					case UnaryOperator.PreDecrement:
-					case UnaryOperator.PostDecrement: return -1;
-				}
-				return 0;
+			WriteExpression(loop.Limit, (loop.Offset != 0) ? rank : 0);
+			if (loop.Offset != 0) {
+				formatter.Write((loop.Offset < 0) ? " - " : " + ");
+				formatter.WriteLiteral("1");
 			}
-			IAssignExpression assign = statement.Expression as IAssignExpression;
-			IBinaryExpression binary = (assign != null) ? assign.Expression as IBinaryExpression : null;
-			if ((binary == null) || (LoopVariable(assign.Target) != variable) || (LoopVariable(binary.Left) != variable) || !(binary.Right is ILiteralExpression)) {
-				return 0;
-			}
-			object step = ((ILiteralExpression) binary.Right).Value;
-			if (!(step is int)) {
-				return 0;
-			}
-			return (binary.Operator == BinaryOperator.Add) ? (int) step : (binary.Operator == BinaryOperator.Subtract) ? -(int) step : 0;
 		}
 
 		/// <summary>
@@ -1239,55 +1188,31 @@ namespace Reflector.NS048 {
 		/// other shape is written as the initializer and a Do While loop with the increment last.
 		/// </summary>
 		private void WriteForStatement(IForStatement value) {
-			IExpressionStatement initializer = value.Initializer as IExpressionStatement;
-			IAssignExpression start = (initializer != null) ? initializer.Expression as IAssignExpression : null;
-			IVariableDeclaration variable = (start != null) ? LoopVariable(start.Target) : null;
-			IBinaryExpression condition = value.Condition as IBinaryExpression;
-			int step = (variable != null) ? LoopStep(value.Increment, variable) : 0;
-			if ((step != 0) && (condition != null) && (LoopVariable(condition.Left) == variable)) {
-				int offset;
-				switch (condition.Operator) {
-					case BinaryOperator.LessThan: offset = -1; break;
-					case BinaryOperator.GreaterThan: offset = 1; break;
-					case BinaryOperator.LessThanOrEqual:
-					case BinaryOperator.GreaterThanOrEqual: offset = 0; break;
-					default: offset = 2; break;
+			CountingLoop loop = CountingLoop.Match(value);
+			if (loop != null) {
+				formatter.WriteKeyword("For");
+				formatter.Write(" ");
+				if (loop.Declares) {
+					formatter.WriteDeclaration(loop.Variable.Name, loop.Variable);
+					WriteAsType(loop.Variable.VariableType);
+				} else {
+					formatter.Write(loop.Variable.Name);
 				}
-				bool upward = (condition.Operator == BinaryOperator.LessThan) || (condition.Operator == BinaryOperator.LessThanOrEqual);
-				if ((offset != 2) && (upward == (step > 0))) {
-					formatter.WriteKeyword("For");
+				formatter.Write(" = ");
+				WriteExpression(loop.Start, 0);
+				formatter.Write(" ");
+				formatter.WriteKeyword("To");
+				formatter.Write(" ");
+				WriteLimit(loop, 5);
+				if (loop.Step != 1) {
 					formatter.Write(" ");
-					if (start.Target is IVariableDeclarationExpression) {
-						formatter.WriteDeclaration(variable.Name, variable);
-						WriteAsType(variable.VariableType);
-					} else {
-						formatter.Write(variable.Name);
-					}
-					formatter.Write(" = ");
-					WriteExpression(start.Expression, 0);
+					formatter.WriteKeyword("Step");
 					formatter.Write(" ");
-					formatter.WriteKeyword("To");
-					formatter.Write(" ");
-					ILiteralExpression limit = condition.Right as ILiteralExpression;
-					if ((offset != 0) && (limit != null) && (limit.Value is int)) {
-						formatter.WriteLiteral(((int) limit.Value + offset).ToString(CultureInfo.InvariantCulture));
-					} else {
-						WriteExpression(condition.Right, (offset != 0) ? 5 : 0);
-						if (offset != 0) {
-							formatter.Write((offset < 0) ? " - " : " + ");
-							formatter.WriteLiteral("1");
-						}
-					}
-					if (step != 1) {
-						formatter.Write(" ");
-						formatter.WriteKeyword("Step");
-						formatter.Write(" ");
-						formatter.WriteLiteral(step.ToString(CultureInfo.InvariantCulture));
-					}
-					formatter.WriteLine();
-					WriteLoopBody("For", value.Body, "Next");
-					return;
+					formatter.WriteLiteral(loop.Step.ToString(CultureInfo.InvariantCulture));
 				}
+				formatter.WriteLine();
+				WriteLoopBody("For", value.Body, "Next");
+				return;
 			}
 			WriteStatement(value.Initializer);
 			formatter.WriteKeyword("Do While");
@@ -1299,7 +1224,7 @@ namespace Reflector.NS048 {
 			}
 			formatter.WriteLine();
 			formatter.WriteIndent();
-			blocks.Add("Do");
+			blocks.Add((object) value.Increment ?? "Do");
 			WriteStatement(value.Body);
 			blocks.RemoveAt(blocks.Count - 1);
 			WriteStatement(value.Increment);
@@ -1640,7 +1565,7 @@ namespace Reflector.NS048 {
 				formatter.WriteKeyword("New");
 				return;
 			}
-			formatter.WriteReference(method.Name, Describe(method), method);
+			formatter.WriteReference(method.Name, NameFormatter.GetFullName(method), method);
 			if (method.GenericMethod != null) {
 				WriteGenericArguments(method.GenericArguments, 0);
 			}
@@ -1650,7 +1575,7 @@ namespace Reflector.NS048 {
 			formatter.WriteKeyword("AddressOf");
 			formatter.Write(" ");
 			WriteTarget(value.Target);
-			formatter.WriteReference(value.Method.Name, Describe(value.Method), value.Method);
+			formatter.WriteReference(value.Method.Name, NameFormatter.GetFullName(value.Method), value.Method);
 		}
 
 		private void WriteBlockExpression(IBlockExpression value) {
@@ -1838,11 +1763,11 @@ namespace Reflector.NS048 {
 			} else if (value is IFieldReferenceExpression) {
 				IFieldReferenceExpression field = (IFieldReferenceExpression) value;
 				WriteTarget(field.Target);
-				formatter.WriteReference(field.Field.Name, Describe(field.Field), field.Field);
+				formatter.WriteReference(field.Field.Name, NameFormatter.GetFullName(field.Field), field.Field);
 			} else if (value is IPropertyReferenceExpression) {
 				IPropertyReferenceExpression property = (IPropertyReferenceExpression) value;
 				WriteTarget(property.Target);
-				formatter.WriteReference(property.Property.Name, Describe(property.Property), property.Property);
+				formatter.WriteReference(property.Property.Name, NameFormatter.GetFullName(property.Property), property.Property);
 			} else if (value is IPropertyIndexerExpression) {
 				IPropertyIndexerExpression indexer = (IPropertyIndexerExpression) value;
 				if ((indexer.Target.Property.Name == "Item") && (indexer.Target.Target != null)) {
@@ -1854,7 +1779,7 @@ namespace Reflector.NS048 {
 			} else if (value is IEventReferenceExpression) {
 				IEventReferenceExpression eventReference = (IEventReferenceExpression) value;
 				WriteTarget(eventReference.Target);
-				formatter.WriteReference(eventReference.Event.Name, Describe(eventReference.Event), eventReference.Event);
+				formatter.WriteReference(eventReference.Event.Name, NameFormatter.GetFullName(eventReference.Event), eventReference.Event);
 			} else if (value is IMethodReferenceExpression) {
 				WriteMethodReference((IMethodReferenceExpression) value);
 			} else if (value is IMethodInvokeExpression) {
@@ -1892,7 +1817,7 @@ namespace Reflector.NS048 {
 			} else if (value is IMemberInitializerExpression) {
 				IMemberInitializerExpression initializer = (IMemberInitializerExpression) value;
 				formatter.Write(".");
-				formatter.WriteReference(initializer.Member.Name, Describe(initializer.Member), initializer.Member);
+				formatter.WriteReference(initializer.Member.Name, NameFormatter.GetFullName(initializer.Member), initializer.Member);
 				formatter.Write(" = ");
 				WriteExpression(initializer.Value, 0);
 			} else if (value is IArrayCreateExpression) {
@@ -2026,7 +1951,7 @@ namespace Reflector.NS048 {
 				formatter.Write("(");
 				WriteType(field.Field.DeclaringType);
 				formatter.Write(".");
-				formatter.WriteReference(field.Field.Name, Describe(field.Field), field.Field);
+				formatter.WriteReference(field.Field.Name, NameFormatter.GetFullName(field.Field), field.Field);
 				formatter.Write(")");
 			} else if (value is IMethodOfExpression) {
 				IMethodOfExpression method = (IMethodOfExpression) value;
@@ -2034,7 +1959,7 @@ namespace Reflector.NS048 {
 				formatter.Write("(");
 				WriteType(method.Method.DeclaringType);
 				formatter.Write(".");
-				formatter.WriteReference(method.Method.Name, Describe(method.Method), method.Method);
+				formatter.WriteReference(method.Method.Name, NameFormatter.GetFullName(method.Method), method.Method);
 				formatter.Write(")");
 			} else if (value is ITypedReferenceCreateExpression) {
 				WriteCall("__makeref", ((ITypedReferenceCreateExpression) value).Expression);

@@ -84,7 +84,28 @@ namespace Reflector.NS056
             return;
         }
 
-        internal abstract void HandleClick(object sender, EventArgs e);
+        /// <summary>
+        /// Click handlers are bound to Execute; a command overrides one link of the chain
+        /// Execute, HandleClick, OnInvoke, OnCommandExecuted.
+        /// </summary>
+        internal virtual void Execute(object sender, EventArgs e)
+        {
+            this.HandleClick(sender, e);
+        }
+
+        internal virtual void HandleClick(object sender, EventArgs e)
+        {
+            this.OnInvoke(sender, e);
+        }
+
+        internal virtual void OnInvoke(object sender, EventArgs e)
+        {
+            this.OnCommandExecuted(sender, e);
+        }
+
+        internal virtual void OnCommandExecuted(object sender, EventArgs e)
+        {
+        }
 
         protected CommandConfig Config
         {

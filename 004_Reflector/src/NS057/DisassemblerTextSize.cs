@@ -74,7 +74,7 @@ namespace Reflector.NS057
         {
             if (valueItem != null)
             {
-                foreach (ICommandBarMenu menu in this.GetCommandBarItems().FindItems("Disassembler Text Size"))
+                foreach (ICommandBarMenu menu in this.GetCommandBar().GetItemsByName("Disassembler Text Size"))
                 {
                     foreach (ICommandBarItem item in menu.Items)
                     {

@@ -50,7 +50,7 @@ namespace Reflector.NS057
                 // Enabled only for ".resources" items, and only when devenv.exe is present at
                 // externalPath.
                 bool enabled = Path.GetExtension(resource.Name) == ".resources" && this.fileChecker.Exists();
-                GetCommandBar().UpdateCommand("Browser.Resource", "Open in VS2008", enabled);
+                GetCommandBar().SetVisible("Browser.Resource", "Open in VS2008", enabled);
             }
         }
 

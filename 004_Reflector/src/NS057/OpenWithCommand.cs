@@ -85,7 +85,7 @@ namespace Reflector.NS057
                 {
                     // The path is quoted so spaces in it reach the external program as one
                     // argument; the working directory is the file's folder.
-                    this.StartProcess(this.CreateStartInfo(selectedItem, string.Format("\"{0}\"", fileName), Path.GetDirectoryName(fileName)));
+                    this.StartProcess(this.CreateStartInfo(selectedItem.GetRightPart(), string.Format("\"{0}\"", fileName), Path.GetDirectoryName(fileName)));
                 }
             }
         }

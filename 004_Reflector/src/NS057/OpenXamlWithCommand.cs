@@ -111,16 +111,16 @@ namespace Reflector.NS057
 				// resource.
 				if (Path.GetExtension(resource.Name) == ".resources" && HasXamlContent(resource, ref resourcesToOpen))
 				{
-					GetCommandBar().UpdateCommand("Browser.Resource", "Open Xaml With ...", true);
-					GetCommandBar().UpdateParent("Open Xaml With ...");
+					GetCommandBar().SetVisible("Browser.Resource", "Open Xaml With ...", true);
+					GetCommandBar().ClearItems("Open Xaml With ...");
 
 					// Each XAML entry key becomes a submenu item that routes to HandleClick.
-					GetCommandBar().AddItemsToCommand("Open Xaml With ...", resourcesToOpen, new EventHandler(HandleClick));
+					GetCommandBar().AddButtons("Open Xaml With ...", resourcesToOpen, new EventHandler(HandleClick));
 				}
 				else
 				{
-					GetCommandBar().UpdateCommand("Browser.Resource", "Open Xaml With ...", false);
-					GetCommandBar().UpdateParent("Open Xaml With ...");
+					GetCommandBar().SetVisible("Browser.Resource", "Open Xaml With ...", false);
+					GetCommandBar().ClearItems("Open Xaml With ...");
 				}
 			}
 

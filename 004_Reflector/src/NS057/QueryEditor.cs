@@ -20,27 +20,27 @@ namespace Reflector.NS057 {
 			QueryCommandInitializer.m0000fc(serviceProvider);
 			this.queryForm = new FrmQuery(serviceProvider);
 			this.queryForm.m00007a();
-			QueryCommandRegistry.m0007ad().Add("New", new NewQueryCommand(this.queryForm, CommonImageList.New, new ICommandBarButton[0]));
-			QueryCommandRegistry.m0007ad().Add("Open", new OpenQueryCommand(this.queryForm, CommonImageList.Open, new ICommandBarButton[0]));
-			QueryCommandRegistry.m0007ad().Add("Save", new SaveQueryCommand2(this.queryForm, CommonImageList.Save, new ICommandBarButton[0]));
-			QueryCommandRegistry.m0007ad().Add("QueryEditor", new ShowQueryEditorCommand(this.queryForm, CommonImageList.QueryEditor, new ICommandBarButton[0]));
-			QueryCommandRegistry.m0007ad().Add("Start", new RunQueryCommand(this.queryForm, new ICommandBarButton[0]));
-			QueryCommandRegistry.m0007ad().Add("Configure", new SaveQueryCommand(this.queryForm, new ICommandBarButton[0]));
-			QueryCommandRegistry.m0007ad().Add("Build", new BuildQueryCommand(this.queryForm, new ICommandBarButton[0]));
-			QueryCommandRegistry.m0007ad().Add("Import", new ImportQueryCommand(this.queryForm, new ICommandBarButton[0]));
-			QueryCommandRegistry.m0007ad().Add("Export", new ExportQueryCommand(this.queryForm, new ICommandBarButton[0]));
+			QueryCommandRegistry.GetAllCommands().Add("New", new NewQueryCommand(this.queryForm, CommonImageList.New, new ICommandBarButton[0]));
+			QueryCommandRegistry.GetAllCommands().Add("Open", new OpenQueryCommand(this.queryForm, CommonImageList.Open, new ICommandBarButton[0]));
+			QueryCommandRegistry.GetAllCommands().Add("Save", new SaveQueryCommand2(this.queryForm, CommonImageList.Save, new ICommandBarButton[0]));
+			QueryCommandRegistry.GetAllCommands().Add("QueryEditor", new ShowQueryEditorCommand(this.queryForm, CommonImageList.QueryEditor, new ICommandBarButton[0]));
+			QueryCommandRegistry.GetAllCommands().Add("Start", new RunQueryCommand(this.queryForm, new ICommandBarButton[0]));
+			QueryCommandRegistry.GetAllCommands().Add("Configure", new SaveQueryCommand(this.queryForm, new ICommandBarButton[0]));
+			QueryCommandRegistry.GetAllCommands().Add("Build", new BuildQueryCommand(this.queryForm, new ICommandBarButton[0]));
+			QueryCommandRegistry.GetAllCommands().Add("Import", new ImportQueryCommand(this.queryForm, new ICommandBarButton[0]));
+			QueryCommandRegistry.GetAllCommands().Add("Export", new ExportQueryCommand(this.queryForm, new ICommandBarButton[0]));
 			this.commandState = new QueryCommandState(serviceProvider);
 		}
 
-		protected override void UpdateCommandState() {
+		protected override void UpdateCommandBar() {
 			// Enables or disables the dependent query commands to match this item before the base
 			// updates its own state.
 			if (base.Enabled) {
-				this.commandState.m0007c8();
+				this.commandState.AddAllQueries();
 			} else {
-				this.commandState.m0007cb();
+				this.commandState.RemoveAllMenus();
 			}
-			base.UpdateCommandState();
+			base.UpdateCommandBar();
 		}
 
 		internal override void OnCommandExecuted(object sender, EventArgs e) {
@@ -50,23 +50,23 @@ namespace Reflector.NS057 {
 				// Dispatch is by the button's visible caption, so renaming a caption breaks its
 				// routing. Unknown captions do nothing.
 				if (button.Text == "Display Query Editor") {
-					QueryCommandRegistry.m0007af().Run();
+					QueryCommandRegistry.GetQueryEditorCommand().Run();
 					return;
 				}
 				if (button.Text == "Open Query") {
-					QueryCommandRegistry.m000753().Run();
+					QueryCommandRegistry.GetOpenCommand().Run();
 					return;
 				}
 				if (button.Text == "New Query") {
-					QueryCommandRegistry.m000752().Run();
+					QueryCommandRegistry.GetNewCommand().Run();
 					return;
 				}
 				if (button.Text == "Import Query") {
-					QueryCommandRegistry.m0007b0().Run();
+					QueryCommandRegistry.GetImportCommand().Run();
 					return;
 				}
 				if (button.Text == "Export Query") {
-					QueryCommandRegistry.m0007b1().Run();
+					QueryCommandRegistry.GetExportCommand().Run();
 				}
 			}
 		}

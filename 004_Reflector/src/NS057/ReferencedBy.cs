@@ -33,7 +33,7 @@ namespace Reflector.NS057
             UsageTracker.Track("ReferencedBy");
             // Clearing first keeps results from an earlier selection out of the list.
             this.listView.ClearEntries();
-            IModule activeItem = this.assemblyBrowser.ActiveItem as IModule;
+            IModule activeItem = this.AssemblyBrowser.ActiveItem as IModule;
             if (activeItem != null)
             {
                 // Matching is by the display string, so a referencing assembly is found only when
@@ -41,12 +41,12 @@ namespace Reflector.NS057
                 // included.
                 this.AddAssemblies(this.FindAssembliesReferencingAssembly(activeItem.Assembly.ToString()));
             }
-            IAssemblyReference item = this.assemblyBrowser.ActiveItem as IAssemblyReference;
+            IAssemblyReference item = this.AssemblyBrowser.ActiveItem as IAssemblyReference;
             if (item != null)
             {
                 this.AddAssemblies(this.FindAssembliesReferencingAssembly(item.ToString()));
             }
-            IModuleReference reference2 = this.assemblyBrowser.ActiveItem as IModuleReference;
+            IModuleReference reference2 = this.AssemblyBrowser.ActiveItem as IModuleReference;
             if (reference2 != null)
             {
                 this.AddAssemblies(this.FindAssembliesReferencingModule(reference2.ToString()));

@@ -115,7 +115,7 @@ namespace Reflector.NS058
         private void CreateConfig(IServiceProvider serviceProvider)
         {
             IPropertyPageManager propertyPageManager = ServiceLocator.GetService<IPropertyPageManager>(serviceProvider);
-            IAddinPropertyPage propertyPage = OptionPageLocator.GetPage<EnumAddinPropertyPage>(propertyPageManager.OptionsPages) as IAddinPropertyPage;
+            IAddinPropertyPage propertyPage = OptionPageLocator.FindByType<EnumAddinPropertyPage>(propertyPageManager.OptionsPages) as IAddinPropertyPage;
             this.config = propertyPage.Config as EnumAddinConfiguration;
         }
 

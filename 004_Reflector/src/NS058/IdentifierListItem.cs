@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using Reflector;
 using Reflector.CodeModel;
 using Reflector.ImageIndexing;
+using Reflector.Common;
 using Reflector.Review.Data;
 
 namespace Reflector.NS058
@@ -52,7 +53,7 @@ namespace Reflector.NS058
                 {
                     this.Text = MemberSignatureFormatter.FormatTypeFullName(typeReference);
                     this.ImageIndex = ImageIndexResolver.GetTypeImageIndex(typeReference);
-                    this.ForeColor = Color.FromArgb(ImageIndexResolver.GetTypeAccessColor(typeReference));
+                    this.ForeColor = Color.FromArgb(ImageIndexResolver.GetEffectiveTypeColorIndex(typeReference));
                     return;
                 }
 
@@ -125,7 +126,7 @@ namespace Reflector.NS058
         {
             this.Text = text;
             this.ImageIndex = ImageIndexResolver.GetMemberImageIndex(member);
-            this.ForeColor = Color.FromArgb(ImageIndexResolver.GetMemberAccessColor(member));
+            this.ForeColor = Color.FromArgb(ImageIndexResolver.GetEffectiveMemberColorIndex(member));
         }
     }
 }

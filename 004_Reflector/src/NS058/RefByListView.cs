@@ -27,7 +27,7 @@ namespace Reflector.NS058
             FullRowSelect = true;
             HideSelection = false;
             AllowColumnReorder = true;
-            SmallImageList = ImageProvider.GetImages();
+            SmallImageList = BrowserImages.CreateImageList();
             // Setting a sorter makes the list sort its items as they are added.
             ListViewItemSorter = itemComparer;
         }

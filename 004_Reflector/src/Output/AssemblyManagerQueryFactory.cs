@@ -21,7 +21,7 @@ namespace Reflector.Output
 
 		public static IAssemblyManagerQuery CreateInstance(string queryName)
 		{
-			ReflectorQuery query = QueryRegistry.GetQuery(queryName);
+			ReflectorQuery query = QueryCommandInitializer.GetQueryByName(queryName);
 			// Unknown names are reported as an out-of-range argument.
 			if (query == null) throw new ArgumentOutOfRangeException("queryName", "Query not found");
 			return CreateInstance(query);

@@ -40,18 +40,18 @@ namespace Reflector.Output {
         private QueryRunner.WriteResultsCallback writeResultsCallback;
         public QueryRunner(Reflector.PowerCommands.Configuration.Query.ReflectorQuery query, Reflector.CodeModel.IAssemblyManager assemblyManager, IAssemblyBrowser assemblyBrowser, IWindowManager windowManager) : base(query, assemblyManager, assemblyBrowser, windowManager) {
             writeResultsCallback = new QueryRunner.WriteResultsCallback(WriteResults);
-            f000ce2 = new QueryOutputWindow(windowManager, "QueryEditorOutputWindow");
+            Output = new QueryOutputWindow(windowManager, "QueryEditorOutputWindow");
         }
         /// <summary>
         /// The query runs on a thread-pool thread; output is cleared first so old results do not
         /// mix with new ones.
         /// </summary>
-        protected override void StartQueryWorker() {
-            m000715().Clear();
-            m000715().Flush();
-            System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(RunQuery), f000ce7.ExecuteQueryForConsole());
+        protected override void RunQuery() {
+            GetOutput().Clear();
+            GetOutput().Flush();
+            System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(RunQuery), ActiveQuery.ExecuteQueryForConsole());
         }
-        protected override void OnQueryCompleted() {
+        protected override void Finish() {
         }
         /// <summary>
         /// Called on the output window's thread; DoEvents after each line keeps the UI responsive
@@ -61,32 +61,32 @@ namespace Reflector.Output {
             int count = 0;
             foreach (string line in results) {
                 // A cancel request stops output without reporting a count.
-                if (QueryWindowBase.m0002fa()) {
+                if (QueryWindowBase.IsBusy()) {
                     return;
                 }
                 output.WriteLine(line);
                 System.Windows.Forms.Application.DoEvents();
                 count++;
             }
-            QueryWindowBase.m0007a8(count);
+            QueryWindowBase.RaiseCompleted(count);
         }
         private void RunQuery(object state) {
             System.Collections.Generic.IEnumerable<string> results = state as System.Collections.Generic.IEnumerable<string>;
             // Output that needs the UI thread is written through the marshaled callback instead of
             // directly.
-            if (m000715().HasOutput()) {
-                m000715().Invoke(writeResultsCallback, new object[] { m000715(), results });
+            if (GetOutput().HasOutput()) {
+                GetOutput().Invoke(writeResultsCallback, new object[] { GetOutput(), results });
                 return;
             }
             int count = 0;
             foreach (string line in results) {
-                if (QueryWindowBase.m0002fa()) {
+                if (QueryWindowBase.IsBusy()) {
                     return;
                 }
-                m000715().WriteLine(line);
+                GetOutput().WriteLine(line);
                 count++;
             }
-            QueryWindowBase.m0007a8(count);
+            QueryWindowBase.RaiseCompleted(count);
         }
         private delegate void WriteResultsCallback(IOutputWriter output, System.Collections.Generic.IEnumerable<string> query);
     }

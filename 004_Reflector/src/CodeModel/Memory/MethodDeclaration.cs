@@ -10,7 +10,7 @@ namespace Reflector.CodeModel.Memory
 	/// Method node of the code model. Comparison, equality and ToString go through TypeEquivalence,
 	/// so a declaration compares by signature against any IMethodReference.
 	/// </summary>
-	public class MethodDeclaration : IMethodDeclaration
+	public class MethodDeclaration : IMethodDeclaration, IProxyMethod, IMethodIsIterator
 	{
 		private string documentation;
 		

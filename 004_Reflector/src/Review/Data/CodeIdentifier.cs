@@ -13,7 +13,7 @@ namespace Reflector.Review.Data
     /// "code://Name:Version" followed, below the assembly, by "/kind:path", e.g.
     /// "code://App:1.0.0.0/method:Ns.Type/Run(System.String):System.Void".
     /// </summary>
-    internal class CodeIdentifier
+    public class CodeIdentifier
     {
         private const string Scheme = "code://";
         private string identifier;
@@ -38,7 +38,7 @@ namespace Reflector.Review.Data
             return this.identifier;
         }
 
-        internal enum enum0003ca
+        public enum enum0003ca
         {
             f000d64, // none
             f000d65, // assembly

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Reflector.CodeModel;
+using Reflector.Review.Data;
 
 namespace Reflector.PowerCommands.Configuration.Query
 {

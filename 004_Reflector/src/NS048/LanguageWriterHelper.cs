@@ -1,0 +1,92 @@
+using System;
+using System.Globalization;
+using System.Text;
+using Reflector.CodeModel;
+using Reflector.Common;
+
+namespace Reflector.NS048 {
+	/// <summary>
+	/// Code-model questions and writer-delegate spans that the Visual Basic and Oxygene writers
+	/// share; nothing here depends on the language written.
+	/// </summary>
+	internal static class LanguageWriterHelper {
+		internal static string Clean(string name) {
+			int index = name.IndexOf('`');
+			return (index < 0) ? name : name.Substring(0, index);
+		}
+
+		internal static bool IsVoid(IType value) {
+			ITypeReference type = value as ITypeReference;
+			return (value == null) || ((type != null) && (type.Name == "Void") && (type.Namespace == "System"));
+		}
+
+		internal static bool IsBaseType(ITypeDeclaration value, string name) {
+			ITypeReference baseType = value.BaseType;
+			return (baseType != null) && (baseType.Name == name) && (baseType.Namespace == "System");
+		}
+
+		internal static bool IsValueType(ITypeDeclaration value) {
+			return IsBaseType(value, "ValueType") && !((value.Name == "Enum") && (value.Namespace == "System"));
+		}
+
+		/// <summary>
+		/// Field visibility uses the same numbers as method visibility.
+		/// </summary>
+		internal static MethodVisibility ToMethodVisibility(FieldVisibility value) {
+			return (MethodVisibility) (int) value;
+		}
+
+		internal static IMethodDeclaration Resolve(IMethodReference value) {
+			return (value != null) ? value.Resolve() : null;
+		}
+
+		internal static bool InInterface(IMemberReference value) {
+			ITypeDeclaration type = value.DeclaringType as ITypeDeclaration;
+			return (type != null) && type.Interface;
+		}
+
+		internal static string FullName(IAssemblyReference value) {
+			StringBuilder text = new StringBuilder(value.Name);
+			if (value.Version != null) {
+				text.Append(", Version=").Append(value.Version);
+			}
+			text.Append(", Culture=").Append(String.IsNullOrEmpty(value.Culture) ? "neutral" : value.Culture);
+			text.Append(", PublicKeyToken=");
+			if ((value.PublicKeyToken == null) || (value.PublicKeyToken.Length == 0)) {
+				text.Append("null");
+			} else {
+				foreach (byte b in value.PublicKeyToken) {
+					text.Append(b.ToString("x2", CultureInfo.InvariantCulture));
+				}
+			}
+			return text.ToString();
+		}
+
+		/// <summary>
+		/// Opens the writer delegate's span for a declaration or statement; null when no delegate
+		/// listens. Disposing it sends the matching end call.
+		/// </summary>
+		internal static IDisposable Scope(LanguageWriterDelegateWrap writerDelegate, object value) {
+			if ((writerDelegate == null) || (value == null)) {
+				return null;
+			}
+			if (value is ITypeDeclaration) {
+				return writerDelegate.StartType((ITypeDeclaration) value);
+			}
+			if (value is IMethodDeclaration) {
+				return writerDelegate.StartMethod((IMethodDeclaration) value);
+			}
+			if (value is IFieldDeclaration) {
+				return writerDelegate.StartField((IFieldDeclaration) value);
+			}
+			if (value is IPropertyDeclaration) {
+				IPropertyDeclaration property = (IPropertyDeclaration) value;
+				return writerDelegate.StartProperty(Resolve(property.GetMethod) ?? Resolve(property.SetMethod));
+			}
+			if (value is IEventDeclaration) {
+				return writerDelegate.StartEvent(Resolve(((IEventDeclaration) value).AddMethod));
+			}
+			return writerDelegate.IlOffset(((IStatement) value).IlOffset);
+		}
+	}
+}

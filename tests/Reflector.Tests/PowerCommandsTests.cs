@@ -1,0 +1,283 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.CSharp;
+using Reflector.CodeModel;
+using Reflector.Common;
+using Reflector.Metadata;
+using Reflector.NS048;
+using Reflector.NS057;
+using Reflector.NS058;
+using Reflector.Output;
+using Reflector.PowerCommands.Configuration.Query;
+using Xunit;
+
+namespace Reflector.Tests
+{
+    /// <summary>
+    /// The PowerCommands on assemblies built by the test: bit-flag converter, Referenced By, a
+    /// saved query run to a file, Open With. Dialogs are answered the way a user would.
+    /// </summary>
+    public class PowerCommandsTests
+    {
+        private const string SampleSource = @"
+namespace Sample {
+    [System.Flags] public enum Access { None = 0, Read = 1, Write = 2, Execute = 4 }
+    public class Shapes { public int Area(int w, int h) { return w * h; } }
+}";
+
+        private static readonly Lazy<string> Folder = new Lazy<string>(() =>
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "PowerCommandsTests" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Compile(SampleSource, Path.Combine(folder, "Sample.dll"));
+            Compile("public class User { public Sample.Shapes Shapes; }", Path.Combine(folder, "User.dll"), Path.Combine(folder, "Sample.dll"));
+            Compile("public class Other { }", Path.Combine(folder, "Other.dll"));
+            return folder;
+        });
+
+        private static void Compile(string source, string output, string reference = null)
+        {
+            CompilerParameters parameters = new CompilerParameters { OutputAssembly = output };
+            if (reference != null) parameters.ReferencedAssemblies.Add(reference);
+            CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(parameters, source);
+            Assert.False(results.Errors.HasErrors, string.Join("\n", results.Errors.Cast<CompilerError>()));
+        }
+
+        private sealed class Browser : IAssemblyBrowser
+        {
+            private object activeItem;
+            public event EventHandler ActiveItemChanged;
+            public object ActiveItem
+            {
+                get { return this.activeItem; }
+                set { this.activeItem = value; this.ActiveItemChanged?.Invoke(this, EventArgs.Empty); }
+            }
+        }
+
+        private sealed class Window : IWindow
+        {
+            public Control Content { get; set; }
+            public string Caption { get; set; }
+            public bool Visible { get; set; }
+            public void Focus() { }
+        }
+
+        private sealed class Windows : Dictionary<string, Window>, IWindowCollection
+        {
+            public IWindow Add(string identifier, Control content, string caption) => this[identifier] = new Window { Content = content, Caption = caption };
+            IWindow IWindowCollection.this[string identifier] => this.TryGetValue(identifier, out Window window) ? window : null;
+            void IWindowCollection.Remove(string identifier) => this.Remove(identifier);
+            void ICollection.CopyTo(Array array, int index) => ((ICollection)this.Values).CopyTo(array, index);
+            bool ICollection.IsSynchronized => false;
+            object ICollection.SyncRoot => this;
+        }
+
+        private sealed class StatusBar : IStatusBar
+        {
+            public IControlCollection Controls => null;
+            public string Text { get; set; }
+        }
+
+        private sealed class WindowManager : IWindowManager
+        {
+            public event EventHandler Closed { add { } remove { } }
+            public event EventHandler Load { add { } remove { } }
+            public void Activate() { }
+            public void Close() { }
+            public void ShowMessage(string message) { }
+            public Control CommandBarManager { get; set; }
+            public Control Content { get; set; }
+            public IStatusBar StatusBar { get; } = new StatusBar();
+            public bool Visible { get; set; }
+            public Windows Windows { get; } = new Windows();
+            IWindowCollection IWindowManager.Windows => this.Windows;
+        }
+
+        /// <summary>
+        /// The services the PowerCommands ask for, with the test assemblies loaded.
+        /// </summary>
+        private sealed class Services : IServiceProvider
+        {
+            public readonly Dictionary<Type, object> Items = new Dictionary<Type, object>();
+            public readonly AssemblyManager2 Manager = new AssemblyManager2();
+            public readonly Browser Browser = new Browser();
+            public readonly WindowManager WindowManager = new WindowManager();
+
+            public Services(ConfigurationStore configuration = null)
+            {
+                configuration = configuration ?? new ConfigurationStore();
+                LanguageManager languages = new LanguageManager();
+                languages.RegisterLanguage(new CSharp());
+                this.Items[typeof(IConfigurationManager)] = configuration;
+                this.Items[typeof(IAssemblyManager)] = this.Manager;
+                this.Items[typeof(IAssemblyBrowser)] = this.Browser;
+                this.Items[typeof(IWindowManager)] = this.WindowManager;
+                this.Items[typeof(ILanguageManager)] = languages;
+                this.Items[typeof(ITranslatorManager)] = new TranslatorManager(configuration);
+            }
+
+            public IAssembly Load(string name) => this.Manager.LoadFile(Path.Combine(Folder.Value, name + ".dll"));
+
+            public object GetService(Type serviceType) => this.Items.TryGetValue(serviceType, out object service) ? service : null;
+        }
+
+        private static ITypeDeclaration FindType(IAssembly assembly, string name) =>
+            assembly.Modules[0].Types.Cast<ITypeDeclaration>().Single(t => t.Name == name);
+
+        private static void Invoke(object target, string method) =>
+            target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, new object[] { null, EventArgs.Empty });
+
+        /// <summary>
+        /// While the next modal dialog runs, answers the first open form that answer accepts.
+        /// </summary>
+        private static void Answer(Func<Form, bool> answer)
+        {
+            Timer timer = new Timer { Interval = 200 };
+            timer.Tick += (sender, e) =>
+            {
+                foreach (Form form in System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (answer(form))
+                    {
+                        timer.Dispose();
+                        return;
+                    }
+                }
+            };
+            timer.Start();
+        }
+
+        private static IEnumerable<Control> AllControls(Control parent) =>
+            parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(AllControls(c)));
+
+        [Fact]
+        public void BitFlagConverterTurnsMaskIntoMembersAndBack()
+        {
+            Services services = new Services();
+            FrmBitFlagConverter converter = new FrmBitFlagConverter(services);
+            services.Browser.ActiveItem = FindType(services.Load("Sample"), "Access");
+            TextBox mask = (TextBox)converter.Controls["txtBitMask"];
+            CheckedListBox members = (CheckedListBox)converter.Controls["lstEnumItems"];
+            Assert.True(converter.Enabled);
+            Assert.Equal(new[] { "None {0}", "Read {1}", "Write {2}", "Execute {4}" }, members.Items.Cast<string>());
+
+            mask.Text = "5";
+            Invoke(converter, "txtBitMask_Leave");
+            Assert.Equal(new[] { "None {0}", "Read {1}", "Execute {4}" }, members.CheckedItems.Cast<string>());
+
+            members.SetItemChecked(1, false);
+            members.SetItemChecked(2, true);
+            Invoke(converter, "lstEnumItems_SelectedValueChanged");
+            Assert.Equal("6", mask.Text);
+
+            // A class is no enum: the list empties and the panel is disabled.
+            services.Browser.ActiveItem = FindType(services.Manager.Assemblies.Cast<IAssembly>().Single(), "Shapes");
+            Assert.Empty(members.Items);
+            Assert.False(converter.Enabled);
+        }
+
+        [Fact]
+        public void ReferencedByListsTheAssembliesThatReferenceOne()
+        {
+            Services services = new Services();
+            IAssembly sample = services.Load("Sample");
+            IAssembly user = services.Load("User");
+            services.Load("Other");
+            ReferencedBy command = new ReferencedBy(services);
+            Window window = services.WindowManager.Windows["AssemblyListView"];
+
+            services.Browser.ActiveItem = sample.Modules[0];
+            command.Execute(null, EventArgs.Empty);
+            Assert.Equal(new[] { user.ToString() }, ((ListView)window.Content).Items.Cast<ListViewItem>().Select(i => i.Text));
+            Assert.True(window.Visible);
+
+            // From the reference inside User the same list comes; an assembly nothing uses gives none.
+            services.Browser.ActiveItem = user.Modules[0].AssemblyReferences.Cast<IAssemblyReference>().Single(r => r.Name == "Sample");
+            command.Execute(null, EventArgs.Empty);
+            Assert.Equal(new[] { user.ToString() }, ((ListView)window.Content).Items.Cast<ListViewItem>().Select(i => i.Text));
+            services.Browser.ActiveItem = user.Modules[0];
+            command.Execute(null, EventArgs.Empty);
+            Assert.Empty(((ListView)window.Content).Items);
+        }
+
+        [Fact]
+        public void SavedQueryOpensAgainAndRunsToAFile()
+        {
+            ConfigurationStore store = new ConfigurationStore();
+            QueryCommandInitializer.m0000fc(new Services(store));
+            ReflectorQuery query = new ReflectorQuery { Name = "Assembly Names", Location = Folder.Value, OutputType = "Text File" };
+            query.SourceCode = QueryCommandInitializer.GetSourceCode(query);
+            QueryCommandInitializer.Save(query);
+
+            // Reopened from the saved settings, as at the next start.
+            MemoryStream saved = new MemoryStream();
+            store.Save(saved);
+            ConfigurationStore loaded = new ConfigurationStore();
+            loaded.Load(new MemoryStream(saved.ToArray()));
+            Services services = new Services(loaded);
+            IAssembly sample = services.Load("Sample");
+            QueryCommandInitializer.m0000fc(services);
+            ReflectorQuery reopened = QueryCommandInitializer.GetQueryByName("Assembly Names");
+            Assert.Equal("Text File", reopened.OutputType);
+            Assert.Equal(query.SourceCode, QueryCommandInitializer.GetSourceCode(reopened));
+            Assert.Equal("", QueryCommandInitializer.Build(reopened));
+
+            string output = Path.Combine(Folder.Value, "names.txt");
+            Answer(form => SaveAs(form, output));
+            QueryCommandInitializer.Execute("Assembly Names");
+            string errors = ((RichTextBox)services.WindowManager.Windows[QueryCommandInitializer.OutputWindowName].Content).Text;
+            Assert.True(File.Exists(output), errors);
+            Assert.Equal(new[] { sample.ToString() }, File.ReadAllLines(output));
+        }
+
+        // The file dialog is a form of its own under Mono: its file name box and Save button.
+        private static bool SaveAs(Form dialog, string fileName)
+        {
+            Button save = AllControls(dialog).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Save");
+            if (save == null) return false;
+            AllControls(dialog).OfType<ComboBox>().Last().Text = fileName;
+            save.PerformClick();
+            return true;
+        }
+
+        [Fact]
+        public void OpenWithWritesTheMemberBeforeStartingTheApplication()
+        {
+            string copy = Path.Combine(Folder.Value, "seen.cs");
+            string script = Path.Combine(Folder.Value, "copier.sh");
+            File.WriteAllText(script, "#!/bin/sh\ncp \"$1\" \"" + copy + "\"\n");
+            Process.Start("chmod", "+x " + script).WaitForExit();
+            ConfigurationStore store = new ConfigurationStore();
+            store["Reflector.PowerCommands.OpenWith"].SetProperty("0", "Copier|" + script);
+            Services services = new Services(store);
+            IMethodDeclaration area = FindType(services.Load("Sample"), "Shapes").Methods.Cast<IMethodDeclaration>().Single(m => m.Name == "Area");
+            OpenWithCommand command = new OpenWithCommand(services);
+            services.Browser.ActiveItem = area;
+
+            Answer(form =>
+            {
+                if (!(form is FrmOpenWith)) return false;
+                ListBox applications = AllControls(form).OfType<ListBox>().Single();
+                applications.SelectedIndex = 0;
+                AllControls(form).OfType<Button>().Single(b => b.Text == "Open").PerformClick();
+                return true;
+            });
+            command.Execute(null, EventArgs.Empty);
+
+            string export = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\Reflector\Exports", "Area.cs");
+            string written = File.ReadAllText(export);
+            Assert.Contains("Area(int w, int h)", written);
+            Assert.Contains("return", written);
+            for (int wait = 0; wait < 100 && !File.Exists(copy); wait++) System.Threading.Thread.Sleep(100);
+            Assert.Equal(written, File.ReadAllText(copy));
+            File.Delete(export);
+        }
+    }
+}
