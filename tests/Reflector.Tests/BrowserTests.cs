@@ -11,6 +11,7 @@ using Reflector.CodeModel;
 using Reflector.Common;
 using Reflector.Documentation;
 using Reflector.Metadata;
+using Reflector.NS048;
 using Xunit;
 
 namespace Reflector.Tests
@@ -93,6 +94,50 @@ namespace Reflector.Tests
                 string[] rows = list.Items.Cast<ListViewItem>().Select(i => string.Join("|", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))).OrderBy(r => r).ToArray();
                 Assert.Equal(new[] { "Answer|42|System.Int32", "Greeting|hello|System.String" }, rows);
             }
+        }
+        private sealed class CacheResolver : IAssemblyResolver
+        {
+            public IAssemblyManager Manager;
+            public IAssembly Resolve(IAssemblyReference value, string localPath)
+            {
+                string location = new DefaultAssemblyCache().QueryLocation(value, localPath);
+                return (location != null) ? this.Manager.LoadFile(location) : null;
+            }
+        }
+
+        // File > Export as AssemblyItem starts it: the Export window's Start runs the helper, which
+        // writes one C# file per type into a folder per namespace.
+        [Fact]
+        public void ExportWritesTheDecompiledTypesAsSourceFiles()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "BrowserTests" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            CompilerParameters parameters = new CompilerParameters { OutputAssembly = Path.Combine(folder, "Zoo.dll") };
+            Assert.False(new CSharpCodeProvider().CompileAssemblyFromSource(parameters,
+                "namespace Zoo { public class Animal { } public class Cat : Animal { public int Lives; public int Meow(int times) { return times * Lives; } } }").Errors.HasErrors);
+            AssemblyManager2 assemblyManager = new AssemblyManager2();
+            assemblyManager.Resolver = new CacheResolver { Manager = assemblyManager };
+            IAssembly assembly = assemblyManager.LoadFile(parameters.OutputAssembly);
+            string output = Path.Combine(folder, "Source");
+
+            ExportHelper helper = new ExportHelper(assembly, assemblyManager, new CSharp(), new TranslatorManager(new ConfigurationStore()), "4.0");
+            helper.SetOutputDirectory(output);
+            using (FrmExport form = new FrmExport())
+            {
+                form.Attach(helper);
+                form.Show();
+                form.Controls.OfType<Button>().Single(b => b.Text == "&Start").PerformClick();
+                DateTime end = DateTime.Now.AddSeconds(60);
+                do { System.Windows.Forms.Application.DoEvents(); } while (helper.IsWorking() && DateTime.Now < end);
+                System.Windows.Forms.Application.DoEvents();
+                string log = form.Controls.OfType<TextBox>().Single(t => t.Multiline).Text;
+                Assert.True(false, log);
+            }
+            Assert.True(File.Exists(Path.Combine(output, "AssemblyInfo.cs")));
+            string cat = File.ReadAllText(Path.Combine(output, "Zoo", "Cat.cs"));
+            Assert.Contains("class Cat : Animal", cat);
+            Assert.Contains("return (times * this.Lives);", cat);
+            Assert.Contains("class Animal", File.ReadAllText(Path.Combine(output, "Zoo", "Animal.cs")));
         }
     }
 }

@@ -209,7 +209,7 @@ namespace Reflector.Tests
                 Condition = Binary(new VariableReferenceExpression { Variable = new VariableReference(e) }, BinaryOperator.IdentityInequality, Literal(null)),
                 Body = Block(),
             });
-            IExpression choice = new ConditionExpression { Condition = Binary(K(), BinaryOperator.GreaterThan, Literal(0)), Then = Literal(1.5f), Else = Literal(-2.0) };
+            IExpression choice = new ConditionExpression { Condition = Binary(K(), BinaryOperator.GreaterThan, Literal(0)), Then = Literal(1.5f), Else = new UnaryExpression { Operator = UnaryOperator.Negate, Expression = Literal(-2.0) } };
 
             Assert.Equal(
                 "if (o is string)\n" +
@@ -224,7 +224,7 @@ namespace Reflector.Tests
                 "{\n" +
                 "    List<string>.Enumerator @class;\n" +
                 "}\n" +
-                "object value = k > 0 ? 1.5f : -2.0;\n" +
+                "object value = k > 0 ? 1.5f : - -2.0;\n" +
                 "switch (k)\n" +
                 "{\n" +
                 "    case 1:\n" +

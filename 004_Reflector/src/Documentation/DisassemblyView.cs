@@ -76,7 +76,7 @@ namespace Reflector.Documentation
         /// </summary>
         private void OnIdle(object sender, EventArgs e)
         {
-            Application.Idle -= new EventHandler(OnIdle);
+            System.Windows.Forms.Application.Idle -= new EventHandler(OnIdle);
             Controls.Add(htmlHost);
         }
 
@@ -260,7 +260,7 @@ namespace Reflector.Documentation
         /// </summary>
         private string GetUrl(object value)
         {
-            string identifier = new CodeIdentifier(value).Identifier;
+            string identifier = new Reflector.Review.Data.CodeIdentifier(value).Identifier;
             value = GetGenericDefinition(value);
             string str2 = "http://codeview.example/dotnet/Default.aspx";
             str2 = str2 + "?Target=" + identifier;
@@ -364,7 +364,7 @@ namespace Reflector.Documentation
             htmlHost.SetFontFamily("5");
             htmlHost.Body = body;
             htmlHost.SetSource(string.Concat(new object[] { "body { background-color: ; }a { color: #006018; text-decoration: none; }a:hover { color: #008020; text-decoration: underline; }a.bold { color: #000000; text-decoration: none; }a.bold:hover { color: #000000; text-decoration: none; }pre { font-family: ", Font.Name, "; font-size: ", Font.SizeInPoints.ToString(CultureInfo.InvariantCulture), "pt; margin-top: 0; margin-bottom: 0; }td { font-family: ", Font.Name, "; font-size: ", Font.SizeInPoints.ToString(CultureInfo.InvariantCulture), "pt; }" }));
-            Application.Idle += new EventHandler(OnIdle);
+            System.Windows.Forms.Application.Idle += new EventHandler(OnIdle);
         }
 
         /// <summary>

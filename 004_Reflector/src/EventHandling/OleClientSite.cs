@@ -333,7 +333,7 @@ namespace Reflector.EventHandling
             return E_NOTIMPL;
         }
 
-        public void ExecuteCommand(OleInterop.OleCommandId command)
+        public void ExecuteCommand(OleInterop.EditCommand command)
         {
             // The command is run only when the document reports it enabled, and without prompting
             // the user.

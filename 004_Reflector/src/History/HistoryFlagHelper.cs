@@ -28,5 +28,24 @@ namespace Reflector.History
             return (flags & HistoryEventFlags.Navigated) == HistoryEventFlags.Navigated;
         }
 
+        public static bool IsNewDocument(HistoryEventFlags flags)
+        {
+            return IsCurrentItemFlag(flags);
+        }
+
+        public static bool IsBack(HistoryEventFlags flags)
+        {
+            return IsBackStateFlag(flags);
+        }
+
+        public static bool IsForward(HistoryEventFlags flags)
+        {
+            return IsForwardStateFlag(flags);
+        }
+
+        public static bool IsReturnToExistingTab(HistoryEventFlags flags)
+        {
+            return IsItemsChangedFlag(flags);
+        }
     }
 }

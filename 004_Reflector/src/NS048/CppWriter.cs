@@ -103,31 +103,8 @@ namespace Reflector.NS048 {
 			WriteAttributes(value.Attributes, "");
 			WriteGenericHeader(value.GenericArguments);
 			// A nested type in a type body takes its access from the label above it.
-			bool labelled = (currentAccess != null) && (value.Owner is ITypeReference);
-			switch (labelled ? (TypeVisibility) (-1) : value.Visibility) {
-				case (TypeVisibility) (-1):
-					break;
-				case TypeVisibility.Public:
-				case TypeVisibility.NestedPublic:
-					formatter.WriteKeyword("public");
-					break;
-				case TypeVisibility.NestedFamily:
-					formatter.WriteKeyword("protected");
-					break;
-				case TypeVisibility.NestedAssembly:
-					formatter.WriteKeyword("internal");
-					break;
-				case TypeVisibility.NestedFamilyAndAssembly:
-					formatter.WriteKeyword("protected private");
-					break;
-				case TypeVisibility.NestedFamilyOrAssembly:
-					formatter.WriteKeyword("public protected");
-					break;
-				default:
-					formatter.WriteKeyword("private");
-					break;
-			}
-			if (!labelled) {
+			if ((currentAccess == null) || !(value.Owner is ITypeReference)) {
+				formatter.WriteKeyword(TypeAccessName(value.Visibility));
 				formatter.Write(" ");
 			}
 
@@ -354,13 +331,26 @@ namespace Reflector.NS048 {
 				formatter.WriteKeyword("virtual");
 				formatter.Write(" ");
 			}
-			if (!ctor) {
+			string op = OperatorName(value, 1);
+			bool conversion = (value.Name == "op_Implicit") || (value.Name == "op_Explicit");
+			if (value.Name == "op_Explicit") {
+				formatter.WriteKeyword("explicit");
+				formatter.Write(" ");
+			}
+			if (!ctor && !conversion) {
 				WriteType(CppWriter.ReturnTypeOf(value.ReturnType), true);
 				formatter.Write(" ");
 			}
 			string name = value.Name;
 			ITypeReference owner = value.DeclaringType as ITypeReference;
-			if (ctor) {
+			if (op != null) {
+				formatter.WriteKeyword("operator");
+				formatter.Write(" ");
+				if (conversion) {
+					WriteType(CppWriter.ReturnTypeOf(value.ReturnType), true);
+				}
+				name = op;
+			} else if (ctor) {
 				name = (owner != null) ? StripArity(owner.Name) : name;
 			} else if (name == "Finalize" && value.Parameters.Count == 0 && value.Virtual) {
 				name = "!" + ((owner != null) ? StripArity(owner.Name) : name);
@@ -1112,8 +1102,22 @@ namespace Reflector.NS048 {
 				formatter.Write("::");
 			} else {
 				WriteExpression(target, OperatorPriority.Normal);
-				formatter.Write("->");
+				formatter.Write(IsValueType(TypeOf(target)) ? "." : "->");
 			}
+		}
+
+		/// <summary>
+		/// The declared type of an argument or local, which tells "." (a value) from "->" (a
+		/// handle); null for any other expression.
+		/// </summary>
+		private static IType TypeOf(IExpression value) {
+			if (value is IArgumentReferenceExpression) {
+				IParameterDeclaration pd = ((IArgumentReferenceExpression) value).Parameter.Resolve();
+				return (pd != null) ? pd.ParameterType : null;
+			}
+			IVariableReference vr = (value is IVariableReferenceExpression) ? ((IVariableReferenceExpression) value).Variable : ((value is IVariableDeclarationExpression) ? ((IVariableDeclarationExpression) value).Variable : null);
+			IVariableDeclaration vd = (vr != null) ? vr.Resolve() : null;
+			return (vd != null) ? vd.VariableType : null;
 		}
 
 		private void WriteExpressionCore(IExpression value) {
@@ -1573,6 +1577,35 @@ namespace Reflector.NS048 {
 			return (td != null) && td.Interface;
 		}
 
+		// The operator methods by their .NET name, with the C++ operator and the Delphi name.
+		private static readonly string[,] operators = new string[,] {
+			{ "op_Addition", "+", "Add" }, { "op_Subtraction", "-", "Subtract" }, { "op_Multiply", "*", "Multiply" },
+			{ "op_Division", "/", "Divide" }, { "op_Modulus", "%", "Modulus" }, { "op_Equality", "==", "Equal" },
+			{ "op_Inequality", "!=", "NotEqual" }, { "op_LessThan", "<", "LessThan" }, { "op_GreaterThan", ">", "GreaterThan" },
+			{ "op_LessThanOrEqual", "<=", "LessThanOrEqual" }, { "op_GreaterThanOrEqual", ">=", "GreaterThanOrEqual" },
+			{ "op_UnaryNegation", "-", "Negative" }, { "op_UnaryPlus", "+", "Positive" }, { "op_Increment", "++", "Inc" },
+			{ "op_Decrement", "--", "Dec" }, { "op_LogicalNot", "!", "LogicalNot" }, { "op_OnesComplement", "~", "BitwiseNot" },
+			{ "op_BitwiseAnd", "&", "BitwiseAnd" }, { "op_BitwiseOr", "|", "BitwiseOr" }, { "op_ExclusiveOr", "^", "BitwiseXor" },
+			{ "op_LeftShift", "<<", "LeftShift" }, { "op_RightShift", ">>", "RightShift" },
+			{ "op_Implicit", "", "Implicit" }, { "op_Explicit", "", "Explicit" }, { "op_True", "true", "True" }, { "op_False", "false", "False" }
+		};
+
+		/// <summary>
+		/// The operator a static special-name method declares, in the language of the given
+		/// column (1 C++, 2 Delphi); null for any other method.
+		/// </summary>
+		internal static string OperatorName(IMethodDeclaration value, int language) {
+			if (!value.Static || !value.SpecialName || !value.Name.StartsWith("op_")) {
+				return null;
+			}
+			for (int i = 0; i < operators.GetLength(0); i++) {
+				if (operators[i, 0] == value.Name) {
+					return operators[i, language];
+				}
+			}
+			return null;
+		}
+
 		internal static bool HasBody(IMethodDeclaration value) {
 			return (value != null) && (value.Body is IBlockStatement);
 		}
@@ -1591,6 +1624,21 @@ namespace Reflector.NS048 {
 					return "public protected";
 				default:
 					return "private";
+			}
+		}
+
+		/// <summary>
+		/// The access word of a type: public or private (assembly) at the top level, the member
+		/// access words for a nested type.
+		/// </summary>
+		private static string TypeAccessName(TypeVisibility visibility) {
+			switch (visibility) {
+				case TypeVisibility.Public:
+					return "public";
+				case TypeVisibility.Private:
+					return "private";
+				default:
+					return NestedAccessName(visibility);
 			}
 		}
 
@@ -1699,6 +1747,9 @@ namespace Reflector.NS048 {
 			if (name == ".ctor" || name == ".cctor") {
 				ITypeReference owner = value.DeclaringType as ITypeReference;
 				name = (owner != null) ? StripArity(owner.Name) : name;
+			} else {
+				// An explicit interface implementation is called by its own name.
+				name = name.Substring(name.LastIndexOf('.') + 1);
 			}
 			formatter.WriteReference(name, MethodDescription(value), value);
 			if ((value.GenericArguments != null) && (value.GenericArguments.Count > 0) && !(value is IMethodDeclaration)) {

@@ -357,14 +357,15 @@ namespace Reflector.NS048 {
 			if (value.Static) {
 				WriteKeywordSpace("class");
 			}
-			WriteKeywordSpace(ctor ? "constructor" : (function ? "function" : "procedure"));
+			string op = CppWriter.OperatorName(value, 2);
+			WriteKeywordSpace(ctor ? "constructor" : ((op != null) ? "operator" : (function ? "function" : "procedure")));
 			ITypeReference owner = value.DeclaringType as ITypeReference;
 			if (withBody && (owner != null)) {
 				formatter.WriteReference(CppWriter.StripArity(owner.Name), CppWriter.TypeDescription(owner), owner);
 				formatter.Write(".");
 			}
 			// An explicit interface implementation is declared by its own name.
-			string name = ctor ? "Create" : value.Name.Substring(value.Name.LastIndexOf('.') + 1);
+			string name = ctor ? "Create" : ((op != null) ? op : value.Name.Substring(value.Name.LastIndexOf('.') + 1));
 			formatter.WriteDeclaration(name, value);
 			WriteGenericParameters(value.GenericArguments);
 			WriteParameterList(value.Parameters, value.CallingConvention);
@@ -1571,7 +1572,8 @@ namespace Reflector.NS048 {
 		}
 
 		private void WriteMethodReferenceName(IMethodReference value) {
-			string name = ((value.Name == ".ctor") || (value.Name == ".cctor")) ? "Create" : value.Name;
+			// An explicit interface implementation is called by its own name.
+			string name = ((value.Name == ".ctor") || (value.Name == ".cctor")) ? "Create" : value.Name.Substring(value.Name.LastIndexOf('.') + 1);
 			formatter.WriteReference(name, CppWriter.MethodDescription(value), value);
 			if ((value.GenericArguments != null) && (value.GenericArguments.Count > 0) && !(value is IMethodDeclaration)) {
 				WriteGenericArguments(value.GenericArguments);
