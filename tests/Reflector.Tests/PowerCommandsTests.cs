@@ -135,16 +135,23 @@ namespace Sample {
             target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, new object[] { null, EventArgs.Empty });
 
         /// <summary>
-        /// While the next modal dialog runs, answers the first open form that answer accepts.
+        /// While the next modal dialog runs, answers the first open form that answer accepts;
+        /// after 15 seconds every open form is cancelled, so a test never hangs on a dialog.
         /// </summary>
         private static void Answer(Func<Form, bool> answer)
         {
             Timer timer = new Timer { Interval = 200 };
+            DateTime giveUp = DateTime.Now.AddSeconds(15);
             timer.Tick += (sender, e) =>
             {
                 foreach (Form form in System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList())
                 {
-                    if (answer(form))
+                    if (DateTime.Now > giveUp)
+                    {
+                        form.DialogResult = DialogResult.Cancel;
+                        form.Close();
+                    }
+                    else if (answer(form))
                     {
                         timer.Dispose();
                         return;

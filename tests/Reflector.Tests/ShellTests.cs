@@ -75,7 +75,8 @@ namespace Reflector.Tests
             Assert.Equal(new[] { "a.dll" }, switched.GetActiveList().GetLocations());
             Assert.DoesNotContain("t1.dll", store.ToString());
 
-            // A list file imported twice replaces itself and becomes the active list.
+            // A list file imported twice (the second time by wildcard) replaces itself and
+            // becomes the active list.
             string listFile = TempPath("Framework.reflector");
             ConfigurationStore fileStore = new ConfigurationStore();
             AssemblyCollection fileLists = new AssemblyCollection();
@@ -84,7 +85,7 @@ namespace Reflector.Tests
             fileLists.Save(fileStore);
             fileStore.Save(listFile);
             switched.Import(listFile);
-            switched.Import(listFile);
+            switched.Import(Path.Combine(Path.GetDirectoryName(listFile), "*.reflector"));
             Assert.Equal(2, switched.Cast<NamedStringList>().Count());
             Assert.Equal("Framework", switched.GetActiveList().Name);
             Assert.Equal(new[] { "x.dll" }, switched.GetActiveList().GetLocations());

@@ -120,10 +120,20 @@ namespace Reflector.Common
 		/// <summary>
 		/// Reads a list file (.reflector, in the configuration file format) and makes its active
 		/// list the active one here. An unnamed list takes the file name; a list of the same name
-		/// is replaced.
+		/// is replaced. A file name with wildcards imports each matching file.
 		/// </summary>
 		public void Import(string fileName)
 		{
+			string pattern = Path.GetFileName(fileName);
+			if (pattern.IndexOfAny(new char[] { '*', '?' }) != -1)
+			{
+				string directory = Path.GetDirectoryName(fileName);
+				foreach (string file in Directory.GetFiles((directory.Length == 0) ? Environment.CurrentDirectory : directory, pattern))
+				{
+					this.Import(file);
+				}
+				return;
+			}
 			ConfigurationStore configuration = new ConfigurationStore();
 			configuration.Load(fileName);
 			AssemblyCollection imported = new AssemblyCollection();

@@ -8,7 +8,8 @@ namespace Reflector.Common
     /// <summary>
     /// Sends requests to the main window of another running instance (same process name) as
     /// WM_COPYDATA: UTF-16 text, the command on the first line and its argument on the second,
-    /// the form FrmMain reads and CommandTarget.ProcessMessage handles.
+    /// the form FrmMain reads and CommandTarget.ProcessMessage handles. File names go relative to
+    /// this process's current directory, wildcards kept for the receiver to expand.
     /// </summary>
     internal class CommandSender
     {
@@ -45,17 +46,17 @@ namespace Reflector.Common
 
         public void LoadAssembly(string fileName)
         {
-            this.Send("LoadAssembly\n" + Path.GetFullPath(fileName));
+            this.Send("LoadAssembly\n" + Path.Combine(Environment.CurrentDirectory, fileName));
         }
 
         public void LoadAssemblyList(string fileName)
         {
-            this.Send("LoadAssemblyList\n" + Path.GetFullPath(fileName));
+            this.Send("LoadAssemblyList\n" + Path.Combine(Environment.CurrentDirectory, fileName));
         }
 
         public void LoadXap(string fileName)
         {
-            this.Send("LoadXap\n" + Path.GetFullPath(fileName));
+            this.Send("LoadXap\n" + Path.Combine(Environment.CurrentDirectory, fileName));
         }
 
         private void Send(string message)

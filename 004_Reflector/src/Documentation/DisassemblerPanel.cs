@@ -20,6 +20,7 @@ using Reflector.Common;
 using Reflector.Images;
 using Reflector.History;
 using Reflector.EventSupport;
+using Reflector.Review.Data;
 using Splitter = System.Windows.Forms.Splitter;
 using Cursor = System.Windows.Forms.Cursor;
 using Cursors = System.Windows.Forms.Cursors;

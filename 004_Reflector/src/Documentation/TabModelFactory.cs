@@ -9,6 +9,7 @@ using Reflector.Application.UserInterface.CustomControls.ViewModel;
 using Reflector.CodeModel;
 using Reflector.Common;
 using Reflector.EventSupport;
+using Reflector.Review.Data;
 
 namespace Reflector.Documentation
 {

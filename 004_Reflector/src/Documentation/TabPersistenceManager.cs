@@ -7,6 +7,7 @@ using Reflector.Application.UserInterface.CustomControls;
 using Reflector.CodeModel;
 using Reflector.EventSupport;
 using Reflector.NS040;
+using Reflector.Review.Data;
 
 namespace Reflector.Documentation
 {
@@ -120,7 +121,7 @@ namespace Reflector.Documentation
                                                     {
                                                         continue;
                                                     }
-                                                    ITabModel tab = TabModelFactory.CreateTab(item, tabIdentifier);
+                                                    ITabModel tab = TabModelFactory.CreateTabModel(item, tabIdentifier);
                                                     tabs.Add(tab);
                                                     if (!isSelected)
                                                     {

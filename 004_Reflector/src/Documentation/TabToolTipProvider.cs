@@ -5,6 +5,7 @@ namespace Reflector.Documentation {
     using Reflector.Application.UserInterface.CustomControls;
     using Reflector.CodeModel;
     using Reflector.Images;
+    using Reflector.Review.Data;
 
     internal class TabToolTipProvider : ITabToolTipProvider {
         private Reflector.CodeModel.IAssemblyManager assemblyManager;

@@ -1,0 +1,218 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Microsoft.CSharp;
+using Reflector.Analyzer;
+using Reflector.CodeModel;
+using Reflector.Common;
+using Reflector.Documentation;
+using Reflector.Metadata;
+using Reflector.Review.Data;
+using Xunit;
+
+namespace Reflector.Tests
+{
+    public class PaneTests
+    {
+        private const string ShopSource = @"namespace Shop {
+    public class Item { public string Name; public Item(string name) { this.Name = name; } }
+    public class Cart {
+        public Item Add(string name) { Item item = new Item(name); this.Log(name); return item; }
+        public void Log(string text) { System.Console.WriteLine(text); }
+        public string Banner() { return ""Welcome to the shop""; }
+    }
+    public class Report { public void Print(Cart cart) { cart.Log(""report""); } }
+}";
+
+        private sealed class CacheResolver : IAssemblyResolver
+        {
+            public IAssemblyManager Manager;
+            public IAssembly Resolve(IAssemblyReference value, string localPath)
+            {
+                string location = new DefaultAssemblyCache().QueryLocation(value, localPath);
+                return (location != null) ? this.Manager.LoadFile(location) : null;
+            }
+        }
+
+        private static AssemblyManager2 LoadShop(out IAssembly shop)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "PaneTests" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            CompilerParameters parameters = new CompilerParameters { OutputAssembly = Path.Combine(folder, "Shop.dll") };
+            Assert.False(new CSharpCodeProvider().CompileAssemblyFromSource(parameters, ShopSource).Errors.HasErrors);
+            AssemblyManager2 manager = new AssemblyManager2();
+            manager.Resolver = new CacheResolver { Manager = manager };
+            shop = manager.LoadFile(parameters.OutputAssembly);
+            return manager;
+        }
+
+        private static ITypeDeclaration Type(IAssembly assembly, string name)
+        {
+            return assembly.Modules.Cast<IModule>().SelectMany(m => m.Types.Cast<ITypeDeclaration>()).Single(t => t.Name == name);
+        }
+
+        private static IMethodDeclaration Method(IAssembly assembly, string type, string name)
+        {
+            return Type(assembly, type).Methods.Cast<IMethodDeclaration>().Single(m => m.Name == name);
+        }
+
+        // The main window's part the panes use: the status bar that shows their progress.
+        private sealed class Host : Form, IWindowManager
+        {
+            private readonly ControlStatusBar statusBar = new ControlStatusBar();
+            public Host() { this.Controls.Add(this.statusBar); }
+            public IStatusBar StatusBar { get { return this.statusBar; } }
+            public Control CommandBarManager { get; set; }
+            public Control Content { get; set; }
+            public IWindowCollection Windows { get { return null; } }
+            public void ShowMessage(string message) { }
+        }
+
+        private static void WaitFor(Func<bool> done, Func<object> shown = null)
+        {
+            DateTime end = DateTime.Now.AddSeconds(60);
+            while (!done() && DateTime.Now < end)
+            {
+                System.Windows.Forms.Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
+            Assert.True(done(), "timed out" + (shown == null ? "" : ": " + shown()));
+        }
+
+        private static IEnumerable<TreeNode> All(TreeNodeCollection nodes)
+        {
+            foreach (TreeNode node in nodes)
+            {
+                yield return node;
+                foreach (TreeNode child in All(node.Nodes))
+                    yield return child;
+            }
+        }
+
+        // Analyze a method as the browser's Analyze command does: its Depends On and Used By
+        // nodes run in the background and fill with the members it calls and that call it.
+        [Fact]
+        public void AnalyzerListsUsedByAndDependsOn()
+        {
+            IAssembly shop;
+            AssemblyManager2 manager = LoadShop(out shop);
+            using (Host main = new Host())
+            {
+                FrmAnalyzer analyzer = new FrmAnalyzer(null, manager, new CommandBarManager2(main), main);
+                main.Controls.Add(analyzer);
+                main.Show();
+                analyzer.Add(Method(shop, "Cart", "Log"));
+                analyzer.Add(Method(shop, "Cart", "Add"));
+                TreeView tree = analyzer.Controls.OfType<TreeView>().Single();
+                Assert.Equal(2, tree.Nodes.Count);
+
+                TreeNode usedBy = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "Used By");
+                usedBy.Expand();
+                WaitFor(() => usedBy.Nodes.Count > 0 && usedBy.Nodes[0].Text.Length > 0);
+                Assert.Equal(new[] { "Add(string) : Item", "Print(Cart) : void" }, usedBy.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray());
+
+                TreeNode dependsOn = tree.Nodes[1].Nodes.Cast<TreeNode>().Single(n => n.Text == "Depends On");
+                dependsOn.Expand();
+                WaitFor(() => dependsOn.Nodes.Count > 0 && dependsOn.Nodes[0].Text.Length > 0);
+                string[] groups = dependsOn.Nodes.Cast<TreeNode>().Select(n => n.Text + ": " + string.Join(", ", n.Nodes.Cast<TreeNode>().Select(c => c.Text))).ToArray();
+                Assert.Contains(groups, g => g.StartsWith("Shop") && g.Contains("Item") && g.Contains("Log(string) : void"));
+                Assert.DoesNotContain(groups, g => g.Contains("Print(Cart)"));
+            }
+        }
+
+        private sealed class SearchWindow : SearchPanel
+        {
+            public SearchWindow(IAssemblyManager manager, IWindowManager windows, ICommandBarManager commandBars)
+                : base(manager, null, windows, commandBars, new VisibilityConfiguration()) { }
+
+            public void Press(Keys keys)
+            {
+                Message message = new Message();
+                this.ProcessCmdKey(ref message, keys);
+            }
+        }
+
+        // The search window: typed text restarts the search; Ctrl+M and Ctrl+S switch to members
+        // and to strings and constants.
+        [Fact]
+        public void SearchFindsTypeMemberAndStringConstant()
+        {
+            IAssembly shop;
+            AssemblyManager2 manager = LoadShop(out shop);
+            using (Host main = new Host())
+            {
+                SearchWindow search = new SearchWindow(manager, main, new CommandBarManager2(main));
+                main.Controls.Add(search);
+                main.Show();
+                ListView results = search.Controls.OfType<ListView>().Single();
+                TextBox text = All(search).OfType<TextBox>().Single();
+                Func<string[]> rows = () => results.Items.Cast<ListViewItem>().Select(i => i.Text + "|" + i.SubItems[1].Text).OrderBy(r => r).ToArray();
+
+                text.Text = "Cart";
+                WaitFor(() => results.Columns.Count == 3 && results.Columns[0].Text == "Type" && rows().SequenceEqual(new[] { "Cart|Shop" }), () => string.Join(";", rows()));
+
+                text.Text = "Banner";
+                search.Press(Keys.Control | Keys.M);
+                WaitFor(() => results.Columns.Count == 3 && results.Columns[0].Text == "Member" && rows().SequenceEqual(new[] { "Banner()|Shop.Cart" }), () => string.Join(";", rows()));
+
+                text.Text = "welcome";
+                search.Press(Keys.Control | Keys.S);
+                WaitFor(() => results.Columns.Count == 3 && results.Columns[0].Text == "Item" && rows().SequenceEqual(new[] { "Banner()|Shop.Cart" }), () => string.Join(";", rows()));
+            }
+        }
+
+        private static IEnumerable<Control> All(Control control)
+        {
+            foreach (Control child in control.Controls)
+            {
+                yield return child;
+                foreach (Control inner in All(child))
+                    yield return inner;
+            }
+        }
+
+        // Toggle Bookmark as the browser item does it: the identifier of the item is added to the
+        // bookmarks (or removed when present); the list shows it and the configuration file keeps it.
+        [Fact]
+        public void BookmarkTogglesAndIsSavedInTheConfiguration()
+        {
+            IAssembly shop;
+            AssemblyManager2 manager = LoadShop(out shop);
+            string file = Path.Combine(Path.GetTempPath(), "PaneTests" + Guid.NewGuid().ToString("N") + ".cfg");
+            ConfigurationStore store = new ConfigurationStore();
+            ConfigurationBinder bookmarks = new ConfigurationBinder();
+            bookmarks.LoadFrom(store["BookmarkManager"]);
+            Action<object> toggle = value =>
+            {
+                string identifier = new CodeIdentifier(value).Identifier;
+                if (bookmarks.GetSubscriptions().Contains(identifier))
+                    bookmarks.GetSubscriptions().Remove(identifier);
+                else
+                    bookmarks.GetSubscriptions().Add(identifier);
+            };
+            using (Host main = new Host())
+            {
+                BookmarkListView list = new BookmarkListView(bookmarks, new DefaultAssemblyCache(), manager, null, main, new CommandBarManager2(main));
+                main.Controls.Add(list);
+                main.Show();
+                toggle(Method(shop, "Cart", "Banner"));
+                toggle(Type(shop, "Item"));
+                Assert.Equal(2, list.Items.Count);
+                toggle(Type(shop, "Item"));
+                Assert.Equal(1, list.Items.Count);
+                store.Save(file);
+            }
+
+            ConfigurationStore loaded = new ConfigurationStore();
+            loaded.Load(file);
+            ConfigurationBinder reloaded = new ConfigurationBinder();
+            reloaded.LoadFrom(loaded["BookmarkManager"]);
+            string banner = new CodeIdentifier(Method(shop, "Cart", "Banner")).Identifier;
+            Assert.Equal(new[] { banner }, reloaded.GetSubscriptions().Cast<string>().ToArray());
+            Assert.False(loaded["BookmarkManager"].HasProperty("1"));
+        }
+    }
+}
