@@ -118,8 +118,7 @@ namespace Reflector.Tests
                 dependsOn.Expand();
                 WaitFor(() => dependsOn.Nodes.Count > 0 && dependsOn.Nodes[0].Text.Length > 0);
                 string[] groups = dependsOn.Nodes.Cast<TreeNode>().Select(n => n.Text + ": " + string.Join(", ", n.Nodes.Cast<TreeNode>().Select(c => c.Text))).ToArray();
-                Assert.Contains(groups, g => g.StartsWith("Shop") && g.Contains("Item") && g.Contains("Log(string) : void"));
-                Assert.DoesNotContain(groups, g => g.Contains("Print(Cart)"));
+                Assert.Equal(new[] { "mscorlib: System.String, System.Void", "Shop: .ctor(string) : void, Log(string) : void, Shop.Item" }, groups);
             }
         }
 

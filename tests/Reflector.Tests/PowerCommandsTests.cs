@@ -39,6 +39,11 @@ namespace Sample {
             Compile(SampleSource, Path.Combine(folder, "Sample.dll"));
             Compile("public class User { public Sample.Shapes Shapes; }", Path.Combine(folder, "User.dll"), Path.Combine(folder, "Sample.dll"));
             Compile("public class Other { }", Path.Combine(folder, "Other.dll"));
+            // The application Open With starts: it copies the file it is given to seen.cs. The
+            // command passes a Windows path; the script reads it with '/' as MONO_IOMAP does.
+            string script = Path.Combine(folder, "copier.sh");
+            File.WriteAllText(script, "#!/bin/sh\ncp \"$(echo \"$1\" | tr '\\\\' /)\" \"" + Path.Combine(folder, "seen.cs") + "\"\n");
+            Process.Start("chmod", "+x " + script).WaitForExit();
             return folder;
         });
 
@@ -115,6 +120,7 @@ namespace Sample {
                 configuration = configuration ?? new ConfigurationStore();
                 LanguageManager languages = new LanguageManager();
                 languages.RegisterLanguage(new CSharp());
+                languages.ActiveLanguage = languages.Languages[0];
                 this.Items[typeof(IConfigurationManager)] = configuration;
                 this.Items[typeof(IAssemblyManager)] = this.Manager;
                 this.Items[typeof(IAssemblyBrowser)] = this.Browser;
@@ -191,6 +197,33 @@ namespace Sample {
         }
 
         [Fact]
+        public void MenuDefinitionPlacesCommandsThatRunWhenClicked()
+        {
+            ConfigurationStore store = new ConfigurationStore();
+            store["Reflector.PowerCommands"].SetProperty("Referenced By", "False");
+            Services services = new Services(store);
+            CommandBarManager bars = new CommandBarManager();
+            services.Items[typeof(ICommandBarManager)] = bars;
+            ICommandBar menuBar = bars.CommandBars.AddMenuBar("MenuBar");
+            foreach (string menu in new[] { "File", "View", "Tools", "Help" })
+                menuBar.Items.AddMenu(menu, "&" + menu);
+            foreach (string context in new[] { "Browser.TypeDeclaration", "Browser.Assembly", "Browser.Module", "Browser.AssemblyReference", "Browser.ModuleReference" })
+                bars.CommandBars.AddContextMenu(context);
+            Window converterWindow = (Window)services.WindowManager.Windows.Add("BitFlagConverter", new Control(), "Bit Flag Converter");
+            CommandBars.UniqueCommandList commands = new CommandBars.UniqueCommandList();
+            commands.AddItem(new BitFlagConverter(services));
+            commands.AddItem(new ReferencedBy(services));
+            new CommandBars.MenuBuilder(services, commands).Initialize();
+
+            ICommandBarItem converter = CommandItemFinder.Find(bars.CommandBars["Tools"].Items, "Bit Flag Converter");
+            Assert.NotNull(CommandItemFinder.Find(bars.CommandBars["Browser.TypeDeclaration"].Items, "Bit Flag Converter"));
+            converter.GetType().GetMethod("PerformClick", Type.EmptyTypes).Invoke(converter, null);
+            Assert.True(converterWindow.Visible);
+            // A command switched off in the configuration is placed but hidden.
+            Assert.False(CommandItemFinder.Find(bars.CommandBars["Browser.Assembly"].Items, "Referenced By").Visible);
+        }
+
+        [Fact]
         public void ReferencedByListsTheAssembliesThatReferenceOne()
         {
             Services services = new Services();
@@ -244,12 +277,29 @@ namespace Sample {
             Assert.Equal(new[] { sample.ToString() }, File.ReadAllLines(output));
         }
 
-        // The file dialog is a form of its own under Mono: its file name box and Save button.
+        [Fact]
+        public void ShippedQueriesInstallAtFirstStartAndRun()
+        {
+            Services services = new Services();
+            IAssembly sample = services.Load("Sample");
+            QueryCommandInitializer.m0000fc(services);
+            Assert.Equal(25, QueryCommandInitializer.GetQueries().Count);
+
+            IAssemblyManagerQuery all = AssemblyManagerQueryFactory.CreateInstance("Type Count by Namespace All Assemblies");
+            all.AssemblyManager = services.Manager;
+            Assert.Equal(new[] { sample.ToString() }, all.ExecuteQueryForConsole());
+            IHaveActiveItem methods = (IHaveActiveItem)AssemblyManagerQueryFactory.CreateInstance("List Methods");
+            ITypeDeclaration shapes = FindType(sample, "Shapes");
+            methods.SetActiveItem(shapes);
+            Assert.Equal(new[] { shapes.ToString() }, methods.ExecuteQueryForConsole());
+        }
+
+        // The file dialog is a form of its own under Mono: its editable file name box and Save button.
         private static bool SaveAs(Form dialog, string fileName)
         {
             Button save = AllControls(dialog).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Save");
             if (save == null) return false;
-            AllControls(dialog).OfType<ComboBox>().Last().Text = fileName;
+            AllControls(dialog).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = fileName;
             save.PerformClick();
             return true;
         }
@@ -259,8 +309,6 @@ namespace Sample {
         {
             string copy = Path.Combine(Folder.Value, "seen.cs");
             string script = Path.Combine(Folder.Value, "copier.sh");
-            File.WriteAllText(script, "#!/bin/sh\ncp \"$1\" \"" + copy + "\"\n");
-            Process.Start("chmod", "+x " + script).WaitForExit();
             ConfigurationStore store = new ConfigurationStore();
             store["Reflector.PowerCommands.OpenWith"].SetProperty("0", "Copier|" + script);
             Services services = new Services(store);

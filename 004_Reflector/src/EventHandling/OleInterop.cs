@@ -245,7 +245,7 @@ namespace Reflector.EventHandling
             [PreserveSig] int ReturnSuccess();
             [PreserveSig] int GetMoniker(int assign, int whichMoniker, [MarshalAs(UnmanagedType.Interface)] out object moniker);
             [PreserveSig] int GetContainer([MarshalAs(UnmanagedType.Interface)] out object container);
-            [PreserveSig] int ActivateFrame();
+            [PreserveSig] int ConfirmModeChange();
             [PreserveSig] int SetStatusVisibility(bool enable);
             [PreserveSig] int NotifyDocumentChange();
         }
@@ -257,12 +257,12 @@ namespace Reflector.EventHandling
             [PreserveSig] int GetWindowHandle(out IntPtr windowHandle);
             [PreserveSig] int ContextSensitiveHelp(int enterMode);
             [PreserveSig] int ConfirmFocus();
-            [PreserveSig] int AcceptShutdown();
+            [PreserveSig] int ActivateFrame();
             [PreserveSig] int ApplyClientBorder();
             [PreserveSig] int GetWindowFrame([MarshalAs(UnmanagedType.Interface)] out IHostFrame frame, [MarshalAs(UnmanagedType.Interface)] out object doc, [Out] OleRect rect, [Out] OleRect clipRect, [In, Out] FrameInfo frameInfo);
             [PreserveSig] int Scroll(object scrollExtent);
             [PreserveSig] int SetFocusState(int state);
-            [PreserveSig] int ConfirmModeChange();
+            [PreserveSig] int AcceptShutdown();
             [PreserveSig] int RejectUndoState();
             [PreserveSig] int RejectSaveState();
             [PreserveSig] int ResizeBorder([In] OleRect rect);
@@ -294,7 +294,7 @@ namespace Reflector.EventHandling
             [PreserveSig] int GetInfoOptions([In, Out] InfoOptions info);
             [PreserveSig] int TranslateHostAccelerator(int id, [MarshalAs(UnmanagedType.Interface)] IKeyboardTarget activeObject, [MarshalAs(UnmanagedType.IUnknown)] object commandTarget, [MarshalAs(UnmanagedType.Interface)] IHostFrame frame, [MarshalAs(UnmanagedType.IUnknown)] object doc);
             [PreserveSig] int RejectFocusChange();
-            [PreserveSig] int ReturnSuccess();
+            [PreserveSig] int RejectHelpState();
             [PreserveSig] int EnableModeless(bool enable);
             [PreserveSig] int SetDocumentMode(bool activate);
             [PreserveSig] int SetAcceleratorFlags(int flags);
@@ -307,11 +307,10 @@ namespace Reflector.EventHandling
             [PreserveSig] int FilterDataObject([MarshalAs(UnmanagedType.IUnknown)] object dataObject, [MarshalAs(UnmanagedType.IUnknown)] out object filteredDataObject);
         }
 
-        /// <summary>IDocHostShowUI.</summary>
-        [ComImport, Guid("C4D244B0-D43E-11CF-893B-00AA00BDCE1A"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+        /// <summary>IDispatch, for the document's ambient property queries.</summary>
+        [ComImport, Guid("00020400-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
         internal interface IHostDispatch
         {
-            [PreserveSig] int RejectHelpState();
         }
     }
 }
