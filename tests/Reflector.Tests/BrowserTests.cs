@@ -130,10 +130,11 @@ namespace Reflector.Tests
                 DateTime end = DateTime.Now.AddSeconds(60);
                 do { System.Windows.Forms.Application.DoEvents(); } while (helper.IsWorking() && DateTime.Now < end);
                 System.Windows.Forms.Application.DoEvents();
+                // One log line per file written; a failed file would add an error line.
                 string log = form.Controls.OfType<TextBox>().Single(t => t.Multiline).Text;
-                Assert.True(false, log);
+                Assert.Equal(new[] { "AssemblyInfo.cs", Path.Combine("Zoo", "Animal.cs"), Path.Combine("Zoo", "Cat.cs") },
+                    log.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Select(line => line.Substring(output.Length + 1)));
             }
-            Assert.True(File.Exists(Path.Combine(output, "AssemblyInfo.cs")));
             string cat = File.ReadAllText(Path.Combine(output, "Zoo", "Cat.cs"));
             Assert.Contains("class Cat : Animal", cat);
             Assert.Contains("return (times * this.Lives);", cat);

@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using Microsoft.CSharp;
 using Reflector.CodeModel;
 using Reflector.Common;
+using Reflector.Execution;
 using Reflector.Metadata;
 using Reflector.NS048;
 using Reflector.NS057;
@@ -196,19 +197,26 @@ namespace Sample {
             Assert.False(converter.Enabled);
         }
 
+        // The application's menus and browser context menus, as the shell makes them.
+        private static CommandBarManager Bars(Services services)
+        {
+            CommandBarManager bars = new CommandBarManager();
+            services.Items[typeof(ICommandBarManager)] = bars;
+            ICommandBar menuBar = bars.CommandBars.AddMenuBar("MenuBar");
+            foreach (string menu in new[] { "File", "Edit", "View", "Tools", "Help" })
+                menuBar.Items.AddMenu(menu, "&" + menu);
+            foreach (FieldInfo context in typeof(StandardContextMenus).GetFields())
+                bars.CommandBars.AddContextMenu((string)context.GetValue(null));
+            return bars;
+        }
+
         [Fact]
         public void MenuDefinitionPlacesCommandsThatRunWhenClicked()
         {
             ConfigurationStore store = new ConfigurationStore();
             store["Reflector.PowerCommands"].SetProperty("Referenced By", "False");
             Services services = new Services(store);
-            CommandBarManager bars = new CommandBarManager();
-            services.Items[typeof(ICommandBarManager)] = bars;
-            ICommandBar menuBar = bars.CommandBars.AddMenuBar("MenuBar");
-            foreach (string menu in new[] { "File", "View", "Tools", "Help" })
-                menuBar.Items.AddMenu(menu, "&" + menu);
-            foreach (string context in new[] { "Browser.TypeDeclaration", "Browser.Assembly", "Browser.Module", "Browser.AssemblyReference", "Browser.ModuleReference" })
-                bars.CommandBars.AddContextMenu(context);
+            CommandBarManager bars = Bars(services);
             Window converterWindow = (Window)services.WindowManager.Windows.Add("BitFlagConverter", new Control(), "Bit Flag Converter");
             CommandBars.UniqueCommandList commands = new CommandBars.UniqueCommandList();
             commands.AddItem(new BitFlagConverter(services));
@@ -221,6 +229,13 @@ namespace Sample {
             Assert.True(converterWindow.Visible);
             // A command switched off in the configuration is placed but hidden.
             Assert.False(CommandItemFinder.Find(bars.CommandBars["Browser.Assembly"].Items, "Referenced By").Visible);
+        }
+
+        [Fact]
+        public void FileCheckerAnswersForItsOwnFile()
+        {
+            Assert.True(new NS060.FileChecker(Path.Combine(Folder.Value, "Sample.dll")).Exists());
+            Assert.False(new NS060.FileChecker(Path.Combine(Folder.Value, "Missing.dll")).Exists());
         }
 
         [Fact]
@@ -250,13 +265,26 @@ namespace Sample {
         [Fact]
         public void SavedQueryOpensAgainAndRunsToAFile()
         {
+            // The query commands are kept in a static registry that the query editor fills.
+            QueryCommandRegistry.GetAllCommands().Clear();
             ConfigurationStore store = new ConfigurationStore();
+            store["Reflector.PowerCommands.Queries"].SetProperty("0", "none.dll|Placeholder|Assembly Manager|Output Window|False");
             QueryCommandInitializer.m0000fc(new Services(store));
-            ReflectorQuery query = new ReflectorQuery { Name = "Assembly Names", Location = Folder.Value, OutputType = "Text File" };
-            query.SourceCode = QueryCommandInitializer.GetSourceCode(query);
-            QueryCommandInitializer.Save(query);
+            FrmQuery editor = new FrmQuery(null);
+            editor.m00007a();
+            string source = editor.SourceCode.Text;
+            Answer(form =>
+            {
+                if (!(form is FrmSaveQuery)) return false;
+                form.Controls["txtName"].Text = "Assembly Names";
+                form.Controls["txtLocation"].Text = Folder.Value;
+                ((ComboBox)form.Controls["cboOutputType"]).SelectedItem = "Text File";
+                ((Button)form.Controls["btnSave"]).PerformClick();
+                return true;
+            });
+            new SaveQueryCommand2(editor, null, null).Run();
 
-            // Reopened from the saved settings, as at the next start.
+            // Reopened from the saved settings, as at the next start, then run.
             MemoryStream saved = new MemoryStream();
             store.Save(saved);
             ConfigurationStore loaded = new ConfigurationStore();
@@ -264,14 +292,23 @@ namespace Sample {
             Services services = new Services(loaded);
             IAssembly sample = services.Load("Sample");
             QueryCommandInitializer.m0000fc(services);
-            ReflectorQuery reopened = QueryCommandInitializer.GetQueryByName("Assembly Names");
-            Assert.Equal("Text File", reopened.OutputType);
-            Assert.Equal(query.SourceCode, QueryCommandInitializer.GetSourceCode(reopened));
-            Assert.Equal("", QueryCommandInitializer.Build(reopened));
+            FrmQuery reopened = new FrmQuery(services);
+            Answer(form =>
+            {
+                if (!(form is FrmOpenQuery)) return false;
+                ListBox queries = (ListBox)form.Controls["lstSavedQueries"];
+                queries.SelectedItem = queries.Items.Cast<ReflectorQuery>().Single(q => q.Name == "Assembly Names");
+                ((Button)form.Controls["btnOpen"]).PerformClick();
+                return true;
+            });
+            new OpenQueryCommand(reopened, null, null).Run();
+            Assert.Equal("Text File", reopened.GetQuery().OutputType);
+            Assert.Equal(source, reopened.SourceCode.Text);
 
             string output = Path.Combine(Folder.Value, "names.txt");
+            QueryCommandRegistry.GetAllCommands()["Build"] = new BuildQueryCommand(reopened, null);
             Answer(form => SaveAs(form, output));
-            QueryCommandInitializer.Execute("Assembly Names");
+            new RunQueryCommand(reopened, null).Run();
             string errors = ((RichTextBox)services.WindowManager.Windows[QueryCommandInitializer.OutputWindowName].Content).Text;
             Assert.True(File.Exists(output), errors);
             Assert.Equal(new[] { sample.ToString() }, File.ReadAllLines(output));

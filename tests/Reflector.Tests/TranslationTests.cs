@@ -119,11 +119,7 @@ namespace Sample {
         {
             if (expression is IArgumentReferenceExpression argument) return argument.Parameter.Name;
             if (expression is IVariableReferenceExpression variable) return variable.Variable.Resolve().Name;
-            if (expression is IVariableDeclarationExpression declaration) return declaration.Variable.Name;
-            if (expression is IFieldReferenceExpression field) return field.Field.Name;
-            if (expression is IPropertyReferenceExpression property) return property.Property.Name;
-            if (expression is IMethodInvokeExpression invoke) return ((IMethodReferenceExpression) invoke.Method).Method.Name;
-            return Assert.IsAssignableFrom<ITypeReferenceExpression>(expression).Type.Name;
+            return ((IMethodReferenceExpression) Assert.IsAssignableFrom<IMethodInvokeExpression>(expression).Method).Method.Name;
         }
 
         private static IMethodReturnStatement Return(IStatement statement, object literal)
@@ -218,7 +214,7 @@ namespace Sample {
         [Fact]
         public void LambdaInitialisersAndPropertyGetter()
         {
-            IExpression inc = Assert.IsAssignableFrom<IAssignExpression>(Expression<IAssignExpression>(Statements(((IConditionStatement) Body("Inc")[0]).Then).Single())).Expression;
+            IExpression inc = Expression<IAssignExpression>(Statements(((IConditionStatement) Body("Inc")[0]).Then).Single()).Expression;
             ILambdaExpression lambda = Assert.IsAssignableFrom<ILambdaExpression>(inc);
             Assert.Equal("x", lambda.Parameters.Cast<IVariableDeclaration>().Single().Name);
             IBinaryExpression plus = Assert.IsAssignableFrom<IBinaryExpression>(lambda.Body);

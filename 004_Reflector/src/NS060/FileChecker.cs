@@ -5,13 +5,12 @@ using Reflector.CodeModel;
 namespace Reflector.NS060
 {
     /// <summary>
-    /// The result is stored in static fields, so only the first Exists call on any instance checks
-    /// the disk. Later calls return that cached value, even for another file path.
+    /// The result is cached per instance, so each file is checked on the disk once.
     /// </summary>
     sealed class FileChecker
     {
-        volatile static bool available;
-        volatile static bool result;
+        volatile bool available;
+        volatile bool result;
         static object syncroot = new object();
         string file;
 

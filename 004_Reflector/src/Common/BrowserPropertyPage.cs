@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace Reflector.Common
 {
-    internal class AssemblyBrowserOptionsPage : Control, IPropertyPage
+    internal class BrowserPropertyPage : Control, IPropertyPage
     {
         private IConfigurationManager configurationManager;
         private CheckBox flattenNamespacesCheckBox;
@@ -13,7 +13,7 @@ namespace Reflector.Common
         private CheckBox autoResolveCheckBox;
         private ComboBox visibilityComboBox;
 
-        public AssemblyBrowserOptionsPage(IConfigurationManager configurationManager) {
+        public BrowserPropertyPage(IConfigurationManager configurationManager) {
             this.configurationManager = configurationManager;
 
             TabStop = false;

@@ -12,9 +12,9 @@ namespace Reflector.Common
 	/// configuration. Each is stored as "family,size", with the size in invariant culture. An empty
 	/// part means the system menu font's family or size.
 	/// </summary>
-	internal class AppearancePage : Control, IPropertyPage
+	internal class AppearancePropertyPage : Control, IPropertyPage
 	{
-		public AppearancePage(IConfigurationManager configuration, IWindowManager windows, IFontFormatter analysis, string familyName, string sizeAsText)
+		public AppearancePropertyPage(IConfigurationManager configuration, IWindowManager windows, IFontFormatter analysis, string familyName, string sizeAsText)
 		{
 			this.configuration = configuration;
 			this.windows = windows;
