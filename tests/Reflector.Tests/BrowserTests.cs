@@ -136,8 +136,9 @@ namespace Reflector.Tests
                     log.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Select(line => line.Substring(output.Length + 1)));
             }
             string cat = File.ReadAllText(Path.Combine(output, "Zoo", "Cat.cs"));
-            Assert.Contains("class Cat : Animal", cat);
-            Assert.Contains("return (times * this.Lives);", cat);
+            Assert.StartsWith("namespace Zoo", cat);
+            Assert.Contains("public class Cat : Animal", cat);
+            Assert.Contains("return times * this.Lives;", cat);
             Assert.Contains("class Animal", File.ReadAllText(Path.Combine(output, "Zoo", "Animal.cs")));
         }
     }

@@ -1,4 +1,5 @@
 namespace Reflector.Common {
+   using Reflector.Review.Data;
    /// <summary>
    /// Central command target and service container for the main window. Every service is registered
    /// in the services table during construction, so any lookup made before its registration returns
@@ -119,7 +120,7 @@ namespace Reflector.Common {
             IPropertyPageManager propertyPageManager = new PropertyPageManager();
             this.services.Add(typeof(IPropertyPageManager), propertyPageManager);
             propertyPageManager.OptionsPages.Add(new ProxyPropertyPage(this.configurationManager));
-            Reflector.History.NavigationHistory<Reflector.Application.UserInterface.CustomControls.ITabModel> history = new Reflector.History.NavigationHistory<Reflector.Application.UserInterface.CustomControls.ITabModel>();
+            Reflector.History.DelegatingHistory<Reflector.Application.UserInterface.CustomControls.ITabModel> history = new Reflector.History.DelegatingHistory<Reflector.Application.UserInterface.CustomControls.ITabModel>();
             this.services.Add(typeof(Reflector.Application.UserInterface.History.IHistory<Reflector.Application.UserInterface.CustomControls.ITabModel>), (object)history);
             this.services.Add(typeof(Reflector.History.IHistoryAware<Reflector.Application.UserInterface.CustomControls.ITabModel>), (object)history);
             CommandRouter commandRouter = new CommandRouter();
@@ -855,7 +856,7 @@ namespace Reflector.Common {
          this.AddButton(viewMenu, CommandBarImages.GetIcon22(), "&Refresh", System.Windows.Forms.Keys.F5, "Application.Refresh");
          ICommandBarMenu toolsMenu = this.AddMenu(commandBar, "Tools", "&Tools");
          this.AddButton(toolsMenu, CommandBarImages.GetIcon28(), "&Decompile", System.Windows.Forms.Keys.Space, "ActiveItem.ShowDisassembler");
-         this.AddButton(toolsMenu, Reflector.EventSupport.ResourceImages.FromAssembly(System.Reflection.Assembly.GetAssembly(typeof(Reflector.Common.CommandTarget)))["Reflector.Images.analyze_16.png"], "&Analyze", System.Windows.Forms.Keys.R | System.Windows.Forms.Keys.Control, "ActiveItem.ShowAnalyzer");
+         this.AddButton(toolsMenu, Reflector.EventSupport.ResourceImages.ForAssembly(System.Reflection.Assembly.GetAssembly(typeof(Reflector.Common.CommandTarget)))["Reflector.Images.analyze_16.png"], "&Analyze", System.Windows.Forms.Keys.R | System.Windows.Forms.Keys.Control, "ActiveItem.ShowAnalyzer");
          toolsMenu.Items.AddSeparator();
          this.AddButton(toolsMenu, CommandBarImages.GetIcon12(), "&Search", System.Windows.Forms.Keys.F3, "Application.Search");
          toolsMenu.Items.AddSeparator();
@@ -884,7 +885,7 @@ namespace Reflector.Common {
             this.AddButton(commandBar, CommandBarImages.GetIcon22(), "&Refresh", System.Windows.Forms.Keys.F5, "Application.Refresh");
             commandBar.Items.AddSeparator();
             this.AddButton(commandBar, CommandBarImages.GetIcon28(), "&Decompile", System.Windows.Forms.Keys.Space, "ActiveItem.ShowDisassembler");
-            this.AddButton(commandBar, Reflector.EventSupport.ResourceImages.FromAssembly(System.Reflection.Assembly.GetAssembly(typeof(Reflector.Common.CommandTarget)))["Reflector.Images.analyze_16.png"], "&Analyze", System.Windows.Forms.Keys.R | System.Windows.Forms.Keys.Control, "ActiveItem.ShowAnalyzer");
+            this.AddButton(commandBar, Reflector.EventSupport.ResourceImages.ForAssembly(System.Reflection.Assembly.GetAssembly(typeof(Reflector.Common.CommandTarget)))["Reflector.Images.analyze_16.png"], "&Analyze", System.Windows.Forms.Keys.R | System.Windows.Forms.Keys.Control, "ActiveItem.ShowAnalyzer");
             this.AddButton(commandBar, CommandBarImages.GetIcon12(), "&Search", System.Windows.Forms.Keys.F3, "Application.Search");
             commandBar.Items.AddSeparator();
             this.AddButton(commandBar, CommandBarImages.GetIcon19(), "Book&marks", System.Windows.Forms.Keys.F2, "Application.Bookmark");

@@ -4,6 +4,7 @@ namespace Reflector.Documentation {
     using System.IO;
     using System.Threading;
     using Reflector.CodeModel;
+    using Reflector.CodeModel.Memory;
     using Reflector.Common;
     using Reflector.Formatting;
 
@@ -97,13 +98,28 @@ namespace Reflector.Documentation {
             string path = Path.Combine(folder, GetFileName(name) + this.language.FileExtension);
             try {
                 DefaultFormatter formatter = new DefaultFormatter();
-                ILanguageWriter writer = this.language.GetWriter(formatter, new LanguageWriterConfiguration());
+                LanguageWriterConfiguration configuration = new LanguageWriterConfiguration();
+                configuration["ShowCustomAttributes"] = "true";
+                configuration["ShowNamespaceImports"] = "true";
+                configuration["ShowNamespaceBody"] = "true";
+                configuration["ShowTypeDeclarationBody"] = "true";
+                configuration["ShowMethodDeclarationBody"] = "true";
+                configuration["ShowDocumentation"] = "false";
+                ILanguageWriter writer = this.language.GetWriter(formatter, configuration);
                 IAssembly assemblyValue = value as IAssembly;
+                ITypeDeclaration type = value as ITypeDeclaration;
                 if (assemblyValue != null) {
                     writer.WriteAssembly(assemblyValue);
                 }
+                else if (string.IsNullOrEmpty(type.Namespace)) {
+                    writer.WriteTypeDeclaration(type);
+                }
                 else {
-                    writer.WriteTypeDeclaration((ITypeDeclaration) value);
+                    // A type in a namespace is written inside its namespace declaration.
+                    Namespace namespaceValue = new Namespace();
+                    namespaceValue.Name = type.Namespace;
+                    namespaceValue.Types.Add(type);
+                    writer.WriteNamespace(namespaceValue);
                 }
                 Directory.CreateDirectory(folder);
                 File.WriteAllText(path, formatter.ToString());

@@ -93,6 +93,19 @@ namespace Reflector.Documentation
 			}
 		}
 
+		/// <summary>
+		/// The pages belong to the page manager and are shown again by the next dialog, so they
+		/// are taken out before the dialog's controls are disposed.
+		/// </summary>
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				this.pagePanel.Controls.Clear();
+			}
+			base.Dispose(disposing);
+		}
+
 		private void TitleList_SelectedIndexChanged(object sender, EventArgs e)
 		{
 			for (int i = 0; i < this.pages.Count; i++)
