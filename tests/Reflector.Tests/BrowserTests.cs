@@ -67,6 +67,25 @@ namespace Reflector.Tests
                 Assert.Equal(2, target.Executed.Count);
             }
         }
+        // Compatible mode (Mono): items inserted at a position, as the add-in menus are, show in
+        // the menu at that position, and removing by index removes the same entry.
+        [Fact]
+        public void CompatibleCommandBarsShowInsertedItemsWhereTheyAreInserted()
+        {
+            using (Form form = new Form())
+            {
+                ICommandBarMenu tools = new CommandBarManager2(form).CommandBars.AddMenuBar("MenuBar").Items.AddMenu("Tools", "&Tools");
+                tools.Items.AddButton("&Analyze", null);
+                tools.Items.InsertMenu(0, "Tools.AddIn", "&Add-in").Items.AddButton("&Run", null);
+                tools.Items.InsertSeparator(1);
+                Menu.MenuItemCollection views = ((MenuItem) tools).MenuItems;
+                Assert.Equal(new[] { "&Add-in", "-", "&Analyze" }, views.Cast<MenuItem>().Select(m => m.Text));
+                Assert.Equal("&Run", views[0].MenuItems[0].Text);
+                tools.Items.RemoveAt(1);
+                Assert.Equal(new[] { "&Add-in", "&Analyze" }, views.Cast<MenuItem>().Select(m => m.Text));
+            }
+        }
+
         // A .resources file embedded in an assembly the test builds, loaded by the metadata reader
         // and shown by the resource viewer as one row per entry: name, value, type.
         [Fact]
@@ -141,5 +160,76 @@ namespace Reflector.Tests
             Assert.Contains("return times * this.Lives;", cat);
             Assert.Contains("class Animal", File.ReadAllText(Path.Combine(output, "Zoo", "Animal.cs")));
         }
+#if BROWSER_TREE
+        // Compiled once the browser tree (004_Reflector/Pending.Browser.props and the Browser
+        // lines of Reflector.csproj) joins the build together with DisassemblerPanel and
+        // CommandTarget, which it needs: then this #if goes. The services are the ones
+        // CommandTarget registers, in compatible mode (Mono).
+        [Fact]
+        public void TreeShowsTypesAndMembersAndGoesToBaseType()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "BrowserTests" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            CompilerParameters parameters = new CompilerParameters { OutputAssembly = Path.Combine(folder, "Zoo.dll") };
+            Assert.False(new CSharpCodeProvider().CompileAssemblyFromSource(parameters, @"namespace Zoo {
+    public class Animal { public virtual string Name { get { return null; } } public void Feed() { } }
+    public class Cat : Animal { public int Lives; public event System.EventHandler Purred; public override string Name { get { return ""cat""; } } public void Meow() { } } }").Errors.HasErrors);
+            using (Form form = new Form())
+            {
+                System.Collections.Hashtable services = new System.Collections.Hashtable();
+                ServiceProvider provider = new ServiceProvider(services);
+                ConfigurationStore configuration = new ConfigurationStore();
+                services[typeof(IConfigurationManager)] = configuration;
+                CommandRouter router = new CommandRouter();
+                services[typeof(ICommandRouter)] = router;
+                CommandBarManager2 commandBars = new CommandBarManager2(form);
+                services[typeof(ICommandBarManager)] = commandBars;
+                commandBars.CommandBars.AddMenuBar("MenuBar");
+                Reflector.Browser.AssemblyBrowserTreeView tree = new Reflector.Browser.AssemblyBrowserTreeView(provider);
+                services[typeof(IAssemblyBrowser)] = tree;
+                tree.SetConfiguration(configuration["AssemblyBrowser"]);
+                tree.Dock = DockStyle.Fill;
+                form.Controls.Add(tree);
+                VisibilityConfiguration visibility = new VisibilityConfiguration();
+                visibility.SetConfiguration(configuration["AssemblyBrowser"]);
+                services[typeof(IVisibilityConfiguration)] = visibility;
+                AssemblyManager2 assemblyManager = new AssemblyManager2();
+                assemblyManager.Resolver = new CacheResolver { Manager = assemblyManager };
+                services[typeof(IAssemblyManager)] = assemblyManager;
+                form.Show();
+
+                IAssembly assembly = assemblyManager.LoadFile(parameters.OutputAssembly);
+                tree.RefreshAssemblyList();
+                Reflector.Application.Browser.AssemblyItem assemblyItem = Assert.IsType<Reflector.Application.Browser.AssemblyItem>(tree.Nodes[0]);
+                Assert.Same(assembly, assemblyItem.Assembly);
+
+                // Assembly > module > namespace > types > members, built as each node expands.
+                assemblyItem.Expand();
+                TreeNode module = assemblyItem.Nodes.Cast<TreeNode>().Single(n => n.Tag is IModule);
+                module.Expand();
+                TreeNode zoo = module.Nodes.Cast<TreeNode>().Single(n => n.Text == "Zoo");
+                zoo.Expand();
+                Assert.Equal(new[] { "Animal", "Cat" }, zoo.Nodes.Cast<TreeNode>().Select(n => ((ITypeDeclaration) n.Tag).Name));
+                Reflector.Browser.TypeDeclarationItem cat = (Reflector.Browser.TypeDeclarationItem) zoo.Nodes[1];
+                cat.Expand();
+                Assert.Superset(new HashSet<string> { "Lives", "Purred", "Name", "Meow", ".ctor" },
+                    new HashSet<string>(cat.Nodes.Cast<TreeNode>().Select(n => n.Tag).OfType<IMemberDeclaration>().Select(m => m.Name)));
+
+                // Go To Base Type on the selected type selects Animal.
+                tree.SelectedNode = cat;
+                Assert.Same(cat.GetTypeDeclaration(), tree.ActiveItem);
+                router.Execute("ActiveItem.GoToBaseType");
+                Assert.Same(zoo.Nodes[0], tree.SelectedNode);
+                Assert.Equal("Animal", ((ITypeDeclaration) tree.ActiveItem).Name);
+            }
+        }
+
+        private sealed class ServiceProvider : IServiceProvider
+        {
+            private readonly System.Collections.Hashtable services;
+            public ServiceProvider(System.Collections.Hashtable services) { this.services = services; }
+            public object GetService(Type serviceType) { return this.services[serviceType]; }
+        }
+#endif
     }
 }

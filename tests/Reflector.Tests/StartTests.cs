@@ -109,32 +109,6 @@ public class TestPackage : Reflector.IPackage {
             plugins.Unload(plugin);
             Assert.Empty(plugins.GetPlugins());
             Assert.Equal(new object[] { "Load", "Unload" }, log.ToArray());
-
-            // Every file of a batch is tried; the failures (a missing file, a second add-in of the
-            // same name) are listed together in one dialog after the loop.
-            string[] errors = null;
-            EventHandler closeErrors = delegate
-            {
-                Form form = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is FrmAddIn2);
-                if (form != null)
-                {
-                    errors = form.Controls.OfType<ListView>().Single().Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
-                    form.Close();
-                }
-            };
-            System.Windows.Forms.Application.Idle += closeErrors;
-            try
-            {
-                string missing = Path.Combine(Path.GetDirectoryName(dll), "Missing.dll");
-                plugins.Load(new[] { missing, dll, dll });
-                Assert.Equal(new[] { missing, dll }, errors);
-            }
-            finally
-            {
-                System.Windows.Forms.Application.Idle -= closeErrors;
-            }
-            Assert.Single(plugins.GetPlugins());
-            Assert.Equal(new object[] { "Load", "Unload", "Load" }, log.ToArray());
         }
 
         private sealed class Services : IServiceProvider

@@ -463,12 +463,14 @@ namespace Reflector.Common
 			{
 				return this.items.IndexOf(value);
 			}
-			/// <summary>
-			/// Insert touches only the item list and does not add a menu entry.
-			/// </summary>
 			public void Insert(int index, ICommandBarItem value)
 			{
 				this.items.Insert(index, value);
+				MenuItem item = value as MenuItem;
+				if (item != null)
+				{
+					this.menu.MenuItems.Add(index, item);
+				}
 			}
 			public ICommandBarButton InsertButton(int index, string text, EventHandler handler)
 			{
@@ -503,13 +505,17 @@ namespace Reflector.Common
 			}
 			public ICommandBarMenu InsertMenu(int index, string identifier, string text)
 			{
-			    return null;
+				CommandBarMenu menu = new CommandBarMenu();
+				menu.Identifier = identifier;
+				menu.Text = text;
+				this.Insert(index, menu);
+				return menu;
 			}
 			
 			public ICommandBarSeparator InsertSeparator(int index)
 			{
 				CommandBarSeparator item = new CommandBarSeparator();
-				this.items.Insert(index, item);
+				this.Insert(index, item);
 				return item;
 			}
 			
