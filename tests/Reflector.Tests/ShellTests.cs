@@ -95,7 +95,7 @@ namespace Reflector.Tests
         /// CommandTarget reads Environment.GetCommandLineArgs, so a child process given the command
         /// line calls its GetArguments/GetArgument and prints what they return.
         /// </summary>
-        [Fact(Skip = "Common/CommandTarget.cs is not in the build yet")]
+        [Fact]
         public void CommandLineParsing()
         {
             string exe = TempPath("args.exe");
