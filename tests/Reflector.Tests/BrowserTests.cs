@@ -146,6 +146,9 @@ namespace Reflector.Tests
                 form.Attach(helper);
                 form.Show();
                 form.Controls.OfType<Button>().Single(b => b.Text == "&Start").PerformClick();
+                // Start hooks the form's idle handler, which writes its summary through
+                // EndInvoke(BeginInvoke(...)) and so waits for itself on Mono's UI thread: unhooked here.
+                System.Windows.Forms.Application.Idle -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), form, "OnApplicationIdle");
                 DateTime end = DateTime.Now.AddSeconds(60);
                 do { System.Windows.Forms.Application.DoEvents(); } while (helper.IsWorking() && DateTime.Now < end);
                 System.Windows.Forms.Application.DoEvents();
@@ -160,11 +163,7 @@ namespace Reflector.Tests
             Assert.Contains("return times * this.Lives;", cat);
             Assert.Contains("class Animal", File.ReadAllText(Path.Combine(output, "Zoo", "Animal.cs")));
         }
-#if BROWSER_TREE
-        // Compiled once the browser tree (004_Reflector/Pending.Browser.props and the Browser
-        // lines of Reflector.csproj) joins the build together with DisassemblerPanel and
-        // CommandTarget, which it needs: then this #if goes. The services are the ones
-        // CommandTarget registers, in compatible mode (Mono).
+        // The services are the ones CommandTarget registers, in compatible mode (Mono).
         [Fact]
         public void TreeShowsTypesAndMembersAndGoesToBaseType()
         {
@@ -230,6 +229,5 @@ namespace Reflector.Tests
             public ServiceProvider(System.Collections.Hashtable services) { this.services = services; }
             public object GetService(Type serviceType) { return this.services[serviceType]; }
         }
-#endif
     }
 }

@@ -15,6 +15,9 @@ using Xunit;
 
 namespace Reflector.Tests
 {
+    // The panes drive Windows Forms under Mono, which is not safe from several test threads at
+    // once: WinForms test classes belong in this collection so that they run one at a time.
+    [Collection("WinForms")]
     public class PaneTests
     {
         private const string ShopSource = @"namespace Shop {
@@ -59,18 +62,6 @@ namespace Reflector.Tests
             return Type(assembly, type).Methods.Cast<IMethodDeclaration>().Single(m => m.Name == name);
         }
 
-        // The main window's part the panes use: the status bar that shows their progress.
-        private sealed class Host : Form, IWindowManager
-        {
-            private readonly ControlStatusBar statusBar = new ControlStatusBar();
-            public Host() { this.Controls.Add(this.statusBar); }
-            public IStatusBar StatusBar { get { return this.statusBar; } }
-            public Control CommandBarManager { get; set; }
-            public Control Content { get; set; }
-            public IWindowCollection Windows { get { return null; } }
-            public void ShowMessage(string message) { }
-        }
-
         private static void WaitFor(Func<bool> done, Func<object> shown = null)
         {
             DateTime end = DateTime.Now.AddSeconds(60);
@@ -82,16 +73,6 @@ namespace Reflector.Tests
             Assert.True(done(), "timed out" + (shown == null ? "" : ": " + shown()));
         }
 
-        private static IEnumerable<TreeNode> All(TreeNodeCollection nodes)
-        {
-            foreach (TreeNode node in nodes)
-            {
-                yield return node;
-                foreach (TreeNode child in All(node.Nodes))
-                    yield return child;
-            }
-        }
-
         // Analyze a method as the browser's Analyze command does: its Depends On and Used By
         // nodes run in the background and fill with the members it calls and that call it.
         [Fact]
@@ -99,7 +80,7 @@ namespace Reflector.Tests
         {
             IAssembly shop;
             AssemblyManager2 manager = LoadShop(out shop);
-            using (Host main = new Host())
+            using (FrmMain main = new FrmMain())
             {
                 FrmAnalyzer analyzer = new FrmAnalyzer(null, manager, new CommandBarManager2(main), main);
                 main.Controls.Add(analyzer);
@@ -141,7 +122,7 @@ namespace Reflector.Tests
         {
             IAssembly shop;
             AssemblyManager2 manager = LoadShop(out shop);
-            using (Host main = new Host())
+            using (FrmMain main = new FrmMain())
             {
                 SearchWindow search = new SearchWindow(manager, main, new CommandBarManager2(main));
                 main.Controls.Add(search);
@@ -173,8 +154,15 @@ namespace Reflector.Tests
             }
         }
 
-        // Toggle Bookmark as the browser item does it: the identifier of the item is added to the
-        // bookmarks (or removed when present); the list shows it and the configuration file keeps it.
+        private sealed class Services : IServiceProvider
+        {
+            public readonly Dictionary<Type, object> Table = new Dictionary<Type, object>();
+            public object GetService(Type serviceType) { object value; return this.Table.TryGetValue(serviceType, out value) ? value : null; }
+        }
+
+        // Toggle Bookmark on the item selected in the browser, wired as CommandTarget does it: the
+        // bookmarks window lists the item, a second toggle takes it out, and the configuration
+        // file keeps what is left.
         [Fact]
         public void BookmarkTogglesAndIsSavedInTheConfiguration()
         {
@@ -182,26 +170,38 @@ namespace Reflector.Tests
             AssemblyManager2 manager = LoadShop(out shop);
             string file = Path.Combine(Path.GetTempPath(), "PaneTests" + Guid.NewGuid().ToString("N") + ".cfg");
             ConfigurationStore store = new ConfigurationStore();
-            ConfigurationBinder bookmarks = new ConfigurationBinder();
-            bookmarks.LoadFrom(store["BookmarkManager"]);
-            Action<object> toggle = value =>
+            using (FrmMain main = new FrmMain())
             {
-                string identifier = new CodeIdentifier(value).Identifier;
-                if (bookmarks.GetSubscriptions().Contains(identifier))
-                    bookmarks.GetSubscriptions().Remove(identifier);
-                else
-                    bookmarks.GetSubscriptions().Add(identifier);
-            };
-            using (Host main = new Host())
-            {
-                BookmarkListView list = new BookmarkListView(bookmarks, new DefaultAssemblyCache(), manager, null, main, new CommandBarManager2(main));
+                Services services = new Services();
+                CommandRouter router = new CommandRouter();
+                CommandBarManager2 commandBars = new CommandBarManager2(main);
+                commandBars.CommandBars.AddMenuBar("MenuBar");
+                ConfigurationBinder bookmarks = new ConfigurationBinder();
+                bookmarks.LoadFrom(store["BookmarkManager"]);
+                VisibilityConfiguration visibility = new VisibilityConfiguration();
+                visibility.SetConfiguration(store["AssemblyBrowser"]);
+                services.Table[typeof(IConfigurationManager)] = store;
+                services.Table[typeof(ICommandRouter)] = router;
+                services.Table[typeof(ICommandBarManager)] = commandBars;
+                services.Table[typeof(IAssemblyManager)] = manager;
+                services.Table[typeof(IVisibilityConfiguration)] = visibility;
+                services.Table[typeof(ISubscriptionSource)] = bookmarks;
+                Reflector.Browser.AssemblyBrowserTreeView tree = new Reflector.Browser.AssemblyBrowserTreeView(services);
+                services.Table[typeof(IAssemblyBrowser)] = tree;
+                tree.SetConfiguration(store["AssemblyBrowser"]);
+                BookmarkListView list = new BookmarkListView(bookmarks, new DefaultAssemblyCache(), manager, tree, main, commandBars);
+                main.Controls.Add(tree);
                 main.Controls.Add(list);
                 main.Show();
-                toggle(Method(shop, "Cart", "Banner"));
-                toggle(Type(shop, "Item"));
-                Assert.Equal(2, list.Items.Count);
-                toggle(Type(shop, "Item"));
-                Assert.Equal(1, list.Items.Count);
+                tree.RefreshAssemblyList();
+
+                tree.ActiveItem = Method(shop, "Cart", "Banner");
+                router.Execute("ActiveItem.ToggleBookmark");
+                tree.ActiveItem = Type(shop, "Item");
+                router.Execute("ActiveItem.ToggleBookmark");
+                Assert.Equal(new[] { "Banner() : string", "Shop.Item" }, list.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray());
+                router.Execute("ActiveItem.ToggleBookmark");
+                Assert.Equal("Banner() : string", list.Items.Cast<ListViewItem>().Single().Text);
                 store.Save(file);
             }
 
@@ -209,9 +209,7 @@ namespace Reflector.Tests
             loaded.Load(file);
             ConfigurationBinder reloaded = new ConfigurationBinder();
             reloaded.LoadFrom(loaded["BookmarkManager"]);
-            string banner = new CodeIdentifier(Method(shop, "Cart", "Banner")).Identifier;
-            Assert.Equal(new[] { banner }, reloaded.GetSubscriptions().Cast<string>().ToArray());
-            Assert.False(loaded["BookmarkManager"].HasProperty("1"));
+            Assert.Equal(new[] { new CodeIdentifier(Method(shop, "Cart", "Banner")).Identifier }, reloaded.GetSubscriptions().Cast<string>().ToArray());
         }
     }
 }

@@ -17,6 +17,7 @@ using Reflector.NS057;
 using Reflector.NS058;
 using Reflector.Output;
 using Reflector.PowerCommands.Configuration.Query;
+using Reflector.PowerCommands.OptionPages;
 using Xunit;
 
 namespace Reflector.Tests
@@ -170,6 +171,57 @@ namespace Sample {
 
         private static IEnumerable<Control> AllControls(Control parent) =>
             parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(AllControls(c)));
+
+        private sealed class Pages : ArrayList, IPropertyPageCollection, IPropertyPageManager
+        {
+            public void Add(IPropertyPage value) => base.Add(value);
+            public void Insert(int index, IPropertyPage value) => base.Insert(index, value);
+            public void Remove(IPropertyPage value) => base.Remove(value);
+            IPropertyPage IPropertyPageCollection.this[int index] => (IPropertyPage)base[index];
+            public IPropertyPageCollection OptionsPages => this;
+        }
+
+        [Fact]
+        public void EnumViewerShowsTheEnumInTheActiveLanguage()
+        {
+            Services services = new Services();
+            Pages pages = new Pages();
+            services.Items[typeof(IPropertyPageManager)] = pages;
+            pages.Add(new EnumAddinPropertyPage(services));
+            EnumViewerControl viewer = new EnumViewerControl(services);
+            services.Browser.ActiveItem = FindType(services.Load("Sample"), "Access");
+            Assert.True(viewer.Enabled);
+            Assert.Equal(new[] { "[Flags]", "public enum Access", "{", "None = 0,", "Read = 1,", "Write = 2,", "Execute = 4", "}" },
+                viewer.Text.Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0));
+
+            services.Browser.ActiveItem = FindType(services.Manager.Assemblies.Cast<IAssembly>().Single(), "Shapes");
+            Assert.False(viewer.Enabled);
+        }
+
+
+        [Fact]
+        public void PackagePlacesEveryCommandOfTheMenuDefinitionAndUnloadTakesThemAway()
+        {
+            QueryCommandRegistry.GetAllCommands().Clear();
+            Services services = new Services();
+            Pages pages = new Pages();
+            services.Items[typeof(IPropertyPageManager)] = pages;
+            CommandBarManager bars = Bars(services);
+            Resources.MyPackage package = new Resources.MyPackage();
+            package.Load(services);
+            PowerCommands.Configuration.Addin.AddinConfiguration definition = PowerCommands.Configuration.Addin.AddinConfiguration.Instance;
+            Func<PowerCommands.Configuration.Addin.MenuItem, ICommandBarItem> placed = item =>
+                CommandItemFinder.Find(bars.CommandBars[item.Placement.Menus.Concat(item.Placement.ContextMenus).First().Id].Items, item.Text);
+            Assert.Equal(14, definition.MenuItems.Count);
+            Assert.All(definition.MenuItems, item => Assert.NotNull(placed(item)));
+            Assert.IsType<EnumAddinPropertyPage>(pages.Cast<IPropertyPage>().Single());
+            Assert.NotNull(services.WindowManager.Windows["EnumViewerWindow"]);
+
+            package.Unload();
+            Assert.All(definition.MenuItems, item => Assert.Null(placed(item)));
+            Assert.Empty(pages);
+            Assert.False(services.WindowManager.Windows.ContainsKey("BitFlagConverter"));
+        }
 
         [Fact]
         public void BitFlagConverterTurnsMaskIntoMembersAndBack()

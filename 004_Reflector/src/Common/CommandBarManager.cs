@@ -445,11 +445,42 @@ namespace Reflector.Common
 
 		#region Bars
 		/// <summary>
+		/// The list behind the item and bar collections.
+		/// </summary>
+		private abstract class ListCollection : ICollection
+		{
+			protected ArrayList items = new ArrayList();
+
+			public int Count
+			{
+				get {return this.items.Count;}
+			}
+
+			public bool IsSynchronized
+			{
+				get {return false;}
+			}
+
+			public object SyncRoot
+			{
+				get {return this.items.SyncRoot;}
+			}
+
+			public void CopyTo(Array array, int index)
+			{
+				this.items.CopyTo(array, index);
+			}
+
+			public IEnumerator GetEnumerator()
+			{
+				return this.items.GetEnumerator();
+			}
+		}
+		/// <summary>
 		/// The ordered items of a bar or menu. Until a view is attached they are only kept here.
 		/// </summary>
-		private sealed class CommandBarItemCollection : ICommandBarItemCollection
+		private sealed class CommandBarItemCollection : ListCollection, ICommandBarItemCollection
 		{
-			private ArrayList items = new ArrayList();
 			private IItemHost host;
 
 			internal void Attach(IItemHost host)
@@ -632,31 +663,6 @@ namespace Reflector.Common
 			{
 				get {return (ICommandBarItem) this.items[index];}
 			}
-
-			public int Count
-			{
-				get {return this.items.Count;}
-			}
-
-			public bool IsSynchronized
-			{
-				get {return false;}
-			}
-
-			public object SyncRoot
-			{
-				get {return this.items.SyncRoot;}
-			}
-
-			public void CopyTo(Array array, int index)
-			{
-				this.items.CopyTo(array, index);
-			}
-
-			public IEnumerator GetEnumerator()
-			{
-				return this.items.GetEnumerator();
-			}
 		}
 
 		/// <summary>
@@ -711,10 +717,9 @@ namespace Reflector.Common
 			}
 		}
 
-		private sealed class CommandBarCollection : ICommandBarCollection
+		private sealed class CommandBarCollection : ListCollection, ICommandBarCollection
 		{
 			private CommandBarManager manager;
-			private ArrayList commandBars = new ArrayList();
 
 			public CommandBarCollection(CommandBarManager manager)
 			{
@@ -736,7 +741,7 @@ namespace Reflector.Common
 					this.manager.Controls.Add(stripBar.Strip);
 					this.manager.Controls.SetChildIndex(stripBar.Strip, 0);
 				}
-				return this.commandBars.Add(commandBar);
+				return this.items.Add(commandBar);
 			}
 
 			public ICommandBar AddContextMenu(string identifier)
@@ -764,25 +769,25 @@ namespace Reflector.Common
 
 			public void Clear()
 			{
-				while (this.commandBars.Count > 0)
+				while (this.items.Count > 0)
 				{
-					this.RemoveAt(this.commandBars.Count - 1);
+					this.RemoveAt(this.items.Count - 1);
 				}
 			}
 
 			public bool Contains(ICommandBar commandBar)
 			{
-				return this.commandBars.Contains(commandBar);
+				return this.items.Contains(commandBar);
 			}
 
 			public int IndexOf(ICommandBar commandBar)
 			{
-				return this.commandBars.IndexOf(commandBar);
+				return this.items.IndexOf(commandBar);
 			}
 
 			public void Remove(ICommandBar commandBar)
 			{
-				int index = this.commandBars.IndexOf(commandBar);
+				int index = this.items.IndexOf(commandBar);
 				if (index != -1)
 				{
 					this.RemoveAt(index);
@@ -791,12 +796,12 @@ namespace Reflector.Common
 
 			public void RemoveAt(int index)
 			{
-				StripCommandBar stripBar = this.commandBars[index] as StripCommandBar;
+				StripCommandBar stripBar = this.items[index] as StripCommandBar;
 				if (stripBar != null)
 				{
 					this.manager.Controls.Remove(stripBar.Strip);
 				}
-				this.commandBars.RemoveAt(index);
+				this.items.RemoveAt(index);
 			}
 
 			/// <summary>
@@ -805,7 +810,7 @@ namespace Reflector.Common
 			/// </summary>
 			public ICommandBar this[string identifier]
 			{
-				get {return Find(this.commandBars, identifier);}
+				get {return Find(this.items, identifier);}
 			}
 
 			private static ICommandBar Find(ICollection collection, string identifier)
@@ -832,32 +837,7 @@ namespace Reflector.Common
 
 			public ICommandBar this[int index]
 			{
-				get {return (ICommandBar) this.commandBars[index];}
-			}
-
-			public int Count
-			{
-				get {return this.commandBars.Count;}
-			}
-
-			public bool IsSynchronized
-			{
-				get {return false;}
-			}
-
-			public object SyncRoot
-			{
-				get {return this.commandBars.SyncRoot;}
-			}
-
-			public void CopyTo(Array array, int index)
-			{
-				this.commandBars.CopyTo(array, index);
-			}
-
-			public IEnumerator GetEnumerator()
-			{
-				return this.commandBars.GetEnumerator();
+				get {return (ICommandBar) this.items[index];}
 			}
 		}
 		#endregion
