@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
+using RenderMode = Reflector.Branding.FontRenderMode;
 
 
 namespace Reflector.Branding
