@@ -15,9 +15,6 @@ using Xunit;
 
 namespace Reflector.Tests
 {
-    // The panes drive Windows Forms under Mono, which is not safe from several test threads at
-    // once: WinForms test classes belong in this collection so that they run one at a time.
-    [Collection("WinForms")]
     public class PaneTests
     {
         private const string ShopSource = @"namespace Shop {
