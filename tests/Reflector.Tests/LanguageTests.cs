@@ -329,6 +329,105 @@ namespace Sample {
                 Write(true, true, w => w.WriteTypeDeclaration(DecompiledCounter())));
         }
 
+        // The decompiled type of CSharpWritesDecompiledType (a loop, a condition, a call and a
+        // literal) in each of the other languages; Delphi writes its method bodies after the type.
+        [Fact]
+        public void OtherLanguagesWriteDecompiledType()
+        {
+            ITypeDeclaration type = DecompiledCounter();
+            Func<ILanguage, string> write = language =>
+            {
+                DefaultFormatter formatter = new DefaultFormatter();
+                LanguageWriterConfiguration configuration = new LanguageWriterConfiguration();
+                configuration["ShowTypeDeclarationBody"] = "true";
+                configuration["ShowMethodDeclarationBody"] = "true";
+                ILanguageWriter writer = language.GetWriter(formatter, configuration);
+                writer.WriteTypeDeclaration(type);
+                if (language is Delphi) writer.WriteMethodDeclaration(type.Methods.Cast<IMethodDeclaration>().Single(m => m.Name == "Add"));
+                return formatter.ToString().Replace("\r\n", "\n");
+            };
+            Assert.Equal(
+                "Public Class Counter\n" +
+                "    ' Methods\n" +
+                "    Public Function Add(ByVal values As Integer()) As Integer\n" +
+                "        Dim num As Integer\n" +
+                "        For num = 0 To values.Length - 1\n" +
+                "            If values(num) > 10 Then\n" +
+                "                Me.total = Me.total + values(num)\n" +
+                "            End If\n" +
+                "        Next\n" +
+                "        Console.WriteLine(\"sum\")\n" +
+                "        Return Me.total\n" +
+                "    End Function\n" +
+                "\n" +
+                "    ' Fields\n" +
+                "    Private total As Integer\n" +
+                "End Class\n",
+                write(new VB()));
+            Assert.Equal(
+                "Counter = public class\n" +
+                "private\n" +
+                "    var total: Integer;\n" +
+                "public\n" +
+                "    method Add(values: array of Integer): Integer;\n" +
+                "    begin\n" +
+                "        var num: Integer;\n" +
+                "        for num := 0 to values.Length - 1 do begin\n" +
+                "            if values[num] > 10 then begin\n" +
+                "                self.total := self.total + values[num];\n" +
+                "            end;\n" +
+                "        end;\n" +
+                "        Console.WriteLine('sum');\n" +
+                "        exit self.total;\n" +
+                "    end;\n" +
+                "end;\n",
+                write(new Oxygene()));
+            Assert.Equal(
+                "public ref class Counter\n" +
+                "{\n" +
+                "private:\n" +
+                "    int total;\n" +
+                "public:\n" +
+                "    int Add(array<int>^ values)\n" +
+                "    {\n" +
+                "        int num;\n" +
+                "        for (num = 0; num < values->Length; num++)\n" +
+                "        {\n" +
+                "            if (values[num] > 10)\n" +
+                "            {\n" +
+                "                this->total = this->total + values[num];\n" +
+                "            }\n" +
+                "        }\n" +
+                "        Console::WriteLine(\"sum\");\n" +
+                "        return this->total;\n" +
+                "    }\n" +
+                "};\n",
+                write(new Cpp()));
+            Assert.Equal(
+                "type\n" +
+                "    Counter = class\n" +
+                "    strict private\n" +
+                "        total: Integer;\n" +
+                "    public\n" +
+                "        function Add(values: array of Integer): Integer;\n" +
+                "    end;\n" +
+                "function Counter.Add(values: array of Integer): Integer;\n" +
+                "var\n" +
+                "    num: Integer;\n" +
+                "begin\n" +
+                "    for num := 0 to values.Length - 1 do\n" +
+                "    begin\n" +
+                "        if (values[num] > 10) then\n" +
+                "        begin\n" +
+                "            Self.total := Self.total + values[num];\n" +
+                "        end;\n" +
+                "    end;\n" +
+                "    Console.WriteLine('sum');\n" +
+                "    Exit(Self.total);\n" +
+                "end;\n",
+                write(new Delphi()));
+        }
+
         [Fact]
         public void LanguageManagerRaisesChangeAndRestoresSavedLanguage()
         {
