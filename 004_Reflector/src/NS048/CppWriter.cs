@@ -977,7 +977,7 @@ namespace Reflector.NS048 {
 		internal static OperatorPriority GetPriority(IExpression value) {
 			if ((value is IBinaryExpression) || (value is IDynamicBinaryExpression)) {
 				BinaryOperator op = (value is IBinaryExpression) ? ((IBinaryExpression) value).Operator : ((IDynamicBinaryExpression) value).Operator;
-				return GetPriority(op);
+				return LanguageWriterHelper.GetPriority(op);
 			}
 			if ((value is IUnaryExpression) || (value is IDynamicUnaryExpression) || (value is ICastExpression) || (value is IAddressOfExpression) || (value is IAddressDereferenceExpression)) {
 				return OperatorPriority.Single;
@@ -989,41 +989,6 @@ namespace Reflector.NS048 {
 				return OperatorPriority.Assign;
 			}
 			return OperatorPriority.Normal;
-		}
-
-		internal static OperatorPriority GetPriority(BinaryOperator op) {
-			switch (op) {
-				case BinaryOperator.Multiply:
-				case BinaryOperator.Divide:
-				case BinaryOperator.Modulus:
-					return OperatorPriority.MulDiv;
-				case BinaryOperator.Add:
-				case BinaryOperator.Subtract:
-					return OperatorPriority.AddSub;
-				case BinaryOperator.ShiftLeft:
-				case BinaryOperator.ShiftRight:
-					return OperatorPriority.Shift;
-				case BinaryOperator.LessThan:
-				case BinaryOperator.LessThanOrEqual:
-				case BinaryOperator.GreaterThan:
-				case BinaryOperator.GreaterThanOrEqual:
-					return OperatorPriority.Comp;
-				case BinaryOperator.IdentityEquality:
-				case BinaryOperator.IdentityInequality:
-				case BinaryOperator.ValueEquality:
-				case BinaryOperator.ValueInequality:
-					return OperatorPriority.Equ;
-				case BinaryOperator.BitwiseAnd:
-					return OperatorPriority.BitwiseAnd;
-				case BinaryOperator.BitwiseExclusiveOr:
-					return OperatorPriority.BitwiseExclusiveOr;
-				case BinaryOperator.BitwiseOr:
-					return OperatorPriority.BitwiseOr;
-				case BinaryOperator.BooleanAnd:
-					return OperatorPriority.And;
-				default:
-					return OperatorPriority.Or;
-			}
 		}
 
 		private static string GetOperator(BinaryOperator op) {
@@ -1052,7 +1017,7 @@ namespace Reflector.NS048 {
 		}
 
 		private void WriteBinary(IExpression left, BinaryOperator op, IExpression right) {
-			OperatorPriority own = GetPriority(op);
+			OperatorPriority own = LanguageWriterHelper.GetPriority(op);
 			WriteExpression(left, own);
 			formatter.Write(" " + GetOperator(op) + " ");
 			// The right operand of a left-associative operator needs parentheses at equal

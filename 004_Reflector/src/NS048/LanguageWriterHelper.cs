@@ -3,13 +3,50 @@ using System.Globalization;
 using System.Text;
 using Reflector.CodeModel;
 using Reflector.Common;
+using Reflector.Languages;
 
 namespace Reflector.NS048 {
 	/// <summary>
-	/// Code-model questions and writer-delegate spans that the Visual Basic and Oxygene writers
-	/// share; nothing here depends on the language written.
+	/// Code-model questions and writer-delegate spans that the language writers share; nothing
+	/// here depends on the language written.
 	/// </summary>
 	internal static class LanguageWriterHelper {
+		/// <summary>The C-family priority of a binary operator (C#, C++).</summary>
+		internal static OperatorPriority GetPriority(BinaryOperator op) {
+			switch (op) {
+				case BinaryOperator.Multiply:
+				case BinaryOperator.Divide:
+				case BinaryOperator.Modulus:
+					return OperatorPriority.MulDiv;
+				case BinaryOperator.Add:
+				case BinaryOperator.Subtract:
+					return OperatorPriority.AddSub;
+				case BinaryOperator.ShiftLeft:
+				case BinaryOperator.ShiftRight:
+					return OperatorPriority.Shift;
+				case BinaryOperator.LessThan:
+				case BinaryOperator.LessThanOrEqual:
+				case BinaryOperator.GreaterThan:
+				case BinaryOperator.GreaterThanOrEqual:
+					return OperatorPriority.Comp;
+				case BinaryOperator.IdentityEquality:
+				case BinaryOperator.IdentityInequality:
+				case BinaryOperator.ValueEquality:
+				case BinaryOperator.ValueInequality:
+					return OperatorPriority.Equ;
+				case BinaryOperator.BitwiseAnd:
+					return OperatorPriority.BitwiseAnd;
+				case BinaryOperator.BitwiseExclusiveOr:
+					return OperatorPriority.BitwiseExclusiveOr;
+				case BinaryOperator.BitwiseOr:
+					return OperatorPriority.BitwiseOr;
+				case BinaryOperator.BooleanAnd:
+					return OperatorPriority.And;
+				default:
+					return OperatorPriority.Or;
+			}
+		}
+
 		internal static string Clean(string name) {
 			int index = name.IndexOf('`');
 			return (index < 0) ? name : name.Substring(0, index);
