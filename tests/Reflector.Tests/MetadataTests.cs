@@ -124,6 +124,16 @@ namespace Sample {
             Assert.Contains(str.Methods.Cast<IMethodDeclaration>(), m => m.Name == "Concat" && m.Parameters.Count == 2);
         }
 
+        // A reference to mscorlib, as the assembly manager hands it to the cache, resolves to
+        // the running runtime's own file.
+        [Fact]
+        public void ReferenceToMscorlibResolvesFromTheRuntime()
+        {
+            IAssembly sample = new AssemblyManager2().LoadFile(Path.Combine(Folder.Value, "Sample.dll"));
+            IAssemblyReference corlib = sample.Modules[0].AssemblyReferences.Cast<IAssemblyReference>().Single(r => r.Name == "mscorlib");
+            Assert.Equal(typeof(object).Assembly.Location, new DefaultAssemblyCache().QueryLocation(corlib, Folder.Value));
+        }
+
         [Fact]
         public void FileThatIsNotAnAssemblyGivesError()
         {

@@ -206,7 +206,7 @@ namespace Sample {
             Services services = new Services();
             Pages pages = new Pages();
             services.Items[typeof(IPropertyPageManager)] = pages;
-            CommandBarManager bars = Bars(services);
+            ICommandBarManager bars = Bars(services);
             Resources.MyPackage package = new Resources.MyPackage();
             package.Load(services);
             PowerCommands.Configuration.Addin.AddinConfiguration definition = PowerCommands.Configuration.Addin.AddinConfiguration.Instance;
@@ -221,6 +221,23 @@ namespace Sample {
             Assert.All(definition.MenuItems, item => Assert.Null(placed(item)));
             Assert.Empty(pages);
             Assert.False(services.WindowManager.Windows.ContainsKey("BitFlagConverter"));
+        }
+
+        // With /compatible (and under Mono) CommandTarget makes CommandBarManager2 on the form;
+        // the package loads there, leaving out Disassembler Text Size, whose check boxes it lacks.
+        [Fact]
+        public void PackageLoadsOnCompatibleCommandBars()
+        {
+            QueryCommandRegistry.GetAllCommands().Clear();
+            Services services = new Services();
+            services.Items[typeof(IPropertyPageManager)] = new Pages();
+            using (Form form = new Form())
+            {
+                ICommandBarManager bars = Bars(services, new CommandBarManager2(form));
+                new Resources.MyPackage().Load(services);
+                Assert.NotNull(CommandItemFinder.Find(bars.CommandBars["Tools"].Items, "Query Editor"));
+                Assert.Null(CommandItemFinder.Find(bars.CommandBars["View"].Items, "Disassembler Text Size"));
+            }
         }
 
         [Fact]
@@ -250,9 +267,9 @@ namespace Sample {
         }
 
         // The application's menus and browser context menus, as the shell makes them.
-        private static CommandBarManager Bars(Services services)
+        private static ICommandBarManager Bars(Services services, ICommandBarManager bars = null)
         {
-            CommandBarManager bars = new CommandBarManager();
+            bars = bars ?? new CommandBarManager();
             services.Items[typeof(ICommandBarManager)] = bars;
             ICommandBar menuBar = bars.CommandBars.AddMenuBar("MenuBar");
             foreach (string menu in new[] { "File", "Edit", "View", "Tools", "Help" })
@@ -268,7 +285,7 @@ namespace Sample {
             ConfigurationStore store = new ConfigurationStore();
             store["Reflector.PowerCommands"].SetProperty("Referenced By", "False");
             Services services = new Services(store);
-            CommandBarManager bars = Bars(services);
+            ICommandBarManager bars = Bars(services);
             Window converterWindow = (Window)services.WindowManager.Windows.Add("BitFlagConverter", new Control(), "Bit Flag Converter");
             CommandBars.UniqueCommandList commands = new CommandBars.UniqueCommandList();
             commands.AddItem(new BitFlagConverter(services));

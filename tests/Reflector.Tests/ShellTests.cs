@@ -18,6 +18,30 @@ namespace Reflector.Tests
         }
 
         [Fact]
+        public void AboutShowsTitleVersionAndCopyright()
+        {
+            using (FrmAbout about = new FrmAbout())
+            {
+                about.Show();
+                string[] texts = about.Controls.OfType<System.Windows.Forms.Label>().Select(label => label.Text).ToArray();
+                Assert.Contains("Reflector, Version 0.0.0.0", texts);
+                Assert.Contains("Copyright \u00a9 the Security project's maintainers", texts);
+            }
+        }
+
+        // The file dialogs' filter must be in the "name|pattern" form that OpenFileDialog accepts.
+        [Fact]
+        public void StringTableHoldsTheTextsTheProgramReads()
+        {
+            Assert.Equal("Reflector", StringTable.GetString("ApplicationName"));
+            using (System.Windows.Forms.OpenFileDialog dialog = new System.Windows.Forms.OpenFileDialog())
+            {
+                dialog.Filter = StringTable.GetString("AssemblyFilter");
+                Assert.Equal("Assemblies (*.dll;*.exe)|*.dll;*.exe|All files (*.*)|*.*", dialog.Filter);
+            }
+        }
+
+        [Fact]
         public void ConfigurationFileRoundTrip()
         {
             string file = TempPath("Reflector.cfg");

@@ -13,8 +13,6 @@ namespace Reflector.Documentation
 			this.Text = "About";
 			this.ClientSize = new System.Drawing.Size(310, 240);
 			Assembly assembly = this.GetType().Assembly;
-			// Throws if the assembly lacks this attribute, since index 0 of an empty array is
-			// read.
 			string title = (assembly.GetCustomAttributes(typeof(AssemblyTitleAttribute), false)[0] as AssemblyTitleAttribute).Title;
 			string version = (assembly.GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false)[0] as AssemblyInformationalVersionAttribute).InformationalVersion;
 			string caption = string.Format(CultureInfo.InvariantCulture, "{0}, Version {1}", title, version);

@@ -3,19 +3,31 @@ namespace Reflector.Metadata
 	using System;
 	using System.Collections;
 	using System.IO;
+	using System.Linq;
 	using System.Runtime.InteropServices;
 	using Reflector.NS040;
 
 	/// <summary>
-	/// Finds assemblies in the global assembly cache through the Fusion API (fusion.dll). Where
-	/// Fusion is not there (not Windows), nothing is found and no assembly is listed.
+	/// Finds assemblies in the global assembly cache through the Fusion API (fusion.dll) and in
+	/// the cache folders of Windows and of the running runtime (Mono's gac and mscorlib).
 	/// </summary>
 	internal sealed class Resolver : IResolver
 	{
 		[DllImport("fusion.dll")]
 		private static extern int CreateAssemblyCache(out IGACAssemblyCache cache, int reserved);
 
+		/// <summary>
+		/// Asks Fusion first; failing that, returns the file among Assemblies whose full assembly
+		/// name is name.
+		/// </summary>
 		public string ResolveLocation(string name, ProcessorArchitecture architecture)
+		{
+			return QueryCache(name, architecture) ?? this.Assemblies.Cast<string>().FirstOrDefault(path =>
+				string.Equals(Path.GetFileNameWithoutExtension(path), name.Split(',')[0], StringComparison.OrdinalIgnoreCase)
+				&& string.Equals(System.Reflection.AssemblyName.GetAssemblyName(path).FullName, name, StringComparison.OrdinalIgnoreCase));
+		}
+
+		private static string QueryCache(string name, ProcessorArchitecture architecture)
 		{
 			try
 			{
@@ -61,7 +73,9 @@ namespace Reflector.Metadata
 		}
 
 		/// <summary>
-		/// The files of the global assembly cache folders of the Windows directory.
+		/// The files of the global assembly cache folders of the Windows directory (that of .NET 4
+		/// too) and, where the running mscorlib has a gac folder beside its own (Mono), that gac
+		/// and mscorlib.
 		/// </summary>
 		public IEnumerable Assemblies
 		{
@@ -69,9 +83,15 @@ namespace Reflector.Metadata
 			{
 				ArrayList list = new ArrayList();
 				string windows = Environment.GetEnvironmentVariable("windir");
+				string gac = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(typeof(object).Assembly.Location)), "gac");
+				if (Directory.Exists(gac))
+				{
+					list.Add(typeof(object).Assembly.Location);
+					list.AddRange(Directory.GetFiles(gac, "*.dll", SearchOption.AllDirectories));
+				}
 				if (windows != null)
 				{
-					string root = Path.Combine(windows, "assembly");
+					foreach (string root in new string[] { Path.Combine(windows, "assembly"), Path.Combine(windows, "Microsoft.NET", "assembly") })
 					foreach (string folder in new string[] { "GAC", "GAC_MSIL", "GAC_32", "GAC_64" })
 					{
 						string path = Path.Combine(root, folder);

@@ -41,7 +41,9 @@ namespace Reflector.Resources
             commands.AddItem(new BitFlagConverter(this.serviceProvider));
             commands.AddItem(new EnumViewer(this.serviceProvider));
             commands.AddItem(new CollapseAll(this.serviceProvider));
-            commands.AddItem(new DisassemblerTextSize(this.serviceProvider));
+            // Its sizes are check boxes, which compatible command bars (CommandBarManager2) lack.
+            if (!(ServiceLocator.GetService<ICommandBarManager>(this.serviceProvider) is Reflector.Common.CommandBarManager2))
+                commands.AddItem(new DisassemblerTextSize(this.serviceProvider));
             commands.AddItem(new ExportAnalyzerTree(this.serviceProvider));
             commands.AddItem(new ForumLink(this.serviceProvider));
             commands.AddItem(new OpenAsResxInVS2008(this.serviceProvider));
