@@ -286,21 +286,34 @@ namespace Sample {
             return total;
         }
     }
+    public class Box<T> {
+        private T[] items;
+        public event System.EventHandler Changed { add { } remove { } }
+        public int Half { get { return this.items.Length / 2; } }
+        public System.Func<T> First() { return () => this.items[0]; }
+    }
 }";
 
-        // Compiles the sample with the C# compiler, loads it with the metadata reader and
-        // translates Counter with the decompiler.
-        private static ITypeDeclaration DecompiledCounter()
+        // Compiles the sample with the C# compiler and loads it with the metadata reader;
+        // references resolve to the framework beside mscorlib.
+        private static readonly Lazy<IAssembly> Sample = new Lazy<IAssembly>(() =>
         {
             string folder = Path.Combine(Path.GetTempPath(), "LanguageTests" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             string output = Path.Combine(folder, "Sample.dll");
             CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { OutputAssembly = output, CompilerOptions = "/optimize+" }, SampleSource);
             Assert.False(results.Errors.HasErrors, string.Join("\n", results.Errors.Cast<CompilerError>()));
-            IAssembly assembly = new Reflector.Metadata.AssemblyManager2().LoadFile(output);
-            ITypeDeclaration counter = assembly.Modules[0].Types.Cast<ITypeDeclaration>().Single(t => t.Name == "Counter");
-            return new Reflector.Translation.Translator(new Reflector.Translation.TranslateConfig("4.0"), true, false).TranslateTypeDeclaration(counter, true, true);
-        }
+            Reflector.Metadata.AssemblyManager2 manager = new Reflector.Metadata.AssemblyManager2();
+            manager.Resolver = new TranslationTests.FrameworkResolver { Manager = manager };
+            return manager.LoadFile(output);
+        });
+
+        private static readonly ITranslator Decompiler = new Reflector.Translation.Translator(new Reflector.Translation.TranslateConfig("4.0"), true, false);
+
+        private static ITypeDeclaration SampleType(string name) => Sample.Value.Modules[0].Types.Cast<ITypeDeclaration>().Single(t => t.Name == name);
+
+        // Counter translated with the decompiler.
+        private static ITypeDeclaration DecompiledCounter() => Decompiler.TranslateTypeDeclaration(SampleType("Counter"), true, true);
 
         [Fact]
         public void CSharpWritesDecompiledType()
@@ -426,6 +439,45 @@ namespace Sample {
                 "    Exit(Self.total);\n" +
                 "end;\n",
                 write(new Delphi()));
+        }
+
+        private static string Write(ILanguage language, Action<ILanguageWriter> write)
+        {
+            DefaultFormatter formatter = new DefaultFormatter();
+            LanguageWriterConfiguration configuration = new LanguageWriterConfiguration();
+            configuration["ShowMethodDeclarationBody"] = "true";
+            write(language.GetWriter(formatter, configuration));
+            return formatter.ToString().Replace("\r\n", "\n");
+        }
+
+        // A property or an event decompiled on its own, as the disassembler shows it: the
+        // translated accessors are written, not the loaded type's IL ones.
+        [Fact]
+        public void CSharpWritesPropertyAndEventOnTheirOwn()
+        {
+            ITypeDeclaration box = SampleType("Box");
+            Assert.Equal("public int Half\n{\n    get\n    {\n        return this.items.Length / 2;\n    }\n}\n",
+                Write(new CSharp(), w => w.WritePropertyDeclaration(Decompiler.TranslatePropertyDeclaration(box.Properties[0]))));
+            Assert.Equal("public event EventHandler Changed\n{\n    add\n    {\n    }\n    remove\n    {\n    }\n}\n",
+                Write(new CSharp(), w => w.WriteEventDeclaration(Decompiler.TranslateEventDeclaration(box.Events[0]))));
+        }
+
+        // "/" divides as real numbers in Visual Basic; an integer division is "\".
+        [Fact]
+        public void VisualBasicWritesIntegerDivision()
+        {
+            Assert.Equal("Public ReadOnly Property Half As Integer\n    Get\n        Return Me.items.Length \\ 2\n    End Get\nEnd Property\n",
+                Write(new VB(), w => w.WritePropertyDeclaration(Decompiler.TranslatePropertyDeclaration(SampleType("Box").Properties[0]))));
+        }
+
+        // The lambda's method is reached through the generic type's own instance; its reads of
+        // the type's fields stay on this.
+        [Fact]
+        public void CSharpKeepsThisInLambdaOfGenericType()
+        {
+            IMethodDeclaration first = SampleType("Box").Methods.Cast<IMethodDeclaration>().Single(m => m.Name == "First");
+            Assert.Equal("public Func<T> First()\n{\n    return () => this.items[0];\n}\n",
+                Write(new CSharp(), w => w.WriteMethodDeclaration(Decompiler.TranslateMethodDeclaration(first))));
         }
 
         [Fact]

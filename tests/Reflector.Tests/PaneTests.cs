@@ -24,7 +24,7 @@ namespace Reflector.Tests
         public void Log(string text) { System.Console.WriteLine(text); }
         public string Banner() { return ""Welcome to the shop""; }
     }
-    public class Report { public void Print(Cart cart) { cart.Log(""report""); } }
+    public class Report { private string title; public void Print(Cart cart) { cart.Log(""report""); } public class Page { public string Head(Report r) { return r.title; } } }
 }";
 
         private sealed class CacheResolver : IAssemblyResolver
@@ -71,7 +71,8 @@ namespace Reflector.Tests
         }
 
         // Analyze a method as the browser's Analyze command does: its Depends On and Used By
-        // nodes run in the background and fill with the members it calls and that call it.
+        // nodes run in the background and fill with the members it calls and that call it. A
+        // private field's users in a nested type are listed once.
         [Fact]
         public void AnalyzerListsUsedByAndDependsOn()
         {
@@ -84,13 +85,19 @@ namespace Reflector.Tests
                 main.Show();
                 analyzer.Add(Method(shop, "Cart", "Log"));
                 analyzer.Add(Method(shop, "Cart", "Add"));
+                analyzer.Add(Type(shop, "Report").Fields.Cast<IFieldDeclaration>().Single());
                 TreeView tree = analyzer.Controls.OfType<TreeView>().Single();
-                Assert.Equal(2, tree.Nodes.Count);
+                Assert.Equal(3, tree.Nodes.Count);
 
-                TreeNode usedBy = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "Used By");
-                usedBy.Expand();
-                WaitFor(() => usedBy.Nodes.Count > 0 && usedBy.Nodes[0].Text.Length > 0);
-                Assert.Equal(new[] { "Add(string) : Item", "Print(Cart) : void" }, usedBy.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray());
+                Func<int, string[]> usedBy = index =>
+                {
+                    TreeNode node = tree.Nodes[index].Nodes.Cast<TreeNode>().Single(n => n.Text == "Used By");
+                    node.Expand();
+                    WaitFor(() => node.Nodes.Count > 0 && node.Nodes[0].Text.Length > 0);
+                    return node.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray();
+                };
+                Assert.Equal(new[] { "Add(string) : Item", "Print(Cart) : void" }, usedBy(0));
+                Assert.Equal(new[] { "Head(Report) : string" }, usedBy(2));
 
                 TreeNode dependsOn = tree.Nodes[1].Nodes.Cast<TreeNode>().Single(n => n.Text == "Depends On");
                 dependsOn.Expand();

@@ -78,7 +78,7 @@ namespace Sample {
             return assembly.Modules[0].Types.Cast<ITypeDeclaration>().Single(t => t.Name == "Shapes");
         }
 
-        private sealed class FrameworkResolver : IAssemblyResolver
+        internal sealed class FrameworkResolver : IAssemblyResolver
         {
             public IAssemblyManager Manager;
             public IAssembly Resolve(IAssemblyReference value, string localPath)

@@ -475,11 +475,9 @@ namespace Reflector.Analyzer
 			ITypeDeclarationCollection nestedTypes = type.NestedTypes;
 			if (nestedTypes.Count != 0)
 			{
-				// The list holds the type, then its direct nested types, then each nested type's
-				// own expansion. Each nested type therefore appears twice.
+				// The list holds the type, then each nested type's own expansion.
 				ArrayList list = new ArrayList(nestedTypes.Count + 1);
 				list.Add(type);
-				list.AddRange(nestedTypes);
 				foreach (ITypeDeclaration nestedType in nestedTypes)
 				{
 					list.AddRange(ReferenceEnumerator.GetTypeAndNestedTypes(nestedType));

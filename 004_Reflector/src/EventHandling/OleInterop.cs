@@ -11,12 +11,12 @@ namespace Reflector.EventHandling
     /// </summary>
     internal static class OleInterop
     {
-        /// <summary>OLECMDID values of the edit commands.</summary>
+        /// <summary>OLECMDID values. Cut and Paste carry PRINT and PRINTPREVIEW: their only callers are the Print menus.</summary>
         internal enum EditCommand
         {
-            Cut = 11,
+            Cut = 6,
             Copy = 12,
-            Paste = 13
+            Paste = 7
         }
 
         [Flags]

@@ -1129,7 +1129,7 @@ namespace Reflector.NS048 {
 			}
 		}
 
-		private static bool IsIntegerLiteral(IExpression value) {
+		internal static bool IsIntegerLiteral(IExpression value) {
 			ILiteralExpression le = value as ILiteralExpression;
 			return (le != null) && ((le.Value is int) || (le.Value is long) || (le.Value is short) || (le.Value is byte) || (le.Value is uint) || (le.Value is ulong) || (le.Value is sbyte) || (le.Value is ushort));
 		}

@@ -30,8 +30,9 @@ namespace  Reflector.Translation {
         /// <summary>
         /// Pops the receiver. A cast of a dereference of this is reduced to plain this. For codes
         /// 40, 123 and 125 on this, a member whose declaring type is neither the current type nor
-        /// one of its interfaces is shown as base. The generic definition is used for the
-        /// comparison, so a member of a constructed generic type still matches its own declaration.
+        /// one of its interfaces is shown as base. The generic definitions are used for the
+        /// comparison, so a member of a constructed generic type still matches its own declaration,
+        /// also in a lambda's method, whose declaring type is the generic type's own instance.
         /// </summary>
         private Reflector.CodeModel.IExpression GetMemberTarget(Reflector.CodeModel.IInstruction instruction) {
             Reflector.CodeModel.IMemberReference member = (Reflector.CodeModel.IMemberReference)instruction.Value;
@@ -55,7 +56,7 @@ namespace  Reflector.Translation {
                         if (memberType.GenericType != null) {
                             memberType = memberType.GenericType;
                         }
-                        if (!declaringType.Equals(memberType) && !declaringType.Interfaces.Contains(memberType)) {
+                        if (!(declaringType.GenericType ?? declaringType).Equals(memberType) && !declaringType.Interfaces.Contains(memberType)) {
                             Reflector.CodeModel.IExpression baseReference = new Reflector.CodeModel.Memory.BaseReferenceExpression();
                             baseReference.IlOffset = thisReference.IlOffset;
                             return baseReference;
