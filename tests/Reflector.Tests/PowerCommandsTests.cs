@@ -30,7 +30,7 @@ namespace Reflector.Tests
     {
         private const string SampleSource = @"
 namespace Sample {
-    [System.Flags] public enum Access { None = 0, Read = 1, Write = 2, Execute = 4 }
+    [System.Flags] public enum Access { None = 0, Read = 1, Write = 2, Execute = 4, ReadWrite = 3 }
     public class Shapes { public int Area(int w, int h) { return w * h; } }
 }";
 
@@ -191,7 +191,7 @@ namespace Sample {
             EnumViewerControl viewer = new EnumViewerControl(services);
             services.Browser.ActiveItem = FindType(services.Load("Sample"), "Access");
             Assert.True(viewer.Enabled);
-            Assert.Equal(new[] { "[Flags]", "public enum Access", "{", "None = 0,", "Read = 1,", "Write = 2,", "Execute = 4", "}" },
+            Assert.Equal(new[] { "[Flags]", "public enum Access", "{", "None = 0,", "Read = 1,", "Write = 2,", "Execute = 4,", "ReadWrite = 3", "}" },
                 viewer.Text.Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0));
 
             services.Browser.ActiveItem = FindType(services.Manager.Assemblies.Cast<IAssembly>().Single(), "Shapes");
@@ -216,11 +216,18 @@ namespace Sample {
             Assert.All(definition.MenuItems, item => Assert.NotNull(placed(item)));
             Assert.IsType<EnumAddinPropertyPage>(pages.Cast<IPropertyPage>().Single());
             Assert.NotNull(services.WindowManager.Windows["EnumViewerWindow"]);
+            Func<ICommandBarItem> runQuery = () => CommandItemFinder.Find(bars.CommandBars["Browser.TypeDeclaration"].Items, "Run Query");
+            Assert.NotNull(runQuery());
 
             package.Unload();
             Assert.All(definition.MenuItems, item => Assert.Null(placed(item)));
             Assert.Empty(pages);
-            Assert.False(services.WindowManager.Windows.ContainsKey("BitFlagConverter"));
+            Assert.Empty(services.WindowManager.Windows);
+            Assert.Empty(QueryCommandRegistry.GetAllCommands());
+            Assert.All(QueryTypeRegistry.GetCommandBarNames().Values, bar => Assert.Null(CommandItemFinder.Find(bars.CommandBars[bar].Items, "Run Query")));
+            // A query saved afterwards puts no submenu back.
+            QueryCommandInitializer.AddQuery(new ReflectorQuery("-1", "x.dll|Later|Type|Output Window|True"));
+            Assert.Null(runQuery());
         }
 
         [Fact]
@@ -232,16 +239,17 @@ namespace Sample {
             TextBox mask = (TextBox)converter.Controls["txtBitMask"];
             CheckedListBox members = (CheckedListBox)converter.Controls["lstEnumItems"];
             Assert.True(converter.Enabled);
-            Assert.Equal(new[] { "None {0}", "Read {1}", "Write {2}", "Execute {4}" }, members.Items.Cast<string>());
+            Assert.Equal(new[] { "None {0}", "Read {1}", "Write {2}", "Execute {4}", "ReadWrite {3}" }, members.Items.Cast<string>());
 
             mask.Text = "5";
             Invoke(converter, "txtBitMask_Leave");
             Assert.Equal(new[] { "None {0}", "Read {1}", "Execute {4}" }, members.CheckedItems.Cast<string>());
 
-            members.SetItemChecked(1, false);
-            members.SetItemChecked(2, true);
+            // Members that share bits combine: Read (1) with ReadWrite (3) is 3.
+            members.SetItemChecked(3, false);
+            members.SetItemChecked(4, true);
             Invoke(converter, "lstEnumItems_SelectedValueChanged");
-            Assert.Equal("6", mask.Text);
+            Assert.Equal("3", mask.Text);
 
             // A class is no enum: the list empties and the panel is disabled.
             services.Browser.ActiveItem = FindType(services.Manager.Assemblies.Cast<IAssembly>().Single(), "Shapes");
@@ -324,17 +332,21 @@ namespace Sample {
             QueryCommandInitializer.m0000fc(new Services(store));
             FrmQuery editor = new FrmQuery(null);
             editor.m00007a();
-            string source = editor.SourceCode.Text;
+            string template = editor.SourceCode.Text;
+            string source = editor.SourceCode.Text = template + "// edited";
+            // Saved under the proposed name.
             Answer(form =>
             {
                 if (!(form is FrmSaveQuery)) return false;
-                form.Controls["txtName"].Text = "Assembly Names";
                 form.Controls["txtLocation"].Text = Folder.Value;
                 ((ComboBox)form.Controls["cboOutputType"]).SelectedItem = "Text File";
                 ((Button)form.Controls["btnSave"]).PerformClick();
                 return true;
             });
             new SaveQueryCommand2(editor, null, null).Run();
+            Assert.Equal(source, File.ReadAllText(Path.Combine(Folder.Value, "New_Query.cs")));
+            editor.m00007a();
+            Assert.Equal(template, editor.SourceCode.Text);
 
             // Reopened from the saved settings, as at the next start, then run.
             MemoryStream saved = new MemoryStream();
@@ -349,7 +361,7 @@ namespace Sample {
             {
                 if (!(form is FrmOpenQuery)) return false;
                 ListBox queries = (ListBox)form.Controls["lstSavedQueries"];
-                queries.SelectedItem = queries.Items.Cast<ReflectorQuery>().Single(q => q.Name == "Assembly Names");
+                queries.SelectedItem = queries.Items.Cast<ReflectorQuery>().Single(q => q.Name == "New Query");
                 ((Button)form.Controls["btnOpen"]).PerformClick();
                 return true;
             });
@@ -364,6 +376,19 @@ namespace Sample {
             string errors = ((RichTextBox)services.WindowManager.Windows[QueryCommandInitializer.OutputWindowName].Content).Text;
             Assert.True(File.Exists(output), errors);
             Assert.Equal(new[] { sample.ToString() }, File.ReadAllLines(output));
+            Assert.True(File.Exists(Path.Combine(Folder.Value, "New_Query.dll")));
+        }
+
+        [Fact]
+        public void QueryOutputWindowEndsEveryLine()
+        {
+            WindowManager manager = new WindowManager();
+            RichTextBox box = new RichTextBox();
+            manager.Windows.Add(QueryCommandInitializer.OutputWindowName, box, "Query Output");
+            QueryOutputWindow output = new QueryOutputWindow(manager, QueryCommandInitializer.OutputWindowName);
+            output.WriteLine("5");
+            output.WriteLine("Types");
+            Assert.Equal(new[] { "5", "Types", "" }, box.Lines);
         }
 
         [Fact]

@@ -32,6 +32,11 @@ namespace Reflector.NS057 {
 			this.commandState = new QueryCommandState(serviceProvider);
 		}
 
+		internal void Unload() {
+			this.commandState.Unload();
+			this.queryForm.Dispose();
+		}
+
 		protected override void UpdateCommandBar() {
 			// Enables or disables the dependent query commands to match this item before the base
 			// updates its own state.

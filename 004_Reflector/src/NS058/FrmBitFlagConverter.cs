@@ -127,9 +127,7 @@ namespace Reflector.NS058
                 ulong flags = 0;
                 foreach (string flag in lstEnumItems.CheckedItems)
                 {
-                    // Sums rather than ORs, so checked members that share bits are counted twice;
-                    // with A=1 and AB=3 both checked the result is 4, not 3.
-                    flags += availableFlags[flag];
+                    flags |= availableFlags[flag];
                 }
                 txtBitMask.Text = flags.ToString();
             }

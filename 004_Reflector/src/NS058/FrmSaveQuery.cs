@@ -10,7 +10,7 @@ namespace Reflector.NS058
 {
     /// <summary>
     /// Edits the given ReflectorQuery in place. Control values are copied into it only when Save
-    /// passes the unique-name check, although Populate may rename it first.
+    /// passes the unique-name check.
     /// </summary>
     internal class FrmSaveQuery : Form
     {
@@ -284,12 +284,7 @@ namespace Reflector.NS058
 
         private void Populate()
         {
-            // This renames the query object itself, before the user has saved or cancelled.
-            if (ReflectorQuery.KnownQueryNames.Contains(this.query.Name))
-            {
-                this.query.Name = "New Query";
-            }
-            this.txtName.Text = this.query.Name;
+            this.txtName.Text = ReflectorQuery.KnownQueryNames.Contains(this.query.Name) ? "New Query" : this.query.Name;
             this.txtLocation.Text = this.query.Location;
             this.cboQueryType.SelectedIndex = this.cboQueryType.Items.IndexOf(this.query.QueryType);
             this.cboOutputType.SelectedIndex = this.cboOutputType.Items.IndexOf(this.query.OutputType);

@@ -110,6 +110,16 @@ namespace Reflector.Output
             return (CommandItemFinder.Find(commandBarItems, instance.Name) != null);
         }
 
+        /// <summary>
+        /// Takes the submenus away and stops following the saved queries.
+        /// </summary>
+        public void Unload()
+        {
+            this.RemoveAllMenus();
+            QueryCommandInitializer.QueryAdded -= new EventHandler(QueryManager_QueryAdded);
+            QueryCommandInitializer.QueryRemoved -= new EventHandler(QueryManager_QueryRemoved);
+        }
+
         public void RemoveAllMenus()
         {
             // Keys are copied first because Menus is changed inside the loop, and changing a

@@ -36,9 +36,8 @@ namespace Reflector.Output
         public void WriteLine(string text)
         {
             this.Write(text);
-            // Only text longer than one character gets a line break. An empty string or a single
-            // character stays on the current line.
-            if (text.Length > 1)
+            // Only an empty string gets no line break.
+            if (text.Length > 0)
             {
                 this.Write(Environment.NewLine);
             }

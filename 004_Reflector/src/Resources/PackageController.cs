@@ -3,9 +3,11 @@ using System.Windows.Forms;
 using Reflector;
 using Reflector.AssemblyLoading;
 using Reflector.CommandBars;
+using Reflector.Execution;
 using Reflector.NS056;
 using Reflector.NS057;
 using Reflector.NS058;
+using Reflector.Output;
 using Reflector.PowerCommands.OptionPages;
 
 namespace Reflector.Resources
@@ -19,6 +21,7 @@ namespace Reflector.Resources
         private IServiceProvider serviceProvider;
         private EnumAddinPropertyPage enumPage;
         private MenuBuilder menuBuilder;
+        private QueryEditor queryEditor;
 
         public PackageController(IServiceProvider serviceProvider)
         {
@@ -49,7 +52,7 @@ namespace Reflector.Resources
             commands.AddItem(new OpenWithCommand(this.serviceProvider));
             commands.AddItem(new OpenXamlInNotepad(this.serviceProvider));
             commands.AddItem(new OpenXamlWithCommand(this.serviceProvider));
-            commands.AddItem(new QueryEditor(this.serviceProvider));
+            commands.AddItem(this.queryEditor = new QueryEditor(this.serviceProvider));
             commands.AddItem(new ReferencedBy(this.serviceProvider));
             commands.AddItem(new BindingRedirect(this.serviceProvider));
             this.menuBuilder = new MenuBuilder(this.serviceProvider, commands);
@@ -67,6 +70,11 @@ namespace Reflector.Resources
             this.menuBuilder.RemoveAllItems();
             this.WindowManager.Windows.Remove("BitFlagConverter");
             this.WindowManager.Windows.Remove("EnumViewerWindow");
+            this.WindowManager.Windows.Remove("AssemblyListView");
+            this.WindowManager.Windows.Remove(QueryCommandInitializer.OutputWindowName);
+            this.WindowManager.Windows.Remove(QueryCommandInitializer.ListWindowName);
+            this.queryEditor.Unload();
+            QueryCommandRegistry.GetAllCommands().Clear();
             ServiceLocator.GetService<IPropertyPageManager>(this.serviceProvider).OptionsPages.Remove(this.enumPage);
         }
     }
