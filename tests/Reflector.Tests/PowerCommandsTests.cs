@@ -367,20 +367,42 @@ namespace Sample {
         }
 
         [Fact]
-        public void ShippedQueriesInstallAtFirstStartAndRun()
+        public void ShippedQueriesInstallAtFirstStartAndAnswerWhatTheirNamesSay()
         {
+            Compile(@"namespace Shipped {
+                [System.Flags] public enum Access { Read = 1 }
+                public enum Color { Red }
+                public interface IShape { int Area(); }
+                public class Square : IShape, System.IDisposable {
+                    public int Area() { throw new System.NotSupportedException(); }
+                    void System.IDisposable.Dispose() { }
+                }
+            }
+            namespace Shipped.More { public class Circle : Shipped.IShape { public int Area() { return 0; } } }", Path.Combine(Folder.Value, "Shipped.dll"));
             Services services = new Services();
-            IAssembly sample = services.Load("Sample");
+            services.Load("Sample");
+            IAssembly shipped = services.Load("Shipped");
             QueryCommandInitializer.m0000fc(services);
             Assert.Equal(25, QueryCommandInitializer.GetQueries().Count);
-
-            IAssemblyManagerQuery all = AssemblyManagerQueryFactory.CreateInstance("Type Count by Namespace All Assemblies");
-            all.AssemblyManager = services.Manager;
-            Assert.Equal(new[] { sample.ToString() }, all.ExecuteQueryForConsole());
-            IHaveActiveItem methods = (IHaveActiveItem)AssemblyManagerQueryFactory.CreateInstance("List Methods");
-            ITypeDeclaration shapes = FindType(sample, "Shapes");
-            methods.SetActiveItem(shapes);
-            Assert.Equal(new[] { shapes.ToString() }, methods.ExecuteQueryForConsole());
+            // Each query runs as QueryWindowBase runs it: made from its DLL, given the assembly
+            // manager and, but for an Assembly Manager query, the browser's active item.
+            Func<string, object, IAssemblyManagerQuery> query = (name, activeItem) =>
+            {
+                IAssemblyManagerQuery instance = AssemblyManagerQueryFactory.CreateInstance(name);
+                instance.AssemblyManager = services.Manager;
+                (instance as IHaveActiveItem)?.SetActiveItem(activeItem);
+                return instance;
+            };
+            const string Code = "code://Shipped:0.0.0.0/";
+            Assert.Equal(new[] { Code + "type:Shipped.Access" },
+                query("List Enums with FlagsAttribute", shipped).ExecuteQueryForListView().Select(i => i.ToString()));
+            Assert.Equal(new[] { ": 2", "Sample: 2", "Shipped: 4", "Shipped.More: 1" },
+                query("Type Count by Namespace All Assemblies", null).ExecuteQueryForConsole());
+            Assert.Equal(new[] { "Area: NotSupportedException" }, query("Exceptions Thrown", FindType(shipped, "Square")).ExecuteQueryForConsole());
+            IMethodDeclaration area = FindType(shipped, "IShape").Methods.Cast<IMethodDeclaration>().Single();
+            Assert.Equal(new[] { Code + "method:Shipped.Square/Area():System.Int32", Code + "method:Shipped.More.Circle/Area():System.Int32" },
+                query("Find Implementations", area).ExecuteQueryForListView().Select(i => i.ToString()));
+            Assert.Equal(new[] { "Square.System.IDisposable.Dispose() : Void" }, query("Private Method Overrides", shipped.Modules[0]).ExecuteQueryForConsole());
         }
 
         // The file dialog is a form of its own under Mono: its editable file name box and Save button.
