@@ -1109,7 +1109,7 @@ namespace Reflector.NS048 {
 				case BinaryOperator.Add: return "+";
 				case BinaryOperator.Subtract: return "-";
 				case BinaryOperator.Multiply: return "*";
-				case BinaryOperator.Divide: return (IsIntegerLiteral(left) || IsIntegerLiteral(right)) ? "div" : "/";
+				case BinaryOperator.Divide: return (LanguageWriterHelper.IsIntegerLiteral(left) || LanguageWriterHelper.IsIntegerLiteral(right)) ? "div" : "/";
 				case BinaryOperator.Modulus: return "mod";
 				case BinaryOperator.ShiftLeft: return "shl";
 				case BinaryOperator.ShiftRight: return "shr";
@@ -1127,11 +1127,6 @@ namespace Reflector.NS048 {
 				case BinaryOperator.GreaterThan: return ">";
 				default: return ">=";
 			}
-		}
-
-		internal static bool IsIntegerLiteral(IExpression value) {
-			ILiteralExpression le = value as ILiteralExpression;
-			return (le != null) && ((le.Value is int) || (le.Value is long) || (le.Value is short) || (le.Value is byte) || (le.Value is uint) || (le.Value is ulong) || (le.Value is sbyte) || (le.Value is ushort));
 		}
 
 		private void WriteExpression(IExpression value, int allowed) {

@@ -11,6 +11,12 @@ namespace Reflector.NS048 {
 	/// here depends on the language written.
 	/// </summary>
 	internal static class LanguageWriterHelper {
+		/// <summary>An integer literal: a division by or of one is an integer division (Delphi div, VB \).</summary>
+		internal static bool IsIntegerLiteral(IExpression value) {
+			ILiteralExpression le = value as ILiteralExpression;
+			return (le != null) && ((le.Value is int) || (le.Value is long) || (le.Value is short) || (le.Value is byte) || (le.Value is uint) || (le.Value is ulong) || (le.Value is sbyte) || (le.Value is ushort));
+		}
+
 		/// <summary>The C-family priority of a binary operator (C#, C++).</summary>
 		internal static OperatorPriority GetPriority(BinaryOperator op) {
 			switch (op) {

@@ -1388,7 +1388,7 @@ namespace Reflector.NS048 {
 				case BinaryOperator.Add: return (IsString(left) || IsString(right)) ? "&" : "+";
 				case BinaryOperator.Subtract: return "-";
 				case BinaryOperator.Multiply: return "*";
-				case BinaryOperator.Divide: return (DelphiWriter.IsIntegerLiteral(left) || DelphiWriter.IsIntegerLiteral(right)) ? "\\" : "/";
+				case BinaryOperator.Divide: return (LanguageWriterHelper.IsIntegerLiteral(left) || LanguageWriterHelper.IsIntegerLiteral(right)) ? "\\" : "/";
 				case BinaryOperator.Modulus: return "Mod";
 				case BinaryOperator.ShiftLeft: return "<<";
 				case BinaryOperator.ShiftRight: return ">>";
