@@ -288,7 +288,7 @@ namespace Sample {
     }
     public class Box<T> {
         private T[] items;
-        public event System.EventHandler Changed { add { } remove { } }
+        public event System.EventHandler Changed { add { this.items = null; } remove { } }
         public int Half { get { return this.items.Length / 2; } }
         public System.Func<T> First() { return () => this.items[0]; }
     }
@@ -458,7 +458,7 @@ namespace Sample {
             ITypeDeclaration box = SampleType("Box");
             Assert.Equal("public int Half\n{\n    get\n    {\n        return this.items.Length / 2;\n    }\n}\n",
                 Write(new CSharp(), w => w.WritePropertyDeclaration(Decompiler.TranslatePropertyDeclaration(box.Properties[0]))));
-            Assert.Equal("public event EventHandler Changed\n{\n    add\n    {\n    }\n    remove\n    {\n    }\n}\n",
+            Assert.Equal("public event EventHandler Changed\n{\n    add\n    {\n        this.items = null;\n    }\n    remove\n    {\n    }\n}\n",
                 Write(new CSharp(), w => w.WriteEventDeclaration(Decompiler.TranslateEventDeclaration(box.Events[0]))));
         }
 
@@ -468,6 +468,19 @@ namespace Sample {
         {
             Assert.Equal("Public ReadOnly Property Half As Integer\n    Get\n        Return Me.items.Length \\ 2\n    End Get\nEnd Property\n",
                 Write(new VB(), w => w.WritePropertyDeclaration(Decompiler.TranslatePropertyDeclaration(SampleType("Box").Properties[0]))));
+            // "\" ranks below "*" and above "Mod".
+            ArgumentReferenceExpression a = new ArgumentReferenceExpression { Parameter = new ParameterDeclaration { Name = "a", ParameterType = Int32 } };
+            Assert.Equal("(a \\ 2) * 3", Write(new VB(), w => w.WriteExpression(Binary(Binary(a, BinaryOperator.Divide, Literal(2)), BinaryOperator.Multiply, Literal(3)))));
+            Assert.Equal("(a Mod 2) \\ 3", Write(new VB(), w => w.WriteExpression(Binary(Binary(a, BinaryOperator.Modulus, Literal(2)), BinaryOperator.Divide, Literal(3)))));
+        }
+
+        // A custom event selected on its own shows its accessors in Visual Basic's own form.
+        [Fact]
+        public void VisualBasicWritesCustomEventWithItsAccessors()
+        {
+            Assert.Equal("Public Custom Event Changed As EventHandler\n    AddHandler(ByVal value As EventHandler)\n        Me.items = Nothing\n    End AddHandler\n"
+                + "    RemoveHandler(ByVal value As EventHandler)\n    End RemoveHandler\nEnd Event\n",
+                Write(new VB(), w => w.WriteEventDeclaration(Decompiler.TranslateEventDeclaration(SampleType("Box").Events[0]))));
         }
 
         // The lambda's method is reached through the generic type's own instance; its reads of

@@ -442,6 +442,8 @@ namespace Sample {
                 query("Type Count by Namespace All Assemblies", null).ExecuteQueryForConsole());
             Assert.Equal(new[] { "Area: NotSupportedException" }, query("Exceptions Thrown", FindType(shipped, "Square")).ExecuteQueryForConsole());
             IMethodDeclaration area = FindType(shipped, "IShape").Methods.Cast<IMethodDeclaration>().Single();
+            // Base types now resolve: the walk loads mscorlib into the assembly list.
+            services.Manager.Resolver = new TranslationTests.FrameworkResolver { Manager = services.Manager };
             Assert.Equal(new[] { Code + "method:Shipped.Square/Area():System.Int32", Code + "method:Shipped.More.Circle/Area():System.Int32" },
                 query("Find Implementations", area).ExecuteQueryForListView().Select(i => i.ToString()));
             Assert.Equal(new[] { "Square.System.IDisposable.Dispose() : Void" }, query("Private Method Overrides", shipped.Modules[0]).ExecuteQueryForConsole());

@@ -873,17 +873,52 @@ namespace Reflector.NS048 {
 			}
 		}
 
+		/// <summary>
+		/// With ShowMethodDeclarationBody and accessor bodies, a Custom Event with its AddHandler,
+		/// RemoveHandler and (where there is a raise method) RaiseEvent blocks.
+		/// </summary>
 		private void WriteDeclaration(IEventDeclaration value) {
 			WriteDocumentation(value);
 			WriteAttributes(value, null);
 			IMethodDeclaration adder = Resolve(value.AddMethod);
-			if (!InInterface(value) && (adder != null)) {
+			IMethodDeclaration remover = Resolve(value.RemoveMethod);
+			bool inInterface = InInterface(value);
+			if (!inInterface && (adder != null)) {
 				WriteKeywords(Visibility(adder.Visibility), adder.Static ? "Shared" : null);
+			}
+			bool custom = !inInterface && Option("ShowMethodDeclarationBody", true)
+				&& (adder != null) && (adder.Body is IBlockStatement) && (remover != null) && (remover.Body is IBlockStatement);
+			if (custom) {
+				WriteKeywords("Custom");
 			}
 			formatter.WriteKeyword("Event");
 			formatter.Write(" ");
 			formatter.WriteDeclaration(value.Name, value);
 			WriteAsType(value.EventType);
+			formatter.WriteLine();
+			if (!custom) {
+				return;
+			}
+			formatter.WriteIndent();
+			WriteAccessor("AddHandler", adder);
+			WriteAccessor("RemoveHandler", remover);
+			WriteAccessor("RaiseEvent", Resolve(value.InvokeMethod));
+			formatter.WriteOutdent();
+			formatter.WriteKeyword("End Event");
+			formatter.WriteLine();
+		}
+
+		private void WriteAccessor(string keyword, IMethodDeclaration accessor) {
+			if (accessor == null) {
+				return;
+			}
+			formatter.WriteKeyword(keyword);
+			WriteParameters(accessor.Parameters);
+			formatter.WriteLine();
+			formatter.WriteIndent();
+			WriteBody(accessor.Body as IBlockStatement);
+			formatter.WriteOutdent();
+			formatter.WriteKeyword("End " + keyword);
 			formatter.WriteLine();
 		}
 
@@ -1364,9 +1399,9 @@ namespace Reflector.NS048 {
 			switch (value) {
 				case BinaryOperator.Multiply:
 				case BinaryOperator.Divide: return 3;
-				case BinaryOperator.Modulus: return 4;
+				case BinaryOperator.Modulus: return 5;
 				case BinaryOperator.Add:
-				case BinaryOperator.Subtract: return 5;
+				case BinaryOperator.Subtract: return 6;
 				case BinaryOperator.ShiftLeft:
 				case BinaryOperator.ShiftRight: return 7;
 				case BinaryOperator.BitwiseAnd:
@@ -1414,13 +1449,14 @@ namespace Reflector.NS048 {
 		}
 
 		private void WriteBinary(IExpression left, BinaryOperator op, IExpression right, int outer) {
-			int priority = Priority(op);
+			string text = OperatorText(op, left, right);
+			// Integer division ranks below * and / and above Mod.
+			int priority = (text == "\\") ? 4 : Priority(op);
 			bool parentheses = (outer != 0) && (priority > outer);
 			if (parentheses) {
 				formatter.Write("(");
 			}
 			WriteExpression(left, priority);
-			string text = OperatorText(op, left, right);
 			formatter.Write(" ");
 			if (Char.IsLetter(text[0])) {
 				formatter.WriteKeyword(text);
@@ -1835,7 +1871,7 @@ namespace Reflector.NS048 {
 					if ((length != null) && (length.Value is int)) {
 						formatter.WriteLiteral(((int) length.Value - 1).ToString(CultureInfo.InvariantCulture));
 					} else {
-						WriteExpression(create.Dimensions[i], 5);
+						WriteExpression(create.Dimensions[i], 6);
 						formatter.Write(" - ");
 						formatter.WriteLiteral("1");
 					}
@@ -1941,7 +1977,7 @@ namespace Reflector.NS048 {
 				formatter.Write(" ");
 				WriteType(allocate.Type);
 				formatter.Write("(");
-				WriteExpression(allocate.Expression, 5);
+				WriteExpression(allocate.Expression, 6);
 				formatter.Write(" - ");
 				formatter.WriteLiteral("1");
 				formatter.Write(") {}");

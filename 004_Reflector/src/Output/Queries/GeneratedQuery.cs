@@ -134,9 +134,10 @@ public class GeneratedQuery : IQuery<ActiveItemType>
         return assembly.Modules.Cast<IModule>().SelectMany(module => Types(module.Types));
     }
 
+    // A copy of the assembly list as the query starts: resolving a base type loads more assemblies.
     private IEnumerable<ITypeDeclaration> AllTypes()
     {
-        return this.AssemblyManager.Assemblies.Cast<IAssembly>().SelectMany(Types);
+        return this.AssemblyManager.Assemblies.Cast<IAssembly>().ToList().SelectMany(Types);
     }
 
     private static IEnumerable<IMethodDeclaration> Methods(IEnumerable<ITypeDeclaration> types)
