@@ -90,7 +90,7 @@ namespace NewLife.SSOServer
                     returnurl += "/Auth.ashx";
                 }
             }
-            if (returnurl.Contains("?"))
+            if (!String.IsNullOrEmpty(returnurl) && returnurl.Contains("?"))
                 returnurl += "&";
             else
                 returnurl += "?";
