@@ -56,6 +56,7 @@ namespace NewLife.SSOServer
 
             UserMember um = UserMember.HttpState.GetCache(token);
             if (um == null) throw new SSOException("用户身份验证失败！");
+            if (um.ID != AuthHeader.UserID) throw new SSOException("用户身份验证失败！");
         }
 #endregion
 
