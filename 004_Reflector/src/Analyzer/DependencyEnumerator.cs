@@ -99,13 +99,13 @@ namespace Reflector.Analyzer
             /// </summary>
             public int GetCount()
             {
-                if (index == -1)
+                if (index == -1 || this.components.Length == 0)
                 {
                     return 0;
                 }
                 else
                 {
-                    // A scope with no types has Length 0, but index stays -1 then, so this
+                    // A scope with no types has Length 0 and returns 0 above, so this
                     // division is never reached with zero.
                     return (index * 100) / this.components.Length;
                 }
