@@ -542,16 +542,15 @@ namespace Reflector.Analyzer
                 this.Text = NameFormatter.FormatMemberName(property);
                 this.ImageIndex = this.SelectedImageIndex = ImageIndexResolver.GetMemberImageIndex(property);
                 this.ForeColor = Color.FromArgb(ImageIndexResolver.GetEffectiveMemberColorIndex(property));
-                // The property is assumed to resolve. Unlike EventTreeNode, there is no null check
-                // on the declaration.
+                // A property that does not resolve gets no accessor nodes, as in EventTreeNode.
                 IPropertyDeclaration declaration = property.Resolve();
-                if (declaration.GetMethod != null)
+                if ((declaration != null) && (declaration.GetMethod != null))
                 {
                     MethodTreeNode node = new MethodTreeNode(declaration.GetMethod.Resolve());
                     node.LoadChildren(null);
                     this.Nodes.Add(node);
                 }
-                if (declaration.SetMethod != null)
+                if ((declaration != null) && (declaration.SetMethod != null))
                 {
                     MethodTreeNode node2 = new MethodTreeNode(declaration.SetMethod.Resolve());
                     node2.LoadChildren(null);
@@ -671,7 +670,7 @@ namespace Reflector.Analyzer
                 // Analyze runs on a thread-pool thread. Every change to the tree or the status bar
                 // must go back through ReportResults or ReportProgress, which marshal to the UI
                 // thread.
-                ThreadPool.QueueUserWorkItem(callBack);
+                this.result = callBack.BeginInvoke(null, null, null);
             }
 
             private void OnStart(object state)
