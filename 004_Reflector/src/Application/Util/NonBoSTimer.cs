@@ -133,6 +133,8 @@ namespace Reflector.Application.Util
 					if (this.enabled != value)
 					{
 						this.enabled = value;
+						if (!value)
+							this.hit = false;
 						Monitor.PulseAll(this.lockObject);
 					}
 				}
