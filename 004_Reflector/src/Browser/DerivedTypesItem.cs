@@ -115,10 +115,14 @@ namespace Reflector.Browser
 
 		private void Write(StringWriter writer, string indent, ICollection nodes)
 		{
-			// The foreach cast assumes every child is a TypeReferenceItem; any other node type
-			// throws InvalidCastException.
-			foreach (TypeReferenceItem node in nodes)
+			// Only TypeReferenceItem children are written; any other node type is skipped.
+			foreach (TreeNode child in nodes)
 			{
+				TypeReferenceItem node = child as TypeReferenceItem;
+				if (node == null)
+				{
+					continue;
+				}
 				writer.Write(indent);
 				writer.Write(NameFormatter.m000762(node.GetTypeReference()));
 				writer.WriteLine();
