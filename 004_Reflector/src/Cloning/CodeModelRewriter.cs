@@ -1469,8 +1469,8 @@ internal class CodeModelRewriter
     
     public virtual IType VisitArrayType(IArrayType @this)
     {
-        this.VisitType(@this.ElementType);
-        VisitArrayDimensionCollection(@this.Dimensions);
+        @this.ElementType = this.VisitType(@this.ElementType)!;
+        RewriteArrayDimensionCollection(@this.Dimensions);
         
         return @this;
     }
@@ -1990,6 +1990,14 @@ internal class CodeModelRewriter
     
     private void RewriteTypeCollection(ITypeCollection @this)
     {
+    }
+    
+    private void RewriteArrayDimensionCollection(IArrayDimensionCollection @this)
+    {
+        for (int i = 0; i < @this.Count; i++)
+        {
+            @this[i] = this.VisitArrayDimension(@this[i])!;
+        }
     }
     
     /// <summary>
