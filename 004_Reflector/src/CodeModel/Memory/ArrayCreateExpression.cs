@@ -10,8 +10,8 @@ namespace Reflector.CodeModel.Memory
 
 		/// <summary>
 		/// With dimensions present, the result is the smallest non-negative dimension offset. For
-		/// example, dimensions at 12 and 7 give 7. With no dimensions and no initializer, the
-		/// expression's own offset is used.
+		/// example, dimensions at 12 and 7 give 7. With only an initializer, its offset is used;
+		/// with neither, the expression's own offset is used.
 		/// </summary>
 		public override int StartIlOffset
 		{
@@ -19,7 +19,7 @@ namespace Reflector.CodeModel.Memory
 			{
 				IExpression offsetProvider = this.initializer;
 				int offset = -1;
-				foreach ( IExpression dimension in this.dimensions )
+				foreach ( IExpression dimension in this.Dimensions )
 				{
 					int dimensionOffset = dimension.StartIlOffset;
 					if ( offsetProvider == null || offset < 0 || ( dimensionOffset >= 0 && dimensionOffset < offset ) )
@@ -28,6 +28,7 @@ namespace Reflector.CodeModel.Memory
 						offset = dimensionOffset;
 					}
 				}
+				if ( offsetProvider != null && offsetProvider == this.initializer ) return this.initializer.StartIlOffset;
 				if ( offsetProvider != null ) return offset;
 				return base.StartIlOffset;
 			}
