@@ -18,11 +18,11 @@ namespace Reflector.CodeModel.Memory
 			IConditionStatement statement = obj as IConditionStatement;
 			if (statement != null)
 			{
-				// Then and Else are dereferenced without a null check. Both sides must have a
-				// Then, and the Else blocks must be non-null for the comparison to complete.
+				// Then is dereferenced without a null check, so both sides must have a Then.
+				// A null Else compares equal only to another null Else.
 				if (!this.Condition.Equals(statement.Condition)) return false;
 				if (!this.Then.Equals(statement.Then)) return false;
-				if (!this.Else.Equals(statement.Else)) return false;
+				if (!object.Equals(this.Else, statement.Else)) return false;
 				return true;
 			}
 			return false;
