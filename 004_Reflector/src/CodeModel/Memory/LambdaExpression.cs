@@ -35,11 +35,17 @@ namespace Reflector.CodeModel.Memory
         }
 
         /// <summary>
-        /// Body must be non-null before hashing.
+        /// Combines the parameter count and each parameter's hash code, matching Equals.
         /// </summary>
         public override int GetHashCode()
         {
-            return this.Body.GetHashCode();
+            unchecked
+            {
+                int hash = this.Parameters.Count;
+                for (int i = 0; i < this.Parameters.Count; i++)
+                    hash = hash * 31 + this.Parameters[i].GetHashCode();
+                return hash;
+            }
         }
 
         /// <summary>
