@@ -44,7 +44,7 @@ namespace Reflector.CodeModel.Memory
 			IMethodReferenceExpression reference = obj as IMethodReferenceExpression;
 			return reference != null &&
 				this.Method.Equals(reference.Method) &&
-				this.Target.Equals(reference.Target);
+				object.Equals(this.Target, reference.Target);
 		}
 
         public int[] GetElidedOffsets()
