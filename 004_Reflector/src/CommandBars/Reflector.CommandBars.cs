@@ -69,7 +69,7 @@ namespace Reflector.CommandBars {
                 // The first item placed at a location gets a leading separator, but only when
                 // appended at the end (Index -1).
                 if (IsNewLocation(location.Id) && location.Index == -1) {
-                    ICommandBarSeparator separator = CommandBarManager.CommandBars[location.Id].Items.AddSeparator();
+                    ICommandBarSeparator separator = (location.Id.ToLower() == "root" ? CommandBarManager.CommandBars[0] : CommandBarManager.CommandBars[location.Id]).Items.AddSeparator();
                     RegisterItem(location.Id, separator);
                 }
                 if (menuItem.ItemType == Reflector.PowerCommands.Common.MenuItemType.SubMenu) {
