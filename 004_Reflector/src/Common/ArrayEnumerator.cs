@@ -98,8 +98,7 @@ namespace Reflector.Common
                 IModule module = modules[moduleIndex];
                 if (module == null)
                 {
-                    moduleIndex++;
-                    return MoveNext();
+                    continue;
                 }
                 typeIndex = -1;
                 types = new ArrayList(0);
