@@ -61,9 +61,14 @@ namespace Reflector.Common
             IMemberReference memberReference = this.target as IMemberReference;
             if (memberReference != null)
             {
-                // Throws if the declaring type is not an ITypeReference, because the cast result
-                // is dereferenced without a check.
-                string memberQuery = memberReference.Name + " " + (memberReference.DeclaringType as ITypeReference).Name + " " + NameFormatter.m000833(memberReference.DeclaringType as ITypeReference);
+                // The declaring type's name and context are added only when it is an
+                // ITypeReference.
+                ITypeReference declaringType = memberReference.DeclaringType as ITypeReference;
+                string memberQuery = memberReference.Name;
+                if (declaringType != null)
+                {
+                    memberQuery += " " + declaringType.Name + " " + NameFormatter.m000833(declaringType);
+                }
                 this.SearchFor(memberQuery);
             }
         }
