@@ -173,7 +173,7 @@ namespace Reflector.Common {
 			}
 
 			public void Dispose() {
-				writerDelegate.EndProperty(method);
+				writerDelegate.EndEvent(method);
 			}
 		}
 
