@@ -33,6 +33,7 @@ namespace Reflector.Common
                             stream1.Read(buffer1, 0, buffer1.Length);
                             return buffer1;
                         }
+                        stream1.Position = fr.Offset;
                         BinaryReader reader1 = new BinaryReader(stream1);
                         int num1 = reader1.ReadInt32();
                         buffer1 = new byte[num1];
