@@ -131,8 +131,8 @@ namespace Reflector.Comparison
                     if (type12.Name != type13.Name)
                         return false;
 
-                    // This check compares type12's owner with itself, so it always passes.
-                    if (!type12.Owner.Equals( type12.Owner ))
+                    // The parameters must belong to equal owners.
+                    if (!type12.Owner.Equals( type13.Owner ))
                         return false;
 
                     return CacheResult( p0, p1, true );
