@@ -282,8 +282,9 @@ namespace Reflector.Documentation
             }
             if (!uniqueUrls.Contains(value))
             {
-                str2 = str2 + "&Guid=" + Guid.NewGuid().ToString();
-                key = key + "&Guid=" + Guid.NewGuid().ToString();
+                string guid = Guid.NewGuid().ToString();
+                str2 = str2 + "&Guid=" + guid;
+                key = key + "&Guid=" + guid;
                 uniqueUrls[value] = str2;
                 urlTargets[key] = value;
             }
