@@ -502,6 +502,10 @@ namespace Reflector.Documentation {
                                 XmlElement term = (XmlElement)xmlNode9;
                                 this.WriteNodes(term);
                             }
+                            foreach (XmlNode xmlNode10 in GetChildElements(xmlElement4, "description")) {
+                                XmlElement description = (XmlElement)xmlNode10;
+                                this.WriteNodes(description);
+                            }
                             this.writer.Write("</li>");
                         }
                         this.writer.Write("</ol>");
