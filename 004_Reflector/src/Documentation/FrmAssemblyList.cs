@@ -67,14 +67,14 @@ namespace Reflector.Documentation
 				if (isEditable)
 				{
 					// F2 renames, Insert adds and Delete removes, only while the dialog is
-					// editable; the default entry is never opened for renaming.
+					// editable; the default entry is never opened for renaming or removed.
 					if (e.KeyData == Keys.F2 && this.lvAssemblies.SelectedItems.Count == 1 && this.lvAssemblies.SelectedItems[0].Text != "-- Default --")
 					{
 						this.lvAssemblies.SelectedItems[0].BeginEdit();
 						e.Handled = true;
 					}
 					if (e.KeyData == Keys.Insert) AddAssemblyList();
-					if (e.KeyData == Keys.Delete) RemoveAssemblyList();
+					if (e.KeyData == Keys.Delete && this.lvAssemblies.SelectedItems.Count == 1 && this.lvAssemblies.SelectedItems[0].Text != "-- Default --") RemoveAssemblyList();
 				}
 			};
 			lvAssemblies.BeforeLabelEdit += delegate (object sender, LabelEditEventArgs e)
