@@ -201,7 +201,7 @@ namespace Reflector.Documentation
 			if (!ImageAnimator.CanAnimate(image))
 				visualizer.Value = image;
 			else
-				visualizer.Value = new Bitmap(image.Width, image.Height);
+				visualizer.Value = new Bitmap(image);
 		}
 
 		private Control GetVisual()
