@@ -53,6 +53,8 @@ namespace Reflector.Documentation {
         
         private Int32 cancelCount;
         
+        private Int32 workerRunning;
+        
         public SearchPanel(IAssemblyManager assemblyManager, IAssemblyBrowser assemblyBrowser, IWindowManager windowManager, ICommandBarManager commandBarManager, IVisibilityConfiguration visibility) {
             this.assemblyManager = assemblyManager;
             this.windowManager = windowManager;
@@ -140,8 +142,7 @@ namespace Reflector.Documentation {
             }
             // Only one worker runs at a time. If one is still busy it picks up the restart count
             // itself, so no second thread is started.
-            if (((this.searchResult == null) 
-                        || this.searchResult.IsCompleted)) {
+            if ((Interlocked.CompareExchange(ref this.workerRunning, 1, 0) == 0)) {
                 this.searchBar.Focus();
                 this.searchResult = new MethodInvoker(this.SearchWorker).BeginInvoke(null, null);
             }
@@ -246,7 +247,17 @@ namespace Reflector.Documentation {
                 this.EndInvoke(this.BeginInvoke(new ErrorCallback(this.RethrowException), new Object[] {
                             exception}));
             }
-            this.enumerator = null;
+            finally {
+                this.enumerator = null;
+                Interlocked.Exchange(ref this.workerRunning, 0);
+            }
+            // A restart requested while this worker was finishing is picked up here, because the
+            // caller saw a running worker and started none.
+            if ((((this.restartCount != 0) 
+                        && (this.cancelCount == 0)) 
+                        && (Interlocked.CompareExchange(ref this.workerRunning, 1, 0) == 0))) {
+                this.searchResult = new MethodInvoker(this.SearchWorker).BeginInvoke(null, null);
+            }
         }
         
         /// <summary>
