@@ -89,6 +89,7 @@ namespace Reflector.History
 							list.RemoveAt(j);
 							index--;
 						}
+						if (index < 0 && list.Count > 0) index = 0;
 						break;
 					}
 				}
