@@ -103,6 +103,9 @@ namespace Reflector.Metadata
             catch (IO.DirectoryNotFoundException)
             {
             }
+            catch (IO.IOException)
+            {
+            }
             catch (ArgumentException)
             {
             }
