@@ -402,7 +402,10 @@ namespace Reflector.Metadata
 			{
 				if (m_types != null)
 				{
-					m_types.CopyTo(array, index);
+					for (int i = 0; i < m_types.Length; i++)
+					{
+						array.SetValue(new ParameterWrapper(m_types[i]), index + i);
+					}
 				}
 			}
 
