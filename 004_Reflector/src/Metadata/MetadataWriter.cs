@@ -285,11 +285,16 @@ namespace Reflector.Metadata
 				CustomAttributeRow left = (CustomAttributeRow)x;
 				CustomAttributeRow right = (CustomAttributeRow)y;
 				// 16777215 is 0xFFFFFF, the row part of a token. The sort compares row numbers
-				// only and ignores the table byte. Array.Sort is not stable, so rows with equal
-				// row numbers can come out in any order.
+				// first and then the coded-index tag of the table byte. Array.Sort is not stable,
+				// so rows with equal parents can come out in any order.
 				int leftRow = left.Parent & 16777215;
 				int rightRow = right.Parent & 16777215;
-				return leftRow.CompareTo(rightRow);
+				if (leftRow != rightRow)
+				{
+					return leftRow.CompareTo(rightRow);
+				}
+				int[] tableIds = CodedIndexBuilder.GetCodedTokenTable(81);
+				return Array.IndexOf(tableIds, left.Parent >> 24).CompareTo(Array.IndexOf(tableIds, right.Parent >> 24));
 			}
 		}
 
@@ -297,13 +302,18 @@ namespace Reflector.Metadata
 		{
 			public int Compare(object x, object y)
 			{
-				// This comparer sorts FieldMarshal rows by the row part of Parent, the same way
-				// the custom-attribute comparer does.
+				// This comparer sorts FieldMarshal rows by Parent, the same way the custom-attribute
+				// comparer does.
 				FieldMarshalRow left = (FieldMarshalRow)x;
 				FieldMarshalRow right = (FieldMarshalRow)y;
 				int leftRow = left.Parent & 16777215;
 				int rightRow = right.Parent & 16777215;
-				return leftRow.CompareTo(rightRow);
+				if (leftRow != rightRow)
+				{
+					return leftRow.CompareTo(rightRow);
+				}
+				int[] tableIds = CodedIndexBuilder.GetCodedTokenTable(69);
+				return Array.IndexOf(tableIds, left.Parent >> 24).CompareTo(Array.IndexOf(tableIds, right.Parent >> 24));
 			}
 		}
 
