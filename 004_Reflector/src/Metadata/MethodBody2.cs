@@ -336,6 +336,7 @@ namespace Reflector.Metadata
 				while (reader.Position < reader.Length)
 				{
 					temp = ReadInstruction(reader);
+					if (temp == null) break;
 					instructions.Add(temp);
 					// The instruction that fails validation is kept in the list, and decoding
 					// stops there because later offsets cannot be trusted.
