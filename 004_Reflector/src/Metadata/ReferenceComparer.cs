@@ -594,8 +594,8 @@ namespace Reflector.Metadata {
         }
 
         /// <summary>
-        /// Two generic method instances compare by argument count and their generic method
-        /// definitions; their own arguments are not compared here. Two non-instances compare by
+        /// Two generic method instances compare by their generic method definitions and their
+        /// arguments position by position. Two non-instances compare by
         /// name, arity and signature. A mixed pair is never equal.
         /// </summary>
         internal static bool AreMethodNamesAndSignaturesEqual(IMethodReference p0, IMethodReference p1)
@@ -607,6 +607,23 @@ namespace Reflector.Metadata {
                 if (p0.GenericArguments.Count != p1.GenericArguments.Count)
                 {
                     return false;
+                }
+                for (int i = 0; i < p0.GenericArguments.Count; i++)
+                {
+                    IType argument = p0.GenericArguments[i];
+                    IType argument2 = p1.GenericArguments[i];
+                    if (argument == null)
+                    {
+                        if (argument2 != null)
+                        {
+                            return false;
+                        }
+                        continue;
+                    }
+                    if (!argument.Equals(argument2))
+                    {
+                        return false;
+                    }
                 }
                 return genericMethod.Equals(reference2);
             }
