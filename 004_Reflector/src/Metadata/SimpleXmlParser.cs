@@ -102,8 +102,12 @@ namespace Reflector.Metadata
                 // Outside a tag, anything other than '<' is stepped over one character at a time.
                 if (PeekChar() != '<')
                 {
-                    // The character is not consumed before continue, so a stray non-'<' character
-                    // makes this loop repeat without advancing.
+                    // The character is consumed before continue, so a stray non-'<' character
+                    // moves this loop forward.
+                    if (m_position < m_source.Length)
+                    {
+                        ReadChar();
+                    }
                     continue;
                 }
 
