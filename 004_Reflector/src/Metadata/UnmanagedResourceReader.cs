@@ -300,6 +300,7 @@ namespace Reflector.Metadata
                         // Stores blob offset, size and code page. A repeated language under the
                         // same type and name makes Add throw.
                         this.entries.Add(key, new UnmanagedResourceReader.ResourceDataEntry(offset, resource.Value.Length, resource.CodePage));
+                        this.idEntryCount += 1;
                     }
                 }
                 else
