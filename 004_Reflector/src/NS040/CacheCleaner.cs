@@ -21,8 +21,9 @@ namespace Reflector.NS040 {
 		}
 
 		private static void ClearCacheDirectories() {
-			// GetDirectories throws if the cache folder itself does not exist. Only subfolders are
+			// A missing cache folder is skipped, since GetDirectories would throw. Only subfolders are
 			// removed, and files directly inside Cache are left.
+			if (!Directory.Exists(GetCacheDirectory())) return;
 			string[] directories = Directory.GetDirectories(GetCacheDirectory());
 			foreach (string directory in directories) {
 				// The folder is emptied first, because Directory.Delete without recursion fails on
