@@ -266,9 +266,9 @@ namespace Reflector.NS058
             this.query.Name = this.txtName.Text;
             this.query.Location = this.txtLocation.Text;
             // SelectedIndex is -1 when nothing is selected, for example when Populate found no
-            // matching item, and Items[-1] throws.
-            this.query.QueryType = this.cboQueryType.Items[this.cboQueryType.SelectedIndex].ToString();
-            this.query.OutputType = this.cboOutputType.Items[this.cboOutputType.SelectedIndex].ToString();
+            // matching item, and then the stored value is kept.
+            this.query.QueryType = (this.cboQueryType.SelectedIndex >= 0) ? this.cboQueryType.Items[this.cboQueryType.SelectedIndex].ToString() : this.query.QueryType;
+            this.query.OutputType = (this.cboOutputType.SelectedIndex >= 0) ? this.cboOutputType.Items[this.cboOutputType.SelectedIndex].ToString() : this.query.OutputType;
             // Stored as "True" or "False" so that Populate can read it back with bool.Parse.
             this.query.ShowOnMenu = this.chkShowOnMenu.Checked.ToString();
         }
