@@ -130,7 +130,7 @@ namespace Reflector.Translation {
 				}
 				// Form with an operator method: a MethodInfo cast of a methodof for a static
 				// method with two parameters becomes a direct call Type.Method(left, right).
-				if (arguments.Count == 3) {
+				if (((arguments.Count == 3) && (left != null)) && (right != null)) {
 					ICastExpression cast = arguments[2] as ICastExpression;
 					if ((cast != null) && TranslateHelper.IsType(cast.TargetType, "System.Reflection", "MethodInfo")) {
 						IMethodOfExpression methodOf = cast.Expression as IMethodOfExpression;
@@ -363,7 +363,7 @@ namespace Reflector.Translation {
 					// continuation. Example: from y in (from a in s select f(a)) select g(y)
 					// becomes from a in s select f(a) into y select g(y).
 					IQueryExpression innerQuery = query.From.Expression as IQueryExpression;
-					if ((innerQuery != null) && (query.Body.Continuation == null)) {
+					if (((innerQuery != null) && (query.Body.Continuation == null)) && (innerQuery.Body.Continuation == null)) {
 						IQueryContinuation continuation = new Reflector.CodeModel.Memory.QueryContinuation();
 						continuation.Variable = query.From.Variable;
 						continuation.Body = query.Body;
@@ -449,11 +449,11 @@ namespace Reflector.Translation {
 												lastJoin.Into = intoVariable;
 												query.Body.Continuation = new OptimizerPipeline.VariableReplacer(propertyReferences[joinIndex], TranslateHelper.CreateVarRefExp(intoVariable)).VisitQueryContinuation(query.Body.Continuation);
 												// The operation and clauses must be copied out
-												// before Continuation is cleared, because both are
-												// read through it.
+												// before Continuation is replaced by its own, because
+												// both are read through it.
 												query.Body.Operation = query.Body.Continuation.Body.Operation;
 												query.Body.Clauses.AddRange(query.Body.Continuation.Body.Clauses);
-												query.Body.Continuation = null;
+												query.Body.Continuation = query.Body.Continuation.Body.Continuation;
 												result = query;
 											}
 										}
@@ -525,7 +525,7 @@ namespace Reflector.Translation {
 										}
 										query.Body.Clauses.AddRange(query.Body.Continuation.Body.Clauses);
 										query.Body.Operation = query.Body.Continuation.Body.Operation;
-										query.Body.Continuation = null;
+										query.Body.Continuation = query.Body.Continuation.Body.Continuation;
 										result = query;
 									}
 								}
