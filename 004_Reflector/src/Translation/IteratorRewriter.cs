@@ -740,6 +740,11 @@ namespace Reflector.Translation
                             // This continuation is null when neither pattern supplied one.
                             if (!caseBodies.TryGetValue(state, out continuation))
                                 continuation = exitStatements;
+                            if (continuation == null)
+                            {
+                                rewriteSucceeded = false;
+                                return block;
+                            }
                             if (labeled == null)
                                 block.Statements.RemoveAt(index);
                             else
