@@ -669,8 +669,13 @@ namespace Reflector.Translation
 															// a goto to it.
 															label = block.Statements[next + 1] as ILabeledStatement;
 														}
+														int caseCount = switchStatement.Cases.Count;
 														if (!LiteralSwitchStatementOptimizer.AddSwitchCases(switchStatement, variable, block.Statements[next], true, label))
 														{
+															while (switchStatement.Cases.Count > caseCount)
+															{
+																switchStatement.Cases.RemoveAt(switchStatement.Cases.Count - 1);
+															}
 															break;
 														}
 														block.Statements.RemoveAt(next);
