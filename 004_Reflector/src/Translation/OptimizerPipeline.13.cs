@@ -545,7 +545,7 @@ namespace Reflector.Translation
                                                 IMethodReferenceExpression methodReferenceExpression = methodInvokeExpression.Method as IMethodReferenceExpression;
                                                 if (methodReferenceExpression != null)
                                                 {
-                                                    if (methodReferenceExpression.Method.Name == "Add")
+                                                    if ((methodReferenceExpression.Method.Name == "Add") && var.Equals(methodReferenceExpression.Target))
                                                     {
                                                         ITypeReference tr = var.Variable.Resolve().VariableType as ITypeReference;
                                                         if (tr != null)
@@ -737,7 +737,7 @@ namespace Reflector.Translation
                                             pre.IlOffset = methodReferenceExpression.IlOffset;
 
                                             pie.Target = pre;
-                                            return pie;
+                                            return base.VisitExpression(pie);
                                         }
                                     }
                                     else
