@@ -86,7 +86,7 @@ namespace Reflector.Translation {
 					IMethodReturnStatement returnStatement = block.Statements[i + 1] as IMethodReturnStatement;
 					if (tryStatement != null && returnStatement != null && returnStatement.Expression != null) {
 						IVariableReferenceExpression variable = returnStatement.Expression as IVariableReferenceExpression;
-						if (variable != null && EndsWithAssignmentTo(tryStatement.Try, variable) && EndsWithAssignmentTo(tryStatement.Finally, variable) && EndsWithAssignmentTo(tryStatement.Finally, variable)) {
+						if (variable != null && EndsWithAssignmentTo(tryStatement.Try, variable) && EndsWithAssignmentTo(tryStatement.Fault, variable) && EndsWithAssignmentTo(tryStatement.Finally, variable)) {
 							bool allCatchesAssign = true;
 							foreach (ICatchClause catchClause in tryStatement.CatchClauses) {
 								// An empty catch body blocks the rewrite, whereas
@@ -596,7 +596,7 @@ namespace Reflector.Translation {
 			private static IExpression ExtractComparisonAgainst(IExpression condition, IVariableReferenceExpression variable) {
 				IBinaryExpression binary = condition as IBinaryExpression;
 				if (binary != null) {
-					if (binary.Operator == BinaryOperator.ValueEquality || binary.Operator == BinaryOperator.ValueInequality) {
+					if (binary.Operator == BinaryOperator.ValueEquality) {
 						if (variable.Equals(binary.Left) && TranslateHelper.IsConstantOrStaticField(binary.Right)) {
 							return binary.Right;
 						}
