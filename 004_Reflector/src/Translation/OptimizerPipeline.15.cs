@@ -172,7 +172,7 @@ namespace Reflector.Translation
                     // When a method of a numeric or Char type is called on a target of a different
                     // type, the target is cast to the declaring type. Example: a byte target of an
                     // Int32 method becomes ((int)b).
-                    if (!type.Equals(declaringType) && (TranslateHelper.IsNumericType(declaringType) || TranslateHelper.IsType(declaringType, "System", "Char")))
+                    if ((type != null) && !type.Equals(declaringType) && (TranslateHelper.IsNumericType(declaringType) || TranslateHelper.IsType(declaringType, "System", "Char")))
                     {
                         method.Target = TranslateHelper.CreateCastExp(declaringType, method.Target);
                     }
@@ -439,7 +439,7 @@ namespace Reflector.Translation
         {
             /// <summary>
             /// Drops a pointer cast under a dereference when both element sizes are known and
-            /// equal. Example: *(uint*)p with p an int* becomes *p. If either side is not a pointer
+            /// equal. Example: *(uint*)p with p an int* becomes *p. If only the operand is a pointer
             /// type, the cast is dropped with no size check.
             /// </summary>
             public override IExpression VisitAddressDereferenceExpression(IAddressDereferenceExpression value)
@@ -460,7 +460,7 @@ namespace Reflector.Translation
                             value.Expression = expression.Expression;
                         }
                     }
-                    else
+                    else if (element != null)
                     {
                         value.Expression = expression.Expression;
                     }
