@@ -468,7 +468,7 @@ namespace Reflector.Translation
 					}
 					if (condition.Else.Statements.Count > 0)
 					{
-						modified = this.RewriteNestedLoops(condition.Else.Statements[condition.Else.Statements.Count - 1], null, @break);
+						modified |= this.RewriteNestedLoops(condition.Else.Statements[condition.Else.Statements.Count - 1], null, @break);
 					}
 				}
 				this.continueLabel = @continue;
