@@ -676,6 +676,7 @@ namespace Reflector.Translation
 							}
 							this.fieldReplacements = replacements;
 							value.Statements.RemoveAt(index);
+							index--;
 						}
 					}
 				}
