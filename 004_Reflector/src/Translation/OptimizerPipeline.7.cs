@@ -364,6 +364,7 @@ namespace Reflector.Translation
 				// The base visit runs first so that fixedVariables is filled. Each fixed statement
 				// now declares its variable, so the separate declaration in the method body is
 				// removed.
+				this.fixedVariables.Clear();
 				method = base.VisitMethodDeclaration(method);
 				foreach (IVariableDeclaration vda in this.fixedVariables)
 				{
@@ -628,6 +629,7 @@ namespace Reflector.Translation
 												ReplaceStatementAt(block, i, fixs);
 												fixedVariables.Add(decl);
 												new IntPtrCastRemover(decl).VisitBlockStatement(fixs.Body);
+												fixs.Body = (IBlockStatement)VisitBlockStatement(fixs.Body);
 												return block;
 											}
 										}
