@@ -589,10 +589,19 @@ namespace Reflector.Translation
 																		&& ( invoke.Arguments.Count == 2)))
 															{
 																// The second argument maps back to the first, the
-																// reverse of the Add call. Hashtable.Add throws on a
-																// repeated key, so two Adds with the same second
-																// argument fail here.
-																values.Add( invoke.Arguments[ 1], invoke.Arguments[ 0]);
+																// reverse of the Add call. Several Adds with the same
+																// second argument map it to the || of their first
+																// arguments.
+																IExpression  mapped = invoke.Arguments[ 0];
+																 if ( values.Contains( invoke.Arguments[ 1]))
+																{
+																	Reflector.CodeModel.Memory.BinaryExpression  either = new Reflector.CodeModel.Memory.BinaryExpression();
+																	either.Left = ( IExpression)values[ invoke.Arguments[ 1]];
+																	either.Operator = BinaryOperator.BooleanOr;
+																	either.Right = mapped;
+																	mapped = either;
+																}
+																values[ invoke.Arguments[ 1]] = mapped;
 																 continue;
 															}
 														}
