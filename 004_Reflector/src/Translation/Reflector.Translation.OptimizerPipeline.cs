@@ -169,6 +169,7 @@ namespace Reflector.Translation {
 							queryExpression.From = fromClause;
 							queryExpression.IlOffset = invoke.IlOffset;
 							this.MergeSourceClauses(fromClause, queryBody);
+							queryBody.Clauses.Add(whereClause);
 							return queryExpression;
 						}
 					}
@@ -296,7 +297,7 @@ namespace Reflector.Translation {
 						Reflector.CodeModel.ILambdaExpression keySelector = this.GetLambdaExpression(invoke.Arguments[1]);
 						if (((keySelector != null)
 									&& (keySelector.Parameters.Count == 1))) {
-							Reflector.CodeModel.IExpression key = keySelector.Body;
+							Reflector.CodeModel.IExpression key = new Reflector.Translation.OptimizerPipeline.VariableReplacer(Reflector.Translation.TranslateHelper.CreateVarRefExp(keySelector.Parameters[0]), Reflector.Translation.TranslateHelper.CreateVarRefExp(fromClause.Variable)).VisitExpression(keySelector.Body);
 							Reflector.CodeModel.IOrderClause orderClause = new Reflector.CodeModel.Memory.OrderClause();
 							orderClause.Direction = Reflector.CodeModel.OrderDirection.Ascending;
 							orderClause.Expression = key;
@@ -548,7 +549,8 @@ namespace Reflector.Translation {
 				// stops the pass.
 				for (index = 0; (index < (block.Statements.Count - 1)); index = (index + 1)) {
 					Reflector.CodeModel.ITryCatchFinallyStatement tryStatement = (Reflector.Translation.TranslateHelper.GetLabeledTrueStatement(block, index) as Reflector.CodeModel.ITryCatchFinallyStatement);
-					if ((tryStatement != null)) {
+					if (((tryStatement != null)
+								&& (tryStatement.Try.Statements.Count != 0))) {
 						Reflector.CodeModel.IMethodReturnStatement returnStatement = null;
 						if ((tryStatement.Try.Statements.Count > 0)) {
 							returnStatement = (tryStatement.Try.Statements[(tryStatement.Try.Statements.Count - 1)] as Reflector.CodeModel.IMethodReturnStatement);
