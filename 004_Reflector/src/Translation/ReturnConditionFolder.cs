@@ -60,8 +60,7 @@ namespace Reflector.Translation {
 					IMethodReturnStatement returnStatement = new MethodReturnStatement();
 					returnStatement.Expression = expression;
 					IBlockStatement newBlock = new BlockStatement();
-					// Statements before start are copied as they stand; any rewriting of them by
-					// the base visitor in result is not carried over.
+					// Statements before start are copied as the base visitor rewrote them in place.
 					for (int k = 0; k < start; k++) {
 						newBlock.Statements.Add(blockStatement.Statements[k]);
 					}
