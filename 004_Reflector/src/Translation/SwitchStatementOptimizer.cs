@@ -38,7 +38,7 @@ namespace Reflector.Translation
                                     ISwitchStatement switchStatement = conditionStatement.Then.Statements[0] as ISwitchStatement;
                                     // Skipped when the switch already has a case for the literal,
                                     // which would give two cases for one value.
-                                    if (switchStatement != null && !TranslateHelper.SwitchHasCaseFor(switchStatement, literalExpression))
+                                    if (switchStatement != null && variableReferenceExpression.Equals(switchStatement.Expression) && !TranslateHelper.SwitchHasCaseFor(switchStatement, literalExpression))
                                     {
                                         IConditionCase conditionCase = new ConditionCase();
                                         conditionCase.Condition = literalExpression;
@@ -205,7 +205,7 @@ namespace Reflector.Translation
                             if (unaryExpression != null && unaryExpression.Operator == UnaryOperator.BooleanNot)
                             {
                                 IVariableReferenceExpression variableReferenceExpression2 = unaryExpression.Expression as IVariableReferenceExpression;
-                                if (variableReferenceExpression2 != null)
+                                if (variableReferenceExpression2 != null && variableReferenceExpression2.Equals(assignExp.Target))
                                 {
                                     IVariableReference variable2 = variableReferenceExpression2.Variable;
                                     VariableUsageCounter counter2 = new VariableUsageCounter();
