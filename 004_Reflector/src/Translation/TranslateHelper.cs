@@ -1082,10 +1082,10 @@ namespace Reflector.Translation
 				ISelectOperation selectOp = op as ISelectOperation;
 				if (selectOp != null)
 				{
-					// A select result is modelled as Enumerable of the selected expression's type
+					// A select result is modelled as IEnumerable of the selected expression's type
 					// in System.Collections.Generic.
 					ITypeReference enumerableType = new TypeInstanceReference();
-					enumerableType.GenericType = TranslateHelper.CreateSystemTypeReference(p_Type, "System.Collections.Generic", "Enumerable");
+					enumerableType.GenericType = TranslateHelper.CreateSystemTypeReference(p_Type, "System.Collections.Generic", "IEnumerable");
 					enumerableType.GenericArguments.Add(TranslateHelper.GetExpressionType(selectOp.Expression, p_Type));
 					return enumerableType;
 				}
