@@ -401,6 +401,7 @@ namespace Reflector.Translation
 						this._Insts.Offset = (int)instruction.Value;
 						hashtable.Add(instruction.Offset, true);
 						continue;
+					case Code.Beq_S:
 					case Code.Bge_S:
 					case Code.Bgt_S:
 					case Code.Ble_S:
@@ -937,7 +938,7 @@ namespace Reflector.Translation
 								if (instruction3.Offset.Equals(instruction.Value))
 								{
 									IInstruction instruction4 = this._Insts.MoveNext();
-									if (instruction4.Code == Code.Endfinally && (instruction2.Code != Code.Br | (int)instruction2.Value == instruction4.Offset))
+									if (instruction4.Code == Code.Endfinally && (instruction2.Code != Code.Br || (int)instruction2.Value == instruction4.Offset))
 									{
 										IBlockStatement blockStatement = new BlockStatement();
 										blockStatement.IlOffset = tryCastExpression.IlOffset;
