@@ -155,6 +155,7 @@ namespace Reflector.Translation {
 									if (temp is IArrayIndexerExpression) {
 										return CreatePostIncrement(instType, temp);
 									}
+									PushExpression(address != null ? (IExpression)address : temp);
 								}
 							}
 						}
@@ -541,6 +542,7 @@ namespace Reflector.Translation {
 						condition.Else = new BlockStatement();
 						return condition;
 					}
+					PushExpression(exp);
 				}
 			}
 			this._Insts.Offset = index;
