@@ -511,7 +511,7 @@ namespace Reflector.Translation
 		/// </summary>
 		BlockStatement CreateBooleanConditionBlock(IBlockStatement expBlockStmt, Int32 expParentOffset, IExpression then, IExpression exp, Int32 end)
 		{
-			var boolType = TranslateHelper.CreateSystemTypeReference(DeclaringType(), "mscorlib", "System.Boolean");
+			var boolType = TranslateHelper.CreateSystemTypeReference(DeclaringType(), "System", "Boolean");
 			var tempVar = new VariableDeclaration();
 			tempVar.Name = "ReflectorVariable" + varOffset;
 			tempVar.VariableType = boolType;
