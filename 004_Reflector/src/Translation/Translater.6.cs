@@ -78,9 +78,9 @@ namespace  Reflector.Translation {
         private Reflector.CodeModel.IExpression ParseNewObjectOrVarRef(Reflector.CodeModel.IInstruction instruction) {
             int startOffset = _Insts.Offset;
             Reflector.CodeModel.IInstruction initInstruction = _Insts.MoveNext();
-            // A label on the 65045 instruction means something else jumps into the middle of the
-            // sequence, so it cannot be merged into one expression.
-            if (initInstruction.Code == 65045 && !_Lables.Contains(_Insts.Offset)) {
+            // A label on the 65045 instruction or on the one after it means something else jumps
+            // into the middle of the sequence, so it cannot be merged into one expression.
+            if (initInstruction.Code == 65045 && !_Lables.Contains(initInstruction.Offset) && !_Lables.Contains(_Insts.Offset)) {
                 int local = GetLoadLocalAddressIndex(instruction);
                 Reflector.CodeModel.IInstruction loadInstruction = _Insts.MoveNext();
                 if (local == GetLoadLocalIndex(loadInstruction)) {
