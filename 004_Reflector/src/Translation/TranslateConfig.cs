@@ -22,6 +22,7 @@ namespace Reflector.Translation
 			this.LambdaExpressions = v35;
 			this.QueryExpressions = v35;
 			this.ObjectInitializers = v35;
+			this.P8 = v35;
 			this.AutomaticProperties = v35;
 			this.UsePropertyBackingFields = v35;
 			this.Dynamic = v35 && optimization != "3.5";
@@ -46,8 +47,8 @@ namespace Reflector.Translation
 		public bool UsePropertyBackingFields { get; set; } = true;
 
 		/// <summary>
-		/// Together with P8, lets the translater fold a member assignment or a method call that it
-		/// has just emitted back into the expression that uses it.
+		/// Together with P8, lets the translater fold a member assignment or an Add call that it
+		/// has just emitted into the object or collection initializer of the creation before it.
 		/// </summary>
 		public bool P6 { get; set; } = true;
 

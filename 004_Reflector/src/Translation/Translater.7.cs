@@ -62,7 +62,7 @@ namespace Reflector.Translation
 			if (methodExpression != null && invoke.Arguments.Count == 0) 
 			{
 				IMethodReference method = methodExpression.Method;
-				if (method.Name == "GetEnumerator" && (TranslateHelper.IsType(method.DeclaringType, "System.Collections", "IEnumerator") || TranslateHelper.IsType(method.DeclaringType, "System.Collections.Generic", "IEnumerator", 1))) 
+				if (method.Name == "GetEnumerator" && (TranslateHelper.IsType(method.DeclaringType, "System.Collections", "IEnumerable") || TranslateHelper.IsType(method.DeclaringType, "System.Collections.Generic", "IEnumerable", 1))) 
 				{
 					return true;
 				}
@@ -195,7 +195,7 @@ namespace Reflector.Translation
 									// A member initializer may only join a block that holds member
 									// initializers alone, since C# cannot mix them with collection
 									// elements.
-									if (memberTarget.Equals(createdVariable) && TranslateHelper.AllAreMemberInitializers(createExpression.Initializer) && TranslateHelper.IsVariableUsedIn(createdVariable.Variable.Resolve(), assign.Expression)) 
+									if (memberTarget.Equals(createdVariable) && TranslateHelper.AllAreMemberInitializers(createExpression.Initializer) && !TranslateHelper.IsVariableUsedIn(createdVariable.Variable.Resolve(), assign.Expression)) 
 									{
 										IMemberInitializerExpression initializer = new MemberInitializerExpression();
 										initializer.Member = member;
@@ -341,7 +341,7 @@ namespace Reflector.Translation
 								}
 								// Collection elements may only join a block with no member
 								// initializers in it.
-								if (collectionTarget.Equals(createdVariable) && TranslateHelper.HasNoMemberInitializers(createExpression.Initializer)) 
+								if (collectionTarget.Equals(createdVariable) && TranslateHelper.HasNoMemberInitializers(createExpression.Initializer) && !TranslateHelper.IsVariableUsedIn(createdVariable.Variable.Resolve(), invoke.Arguments[0])) 
 								{
 									createExpression.Initializer.Expressions.Add(invoke.Arguments[0]);
 									block.Statements.RemoveAt(block.Statements.Count - 1);
