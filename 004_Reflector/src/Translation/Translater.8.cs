@@ -363,7 +363,7 @@ namespace Reflector.Translation
                         }
                     }
 
-                    if (node3 != null && node3.Privs.Count < 1)
+                    if (node3 != null && !object.ReferenceEquals(node3, this) && node3.Privs.Count < 1)
                     {
                         list3.Add(node3);
                         if (list.Contains(node3))
