@@ -309,15 +309,15 @@ namespace Reflector.Translation
 			case 111:
 				{
 					// For code 39 every parameter is pushed as an argument before the call is
-					// translated. They are pushed from the last parameter down to index 0, so the
-					// stack top is parameter 0.
+					// translated. They are pushed from index 0 up to the last parameter, so the
+					// stack top is the last parameter.
 					if (instruction.Code == 39)
 					{
-						int i = this._Method.Parameters.Count - 1;
-						while (i >= 0)
+						int i = 0;
+						while (i < this._Method.Parameters.Count)
 						{
 							this.PushExpression(this.CreateRefExp(i, -2));
-							i--;
+							i++;
 						}
 					}
 					IExpression expression3 = this.TranslateCallExpression(instruction);
@@ -341,9 +341,9 @@ namespace Reflector.Translation
 					}
 					else
 					{
-						// After a jmp, the next instruction must have code 22 or translation is
+						// After a jmp, the next instruction must have code 42 or translation is
 						// refused. This MoveNext consumes that instruction.
-						if (instruction.Code == 39 && this._Insts.MoveNext().Code != 22)
+						if (instruction.Code == 39 && this._Insts.MoveNext().Code != 42)
 						{
 							throw new NotSupportedException(string.Format(CultureInfo.InvariantCulture, "Instruction 'jmp' at offset {0} can not be translated.", new object[]
 							{
