@@ -102,6 +102,12 @@ namespace SSO.Tests
             String location = new Browser().Get(sites.Server + "Auth.ashx?" + req.ToUrl()).Location;
             Assert.StartsWith(Page + "?", location);
             Assert.Contains("Result=" + (Int32)SSOResult.SignError, location);
+
+            // Without a return URL or a referrer the answer comes back to the server itself.
+            req.ReturnUrl = null;
+            req.SignData("not the key");
+            location = new Browser().Get(sites.Server + "Auth.ashx?" + req.ToUrl()).Location;
+            Assert.Contains("Result=" + (Int32)SSOResult.SignError, location);
         }
 
         [Fact]
