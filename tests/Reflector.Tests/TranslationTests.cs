@@ -61,6 +61,9 @@ namespace Sample {
             void IEnumerator.Reset() { throw new NotSupportedException(); }
             void IDisposable.Dispose() { }
         }
+        public static List<int> Fill(List<int> other) { List<int> mine = new List<int>(); other.Add(1); return mine; }
+        public static void NotThree() { int y = Environment.TickCount; Console.WriteLine(y); int x = y; if (x != 3) { Console.WriteLine(""a""); } Console.WriteLine(y); }
+        public static string Pick() { int a = Environment.TickCount; int b = Environment.TickCount; if (a != 1) { switch (b) { case 2: return ""two""; case 3: return ""three""; } } else { Console.WriteLine(""one""); return ""one""; } return ""other""; }
     }
 }";
 
@@ -276,6 +279,27 @@ namespace Sample {
             ITypeDeclaration header = Translator("4.0").TranslateTypeDeclaration(Shapes.Value, false, true);
             Assert.Empty(header.Methods);
             Assert.Equal("Shapes", header.Name);
+        }
+
+        [Fact]
+        public void FoldsKeepOtherVariablesAndInequalities()
+        {
+            // An Add on another list stays a call and does not join the new list's initialiser.
+            IStatement[] fill = Body("Fill");
+            Assert.Contains(fill, s => s is IExpressionStatement e && e.Expression is IMethodInvokeExpression call && Name(call) == "Add" && Name(((IMethodReferenceExpression) call.Method).Target) == "other");
+
+            // A copy tested with != stays an if: a switch case would run its body on == instead.
+            IStatement[] notThree = Body("NotThree");
+            Assert.DoesNotContain(notThree, s => s is ISwitchStatement);
+            IBinaryExpression test = Assert.IsAssignableFrom<IBinaryExpression>(notThree.OfType<IConditionStatement>().Single().Condition);
+            Assert.Equal(BinaryOperator.ValueInequality, test.Operator);
+            Assert.Equal(3, Literal(test.Right));
+
+            // The else of a != test on a joins no switch on b.
+            IConditionStatement pick = Body("Pick").OfType<IConditionStatement>().Single();
+            Assert.Equal(1, Literal(((IBinaryExpression) pick.Condition).Right));
+            ISwitchStatement onB = Assert.IsAssignableFrom<ISwitchStatement>(Statements(pick.Then).Single());
+            Assert.Equal(new object[] { 2, 3 }, onB.Cases.Cast<IConditionCase>().Select(c => Literal(c.Condition)));
         }
     }
 }
