@@ -34,6 +34,7 @@ namespace Sample {
         public static Func<int, int> Inc() { return x => x + 1; }
         public static Point Make() { return new Point { X = 1, Y = 2 }; }
         public static List<int> Items() { return new List<int> { 3, 4 }; }
+        public static DateTime ResetDate(bool c, DateTime d) { DateTime t = d; if (c) { t = new DateTime(); } return t; }
         // Mono's compilers shape iterators differently from the one the rewriter reads, so this is
         // ""for (int i = 0; i < n; i++) yield return i * 2;"" written out in the form it reads.
         public static IEnumerable<int> Numbers(int n) { Evens d = new Evens(-2); d.n__3 = n; return d; }
@@ -266,6 +267,17 @@ namespace Sample {
             Assert.Contains(make, s => s is IExpressionStatement e && e.Expression is IAssignExpression a && a.Target is IFieldReferenceExpression f && f.Field.Name == "X");
             IExpression inc = Expression<IAssignExpression>(Statements(((IConditionStatement) Body("Inc", "2.0")[0]).Then).Single()).Expression;
             Assert.IsAssignableFrom<IAnonymousMethodExpression>(inc);
+        }
+
+        [Fact]
+        public void ZeroedStructBeforeAJoinStaysAnAssignment()
+        {
+            // "t = new DateTime()" ends the if, so the load of t after it is a jump target and
+            // does not merge with the zeroing into the return.
+            IStatement[] body = Body("ResetDate");
+            IConditionStatement condition = Assert.IsAssignableFrom<IConditionStatement>(body.Single(s => s is IConditionStatement));
+            Assert.IsAssignableFrom<IObjectCreateExpression>(Expression<IAssignExpression>(Statements(condition.Then).Single()).Expression);
+            Assert.IsAssignableFrom<IVariableReferenceExpression>(Return(body.Last(), null).Expression);
         }
 
         [Fact]
