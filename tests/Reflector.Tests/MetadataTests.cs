@@ -19,8 +19,9 @@ namespace Sample {
     [System.Obsolete(""old"")]
     public class Calc : Lib.Base {
         public int Count;
-        public string Name { get { return null; } }
+        [System.CLSCompliant(true)]
         public static int Add(int a, int b) { return a + b; }
+        public string Name { get { return null; } }
         public override int Value() { try { return Add(Count, 2); } finally { Count = 0; } }
     }
 }";
@@ -156,6 +157,17 @@ namespace Sample {
             Assert.Equal(
                 sample.Modules[0].Types.Cast<ITypeDeclaration>().Select(t => t.Namespace + "." + t.Name),
                 reloaded.Modules[0].Types.Cast<ITypeDeclaration>().Select(t => t.Namespace + "." + t.Name));
+            // The compiler gave Sample.dll a version resource, which the saved file keeps.
+            Assert.Equal(
+                sample.Modules[0].UnmanagedResources.Cast<IUnmanagedResource>().Select(r => r.Type + "/" + r.Name + "/" + r.Language + ":" + r.Value.Length),
+                reloaded.Modules[0].UnmanagedResources.Cast<IUnmanagedResource>().Select(r => r.Type + "/" + r.Name + "/" + r.Language + ":" + r.Value.Length));
+
+            // The runtime looks attributes up by their parent in the sorted table: Calc is
+            // TypeDef row 2 and Add MethodDef row 2, and each keeps its own attribute.
+            File.Copy(Path.Combine(Folder.Value, "Lib.dll"), Path.Combine(Path.GetDirectoryName(copy), "Lib.dll"), true);
+            Type calc = System.Reflection.Assembly.LoadFrom(copy).GetType("Sample.Calc");
+            Assert.Single(calc.GetCustomAttributes(typeof(ObsoleteAttribute), false));
+            Assert.Single(calc.GetMethod("Add").GetCustomAttributes(typeof(CLSCompliantAttribute), false));
         }
     }
 }
