@@ -151,6 +151,11 @@ namespace Reflector.Tests
             Assert.False(Instance(list, int32).Equals(list));
             Assert.True(Instance(list, int32).CompareTo(Instance(list, text)) < 0);
 
+            // Type parameters of different owners differ: List's T is not Stack's T.
+            TypeReference stack = Type(Lib("1.0"), "System.Collections.Generic", "Stack");
+            stack.GenericArguments.Add(new GenericParameter { Name = "T", Position = 0, Owner = stack });
+            Assert.False(list.GenericArguments[0].Equals(stack.GenericArguments[0]));
+
             ArrayType ints = new ArrayType { ElementType = int32 };
             Assert.True(ints.Equals(new ArrayType { ElementType = Type(Lib("1.0"), "System", "Int32") }));
             Assert.False(ints.Equals(new ArrayType { ElementType = text }));
