@@ -104,6 +104,15 @@ namespace Reflector.Tests
                 WaitFor(() => dependsOn.Nodes.Count > 0 && dependsOn.Nodes[0].Text.Length > 0);
                 string[] groups = dependsOn.Nodes.Cast<TreeNode>().Select(n => n.Text + ": " + string.Join(", ", n.Nodes.Cast<TreeNode>().Select(c => c.Text))).ToArray();
                 Assert.Equal(new[] { "mscorlib: System.String, System.Void", "Shop: .ctor(string) : void, Log(string) : void, Shop.Item" }, groups);
+
+                // Expanding another node while one runs stops the first, which shows no results and
+                // gets back its placeholder child.
+                TreeNode stopped = tree.Nodes[1].Nodes.Cast<TreeNode>().Single(n => n.Text == "Used By");
+                TreeNode next = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "Depends On");
+                stopped.Expand();
+                next.Expand();
+                WaitFor(() => next.Nodes.Count > 0 && next.Nodes[0].Text.Length > 0);
+                Assert.Equal(new[] { "" }, stopped.Nodes.Cast<TreeNode>().Select(n => n.Text));
             }
         }
 
