@@ -1,6 +1,7 @@
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Resources;
@@ -99,10 +100,18 @@ namespace Reflector.Tests
                 writer.AddResource("Greeting", "hello");
                 writer.AddResource("Answer", 42);
             }
+            // A 1x1 GIF that loops two frames (NETSCAPE2.0 block), red then blue.
+            string gif = Path.Combine(folder, "Spin.gif");
+            File.WriteAllBytes(gif, new byte[] { 0x47, 0x49, 0x46, 0x38, 0x39, 0x61, 1, 0, 1, 0, 0x80, 0, 0, 0xff, 0, 0, 0, 0, 0xff,
+                0x21, 0xff, 11, 0x4e, 0x45, 0x54, 0x53, 0x43, 0x41, 0x50, 0x45, 0x32, 0x2e, 0x30, 3, 1, 0, 0, 0,
+                0x21, 0xf9, 4, 0, 10, 0, 0, 0, 0x2c, 0, 0, 0, 0, 1, 0, 1, 0, 0, 2, 2, 0x44, 1, 0,
+                0x21, 0xf9, 4, 0, 10, 0, 0, 0, 0x2c, 0, 0, 0, 0, 1, 0, 1, 0, 0, 2, 2, 0x4c, 1, 0, 0x3b });
             CompilerParameters parameters = new CompilerParameters { OutputAssembly = Path.Combine(folder, "Res.dll") };
             parameters.EmbeddedResources.Add(resources);
+            parameters.EmbeddedResources.Add(gif);
             Assert.False(new CSharpCodeProvider().CompileAssemblyFromSource(parameters, "class C { }").Errors.HasErrors);
-            IResource resource = new AssemblyManager2().LoadFile(parameters.OutputAssembly).Resources.Cast<IResource>().Single();
+            IResource[] embedded = new AssemblyManager2().LoadFile(parameters.OutputAssembly).Resources.Cast<IResource>().ToArray();
+            IResource resource = embedded.Single(r => r.Name == "Strings.resources");
 
             using (Form form = new Form())
             {
@@ -112,6 +121,11 @@ namespace Reflector.Tests
                 ListView list = viewer.Controls.OfType<ListView>().Single();
                 string[] rows = list.Items.Cast<ListViewItem>().Select(i => string.Join("|", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))).OrderBy(r => r).ToArray();
                 Assert.Equal(new[] { "Answer|42|System.Int32", "Greeting|hello|System.String" }, rows);
+
+                // An animated image shows its first frame.
+                viewer.Value = embedded.Single(r => r.Name == "Spin.gif");
+                Bitmap shown = (Bitmap)viewer.Controls[0].Controls.OfType<PictureBox>().Single().Image;
+                Assert.Equal(Color.Red.ToArgb(), shown.GetPixel(0, 0).ToArgb());
             }
         }
         private sealed class CacheResolver : IAssemblyResolver
