@@ -128,6 +128,21 @@ namespace Reflector.Tests
                 Assert.Equal(Color.Red.ToArgb(), shown.GetPixel(0, 0).ToArgb());
             }
         }
+        // The disassembler's tab history as an assembly unload leaves it: the entry shown ("a")
+        // goes with the assembly while a newer one ("b") stays, and navigation goes on from there.
+        [Fact]
+        public void TabHistoryGoesOnAfterTheShownEntryIsUnloaded()
+        {
+            Reflector.History.NavigationHistory<string> history = new Reflector.History.NavigationHistory<string>();
+            history.CurrentItem = "a";
+            history.CurrentItem = "b";
+            history.Back();
+            history.Validate(item => item != "a");
+            Assert.Equal("b", history.CurrentItem);
+            history.CurrentItem = "c";
+            Assert.Equal("b", history.Back());
+        }
+
         private sealed class CacheResolver : IAssemblyResolver
         {
             public IAssemblyManager Manager;
