@@ -473,9 +473,9 @@ namespace Reflector.Translation
                                         {
                                             IPropertyReferenceExpression propertyReferenceExpression = assignExpression2.Target as IPropertyReferenceExpression;
                                             // Only property or field assignments whose target
-                                            // equals v qualify; an assignment through any other
-                                            // expression ends the run.
-                                            if ((propertyReferenceExpression != null) && (var.Equals(propertyReferenceExpression.Target)))
+                                            // equals v, of a value that does not read v, qualify;
+                                            // any other assignment ends the run.
+                                            if ((propertyReferenceExpression != null) && (var.Equals(propertyReferenceExpression.Target)) && !TranslateHelper.IsVariableUsedIn(var.Variable.Resolve(), assignExpression2.Expression))
                                             {
                                                 IMemberInitializerExpression memberInitializerExpression = new MemberInitializerExpression();
                                                 memberInitializerExpression.Member = propertyReferenceExpression.Property;
@@ -491,7 +491,7 @@ namespace Reflector.Translation
                                             else
                                             {
                                                 IFieldReferenceExpression fieldReferenceExpression = assignExpression2.Target as IFieldReferenceExpression;
-                                                if ((fieldReferenceExpression != null) && (var.Equals(fieldReferenceExpression.Target)))
+                                                if ((fieldReferenceExpression != null) && (var.Equals(fieldReferenceExpression.Target)) && !TranslateHelper.IsVariableUsedIn(var.Variable.Resolve(), assignExpression2.Expression))
                                                 {
                                                     IMemberInitializerExpression memberInitializerExpression = new MemberInitializerExpression();
                                                     memberInitializerExpression.Member = fieldReferenceExpression.Field;
@@ -545,7 +545,7 @@ namespace Reflector.Translation
                                                 IMethodReferenceExpression methodReferenceExpression = methodInvokeExpression.Method as IMethodReferenceExpression;
                                                 if (methodReferenceExpression != null)
                                                 {
-                                                    if ((methodReferenceExpression.Method.Name == "Add") && var.Equals(methodReferenceExpression.Target))
+                                                    if ((methodReferenceExpression.Method.Name == "Add") && var.Equals(methodReferenceExpression.Target) && !TranslateHelper.IsVariableUsedIn(var.Variable.Resolve(), methodInvokeExpression.Arguments[0]))
                                                     {
                                                         ITypeReference tr = var.Variable.Resolve().VariableType as ITypeReference;
                                                         if (tr != null)
