@@ -63,6 +63,7 @@ namespace Sample {
             void IDisposable.Dispose() { }
         }
         public static List<int> Fill(List<int> other) { List<int> mine = new List<int>(); other.Add(1); return mine; }
+        public static List<object> Self() { List<object> l = new List<object>(); l.Add(1); l.Add(l); return l; }
         public static void NotThree() { int y = Environment.TickCount; Console.WriteLine(y); int x = y; if (x != 3) { Console.WriteLine(""a""); } Console.WriteLine(y); }
         public static string Pick() { int a = Environment.TickCount; int b = Environment.TickCount; if (a != 1) { switch (b) { case 2: return ""two""; case 3: return ""three""; } } else { Console.WriteLine(""one""); return ""one""; } return ""other""; }
     }
@@ -299,6 +300,8 @@ namespace Sample {
             // An Add on another list stays a call and does not join the new list's initialiser.
             IStatement[] fill = Body("Fill");
             Assert.Contains(fill, s => s is IExpressionStatement e && e.Expression is IMethodInvokeExpression call && Name(call) == "Add" && Name(((IMethodReferenceExpression) call.Method).Target) == "other");
+            // Nor does an Add of the list to itself, which reads the list before it is built.
+            Assert.Contains(Body("Self"), s => s is IExpressionStatement e && e.Expression is IMethodInvokeExpression call && Name(call) == "Add");
 
             // A copy tested with != stays an if: a switch case would run its body on == instead.
             IStatement[] notThree = Body("NotThree");
