@@ -55,7 +55,7 @@ namespace Reflector.Common
             ITypeReference typeReference = this.target as ITypeReference;
             if (typeReference != null)
             {
-                string query = typeReference.Name + " " + NameFormatter.m000833(typeReference);
+                string query = typeReference.Name + " " + NameFormatter.GetTypeNamespace(typeReference);
                 this.SearchFor(query);
             }
             IMemberReference memberReference = this.target as IMemberReference;
@@ -67,7 +67,7 @@ namespace Reflector.Common
                 string memberQuery = memberReference.Name;
                 if (declaringType != null)
                 {
-                    memberQuery += " " + declaringType.Name + " " + NameFormatter.m000833(declaringType);
+                    memberQuery += " " + declaringType.Name + " " + NameFormatter.GetTypeNamespace(declaringType);
                 }
                 this.SearchFor(memberQuery);
             }

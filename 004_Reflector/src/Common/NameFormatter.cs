@@ -72,7 +72,7 @@ namespace Reflector.Common
 		/// <summary>
 		/// The namespace a type sits in; a nested type gives its outermost type's namespace.
 		/// </summary>
-		public static string m000833(ITypeReference value)
+		public static string GetTypeNamespace(ITypeReference value)
 		{
 			while ((value != null) && (value.Owner is ITypeReference))
 			{
@@ -83,7 +83,7 @@ namespace Reflector.Common
 
 		public static string GetNamespace(ITypeDeclaration value)
 		{
-			return m000833(value);
+			return GetTypeNamespace(value);
 		}
 
 		public static bool IsNested(ITypeReference value)
