@@ -124,7 +124,7 @@ namespace Reflector.Browser
 					continue;
 				}
 				writer.Write(indent);
-				writer.Write(NameFormatter.m000762(node.GetTypeReference()));
+				writer.Write(NameFormatter.GetFullTypeName(node.GetTypeReference()));
 				writer.WriteLine();
 				if (node.IsExpanded)
 				{

@@ -16,7 +16,7 @@ namespace Reflector.Browser {
 
 		public void m0005aa(IPropertyDeclaration value) {
 			this.SetMember(value);
-			base.Text = NameFormatter.GetPropertyName(value) + " { " + NameFormatter.m000762(value.DeclaringType as ITypeReference) + " }";
+			base.Text = NameFormatter.GetPropertyName(value) + " { " + NameFormatter.GetFullTypeName(value.DeclaringType as ITypeReference) + " }";
 			base.SelectedImageIndex = base.ImageIndex = ImageIndexResolver.GetMemberImageIndex(value);
 			this.ForeColor = Color.FromArgb(ImageIndexResolver.GetMemberColorIndex(value));
 		}

@@ -64,7 +64,7 @@ namespace Reflector.Common
 			return TypeName(value, true);
 		}
 
-		public static string m000762(ITypeReference value)
+		public static string GetFullTypeName(ITypeReference value)
 		{
 			return TypeName(value, true);
 		}
