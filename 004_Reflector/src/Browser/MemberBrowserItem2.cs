@@ -20,7 +20,7 @@ namespace Reflector.Browser {
 			this.SetMember(eventReference);
 			// The label is the event name followed by its declaring type in braces. The "as" cast
 			// yields null when the declaring type is not a type reference.
-			base.Text = NameFormatter.m000492(eventReference) + " { " + NameFormatter.GetFullTypeName(eventReference.DeclaringType as ITypeReference) + " }";
+			base.Text = NameFormatter.GetDisplayName(eventReference) + " { " + NameFormatter.GetFullTypeName(eventReference.DeclaringType as ITypeReference) + " }";
 			base.SelectedImageIndex = base.ImageIndex = ImageIndexResolver.GetMemberImageIndex(eventReference);
 			// The colour index is used directly as an ARGB value.
 			this.ForeColor = Color.FromArgb(ImageIndexResolver.GetMemberColorIndex(eventReference));

@@ -30,7 +30,7 @@ namespace Reflector.Browser
 		{
 			// The number only identifies this action in the trace log.
 			XTrace.WriteLog(302);
-			CopyToClipboard(NameFormatter.m000492(GetTypeDeclaration()));
+			CopyToClipboard(NameFormatter.GetDisplayName(GetTypeDeclaration()));
 		}
 
 		public override void Execute(String command)
@@ -101,7 +101,7 @@ namespace Reflector.Browser
 		public void SetTypeDeclaration(ITypeDeclaration typeDeclaration)
 		{
 			Value = typeDeclaration;
-			Text = NameFormatter.m000492(typeDeclaration);
+			Text = NameFormatter.GetDisplayName(typeDeclaration);
 			ImageIndex = SelectedImageIndex = ImageIndexResolver.GetTypeImageIndex(typeDeclaration);
 			ForeColor = Color.FromArgb(ImageIndexResolver.GetTypeColorIndex(typeDeclaration));
 			// Preparing adds a placeholder child so the tree shows an expand marker before the

@@ -381,7 +381,7 @@ namespace Reflector.Common
 			return GetMemberName(value);
 		}
 
-		public static string m000492(object value)
+		public static string GetDisplayName(object value)
 		{
 			return GetMemberName(value);
 		}
