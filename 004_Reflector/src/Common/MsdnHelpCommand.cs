@@ -188,7 +188,7 @@ namespace Reflector.Common
                 IPropertyReference propertyReference = value as IPropertyReference;
                 if (propertyReference != null)
                 {
-                    switch (NameFormatter.m000769(propertyReference))
+                    switch (NameFormatter.GetAccessorVisibility(propertyReference))
                     {
                         case MethodVisibility.Family:
                         case MethodVisibility.Public:
@@ -198,7 +198,7 @@ namespace Reflector.Common
                 IEventReference eventReference = value as IEventReference;
                 if (eventReference != null)
                 {
-                    switch (NameFormatter.m000769(eventReference))
+                    switch (NameFormatter.GetAccessorVisibility(eventReference))
                     {
                         case MethodVisibility.Family:
                         case MethodVisibility.Public:

@@ -498,7 +498,7 @@ namespace Reflector.Common
 		/// The most visible accessor's visibility of a property or event; PrivateScope when it
 		/// has none.
 		/// </summary>
-		public static MethodVisibility m000769(object value)
+		public static MethodVisibility GetAccessorVisibility(object value)
 		{
 			ArrayList accessors = new ArrayList();
 			IPropertyReference propertyReference = value as IPropertyReference;
@@ -598,7 +598,7 @@ namespace Reflector.Common
 			{
 				return IsShown(method.Visibility, visibility);
 			}
-			return IsShown(m000769(value), visibility);
+			return IsShown(GetAccessorVisibility(value), visibility);
 		}
 
 		private static bool IsShown(MethodVisibility value, IVisibilityConfiguration visibility)

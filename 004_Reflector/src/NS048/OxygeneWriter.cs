@@ -635,7 +635,7 @@ namespace Reflector.NS048 {
 			if (member is IMethodDeclaration) {
 				return Visibility(((IMethodDeclaration) member).Visibility);
 			}
-			return Visibility(NameFormatter.m000769(member));
+			return Visibility(NameFormatter.GetAccessorVisibility(member));
 		}
 
 		private static string OperatorName(string name) {
