@@ -182,7 +182,7 @@ namespace Reflector.Browser
         {
             IVisibilityConfiguration service = (IVisibilityConfiguration) this.GetService(typeof(IVisibilityConfiguration));
             ArrayList list = new ArrayList();
-            foreach (ITypeDeclaration item in NameFormatter.m0005b1(typeDeclaration, service))
+            foreach (ITypeDeclaration item in NameFormatter.GetNestedTypes(typeDeclaration, service))
             {
                 TypeDeclarationItem node = new TypeDeclarationItem();
                 node.SetTypeDeclaration(item);

@@ -634,7 +634,7 @@ namespace Reflector.Common
 		#region Member lists of a type node
 
 		/// <summary>Visible nested types, sorted by name.</summary>
-		public static ICollection m0005b1(ITypeDeclaration value, IVisibilityConfiguration visibility)
+		public static ICollection GetNestedTypes(ITypeDeclaration value, IVisibilityConfiguration visibility)
 		{
 			return Sorted(value.NestedTypes, visibility);
 		}
