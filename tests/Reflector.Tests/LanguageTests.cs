@@ -267,7 +267,7 @@ namespace Reflector.Tests
             store["Visibility"].SetProperty("Visibility", "PublicOnly");
             VisibilityConfiguration publicOnly = new VisibilityConfiguration();
             publicOnly.SetConfiguration(store["Visibility"]);
-            Assert.Empty(NameFormatter.m0005b2(point, publicOnly));
+            Assert.Empty(NameFormatter.GetFields(point, publicOnly));
             Assert.False(NameFormatter.IsVisible(point.Methods[3], publicOnly));
             Assert.Single(NameFormatter.m0005b4(point, publicOnly));
         }

@@ -197,7 +197,7 @@ namespace Reflector.Browser
         {
             IVisibilityConfiguration service = (IVisibilityConfiguration) this.GetService(typeof(IVisibilityConfiguration));
             ArrayList list = new ArrayList();
-            foreach (IFieldDeclaration item in NameFormatter.m0005b2(typeDeclaration, service))
+            foreach (IFieldDeclaration item in NameFormatter.GetFields(typeDeclaration, service))
             {
                 // The comparison is with this node's own type, not the typeDeclaration parameter,
                 // so members reached through base-type recursion are built as inherited nodes.

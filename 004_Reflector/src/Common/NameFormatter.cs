@@ -640,7 +640,7 @@ namespace Reflector.Common
 		}
 
 		/// <summary>Visible fields, sorted by name.</summary>
-		public static ICollection m0005b2(ITypeDeclaration value, IVisibilityConfiguration visibility)
+		public static ICollection GetFields(ITypeDeclaration value, IVisibilityConfiguration visibility)
 		{
 			return Sorted(value.Fields, visibility);
 		}
