@@ -262,7 +262,7 @@ namespace Reflector.Tests
 
             // Accessors are left out of the method list, which is sorted by name; with public
             // members only, the private field and setter are hidden and the property stays.
-            Assert.Equal(new[] { ".ctor", "ToString" }, NameFormatter.m0005b3(point, null).Cast<IMethodDeclaration>().Select(m => m.Name));
+            Assert.Equal(new[] { ".ctor", "ToString" }, NameFormatter.GetMethods(point, null).Cast<IMethodDeclaration>().Select(m => m.Name));
             ConfigurationStore store = new ConfigurationStore();
             store["Visibility"].SetProperty("Visibility", "PublicOnly");
             VisibilityConfiguration publicOnly = new VisibilityConfiguration();

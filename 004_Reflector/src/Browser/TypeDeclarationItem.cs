@@ -247,7 +247,7 @@ namespace Reflector.Browser
         {
             IVisibilityConfiguration service = (IVisibilityConfiguration) this.GetService(typeof(IVisibilityConfiguration));
             ArrayList list = new ArrayList();
-            foreach (IMethodDeclaration item in NameFormatter.m0005b3(typeDeclaration, service))
+            foreach (IMethodDeclaration item in NameFormatter.GetMethods(typeDeclaration, service))
             {
                 if (this.GetTypeDeclaration().Equals(item.DeclaringType))
                 {

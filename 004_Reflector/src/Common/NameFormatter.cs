@@ -648,7 +648,7 @@ namespace Reflector.Common
 		/// <summary>
 		/// Visible methods other than property and event accessors, sorted by name.
 		/// </summary>
-		public static ICollection m0005b3(ITypeDeclaration value, IVisibilityConfiguration visibility)
+		public static ICollection GetMethods(ITypeDeclaration value, IVisibilityConfiguration visibility)
 		{
 			ArrayList accessors = new ArrayList();
 			foreach (IPropertyDeclaration property in value.Properties)
