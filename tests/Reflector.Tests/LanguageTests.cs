@@ -269,7 +269,7 @@ namespace Reflector.Tests
             publicOnly.SetConfiguration(store["Visibility"]);
             Assert.Empty(NameFormatter.GetFields(point, publicOnly));
             Assert.False(NameFormatter.IsVisible(point.Methods[3], publicOnly));
-            Assert.Single(NameFormatter.m0005b4(point, publicOnly));
+            Assert.Single(NameFormatter.GetProperties(point, publicOnly));
         }
 
         private const string SampleSource = @"

@@ -291,7 +291,7 @@ namespace Reflector.Browser
         {
             IVisibilityConfiguration service = (IVisibilityConfiguration) this.GetService(typeof(IVisibilityConfiguration));
             ArrayList list = new ArrayList();
-            foreach (IPropertyDeclaration item in NameFormatter.m0005b4(typeDeclaration, service))
+            foreach (IPropertyDeclaration item in NameFormatter.GetProperties(typeDeclaration, service))
             {
                 if (this.GetTypeDeclaration().Equals(item.DeclaringType))
                 {

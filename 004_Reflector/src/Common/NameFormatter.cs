@@ -674,7 +674,7 @@ namespace Reflector.Common
 		}
 
 		/// <summary>Visible properties, sorted by name.</summary>
-		public static ICollection m0005b4(ITypeDeclaration value, IVisibilityConfiguration visibility)
+		public static ICollection GetProperties(ITypeDeclaration value, IVisibilityConfiguration visibility)
 		{
 			return Sorted(value.Properties, visibility);
 		}
