@@ -335,7 +335,7 @@ namespace Reflector.Browser
         {
             IVisibilityConfiguration service = (IVisibilityConfiguration) this.GetService(typeof(IVisibilityConfiguration));
             ArrayList list = new ArrayList();
-            foreach (IEventDeclaration item in NameFormatter.m0005b5(typeDeclaration, service))
+            foreach (IEventDeclaration item in NameFormatter.GetEvents(typeDeclaration, service))
             {
                 if (this.GetTypeDeclaration().Equals(item.DeclaringType))
                 {

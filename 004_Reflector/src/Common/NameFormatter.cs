@@ -680,7 +680,7 @@ namespace Reflector.Common
 		}
 
 		/// <summary>Visible events, sorted by name.</summary>
-		public static ICollection m0005b5(ITypeDeclaration value, IVisibilityConfiguration visibility)
+		public static ICollection GetEvents(ITypeDeclaration value, IVisibilityConfiguration visibility)
 		{
 			return Sorted(value.Events, visibility);
 		}
