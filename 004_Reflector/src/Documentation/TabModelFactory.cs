@@ -39,34 +39,34 @@ namespace Reflector.Documentation
             int index = -1;
             switch (identifier.m000812())
             {
-                case CodeIdentifier.enum0003ca.f000d64:
+                case CodeIdentifier.IdentifierKind.f000d64:
                     index = 0;
                     break;
-                case CodeIdentifier.enum0003ca.f000d65:
+                case CodeIdentifier.IdentifierKind.f000d65:
                     index = 151;
                     break;
-                case CodeIdentifier.enum0003ca.f000d66:
+                case CodeIdentifier.IdentifierKind.f000d66:
                     index = 153;
                     break;
-                case CodeIdentifier.enum0003ca.f000d67:
+                case CodeIdentifier.IdentifierKind.f000d67:
                     index = 159;
                     break;
-                case CodeIdentifier.enum0003ca.f000d68:
+                case CodeIdentifier.IdentifierKind.f000d68:
                     index = 7;
                     break;
-                case CodeIdentifier.enum0003ca.f000d69:
+                case CodeIdentifier.IdentifierKind.f000d69:
                     index = 85;
                     break;
-                case CodeIdentifier.enum0003ca.f000d6a:
+                case CodeIdentifier.IdentifierKind.f000d6a:
                     index = 61;
                     break;
-                case CodeIdentifier.enum0003ca.f000d6b:
+                case CodeIdentifier.IdentifierKind.f000d6b:
                     index = 1;
                     break;
-                case CodeIdentifier.enum0003ca.f000d6c:
+                case CodeIdentifier.IdentifierKind.f000d6c:
                     index = 103;
                     break;
-                case CodeIdentifier.enum0003ca.f000d6d:
+                case CodeIdentifier.IdentifierKind.f000d6d:
                     index = 139;
                     break;
                 default:

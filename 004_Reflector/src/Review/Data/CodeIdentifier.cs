@@ -38,7 +38,7 @@ namespace Reflector.Review.Data
             return this.identifier;
         }
 
-        public enum enum0003ca
+        public enum IdentifierKind
         {
             f000d64, // none
             f000d65, // assembly
@@ -57,21 +57,21 @@ namespace Reflector.Review.Data
         /// <summary>
         /// The kind of item the identifier names.
         /// </summary>
-        public enum0003ca m000812()
+        public IdentifierKind m000812()
         {
             if ((this.identifier == null) || !this.identifier.StartsWith(Scheme, StringComparison.Ordinal) || (this.identifier.Length == Scheme.Length))
             {
-                return enum0003ca.f000d64;
+                return IdentifierKind.f000d64;
             }
             string rest = this.GetPath();
             if (rest == null)
             {
-                return enum0003ca.f000d65;
+                return IdentifierKind.f000d65;
             }
             int colon = rest.IndexOf(':');
             string kind = (colon < 0) ? rest : rest.Substring(0, colon);
             int index = Array.IndexOf(kindNames, kind);
-            return (index < 0) ? enum0003ca.f000d64 : (enum0003ca) index;
+            return (index < 0) ? IdentifierKind.f000d64 : (IdentifierKind) index;
         }
 
         #region Creating
@@ -265,7 +265,7 @@ namespace Reflector.Review.Data
 
         private IAssembly FindAssembly(IAssemblyManager assemblyManager, IAssemblyCache assemblyCache)
         {
-            if ((assemblyManager == null) || (this.m000812() == enum0003ca.f000d64))
+            if ((assemblyManager == null) || (this.m000812() == IdentifierKind.f000d64))
             {
                 return null;
             }
@@ -308,8 +308,8 @@ namespace Reflector.Review.Data
             {
                 return null;
             }
-            enum0003ca kind = this.m000812();
-            if (kind == enum0003ca.f000d65)
+            IdentifierKind kind = this.m000812();
+            if (kind == IdentifierKind.f000d65)
             {
                 return assembly;
             }
@@ -317,7 +317,7 @@ namespace Reflector.Review.Data
             string path = rest.Substring(rest.IndexOf(':') + 1);
             switch (kind)
             {
-                case enum0003ca.f000d66:
+                case IdentifierKind.f000d66:
                     foreach (IModule module in assembly.Modules)
                     {
                         if (module.Name == path)
@@ -326,7 +326,7 @@ namespace Reflector.Review.Data
                         }
                     }
                     return null;
-                case enum0003ca.f000d67:
+                case IdentifierKind.f000d67:
                     foreach (IResource resource in assembly.Resources)
                     {
                         if (resource.Name == path)
@@ -335,7 +335,7 @@ namespace Reflector.Review.Data
                         }
                     }
                     return null;
-                case enum0003ca.f000d6b:
+                case IdentifierKind.f000d6b:
                     TypeDeclarationGroups groups = new TypeDeclarationGroups();
                     foreach (IModule module in assembly.Modules)
                     {
@@ -348,7 +348,7 @@ namespace Reflector.Review.Data
                         }
                     }
                     return (groups.Count == 0) ? null : groups[path];
-                case enum0003ca.f000d68:
+                case IdentifierKind.f000d68:
                     return FindType(assembly, path);
             }
             int slash = path.IndexOf('/');
@@ -367,17 +367,17 @@ namespace Reflector.Review.Data
             return null;
         }
 
-        private static ICollection GetMembers(ITypeDeclaration type, enum0003ca kind)
+        private static ICollection GetMembers(ITypeDeclaration type, IdentifierKind kind)
         {
             switch (kind)
             {
-                case enum0003ca.f000d69:
+                case IdentifierKind.f000d69:
                     return type.Fields;
-                case enum0003ca.f000d6a:
+                case IdentifierKind.f000d6a:
                     return type.Methods;
-                case enum0003ca.f000d6c:
+                case IdentifierKind.f000d6c:
                     return type.Properties;
-                case enum0003ca.f000d6d:
+                case IdentifierKind.f000d6d:
                     return type.Events;
             }
             return new object[0];
