@@ -37,7 +37,7 @@ namespace Reflector.Documentation
             if (identifier == null)
                 return null;
             int index = -1;
-            switch (identifier.m000812())
+            switch (identifier.GetKind())
             {
                 case CodeIdentifier.IdentifierKind.f000d64:
                     index = 0;

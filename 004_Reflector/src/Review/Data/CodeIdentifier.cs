@@ -57,7 +57,7 @@ namespace Reflector.Review.Data
         /// <summary>
         /// The kind of item the identifier names.
         /// </summary>
-        public IdentifierKind m000812()
+        public IdentifierKind GetKind()
         {
             if ((this.identifier == null) || !this.identifier.StartsWith(Scheme, StringComparison.Ordinal) || (this.identifier.Length == Scheme.Length))
             {
@@ -265,7 +265,7 @@ namespace Reflector.Review.Data
 
         private IAssembly FindAssembly(IAssemblyManager assemblyManager, IAssemblyCache assemblyCache)
         {
-            if ((assemblyManager == null) || (this.m000812() == IdentifierKind.f000d64))
+            if ((assemblyManager == null) || (this.GetKind() == IdentifierKind.f000d64))
             {
                 return null;
             }
@@ -308,7 +308,7 @@ namespace Reflector.Review.Data
             {
                 return null;
             }
-            IdentifierKind kind = this.m000812();
+            IdentifierKind kind = this.GetKind();
             if (kind == IdentifierKind.f000d65)
             {
                 return assembly;
