@@ -39,34 +39,34 @@ namespace Reflector.Documentation
             int index = -1;
             switch (identifier.GetKind())
             {
-                case CodeIdentifier.IdentifierKind.f000d64:
+                case CodeIdentifier.IdentifierKind.None:
                     index = 0;
                     break;
-                case CodeIdentifier.IdentifierKind.f000d65:
+                case CodeIdentifier.IdentifierKind.Assembly:
                     index = 151;
                     break;
-                case CodeIdentifier.IdentifierKind.f000d66:
+                case CodeIdentifier.IdentifierKind.Module:
                     index = 153;
                     break;
-                case CodeIdentifier.IdentifierKind.f000d67:
+                case CodeIdentifier.IdentifierKind.Resource:
                     index = 159;
                     break;
-                case CodeIdentifier.IdentifierKind.f000d68:
+                case CodeIdentifier.IdentifierKind.Type:
                     index = 7;
                     break;
-                case CodeIdentifier.IdentifierKind.f000d69:
+                case CodeIdentifier.IdentifierKind.Field:
                     index = 85;
                     break;
-                case CodeIdentifier.IdentifierKind.f000d6a:
+                case CodeIdentifier.IdentifierKind.Method:
                     index = 61;
                     break;
-                case CodeIdentifier.IdentifierKind.f000d6b:
+                case CodeIdentifier.IdentifierKind.Namespace:
                     index = 1;
                     break;
-                case CodeIdentifier.IdentifierKind.f000d6c:
+                case CodeIdentifier.IdentifierKind.Property:
                     index = 103;
                     break;
-                case CodeIdentifier.IdentifierKind.f000d6d:
+                case CodeIdentifier.IdentifierKind.Event:
                     index = 139;
                     break;
                 default:

@@ -40,16 +40,16 @@ namespace Reflector.Review.Data
 
         public enum IdentifierKind
         {
-            f000d64, // none
-            f000d65, // assembly
-            f000d66, // module
-            f000d67, // resource
-            f000d68, // type
-            f000d69, // field
-            f000d6a, // method
-            f000d6b, // namespace
-            f000d6c, // property
-            f000d6d  // event
+            None,
+            Assembly,
+            Module,
+            Resource,
+            Type,
+            Field,
+            Method,
+            Namespace,
+            Property,
+            Event
         }
 
         private static readonly string[] kindNames = { null, null, "module", "resource", "type", "field", "method", "namespace", "property", "event" };
@@ -61,17 +61,17 @@ namespace Reflector.Review.Data
         {
             if ((this.identifier == null) || !this.identifier.StartsWith(Scheme, StringComparison.Ordinal) || (this.identifier.Length == Scheme.Length))
             {
-                return IdentifierKind.f000d64;
+                return IdentifierKind.None;
             }
             string rest = this.GetPath();
             if (rest == null)
             {
-                return IdentifierKind.f000d65;
+                return IdentifierKind.Assembly;
             }
             int colon = rest.IndexOf(':');
             string kind = (colon < 0) ? rest : rest.Substring(0, colon);
             int index = Array.IndexOf(kindNames, kind);
-            return (index < 0) ? IdentifierKind.f000d64 : (IdentifierKind) index;
+            return (index < 0) ? IdentifierKind.None : (IdentifierKind) index;
         }
 
         #region Creating
@@ -265,7 +265,7 @@ namespace Reflector.Review.Data
 
         private IAssembly FindAssembly(IAssemblyManager assemblyManager, IAssemblyCache assemblyCache)
         {
-            if ((assemblyManager == null) || (this.GetKind() == IdentifierKind.f000d64))
+            if ((assemblyManager == null) || (this.GetKind() == IdentifierKind.None))
             {
                 return null;
             }
@@ -309,7 +309,7 @@ namespace Reflector.Review.Data
                 return null;
             }
             IdentifierKind kind = this.GetKind();
-            if (kind == IdentifierKind.f000d65)
+            if (kind == IdentifierKind.Assembly)
             {
                 return assembly;
             }
@@ -317,7 +317,7 @@ namespace Reflector.Review.Data
             string path = rest.Substring(rest.IndexOf(':') + 1);
             switch (kind)
             {
-                case IdentifierKind.f000d66:
+                case IdentifierKind.Module:
                     foreach (IModule module in assembly.Modules)
                     {
                         if (module.Name == path)
@@ -326,7 +326,7 @@ namespace Reflector.Review.Data
                         }
                     }
                     return null;
-                case IdentifierKind.f000d67:
+                case IdentifierKind.Resource:
                     foreach (IResource resource in assembly.Resources)
                     {
                         if (resource.Name == path)
@@ -335,7 +335,7 @@ namespace Reflector.Review.Data
                         }
                     }
                     return null;
-                case IdentifierKind.f000d6b:
+                case IdentifierKind.Namespace:
                     TypeDeclarationGroups groups = new TypeDeclarationGroups();
                     foreach (IModule module in assembly.Modules)
                     {
@@ -348,7 +348,7 @@ namespace Reflector.Review.Data
                         }
                     }
                     return (groups.Count == 0) ? null : groups[path];
-                case IdentifierKind.f000d68:
+                case IdentifierKind.Type:
                     return FindType(assembly, path);
             }
             int slash = path.IndexOf('/');
@@ -371,13 +371,13 @@ namespace Reflector.Review.Data
         {
             switch (kind)
             {
-                case IdentifierKind.f000d69:
+                case IdentifierKind.Field:
                     return type.Fields;
-                case IdentifierKind.f000d6a:
+                case IdentifierKind.Method:
                     return type.Methods;
-                case IdentifierKind.f000d6c:
+                case IdentifierKind.Property:
                     return type.Properties;
-                case IdentifierKind.f000d6d:
+                case IdentifierKind.Event:
                     return type.Events;
             }
             return new object[0];
