@@ -348,7 +348,7 @@ namespace Sample {
             store["Reflector.PowerCommands.Queries"].SetProperty("0", "none.dll|Placeholder|Assembly Manager|Output Window|False");
             QueryCommandInitializer.m0000fc(new Services(store));
             FrmQuery editor = new FrmQuery(null);
-            editor.m00007a();
+            editor.NewQuery();
             string template = editor.SourceCode.Text;
             string source = editor.SourceCode.Text = template + "// edited";
             // Saved under the proposed name.
@@ -362,7 +362,7 @@ namespace Sample {
             });
             new SaveQueryCommand2(editor, null, null).Run();
             Assert.Equal(source, File.ReadAllText(Path.Combine(Folder.Value, "New_Query.cs")));
-            editor.m00007a();
+            editor.NewQuery();
             Assert.Equal(template, editor.SourceCode.Text);
 
             // Reopened from the saved settings, as at the next start, then run.

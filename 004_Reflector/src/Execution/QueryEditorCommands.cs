@@ -19,7 +19,7 @@ namespace Reflector.Execution
 
 		public override void Run()
 		{
-			Owner.m00007a();
+			Owner.NewQuery();
 			Owner.ShowEditor();
 		}
 	}

@@ -19,7 +19,7 @@ namespace Reflector.NS057 {
 		public QueryEditor(IServiceProvider serviceProvider) : base(serviceProvider, "QueryEditor") {
 			QueryCommandInitializer.m0000fc(serviceProvider);
 			this.queryForm = new FrmQuery(serviceProvider);
-			this.queryForm.m00007a();
+			this.queryForm.NewQuery();
 			QueryCommandRegistry.GetAllCommands().Add("New", new NewQueryCommand(this.queryForm, CommonImageList.New, new ICommandBarButton[0]));
 			QueryCommandRegistry.GetAllCommands().Add("Open", new OpenQueryCommand(this.queryForm, CommonImageList.Open, new ICommandBarButton[0]));
 			QueryCommandRegistry.GetAllCommands().Add("Save", new SaveQueryCommand2(this.queryForm, CommonImageList.Save, new ICommandBarButton[0]));

@@ -74,7 +74,7 @@ namespace Reflector.NS058
 		/// <summary>
 		/// Starts a new, unsaved query ("Temp") with the starting source for its type.
 		/// </summary>
-		public void m00007a()
+		public void NewQuery()
 		{
 			ReflectorQuery newQuery = new ReflectorQuery();
 			newQuery.Name = "Temp";
