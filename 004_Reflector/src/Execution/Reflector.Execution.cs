@@ -8,7 +8,7 @@ namespace Reflector.Execution {
         public override void Run() {
             // Runs another registered command first when the DLL path is missing or the owner
             // reports so.
-            if (!System.IO.File.Exists(Owner.GetQuery().DllPath) || Owner.m000712()) {
+            if (!System.IO.File.Exists(Owner.GetQuery().DllPath) || Owner.IsModified()) {
                 QueryCommandRegistry.GetBuildCommand().Run();
             }
             Owner.m00070d();

@@ -107,7 +107,7 @@ namespace Reflector.NS058
 		/// <summary>
 		/// Whether the source was changed since it was last built.
 		/// </summary>
-		public bool m000712()
+		public bool IsModified()
 		{
 			return this.modified;
 		}
