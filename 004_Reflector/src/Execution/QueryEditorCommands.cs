@@ -72,7 +72,7 @@ namespace Reflector.Execution
 			{
 				if (dialog.ShowDialog() == DialogResult.OK)
 				{
-					Owner.m00070d();
+					Owner.CopySourceToQuery();
 					QueryCommandInitializer.Save(Owner.GetQuery());
 				}
 			}
@@ -105,7 +105,7 @@ namespace Reflector.Execution
 
 		public override void Run()
 		{
-			Owner.m00070d();
+			Owner.CopySourceToQuery();
 			string errors = QueryCommandInitializer.Build(Owner.GetQuery());
 			if (errors.Length == 0)
 				Owner.m00071c();
@@ -139,7 +139,7 @@ namespace Reflector.Execution
 				dialog.Filter = "Xml files (*.xml)|*.xml";
 				if (dialog.ShowDialog() == DialogResult.OK)
 				{
-					Owner.m00070d();
+					Owner.CopySourceToQuery();
 					QueryDocument document = new QueryDocument(Owner.GetQuery());
 					document.SourceCode = Owner.GetQuery().SourceCode;
 					document.Save(dialog.FileName);

@@ -11,7 +11,7 @@ namespace Reflector.Execution {
             if (!System.IO.File.Exists(Owner.GetQuery().DllPath) || Owner.IsModified()) {
                 QueryCommandRegistry.GetBuildCommand().Run();
             }
-            Owner.m00070d();
+            Owner.CopySourceToQuery();
             Owner.m00071c();
             Reflector.Output.QueryCommandInitializer.Execute(Owner.GetQuery());
         }

@@ -115,7 +115,7 @@ namespace Reflector.NS058
 		/// <summary>
 		/// Copies the editor's text into the query.
 		/// </summary>
-		public void m00070d()
+		public void CopySourceToQuery()
 		{
 			this.query.SourceCode = this.sourceCode.Text;
 		}
@@ -137,7 +137,7 @@ namespace Reflector.NS058
 			this.SetQuery(value);
 			if (value.IndexAsInt32 >= 0)
 			{
-				this.m00070d();
+				this.CopySourceToQuery();
 				QueryCommandInitializer.Save(value);
 			}
 		}
