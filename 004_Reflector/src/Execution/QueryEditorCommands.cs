@@ -108,7 +108,7 @@ namespace Reflector.Execution
 			Owner.CopySourceToQuery();
 			string errors = QueryCommandInitializer.Build(Owner.GetQuery());
 			if (errors.Length == 0)
-				Owner.m00071c();
+				Owner.MarkBuilt();
 			else
 				MessageBox.Show(errors, "Build Query", MessageBoxButtons.OK, MessageBoxIcon.Error);
 		}

@@ -12,7 +12,7 @@ namespace Reflector.Execution {
                 QueryCommandRegistry.GetBuildCommand().Run();
             }
             Owner.CopySourceToQuery();
-            Owner.m00071c();
+            Owner.MarkBuilt();
             Reflector.Output.QueryCommandInitializer.Execute(Owner.GetQuery());
         }
     }

@@ -123,7 +123,7 @@ namespace Reflector.NS058
 		/// <summary>
 		/// Marks the query's DLL as built from the editor's text.
 		/// </summary>
-		public void m00071c()
+		public void MarkBuilt()
 		{
 			this.modified = false;
 		}
