@@ -346,7 +346,7 @@ namespace Sample {
             QueryCommandRegistry.GetAllCommands().Clear();
             ConfigurationStore store = new ConfigurationStore();
             store["Reflector.PowerCommands.Queries"].SetProperty("0", "none.dll|Placeholder|Assembly Manager|Output Window|False");
-            QueryCommandInitializer.m0000fc(new Services(store));
+            QueryCommandInitializer.Initialize(new Services(store));
             FrmQuery editor = new FrmQuery(null);
             editor.NewQuery();
             string template = editor.SourceCode.Text;
@@ -372,7 +372,7 @@ namespace Sample {
             loaded.Load(new MemoryStream(saved.ToArray()));
             Services services = new Services(loaded);
             IAssembly sample = services.Load("Sample");
-            QueryCommandInitializer.m0000fc(services);
+            QueryCommandInitializer.Initialize(services);
             FrmQuery reopened = new FrmQuery(services);
             Answer(form =>
             {
@@ -424,7 +424,7 @@ namespace Sample {
             Services services = new Services();
             services.Load("Sample");
             IAssembly shipped = services.Load("Shipped");
-            QueryCommandInitializer.m0000fc(services);
+            QueryCommandInitializer.Initialize(services);
             Assert.Equal(25, QueryCommandInitializer.GetQueries().Count);
             // Each query runs as QueryWindowBase runs it: made from its DLL, given the assembly
             // manager and, but for an Assembly Manager query, the browser's active item.

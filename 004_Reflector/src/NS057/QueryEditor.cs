@@ -17,7 +17,7 @@ namespace Reflector.NS057 {
 		/// be unique, and later lookups depend on these names.
 		/// </summary>
 		public QueryEditor(IServiceProvider serviceProvider) : base(serviceProvider, "QueryEditor") {
-			QueryCommandInitializer.m0000fc(serviceProvider);
+			QueryCommandInitializer.Initialize(serviceProvider);
 			this.queryForm = new FrmQuery(serviceProvider);
 			this.queryForm.NewQuery();
 			QueryCommandRegistry.GetAllCommands().Add("New", new NewQueryCommand(this.queryForm, CommonImageList.New, new ICommandBarButton[0]));

@@ -33,7 +33,7 @@ namespace Reflector.Output
 		/// Reads the saved queries (on the first run, installs the shipped ones) and makes the two
 		/// output windows.
 		/// </summary>
-		public static void m0000fc(IServiceProvider provider)
+		public static void Initialize(IServiceProvider provider)
 		{
 			serviceProvider = provider;
 			configuration = ServiceLocator.GetService<IConfigurationManager>(provider)["Reflector.PowerCommands.Queries"];
