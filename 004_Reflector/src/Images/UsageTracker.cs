@@ -20,7 +20,7 @@ namespace Reflector.Images
             Track(feature);
         }
 
-        public static void m000811(string feature)
+        public static void TrackFeature(string feature)
         {
             Track(feature);
         }

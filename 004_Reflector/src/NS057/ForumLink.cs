@@ -14,7 +14,7 @@ namespace Reflector.NS057 {
 		/// The usage is recorded before the forum page opens in the default browser.
 		/// </summary>
 		internal override void OnCommandExecuted(object sender, EventArgs e) {
-			UsageTracker.m000811("ForumLink");
+			UsageTracker.TrackFeature("ForumLink");
 			Process.Start("http://www.forum.example/forum");
 		}
 	}

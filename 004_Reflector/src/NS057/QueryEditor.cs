@@ -49,7 +49,7 @@ namespace Reflector.NS057 {
 		}
 
 		internal override void OnCommandExecuted(object sender, EventArgs e) {
-			UsageTracker.m000811("QueryEditor");
+			UsageTracker.TrackFeature("QueryEditor");
 			ICommandBarButton button = sender as ICommandBarButton;
 			if (button != null) {
 				// Dispatch is by the button's visible caption, so renaming a caption breaks its
