@@ -24,7 +24,7 @@ namespace Reflector.Encoding
         {
             if (this.IsRegistered())
             {
-                string versionName = ProductVersionInfo.m0004ac();
+                string versionName = ProductVersionInfo.GetProductVersion();
                 try
                 {
                     RegistryKey key = Registry.CurrentUser.CreateSubKey(RegistryPaths.GetRegistryKeyPath());

@@ -35,7 +35,7 @@ namespace Reflector.NS040
 		/// <summary>
 		/// The product version as text, used to mark the first run of each version.
 		/// </summary>
-		public static string m0004ac()
+		public static string GetProductVersion()
 		{
 			return AssemblyVersionHelper.GetAssemblyVersion(typeof(ProductVersionInfo).Assembly).ToString();
 		}
