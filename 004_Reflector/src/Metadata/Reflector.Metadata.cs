@@ -355,7 +355,7 @@ namespace Reflector.Metadata {
         public int FindSectionIndex(uint address) {
             for (int index = 0; index < sections.Length; index++) {
                 Section section = sections[index];
-                int result = section.m000e4d(address);
+                int result = section.GetFileOffset(address);
                 if (result != -1) {
                     // Moves the section that matched to the front so repeated lookups in the same
                     // section hit on the first try; this reorders indexer results.
@@ -374,7 +374,7 @@ namespace Reflector.Metadata {
         public bool ContainsAddress(uint address) {
             for (int index = 0; index < sections.Length; index++) {
                 Section section = sections[index];
-                if (section.m000e4d(address) != -1) {
+                if (section.GetFileOffset(address) != -1) {
                     return true;
                 }
             }

@@ -40,7 +40,7 @@ namespace Reflector.Metadata
 		/// raw data. Example: address 0x2010 in a section at 0x2000 with raw data at 0x200 gives
 		/// 0x210.
 		/// </summary>
-		public int m000e4d(uint address)
+		public int GetFileOffset(uint address)
 		{
 			if (address >= this.virtualAddress && address - this.virtualAddress < this.sizeOfRawData)
 			{
