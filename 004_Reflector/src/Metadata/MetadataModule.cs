@@ -52,7 +52,7 @@ internal class MetadataModule : IModule2, IModule, ICustomAttributeProvider, IMo
 					Read(data);
 					if (m_resourceAddress > 0) {
 						UnmanagedResources.Clear();
-						int position = m_sections.FindSectionIndex(m_resourceAddress);
+						int position = m_sections.GetFileOffset(m_resourceAddress);
 						if (position < data.Length) {
 							data.Position = position;
 							UnmanagedResourceReader resourceReader = new UnmanagedResourceReader(data, m_sections);
@@ -514,7 +514,7 @@ internal class MetadataModule : IModule2, IModule, ICustomAttributeProvider, IMo
 			if (rva != 0) {
 				int fieldSize = fieldSizes[row];
 				if (m_sections.ContainsAddress(rva) && m_sections.ContainsAddress((uint)((long)rva + fieldSize - 1))) {
-					data.Position = m_sections.FindSectionIndex(rva);
+					data.Position = m_sections.GetFileOffset(rva);
 					m_fieldData[row] = data.ReadBytes(fieldSize);
 				}
 			}
@@ -541,7 +541,7 @@ internal class MetadataModule : IModule2, IModule, ICustomAttributeProvider, IMo
 		for (int i = 0; i < count; i++) {
 			uint rva = rvaTable[i];
 			if (rva != 0x00000000 && ((implFlags[i] & 0x0003) != 0x0001) && !IsDeleted(flags[i], names[i])) {
-				data.Position = m_sections.FindSectionIndex(rva);
+				data.Position = m_sections.GetFileOffset(rva);
 				byte value    = data.ReadByte();
 				switch (value & 0x3) {
 					case 0x0:
@@ -3166,11 +3166,11 @@ internal class MetadataModule : IModule2, IModule, ICustomAttributeProvider, IMo
 	}
 
 	private void Seek(Stream stream) {
-		stream.Position = m_sections.FindSectionIndex(m_cliHeaderAddress);
+		stream.Position = m_sections.GetFileOffset(m_cliHeaderAddress);
 		BinaryReader reader          = new BinaryReader(stream);
 		CorHeader corHeader = new CorHeader(reader);
 		if (corHeader.GetStrongNameSignature().Size > 0) {
-			stream.Position = m_sections.FindSectionIndex(corHeader.GetStrongNameSignature().GetVirtualAddress());
+			stream.Position = m_sections.GetFileOffset(corHeader.GetStrongNameSignature().GetVirtualAddress());
 			byte[] data         = new byte[corHeader.GetStrongNameSignature().Size];
 			stream.Read(data, 0, data.Length);
 			m_strongNameSignature = new byte[0];
@@ -3183,7 +3183,7 @@ internal class MetadataModule : IModule2, IModule, ICustomAttributeProvider, IMo
 		}
 		m_entryPointToken = corHeader.GetEntryPointToken();
 		if (corHeader.GetMetadata().Size > 0) {
-			m_metadataOffset = m_sections.FindSectionIndex(corHeader.GetMetadata().GetVirtualAddress());
+			m_metadataOffset = m_sections.GetFileOffset(corHeader.GetMetadata().GetVirtualAddress());
 			stream.Position = m_metadataOffset;
 			RuntimeHeaderReader runtimeHeader = new RuntimeHeaderReader(reader);
 			m_targetRuntimeVersion = runtimeHeader.TargetRuntimeVersion;
@@ -3199,7 +3199,7 @@ internal class MetadataModule : IModule2, IModule, ICustomAttributeProvider, IMo
 			m_reader3        = new BlobReader(streams.GetBlobHeap());
 		}
 		if (corHeader.Resources.GetVirtualAddress() > 0) {
-			m_resourcesOffset = m_sections.FindSectionIndex(corHeader.Resources.GetVirtualAddress());
+			m_resourcesOffset = m_sections.GetFileOffset(corHeader.Resources.GetVirtualAddress());
 			m_resourcesSize   = corHeader.Resources.Size;
 		}
 		m_required32Bit = corHeader.Required32Bit;

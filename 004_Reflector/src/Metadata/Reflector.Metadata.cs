@@ -352,7 +352,7 @@ namespace Reflector.Metadata {
             extended[sections.Length] = section;
             sections = extended;
         }
-        public int FindSectionIndex(uint address) {
+        public int GetFileOffset(uint address) {
             for (int index = 0; index < sections.Length; index++) {
                 Section section = sections[index];
                 int result = section.GetFileOffset(address);

@@ -127,11 +127,11 @@ namespace Reflector.Metadata
             int position = reader.Position;
             reader.Position = offset;
             // Data entry layout is address, size, then code page. The address is turned into a
-            // read position by sections.FindSectionIndex.
+            // read position by sections.GetFileOffset.
             uint num2 = reader.ReadUInt32();
             int count = reader.ReadInt32();
             resource.CodePage = reader.ReadInt32();
-            reader.Position = sections.FindSectionIndex(num2);
+            reader.Position = sections.GetFileOffset(num2);
             resource.Value = reader.ReadBytes(count);
             reader.Position = position;
             return resource;
