@@ -19,7 +19,7 @@ namespace Reflector.NS032 {
         /// <summary>
         /// Decrypts the first length bytes.
         /// </summary>
-        public byte[] m0002f4(byte[] cipherText, int length) {
+        public byte[] Decrypt(byte[] cipherText, int length) {
             byte[] plainText = new byte[length];
             for (int i = 0; i < length; i++) {
                 plainText[i] = (byte)(cipherText[i] ^ KeyByte());

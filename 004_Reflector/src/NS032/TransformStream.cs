@@ -24,7 +24,7 @@ namespace Reflector.NS032
             }
             byte[] buffer1 = new byte[count];
             int num1 = baseStream.Read(buffer1, 0, count);
-            byte[] buffer2 = transformer.m0002f4(buffer1, num1);
+            byte[] buffer2 = transformer.Decrypt(buffer1, num1);
             for (int num2 = 0; num2 < num1; num2++) {
                 buffer[offset + num2] = buffer2[num2];
             }
