@@ -31,7 +31,7 @@ namespace Reflector.NS032 {
         /// <summary>
         /// Encrypts the first length bytes.
         /// </summary>
-        public byte[] m0002f5(byte[] plainText, int length) {
+        public byte[] Encrypt(byte[] plainText, int length) {
             byte[] cipherText = new byte[length];
             for (int i = 0; i < length; i++) {
                 cipherText[i] = (byte)(plainText[i] ^ KeyByte());

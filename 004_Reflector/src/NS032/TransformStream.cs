@@ -56,7 +56,7 @@ namespace Reflector.NS032
                 else {
                     buffer1 = buffer;
                 }
-                byte[] buffer2 = transformer.m0002f5(buffer1, count);
+                byte[] buffer2 = transformer.Encrypt(buffer1, count);
                 baseStream.Write(buffer2, 0, buffer2.Length);
             }
         }
