@@ -20,7 +20,7 @@ namespace Reflector.Browser
 	{
 		private ITypeDeclaration typeDeclaration;
 
-		public void m000585(ITypeDeclaration value)
+		public void SetTypeDeclaration(ITypeDeclaration value)
 		{
 			typeDeclaration = value;
 			Text = "Base Types";

@@ -120,7 +120,7 @@ namespace Reflector.Browser
 			{
 				BaseTypeItem baseTypes = new BaseTypeItem();
 				Nodes.Add(baseTypes);
-				baseTypes.m000585(GetTypeDeclaration());
+				baseTypes.SetTypeDeclaration(GetTypeDeclaration());
 			}
 			if (!GetTypeDeclaration().Sealed)
 			{
