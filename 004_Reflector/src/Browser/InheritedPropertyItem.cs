@@ -14,7 +14,7 @@ namespace Reflector.Browser {
 			service.ActiveItem = this.GetMember();
 		}
 
-		public void m0005aa(IPropertyDeclaration value) {
+		public void SetPropertyDeclaration(IPropertyDeclaration value) {
 			this.SetMember(value);
 			base.Text = NameFormatter.GetPropertyName(value) + " { " + NameFormatter.GetFullTypeName(value.DeclaringType as ITypeReference) + " }";
 			base.SelectedImageIndex = base.ImageIndex = ImageIndexResolver.GetMemberImageIndex(value);

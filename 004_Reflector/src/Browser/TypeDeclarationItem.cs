@@ -302,7 +302,7 @@ namespace Reflector.Browser
                 else
                 {
                     InheritedPropertyItem inheritedNode = new InheritedPropertyItem();
-                    inheritedNode.m0005aa(item);
+                    inheritedNode.SetPropertyDeclaration(item);
                     list.Add(inheritedNode);
                 }
             }
