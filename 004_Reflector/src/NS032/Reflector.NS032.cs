@@ -20,7 +20,7 @@ namespace Reflector.NS032
         Date = 3
     }
 
-    internal enum enum00016f
+    internal enum TransformMode
     {
         Normal = 0,
         Detailed = 1

@@ -7,9 +7,9 @@ namespace Reflector.NS032
     {
         private ByteTransformer transformer;
         private Stream baseStream;
-        private enum00016f mode;
+        private TransformMode mode;
 
-        public TransformStream(Stream stream, ByteTransformer transformer, enum00016f mode) {
+        public TransformStream(Stream stream, ByteTransformer transformer, TransformMode mode) {
             this.transformer = transformer;
             baseStream = stream;
             this.mode = mode;
@@ -19,7 +19,7 @@ namespace Reflector.NS032
         }
 
         public override int Read(byte[] buffer, int offset, int count) {
-            if (mode == enum00016f.Normal) {
+            if (mode == TransformMode.Normal) {
                 throw new NotSupportedException();
             }
             byte[] buffer1 = new byte[count];
@@ -41,7 +41,7 @@ namespace Reflector.NS032
         }
 
         public override void Write(byte[] buffer, int offset, int count) {
-            if (mode == enum00016f.Detailed) {
+            if (mode == TransformMode.Detailed) {
                 throw new NotSupportedException();
             }
             if (count != 0) {
@@ -62,7 +62,7 @@ namespace Reflector.NS032
         }
 
         public override bool CanRead {
-            get { return mode == enum00016f.Detailed; }
+            get { return mode == TransformMode.Detailed; }
         }
 
 
@@ -72,7 +72,7 @@ namespace Reflector.NS032
 
 
         public override bool CanWrite {
-            get { return mode == enum00016f.Normal; }
+            get { return mode == TransformMode.Normal; }
         }
 
 
