@@ -22,8 +22,8 @@ namespace Reflector.NS032
 
     internal enum TransformMode
     {
-        Normal = 0,
-        Detailed = 1
+        Encrypt = 0,
+        Decrypt = 1
     }
 
     public enum OperationStep

@@ -19,7 +19,7 @@ namespace Reflector.NS032
         }
 
         public override int Read(byte[] buffer, int offset, int count) {
-            if (mode == TransformMode.Normal) {
+            if (mode == TransformMode.Encrypt) {
                 throw new NotSupportedException();
             }
             byte[] buffer1 = new byte[count];
@@ -41,7 +41,7 @@ namespace Reflector.NS032
         }
 
         public override void Write(byte[] buffer, int offset, int count) {
-            if (mode == TransformMode.Detailed) {
+            if (mode == TransformMode.Decrypt) {
                 throw new NotSupportedException();
             }
             if (count != 0) {
@@ -62,7 +62,7 @@ namespace Reflector.NS032
         }
 
         public override bool CanRead {
-            get { return mode == TransformMode.Detailed; }
+            get { return mode == TransformMode.Decrypt; }
         }
 
 
@@ -72,7 +72,7 @@ namespace Reflector.NS032
 
 
         public override bool CanWrite {
-            get { return mode == TransformMode.Normal; }
+            get { return mode == TransformMode.Encrypt; }
         }
 
 
