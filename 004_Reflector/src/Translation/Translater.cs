@@ -221,97 +221,97 @@ namespace Reflector.Translation
 			ushort code = (ushort)instruction.Code;
 			switch (code)
 			{
-			case 0:
+			case Code.Nop:
 				// A null return means no value is produced for the stack. GetExp(int) relies on
 				// this and pushes nothing.
 				return null;
-			case 2:
-			case 3:
-			case 4:
-			case 5:
+			case Code.Ldarg_0:
+			case Code.Ldarg_1:
+			case Code.Ldarg_2:
+			case Code.Ldarg_3:
 				expression = this.LoadArgumentExpression(instruction);
 				break;
-			case 6:
-			case 7:
-			case 8:
-			case 9:
-			case 17:
-			case 65036:
+			case Code.Ldloc_0:
+			case Code.Ldloc_1:
+			case Code.Ldloc_2:
+			case Code.Ldloc_3:
+			case Code.Ldloc_S:
+			case Code.Ldloc:
 				expression = this.CreateVarRefAssignExp(instruction);
 				break;
-			case 14:
+			case Code.Ldarg_S:
 				expression = this.LoadArgumentExpression(instruction);
 				break;
-			case 15:
+			case Code.Ldarga_S:
 				// An offset of -2 marks the reference as unplaced. The wrapper is then given this
 				// instruction's offset.
 				expression = this.WrapAddressOf(this.CreateRefExp((int)instruction.Value, -2), instruction.Offset);
 				break;
-			case 18:
+			case Code.Ldloca_S:
 				expression = this.ParseNewObjectOrVarRef(instruction);
 				break;
-			case 20:
+			case Code.Ldnull:
 				expression = TranslateHelper.CreateLitExp(null);
 				break;
-			case 21:
+			case Code.Ldc_I4_M1:
 				expression = this.CreateIntLiteral(-1);
 				break;
-			case 22:
+			case Code.Ldc_I4_0:
 				expression = this.CreateIntLiteral(0);
 				break;
-			case 23:
+			case Code.Ldc_I4_1:
 				expression = this.CreateIntLiteral(1);
 				break;
-			case 24:
+			case Code.Ldc_I4_2:
 				expression = this.CreateIntLiteral(2);
 				break;
-			case 25:
+			case Code.Ldc_I4_3:
 				expression = this.CreateIntLiteral(3);
 				break;
-			case 26:
+			case Code.Ldc_I4_4:
 				expression = this.CreateIntLiteral(4);
 				break;
-			case 27:
+			case Code.Ldc_I4_5:
 				expression = this.CreateIntLiteral(5);
 				break;
-			case 28:
+			case Code.Ldc_I4_6:
 				expression = this.CreateIntLiteral(6);
 				break;
-			case 29:
+			case Code.Ldc_I4_7:
 				expression = this.CreateIntLiteral(7);
 				break;
-			case 30:
+			case Code.Ldc_I4_8:
 				expression = this.CreateIntLiteral(8);
 				break;
-			case 31:
+			case Code.Ldc_I4_S:
 				// The operand is narrowed to sbyte before widening so that its sign is kept. An
 				// operand byte 0xFF therefore becomes -1, not 255.
 				expression = TranslateHelper.CreateLitExp(unchecked((int)((sbyte)instruction.Value)));
 				break;
-			case 32:
+			case Code.Ldc_I4:
 				expression = TranslateHelper.CreateLitExp((int)instruction.Value);
 				break;
-			case 33:
+			case Code.Ldc_I8:
 				expression = TranslateHelper.CreateLitExp((long)instruction.Value);
 				break;
-			case 34:
+			case Code.Ldc_R4:
 				expression = TranslateHelper.CreateLitExp((float)instruction.Value);
 				break;
-			case 35:
+			case Code.Ldc_R8:
 				expression = TranslateHelper.CreateLitExp((double)instruction.Value);
 				break;
-			case 38:
+			case Code.Pop:
 				// The popped value is discarded, so this instruction produces nothing.
 				this.PopExpression();
 				return null;
-			case 39:
-			case 40:
-			case 111:
+			case Code.Jmp:
+			case Code.Call:
+			case Code.Callvirt:
 				{
-					// For code 39 every parameter is pushed as an argument before the call is
+					// For Code.Jmp every parameter is pushed as an argument before the call is
 					// translated. They are pushed from index 0 up to the last parameter, so the
 					// stack top is the last parameter.
-					if (instruction.Code == 39)
+					if (instruction.Code == Code.Jmp)
 					{
 						int i = 0;
 						while (i < this._Method.Parameters.Count)
@@ -341,9 +341,9 @@ namespace Reflector.Translation
 					}
 					else
 					{
-						// After a jmp, the next instruction must have code 42 or translation is
+						// After a jmp, the next instruction must be Code.Ret or translation is
 						// refused. This MoveNext consumes that instruction.
-						if (instruction.Code == 39 && this._Insts.MoveNext().Code != 42)
+						if (instruction.Code == Code.Jmp && this._Insts.MoveNext().Code != Code.Ret)
 						{
 							throw new NotSupportedException(string.Format(CultureInfo.InvariantCulture, "Instruction 'jmp' at offset {0} can not be translated.", new object[]
 							{
@@ -354,7 +354,7 @@ namespace Reflector.Translation
 					}
 					break;
 				}
-			case 41:
+			case Code.Calli:
 				{
 					IExpression expression2 = this.TranslateCalliExpression(instruction);
 					if (expression2 == null)
@@ -367,133 +367,133 @@ namespace Reflector.Translation
 					expression = expression2;
 					break;
 				}
-			case 70:
+			case Code.Ldind_I1:
 				expression = this.GetValueExp(this.GetTypeRef("System", "SByte"), this.PopExpression(), offset);
 				break;
-			case 71:
+			case Code.Ldind_U1:
 				expression = this.GetValueExp(this.GetTypeRef("System", "Byte"), this.PopExpression(), offset);
 				break;
-			case 72:
+			case Code.Ldind_I2:
 				expression = this.GetValueExp(this.GetTypeRef("System", "Int16"), this.PopExpression(), offset);
 				break;
-			case 73:
+			case Code.Ldind_U2:
 				expression = this.GetValueExp(this.GetTypeRef("System", "UInt16"), this.PopExpression(), offset);
 				break;
-			case 74:
+			case Code.Ldind_I4:
 				expression = this.GetValueExp(this.GetTypeRef("System", "Int32"), this.PopExpression(), offset);
 				break;
-			case 75:
+			case Code.Ldind_U4:
 				expression = this.GetValueExp(this.GetTypeRef("System", "UInt32"), this.PopExpression(), offset);
 				break;
-			case 76:
+			case Code.Ldind_I8:
 				expression = this.GetValueExp(this.GetTypeRef("System", "Int64"), this.PopExpression(), offset);
 				break;
-			case 77:
+			case Code.Ldind_I:
 				expression = this.GetValueExp(this.GetTypeRef("System", "IntPtr"), this.PopExpression(), offset);
 				break;
-			case 78:
+			case Code.Ldind_R4:
 				expression = this.GetValueExp(this.GetTypeRef("System", "Single"), this.PopExpression(), offset);
 				break;
-			case 79:
+			case Code.Ldind_R8:
 				expression = this.GetValueExp(this.GetTypeRef("System", "Double"), this.PopExpression(), offset);
 				break;
 			case 80:
 				expression = this.GetValueExp(null, this.PopExpression(), offset);
 				break;
-			case 88:
+			case Code.Add:
 				expression = this.CreateBinaryExpression(BinaryOperator.Add, offset);
 				break;
-			case 89:
+			case Code.Sub:
 				expression = this.CreateBinaryExpression(BinaryOperator.Subtract, offset);
 				break;
-			case 90:
+			case Code.Mul:
 				expression = this.CreateBinaryExpression(BinaryOperator.Multiply, offset);
 				break;
-			case 91:
-			case 92:
+			case Code.Div:
+			case Code.Div_Un:
 				expression = this.CreateBinaryExpression(BinaryOperator.Divide, offset);
 				break;
-			case 93:
-			case 94:
+			case Code.Rem:
+			case Code.Rem_Un:
 				expression = this.CreateBinaryExpression(BinaryOperator.Modulus, offset);
 				break;
-			case 95:
+			case Code.And:
 				expression = this.CreateBinaryExpression(BinaryOperator.BitwiseAnd, offset);
 				break;
-			case 96:
+			case Code.Or:
 				expression = this.CreateBinaryExpression(BinaryOperator.BitwiseOr, offset);
 				break;
-			case 97:
+			case Code.Xor:
 				expression = this.CreateBinaryExpression(BinaryOperator.BitwiseExclusiveOr, offset);
 				break;
-			case 98:
+			case Code.Shl:
 				expression = this.CreateBinaryExpression(BinaryOperator.ShiftLeft, offset);
 				break;
-			case 99:
-			case 100:
+			case Code.Shr:
+			case Code.Shr_Un:
 				expression = this.CreateBinaryExpression(BinaryOperator.ShiftRight, offset);
 				break;
-			case 101:
+			case Code.Neg:
 				expression = this.CreateUnaryExpression(UnaryOperator.Negate, offset);
 				break;
-			case 102:
+			case Code.Not:
 				expression = this.CreateUnaryExpression(UnaryOperator.BitwiseNot, offset);
 				break;
-			case 103:
+			case Code.Conv_I1:
 				expression = this.TranslateConversion(this.GetTypeRef("System", "SByte"), this.PopExpression());
 				break;
-			case 104:
+			case Code.Conv_I2:
 				expression = this.TranslateConversion(this.GetTypeRef("System", "Int16"), this.PopExpression());
 				break;
-			case 105:
+			case Code.Conv_I4:
 				expression = this.TranslateConversion(this.GetTypeRef("System", "Int32"), this.PopExpression());
 				break;
-			case 106:
+			case Code.Conv_I8:
 				expression = this.TranslateConversion(this.GetTypeRef("System", "Int64"), this.PopExpression());
 				break;
-			case 107:
+			case Code.Conv_R4:
 				expression = this.TranslateConversion(this.GetTypeRef("System", "Single"), this.PopExpression());
 				break;
-			case 108:
+			case Code.Conv_R8:
 				expression = this.TranslateConversion(this.GetTypeRef("System", "Double"), this.PopExpression());
 				break;
-			case 109:
+			case Code.Conv_U4:
 				expression = this.TranslateConversion(this.GetTypeRef("System", "UInt32"), this.PopExpression());
 				break;
-			case 110:
+			case Code.Conv_U8:
 				expression = this.TranslateConversion(this.GetTypeRef("System", "UInt64"), this.PopExpression());
 				break;
-			case 113:
+			case Code.Ldobj:
 				expression = this.GetValueExp(null, this.PopExpression(), offset);
 				break;
-			case 114:
+			case Code.Ldstr:
 				expression = TranslateHelper.CreateLitExp(instruction.Value);
 				break;
-			case 115:
+			case Code.Newobj:
 				expression = this.CreateConstructorExpression(instruction.Value, offset);
 				break;
-			case 116:
+			case Code.Castclass:
 				expression = this.CreateCast((IType)instruction.Value, this.PopExpression());
 				break;
-			case 117:
+			case Code.Isinst:
 				expression = this.CreateTryCastExpression((IType)instruction.Value, this.PopExpression(), instruction.Offset);
 				break;
 			case 118:
 				expression = this.CreateCast(this.GetTypeRef("System", "Double"), this.PopExpression());
 				break;
-			case 121:
+			case Code.Unbox:
 				expression = this.CreateCast((IType)instruction.Value, this.PopExpression());
 				break;
-			case 123:
+			case Code.Ldfld:
 				expression = this.TranslateFieldLoad(instruction);
 				break;
-			case 124:
+			case Code.Ldflda:
 				expression = this.WrapAddressOf(this.TranslateFieldLoad(instruction), offset);
 				break;
-			case 126:
+			case Code.Ldsfld:
 				expression = this.TranslateFieldLoad(instruction);
 				break;
-			case 127:
+			case Code.Ldsflda:
 				expression = this.WrapAddressOf(this.TranslateFieldLoad(instruction), offset);
 				break;
 			case 130:
@@ -526,33 +526,33 @@ namespace Reflector.Translation
 			case 139:
 				expression = this.CreateCast(this.GetTypeRef("System", "UIntPtr"), this.PopExpression());
 				break;
-			case 140:
+			case Code.Box:
 				expression = this.CreateCast((IType)instruction.Value, this.PopExpression());
 				break;
-			case 141:
+			case Code.Newarr:
 				expression = this.CreateArrayCreate((IType)instruction.Value, instruction.Offset);
 				break;
-			case 142:
+			case Code.Ldlen:
 				expression = this.CreateArrayLengthExpression(this.PopExpression(), instruction.Offset);
 				break;
-			case 143:
+			case Code.Ldelema:
 				expression = this.WrapAddressOf(this.CreateArrayIndexer(-2), offset);
 				break;
-			case 144:
-			case 145:
-			case 146:
-			case 147:
-			case 148:
-			case 149:
-			case 150:
-			case 151:
-			case 152:
-			case 153:
-			case 154:
+			case Code.Ldelem_I1:
+			case Code.Ldelem_U1:
+			case Code.Ldelem_I2:
+			case Code.Ldelem_U2:
+			case Code.Ldelem_I4:
+			case Code.Ldelem_U4:
+			case Code.Ldelem_I8:
+			case Code.Ldelem_I:
+			case Code.Ldelem_R4:
+			case Code.Ldelem_R8:
+			case Code.Ldelem_Ref:
 			case 163:
 				expression = this.CreateArrayIndexer(instruction.Offset);
 				break;
-			case 165:
+			case Code.Unbox_Any:
 				expression = this.CreateCast((IType)instruction.Value, this.PopExpression());
 				break;
 			case 179:
@@ -588,22 +588,22 @@ namespace Reflector.Translation
 			case 198:
 				expression = this.CreateTypedReference(instruction.Offset);
 				break;
-			case 208:
+			case Code.Ldtoken:
 				expression = this.TranslateLdtokenExpression(instruction);
 				break;
-			case 209:
+			case Code.Conv_U2:
 				expression = this.CreateCast(this.GetTypeRef("System", "UInt16"), this.PopExpression());
 				break;
-			case 210:
+			case Code.Conv_U1:
 				expression = this.CreateCast(this.GetTypeRef("System", "Byte"), this.PopExpression());
 				break;
-			case 211:
+			case Code.Conv_I:
 				expression = this.CreateCast(this.GetTypeRef("System", "IntPtr"), this.PopExpression());
 				break;
-			case 212:
+			case Code.Conv_Ovf_I:
 				expression = this.CreateCast(this.GetTypeRef("System", "IntPtr"), this.PopExpression());
 				break;
-			case 213:
+			case Code.Conv_Ovf_U:
 				expression = this.CreateCast(this.GetTypeRef("System", "UIntPtr"), this.PopExpression());
 				break;
 			case 214:
@@ -624,35 +624,35 @@ namespace Reflector.Translation
 			case 219:
 				expression = this.CreateBinaryExpression(BinaryOperator.Subtract, offset);
 				break;
-			case 224:
+			case Code.Conv_U:
 				expression = this.CreateCast(this.GetTypeRef("System", "IntPtr"), this.PopExpression());
 				break;
-			case 65024:
+			case Code.Arglist:
 				{
 					ArgumentListExpression argumentListExpression = new ArgumentListExpression();
 					argumentListExpression.IlOffset = instruction.Offset;
 					expression = argumentListExpression;
 					break;
 				}
-			case 65025:
+			case Code.Ceq:
 				expression = this.CreateBinaryExpression(BinaryOperator.IdentityEquality, offset);
 				break;
-			case 65026:
+			case Code.Cgt:
 				expression = this.CreateBinaryExpression(BinaryOperator.GreaterThan, offset);
 				break;
-			case 65027:
+			case Code.Cgt_Un:
 				expression = this.CreateBinaryExpression(BinaryOperator.GreaterThan, offset);
 				break;
-			case 65028:
+			case Code.Clt:
 				expression = this.CreateBinaryExpression(BinaryOperator.LessThan, offset);
 				break;
-			case 65029:
+			case Code.Clt_Un:
 				expression = this.CreateBinaryExpression(BinaryOperator.LessThan, offset);
 				break;
-			case 65030:
+			case Code.Ldftn:
 				expression = this.CreateMethodReferenceWithTarget(instruction);
 				break;
-			case 65031:
+			case Code.Ldvirtftn:
 				expression = this.CreateMethodReferenceFromStack(instruction);
 				break;
 			case 65033:
@@ -674,7 +674,7 @@ namespace Reflector.Translation
 				return null;
 			case 65044:
 				return null;
-			case 65046:
+			case Code.Constrained:
 				expression = this.PopExpression();
 				break;
 			case 65052:
