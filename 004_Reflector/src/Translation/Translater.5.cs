@@ -472,7 +472,7 @@ namespace Reflector.Translation
             // If the conditional branch is followed by an unconditional jump and the branch target
             // is exactly the instruction after that jump, the pair is rewritten. The operator is
             // inverted and the jump's target is used instead, which removes one label.
-            if (current.Code == 43)
+            if (current.Code == Code.Br_S)
             {
                 int savedOffset = _Insts.Offset;
                 _Insts.MoveNext();
@@ -503,7 +503,7 @@ namespace Reflector.Translation
             {
                 int resumeOffset = _Insts.Offset;
                 IInstruction next = _Insts.MoveNext();
-                if (next != null && next.Code == 38)
+                if (next != null && next.Code == Code.Pop)
                 {
                     int afterOffset = _Insts.Offset;
                     _Insts.Offset = target;
@@ -511,7 +511,7 @@ namespace Reflector.Translation
                     // If the target is the final instruction and is a return, while a literal or a
                     // variable is pending, then the branch becomes a return of that value.
                     // Scanning then resumes after the next instruction.
-                    if (targetInstruction.Code == 42 && _Insts.Offset == _Insts.EndOffset)
+                    if (targetInstruction.Code == Code.Ret && _Insts.Offset == _Insts.EndOffset)
                     {
                         IExpression top = _ExpStack.Peek();
                         ILiteralExpression literal = top as ILiteralExpression;
@@ -554,7 +554,7 @@ namespace Reflector.Translation
                                 // If the next instruction throws and ends exactly at the branch
                                 // target, the code is shown as "if (negated condition) throw".
                                 // When the condition cannot be negated, the position is restored.
-                                if (throwInstruction.Code == 65050 && _Insts.Offset == target)
+                                if (throwInstruction.Code == Code.Rethrow && _Insts.Offset == target)
                                 {
                                     IExpression negated = TranslateHelper.GetNegatedCondition(condition.Condition);
                                     if (negated != null)
@@ -580,7 +580,7 @@ namespace Reflector.Translation
                     // two paths differ only by that operator on an int literal. This is folded
                     // into a ternary expression whose two arms are both constants. For example, 5
                     // yields 5 on one side and -5 or ~5, which is -6, on the other.
-                    if (negation.Code == 101 || negation.Code == 102)
+                    if (negation.Code == Code.Neg || negation.Code == Code.Not)
                     {
                         IInstruction following = _Insts.Current();
                         if (following != null && following.Offset == target)
@@ -596,12 +596,12 @@ namespace Reflector.Translation
                                 conditional.IlOffset = offset;
                                 switch (negation.Code)
                                 {
-                                    case 101:
+                                    case Code.Neg:
                                         {
                                             conditional.Else = TranslateHelper.CreateLitExp(-value);
                                             break;
                                         }
-                                    case 102:
+                                    case Code.Not:
                                         {
                                             conditional.Else = TranslateHelper.CreateLitExp(~value);
                                             break;
@@ -628,7 +628,7 @@ namespace Reflector.Translation
             int savedOffset = _Insts.Offset;
             _Insts.Offset = offset;
             IInstruction instruction = _Insts.Current();
-            if (instruction.Code == 43 || instruction.Code == 56)
+            if (instruction.Code == Code.Br_S || instruction.Code == Code.Br)
             {
                 int target = (int)instruction.Value;
                 if (offset != target)
@@ -774,25 +774,25 @@ namespace Reflector.Translation
             if (TranslateHelper.IsCachedAnonymousDelegateName(field.Name))
             {
                 IInstruction branch = _Insts.MoveNext();
-                if (branch.Code == 45 && _Insts.MoveNext().Code == 20)
+                if (branch.Code == Code.Brtrue_S && _Insts.MoveNext().Code == Code.Ldnull)
                 {
                     IInstruction loadFunction = _Insts.MoveNext();
-                    if (loadFunction.Code == 65030)
+                    if (loadFunction.Code == Code.Ldftn)
                     {
                         IMethodReference targetMethod = (IMethodReference)loadFunction.Value;
                         if (!targetMethod.HasThis && targetMethod.DeclaringType.Equals(DeclaringType()) && TranslateHelper.MatchesCompilerGeneratedName(targetMethod, Method))
                         {
                             IInstruction create = _Insts.MoveNext();
-                            if (create.Code == 115)
+                            if (create.Code == Code.Newobj)
                             {
                                 IMethodReference constructor = (IMethodReference)create.Value;
                                 if (TranslateHelper.IsDelegateConstructor(constructor))
                                 {
                                     IInstruction store = _Insts.MoveNext();
-                                    if (store.Code == 128 && field.Equals(store.Value))
+                                    if (store.Code == Code.Stsfld && field.Equals(store.Value))
                                     {
                                         IInstruction jump = _Insts.MoveNext();
-                                        if (jump.Code == 43)
+                                        if (jump.Code == Code.Br_S)
                                         {
                                             int labelOffset = _Insts.Offset;
                                             // Both the branch and the jump must land on the
@@ -802,7 +802,7 @@ namespace Reflector.Translation
                                             if (labelOffset.Equals(jump.Value) && labelOffset.Equals(branch.Value) && _Lables[labelOffset] == 2)
                                             {
                                                 IInstruction load = _Insts.MoveNext();
-                                                if (load.Code == 126 && field.Equals(load.Value))
+                                                if (load.Code == Code.Ldsfld && field.Equals(load.Value))
                                                 {
                                                     _Lables.Remove(labelOffset);
                                                     _Lables.Remove(labelOffset);
@@ -860,13 +860,13 @@ namespace Reflector.Translation
                     if (rightLocal != -1 && leftLocal == GetLoadLocalAddressIndex(_Insts.MoveNext()))
                     {
                         IInstruction hasValueCall = _Insts.MoveNext();
-                        if (hasValueCall.Code == 40)
+                        if (hasValueCall.Code == Code.Call)
                         {
                             IMethodReference hasValueMethod = (IMethodReference)hasValueCall.Value;
                             if (hasValueMethod.HasThis && hasValueMethod.Name == "get_HasValue" && hasValueMethod.Parameters.Count == 0 && TranslateHelper.IsNullableType(hasValueMethod.DeclaringType))
                             {
                                 IInstruction branch = _Insts.MoveNext();
-                                if (branch.Code == 45 && _Insts.MoveNext().Code == 22)
+                                if (branch.Code == Code.Brtrue_S && _Insts.MoveNext().Code == Code.Ldc_I4_0)
                                 {
                                     IInstruction elseInstruction = _Insts.MoveNext();
                                     // The else branch must land exactly after the "false" path,
@@ -876,13 +876,13 @@ namespace Reflector.Translation
                                     if (elseInstruction != null && _Insts.Offset == (int)branch.Value && leftLocal == GetLoadLocalAddressIndex(_Insts.MoveNext()))
                                     {
                                         IInstruction valueCall = _Insts.MoveNext();
-                                        if (valueCall.Code == 40)
+                                        if (valueCall.Code == Code.Call)
                                         {
                                             IMethodReference valueMethod = (IMethodReference)valueCall.Value;
                                             if (valueMethod.HasThis && valueMethod.Name == "GetValueOrDefault" && hasValueMethod.Parameters.Count == 0 && TranslateHelper.IsNullableType(valueMethod.DeclaringType) && rightLocal == GetLoadLocalIndex(_Insts.MoveNext()))
                                             {
                                                 IInstruction operatorCall = _Insts.MoveNext();
-                                                if (operatorCall.Code == 40)
+                                                if (operatorCall.Code == Code.Call)
                                                 {
                                                     IMethodReference operatorMethod = (IMethodReference)operatorCall.Value;
                                                     if (!operatorMethod.HasThis && operatorMethod.Parameters.Count == 2 && operatorMethod.Name.StartsWith("op_") && _Insts.Offset == (int)elseInstruction.Value && CanTreatLocalAsInline(leftLocal) && CanTreatLocalAsInline(rightLocal))
