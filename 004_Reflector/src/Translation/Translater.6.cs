@@ -17,9 +17,9 @@ namespace  Reflector.Translation {
 
         private Reflector.CodeModel.IExpression GetFieldTarget(Reflector.CodeModel.IInstruction instruction) {
             Reflector.CodeModel.IFieldReference field = (Reflector.CodeModel.IFieldReference)instruction.Value;
-            // Codes 126, 127 and 128 take no receiver from the stack, so the declaring type is
-            // used as the target instead.
-            if (instruction.Code == 126 || instruction.Code == 127 || instruction.Code == 128) {
+            // Code.Ldsfld, Code.Ldsflda and Code.Stsfld take no receiver from the stack, so the
+            // declaring type is used as the target instead.
+            if (instruction.Code == Code.Ldsfld || instruction.Code == Code.Ldsflda || instruction.Code == Code.Stsfld) {
                 Reflector.CodeModel.ITypeReferenceExpression typeExpression = new Reflector.CodeModel.Memory.TypeReferenceExpression();
                 typeExpression.Type = field.DeclaringType as Reflector.CodeModel.ITypeReference;
                 return typeExpression;
@@ -28,11 +28,12 @@ namespace  Reflector.Translation {
         }
 
         /// <summary>
-        /// Pops the receiver. A cast of a dereference of this is reduced to plain this. For codes
-        /// 40, 123 and 125 on this, a member whose declaring type is neither the current type nor
-        /// one of its interfaces is shown as base. The generic definitions are used for the
-        /// comparison, so a member of a constructed generic type still matches its own declaration,
-        /// also in a lambda's method, whose declaring type is the generic type's own instance.
+        /// Pops the receiver. A cast of a dereference of this is reduced to plain this. For
+        /// Code.Call, Code.Ldfld and Code.Stfld on this, a member whose declaring type is neither
+        /// the current type nor one of its interfaces is shown as base. The generic definitions are
+        /// used for the comparison, so a member of a constructed generic type still matches its own
+        /// declaration, also in a lambda's method, whose declaring type is the generic type's own
+        /// instance.
         /// </summary>
         private Reflector.CodeModel.IExpression GetMemberTarget(Reflector.CodeModel.IInstruction instruction) {
             Reflector.CodeModel.IMemberReference member = (Reflector.CodeModel.IMemberReference)instruction.Value;
@@ -49,7 +50,7 @@ namespace  Reflector.Translation {
             }
             Reflector.CodeModel.IThisReferenceExpression thisReference = target as Reflector.CodeModel.IThisReferenceExpression;
             if (thisReference != null) {
-                if (instruction.Code == 40 || instruction.Code == 123 || instruction.Code == 125) {
+                if (instruction.Code == Code.Call || instruction.Code == Code.Ldfld || instruction.Code == Code.Stfld) {
                     Reflector.CodeModel.ITypeDeclaration declaringType = DeclaringType();
                     Reflector.CodeModel.ITypeReference memberType = member.DeclaringType as Reflector.CodeModel.ITypeReference;
                     if (memberType != null) {
@@ -68,9 +69,9 @@ namespace  Reflector.Translation {
         }
 
         /// <summary>
-        /// Tries to rebuild one of three forms. With code 65045 on a generic argument, which the
+        /// Tries to rebuild one of three forms. With Code.Initobj on a generic argument, which the
         /// local then reloads, it becomes a generic default value. With the longer box, branch,
-        /// second 65045, call sequence whose call is a one-argument generic CreateInstance
+        /// second Code.Initobj, call sequence whose call is a one-argument generic CreateInstance
         /// returning that same argument, it becomes a generic object creation. The shorter variants
         /// become an object creation with no constructor. If nothing matches, the cursor goes back
         /// to startOffset and the result is the address of the local variable.
@@ -78,9 +79,9 @@ namespace  Reflector.Translation {
         private Reflector.CodeModel.IExpression ParseNewObjectOrVarRef(Reflector.CodeModel.IInstruction instruction) {
             int startOffset = _Insts.Offset;
             Reflector.CodeModel.IInstruction initInstruction = _Insts.MoveNext();
-            // A label on the 65045 instruction or on the one after it means something else jumps
-            // into the middle of the sequence, so it cannot be merged into one expression.
-            if (initInstruction.Code == 65045 && !_Lables.Contains(initInstruction.Offset) && !_Lables.Contains(_Insts.Offset)) {
+            // A label on the Code.Initobj instruction or on the one after it means something else
+            // jumps into the middle of the sequence, so it cannot be merged into one expression.
+            if (initInstruction.Code == Code.Initobj && !_Lables.Contains(initInstruction.Offset) && !_Lables.Contains(_Insts.Offset)) {
                 int local = GetLoadLocalAddressIndex(instruction);
                 Reflector.CodeModel.IInstruction loadInstruction = _Insts.MoveNext();
                 if (local == GetLoadLocalIndex(loadInstruction)) {
@@ -94,24 +95,24 @@ namespace  Reflector.Translation {
                             return defaultExpression;
                         }
                         Reflector.CodeModel.IInstruction boxInstruction = _Insts.MoveNext();
-                        if (boxInstruction.Code == 140 && genericArgument.Equals(boxInstruction.Value)) {
+                        if (boxInstruction.Code == Code.Box && genericArgument.Equals(boxInstruction.Value)) {
                             int afterBoxOffset = _Insts.Offset;
                             Reflector.CodeModel.IInstruction branchInstruction = _Insts.MoveNext();
-                            if (branchInstruction.Code == 44) {
+                            if (branchInstruction.Code == Code.Brfalse_S) {
                                 Reflector.CodeModel.IInstruction addressInstruction = _Insts.MoveNext();
                                 if (local == GetLoadLocalAddressIndex(addressInstruction)) {
                                     Reflector.CodeModel.IInstruction secondInitInstruction = _Insts.MoveNext();
-                                    if (secondInitInstruction.Code == 65045 && genericArgument.Equals(secondInitInstruction.Value)) {
+                                    if (secondInitInstruction.Code == Code.Initobj && genericArgument.Equals(secondInitInstruction.Value)) {
                                         Reflector.CodeModel.IInstruction reloadInstruction = _Insts.MoveNext();
                                         if (local == GetLoadLocalIndex(reloadInstruction)) {
                                             Reflector.CodeModel.IInstruction jumpInstruction = _Insts.MoveNext();
-                                            if (jumpInstruction.Code == 43) {
+                                            if (jumpInstruction.Code == Code.Br_S) {
                                                 Reflector.CodeModel.IInstruction callInstruction = _Insts.MoveNext();
                                                 // The branch must land exactly on the call. The
                                                 // unconditional jump must land just past the call
                                                 // (checked below), so both arms of the sequence meet
                                                 // at one point.
-                                                if (callInstruction.Code == 40 && branchInstruction.Value.Equals(callInstruction.Offset)) {
+                                                if (callInstruction.Code == Code.Call && branchInstruction.Value.Equals(callInstruction.Offset)) {
                                                     Reflector.CodeModel.IMethodReference method = callInstruction.Value as Reflector.CodeModel.IMethodReference;
                                                     if (method != null && TranslateHelper.IsMethodOf(method, "System", "Activator", 0, "CreateInstance", 0) && genericArgument.Equals(method.ReturnType.Type) && method.GenericArguments.Count == 1 && genericArgument.Equals(method.GenericArguments[0])) {
                                                         if (_Insts.Offset.Equals(jumpInstruction.Value) && CanTreatLocalAsInline(local)) {
@@ -218,10 +219,10 @@ namespace  Reflector.Translation {
                     pendingLabels.Add(_Insts.Offset);
                 }
                 int currentOffset = _Insts.Offset;
-                // An instruction with code 0 that leads into a labeled offset while values remain
+                // A Code.Nop instruction that leads into a labeled offset while values remain
                 // on the expression stack has that label attached here as well. This keeps the
                 // label from being lost when the next statement absorbs the stack.
-                if (_Insts.MoveNext().Code == 0 && _Lables.Contains(_Insts.Offset) && _ExpStack.Count != 0) {
+                if (_Insts.MoveNext().Code == Code.Nop && _Lables.Contains(_Insts.Offset) && _ExpStack.Count != 0) {
                     pendingLabels.Add(_Insts.Offset);
                 }
                 _Insts.Offset = currentOffset;
@@ -599,17 +600,17 @@ namespace  Reflector.Translation {
         /// </summary>
         private int GetInstValue(Reflector.CodeModel.IInstruction instruction) {
             switch (instruction.Code) {
-                case 10:
+                case Code.Stloc_0:
                     return 0;
-                case 11:
+                case Code.Stloc_1:
                     return 1;
-                case 12:
+                case Code.Stloc_2:
                     return 2;
-                case 13:
+                case Code.Stloc_3:
                     return 3;
-                case 19:
+                case Code.Stloc_S:
                     return (int)instruction.Value;
-                case 65038:
+                case Code.Stloc:
                     return (int)instruction.Value;
                 default:
                     return -1;
@@ -622,17 +623,17 @@ namespace  Reflector.Translation {
         /// </summary>
         private int GetLoadLocalIndex(Reflector.CodeModel.IInstruction instruction) {
             switch (instruction.Code) {
-                case 6:
+                case Code.Ldloc_0:
                     return 0;
-                case 7:
+                case Code.Ldloc_1:
                     return 1;
-                case 8:
+                case Code.Ldloc_2:
                     return 2;
-                case 9:
+                case Code.Ldloc_3:
                     return 3;
-                case 17:
+                case Code.Ldloc_S:
                     return (int)instruction.Value;
-                case 65036:
+                case Code.Ldloc:
                     return (int)instruction.Value;
                 default:
                     return -1;
@@ -645,7 +646,7 @@ namespace  Reflector.Translation {
         /// </summary>
         private int GetLoadLocalAddressIndex(Reflector.CodeModel.IInstruction instruction) {
             switch (instruction.Code) {
-                case 18:
+                case Code.Ldloca_S:
                     return (int)instruction.Value;
                 case 65037:
                     return (int)instruction.Value;
@@ -659,15 +660,15 @@ namespace  Reflector.Translation {
         /// </summary>
         private int GetLoadArgIndex(Reflector.CodeModel.IInstruction instruction) {
             switch (instruction.Code) {
-                case 2:
+                case Code.Ldarg_0:
                     return 0;
-                case 3:
+                case Code.Ldarg_1:
                     return 1;
-                case 4:
+                case Code.Ldarg_2:
                     return 2;
-                case 5:
+                case Code.Ldarg_3:
                     return 3;
-                case 14:
+                case Code.Ldarg_S:
                     return (int)instruction.Value;
                 case 65033:
                     return (int)instruction.Value;
@@ -678,9 +679,9 @@ namespace  Reflector.Translation {
 
         private int GetStoreArgIndex(Reflector.CodeModel.IInstruction instruction) {
             switch (instruction.Code) {
-                case 16:
+                case Code.Starg_S:
                     return (int)instruction.Value;
-                case 65035:
+                case Code.Starg:
                     return (int)instruction.Value;
                 default:
                     return -1;
@@ -757,7 +758,7 @@ namespace  Reflector.Translation {
                 }
                 visited.Add(instruction.Offset, null);
                 int code = instruction.Code;
-                if (code == 42 || code == 122) {
+                if (code == Code.Ret || code == Code.Throw) {
                     break;
                 }
                 if (local == GetInstValue(instruction)) {
@@ -765,12 +766,12 @@ namespace  Reflector.Translation {
                 }
                 // A read, or taking the address, of the local after the candidate point means its
                 // value is still needed, so it cannot be folded into an expression. The one
-                // exception is when the next instruction has code 65045 and its type is nullable;
+                // exception is when the next instruction is Code.Initobj and its type is nullable;
                 // in that case the walk just stops on this path.
                 if (local == GetLoadLocalIndex(instruction) || local == GetLoadLocalAddressIndex(instruction)) {
                     Reflector.CodeModel.IInstruction next = _Insts.Current();
                     Reflector.CodeModel.IType nextType = next.Value as Reflector.CodeModel.IType;
-                    if (next.Code == 65045 && TranslateHelper.IsNullableType(nextType)) {
+                    if (next.Code == Code.Initobj && TranslateHelper.IsNullableType(nextType)) {
                         break;
                     }
                     result = false;
@@ -790,14 +791,14 @@ namespace  Reflector.Translation {
                 }
                 // These codes move the walk straight to the target. Nothing after them in sequence
                 // is followed on this path.
-                if (code == 43 || code == 56 || code == 222 || code == 221) {
+                if (code == Code.Br_S || code == Code.Br || code == Code.Leave_S || code == Code.Leave) {
                     _Insts.Offset = (int)instruction.Value;
                     continue;
                 }
-                // Codes 43 through 68 are checked on both the target and the fall-through. Code 43
-                // was already handled above, so only the remaining codes reach this branch. A
+                // Code.Br_S through Code.Blt_Un are checked on both the target and the fall-through.
+                // Code.Br_S was already handled above, so only the remaining codes reach this branch. A
                 // failure on either side makes the local not inlinable.
-                if (code >= 43 && code <= 68) {
+                if (code >= Code.Br_S && code <= Code.Blt_Un) {
                     if (!CanTreatLocalAsInline(local, (int)instruction.Value, visited, depth + 1)) {
                         result = false;
                         break;
@@ -809,7 +810,7 @@ namespace  Reflector.Translation {
                 }
                 // Every entry in the target array is checked. The fall-through is then followed by
                 // the outer loop.
-                if (code == 69) {
+                if (code == Code.Switch) {
                     int[] targets = (int[])instruction.Value;
                     for (int i = 0; i < targets.Length; i++) {
                         if (!CanTreatLocalAsInline(local, targets[i], visited, depth + 1)) {
@@ -829,34 +830,34 @@ namespace  Reflector.Translation {
         /// </summary>
         private bool IsStoreInstruction(Reflector.CodeModel.IInstruction instruction) {
             switch (instruction.Code) {
-                case 10:
-                case 11:
-                case 12:
-                case 13:
-                case 16:
-                case 19:
-                case 81:
-                case 82:
-                case 83:
-                case 84:
-                case 85:
-                case 86:
-                case 87:
-                case 125:
-                case 128:
-                case 129:
-                case 155:
-                case 156:
-                case 157:
-                case 158:
-                case 159:
-                case 160:
-                case 161:
-                case 162:
-                case 164:
-                case 223:
-                case 65035:
-                case 65038:
+                case Code.Stloc_0:
+                case Code.Stloc_1:
+                case Code.Stloc_2:
+                case Code.Stloc_3:
+                case Code.Starg_S:
+                case Code.Stloc_S:
+                case Code.Stind_Ref:
+                case Code.Stind_I1:
+                case Code.Stind_I2:
+                case Code.Stind_I4:
+                case Code.Stind_I8:
+                case Code.Stind_R4:
+                case Code.Stind_R8:
+                case Code.Stfld:
+                case Code.Stsfld:
+                case Code.Stobj:
+                case Code.Stelem_I:
+                case Code.Stelem_I1:
+                case Code.Stelem_I2:
+                case Code.Stelem_I4:
+                case Code.Stelem_I8:
+                case Code.Stelem_R4:
+                case Code.Stelem_R8:
+                case Code.Stelem_Ref:
+                case Code.Stelem_Any:
+                case Code.Stind_I:
+                case Code.Starg:
+                case Code.Stloc:
                     return true;
                 default:
                     return false;
