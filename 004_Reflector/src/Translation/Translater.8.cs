@@ -141,7 +141,7 @@ namespace Reflector.Translation
                     }
                     // A switch carries an int[] of targets, and each target is recorded both as a
                     // label and as a switch target.
-                    if (code == 0x45)
+                    if (code == Code.Switch)
                     {
                         int[] numArray = (int[])inst.Value;
                         for (int j = 0; j < numArray.Length; j++)
@@ -345,7 +345,7 @@ namespace Reflector.Translation
                     {
                         list.Add(node3);
                     }
-                    if (node3.Inst.Code == 0x2B)
+                    if (node3.Inst.Code == Code.Br_S)
                     {
                         int key = (int)node3.Inst.Value;
                         if (dictionary.ContainsKey(key))
@@ -409,7 +409,7 @@ namespace Reflector.Translation
                 InstructionNode node = this;
                 for (InstructionNode node2 = node; node2 != null; node2 = node2.Next)
                 {
-                    if (node2.Inst.Code == 0x2B)
+                    if (node2.Inst.Code == Code.Br_S)
                     {
                         if (node2.Privs.Count > 0)
                         {
