@@ -2994,7 +2994,7 @@ namespace Reflector.Translation
 
 		public static bool IsBranchOpcode(int code)
 		{
-			return ((code >= 43) && (code <= 0x44)) || (code == 0xde) || (code == 0xdd);
+			return ((code >= Code.Br_S) && (code <= Code.Blt_Un)) || (code == Code.Leave_S) || (code == Code.Leave);
 		}
 
 		#endregion
