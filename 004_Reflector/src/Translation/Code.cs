@@ -186,7 +186,7 @@ namespace Reflector.Translation
 	}
 
 	/// <summary>
-	/// The few opcodes that the block-shape checks of Translater.4.cs compare against.
+	/// The few opcodes that the block-shape checks of Translater.TokensAndConditions.cs compare against.
 	/// </summary>
 	internal static class OpCodes
 	{
