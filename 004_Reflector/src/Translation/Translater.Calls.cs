@@ -275,7 +275,7 @@ namespace Reflector.Translation
             // found, the call falls through to the remaining cases.
             if (method.Name.StartsWith("add_") && method.Resolve() != null && method.Resolve().SpecialName)
             {
-                // Strips the "add_" prefix. Line 244 strips the seven-character "remove_" prefix
+                // Strips the "add_" prefix. The "remove_" case below strips its seven characters
                 // in the same way.
                 string eventName = method.Name.Substring(4);
                 IEventDeclaration eventDeclaration = FindEventDeclaration(method.DeclaringType as ITypeReference, eventName);
