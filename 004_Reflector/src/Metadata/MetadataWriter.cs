@@ -298,7 +298,7 @@ namespace Reflector.Metadata
 			}
 		}
 
-		private sealed class DeclSecurityRowComparer : IComparer
+		private sealed class FieldMarshalRowComparer : IComparer
 		{
 			public int Compare(object x, object y)
 			{
@@ -3649,7 +3649,7 @@ namespace Reflector.Metadata
 			IList list = tables[13];
 			FieldMarshalRow[] rows = new FieldMarshalRow[list.Count];
 			list.CopyTo(rows, 0);
-			Array.Sort(rows, new DeclSecurityRowComparer());
+			Array.Sort(rows, new FieldMarshalRowComparer());
 			foreach (FieldMarshalRow row in rows)
 			{
 				WriteCodedIndex(row.Parent, 69, writer);
