@@ -219,11 +219,15 @@ namespace NewLife.SSOServer
         public Int32 DeleteUser(Int32 id)
         {
             CheckAuth();
+            CheckUserAuth();
 
             try
             {
                 UserMember um = UserMember.FindByKey(id);
                 if (um == null) return 0;
+
+                // 只能删除当前用户
+                if (um.ID != AuthHeader.UserID) return 0;
 
                 return um.Delete();
             }

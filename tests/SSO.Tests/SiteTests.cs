@@ -66,6 +66,7 @@ namespace SSO.Tests
             Assert.Contains("<span id=\"nickname\">Bob</span>", bob.Post(Page, "do=refresh").Body);
 
             String id = System.Text.RegularExpressions.Regex.Match(bob.Body, "<span id=\"id\">(\\d+)</span>").Groups[1].Value;
+            Assert.Contains("删除：0", admin.Post(Page, "do=delete&id=" + id).Body);
             Assert.Contains("删除：1", bob.Post(Page, "do=delete&id=" + id).Body);
             Assert.Contains("账号或密码不对！", new Browser().Post(sites.Server + "Login.aspx", "login=1&account=bob&password=pw2").Body);
         }
