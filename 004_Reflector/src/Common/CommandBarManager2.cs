@@ -426,11 +426,10 @@ namespace Reflector.Common
 			}
 			public void AddRange(ICollection value)
 			{
-				// Every element must be a CommandBarItemBase, or the cast throws. Items are added
-				// to the list only, not to the menu.
+				// Every element must be a CommandBarItemBase, or the cast throws.
 				foreach (CommandBarItemBase item in value)
 				{
-					this.items.Add(item);
+					this.Add(item);
 				}
 			}
 			public ICommandBarSeparator AddSeparator()
