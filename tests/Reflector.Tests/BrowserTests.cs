@@ -69,7 +69,8 @@ namespace Reflector.Tests
             }
         }
         // Compatible mode (Mono): items inserted at a position, as the add-in menus are, show in
-        // the menu at that position, and removing by index removes the same entry.
+        // the menu at that position, as do items added as a range, and removing by index removes
+        // the same entry.
         [Fact]
         public void CompatibleCommandBarsShowInsertedItemsWhereTheyAreInserted()
         {
@@ -84,7 +85,22 @@ namespace Reflector.Tests
                 Assert.Equal("&Run", views[0].MenuItems[0].Text);
                 tools.Items.RemoveAt(1);
                 Assert.Equal(new[] { "&Add-in", "&Analyze" }, views.Cast<MenuItem>().Select(m => m.Text));
+                ICommandBarItem analyze = tools.Items[1];
+                tools.Items.Remove(analyze);
+                tools.Items.AddRange(new[] { analyze });
+                Assert.Equal(new[] { "&Add-in", "&Analyze" }, views.Cast<MenuItem>().Select(m => m.Text));
             }
+        }
+
+        // Members whose declarations can't be reached still get an icon and a colour: a property
+        // of a type that isn't loaded, and a method of an array of arrays.
+        [Fact]
+        public void UnresolvedPropertyAndArrayOfArraysMethodGetIconAndColour()
+        {
+            CodeModel.Memory.TypeReference lost = new CodeModel.Memory.TypeReference { Name = "Lost", Namespace = "Gone" };
+            Assert.Equal(166, ImageIndexResolver.GetMemberImageIndex(new CodeModel.Memory.PropertyReference { Name = "Value", DeclaringType = lost }));
+            CodeModel.Memory.ArrayType jagged = new CodeModel.Memory.ArrayType { ElementType = new CodeModel.Memory.ArrayType { ElementType = lost } };
+            Assert.Equal(ImageIndexResolver.ColorPalette.GetDefaultColor(), ImageIndexResolver.GetMemberColorIndex(new CodeModel.Memory.MethodReference { Name = "Get", DeclaringType = jagged }));
         }
 
         // A .resources file embedded in an assembly the test builds, loaded by the metadata reader

@@ -154,6 +154,7 @@ namespace Reflector.Common
 							return propertyIndex;
 					}
 				}
+				return 166;
 			}
 			if (member is IEventReference)
 			{
@@ -346,8 +347,10 @@ namespace Reflector.Common
 			{
 				if ((member as IMethodReference).DeclaringType is IArrayType)
 				{
-					// Array methods take the colour of the element type.
-					return GetTypeColorIndex(((member as IMethodReference).DeclaringType as IArrayType).ElementType as ITypeReference);
+					// Array methods take the colour of the element type. An array of arrays or of a
+					// type parameter has no element type to resolve.
+					ITypeReference elementType = ((member as IMethodReference).DeclaringType as IArrayType).ElementType as ITypeReference;
+					return (elementType != null) ? GetTypeColorIndex(elementType) : ColorPalette.GetDefaultColor();
 				}
 				IMethodDeclaration iMethodDeclaration = (member as IMethodReference).Resolve();
 				if (iMethodDeclaration == null)
