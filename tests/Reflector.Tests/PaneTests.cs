@@ -116,6 +116,27 @@ namespace Reflector.Tests
             }
         }
 
+        // A shown window opens the pane to the right of the content, with the splitter between
+        // them, and the content keeps its width when the form is resized.
+        [Fact]
+        public void WindowOpensThePaneBesideTheContent()
+        {
+            using (FrmMain main = new FrmMain())
+            {
+                Control content = new Control();
+                main.Content = content;
+                main.Show();
+                main.Windows.Add("Search", new Control(), "Search").Visible = true;
+                Control pane = main.Controls.Cast<Control>().Single(c => c.Dock == DockStyle.Fill);
+                Splitter splitter = main.Controls.OfType<Splitter>().Single();
+                int width = content.Width;
+                main.Width += 40;
+                main.Width -= 40;
+                Assert.Equal(width, content.Width);
+                Assert.Equal(new[] { content.Right, splitter.Right }, new[] { splitter.Left, pane.Left });
+            }
+        }
+
         private sealed class SearchWindow : SearchPanel
         {
             public SearchWindow(IAssemblyManager manager, IWindowManager windows, ICommandBarManager commandBars)

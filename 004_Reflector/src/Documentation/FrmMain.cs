@@ -382,8 +382,8 @@ namespace Reflector.Documentation
 			// later controls are docked first, so the command bar and status bar claim the edges
 			// before the content and pane.
 			this.Controls.Clear();
-			this.Controls.Add(this.splitter);
 			this.Controls.Add(this.pane);
+			this.Controls.Add(this.splitter);
 			this.Controls.Add(this.content);
 			this.Controls.Add(this.statusBar);
 			this.Controls.Add(this.commandBarManager);
