@@ -31,6 +31,7 @@ namespace Reflector.Tests
         private const string SampleSource = @"
 namespace Sample {
     [System.Flags] public enum Access { None = 0, Read = 1, Write = 2, Execute = 4, ReadWrite = 3 }
+    [System.Flags] public enum Signed { Low = 1, High = int.MinValue }
     public class Shapes { public int Area(int w, int h) { return w * h; } }
 }";
 
@@ -268,6 +269,12 @@ namespace Sample {
             Invoke(converter, "lstEnumItems_SelectedValueChanged");
             Assert.Equal("3", mask.Text);
 
+            // A negative member keeps the bits of its own type: int.MinValue is bit 31.
+            services.Browser.ActiveItem = FindType(services.Manager.Assemblies.Cast<IAssembly>().Single(), "Signed");
+            mask.Text = "2147483649";
+            Invoke(converter, "txtBitMask_Leave");
+            Assert.Equal(new[] { "Low {1}", "High {2147483648}" }, members.CheckedItems.Cast<string>());
+
             // A class is no enum: the list empties and the panel is disabled.
             services.Browser.ActiveItem = FindType(services.Manager.Assemblies.Cast<IAssembly>().Single(), "Shapes");
             Assert.Empty(members.Items);
@@ -438,7 +445,7 @@ namespace Sample {
             const string Code = "code://Shipped:0.0.0.0/";
             Assert.Equal(new[] { Code + "type:Shipped.Access" },
                 query("List Enums with FlagsAttribute", shipped).ExecuteQueryForListView().Select(i => i.ToString()));
-            Assert.Equal(new[] { ": 2", "Sample: 2", "Shipped: 4", "Shipped.More: 1" },
+            Assert.Equal(new[] { ": 2", "Sample: 3", "Shipped: 4", "Shipped.More: 1" },
                 query("Type Count by Namespace All Assemblies", null).ExecuteQueryForConsole());
             Assert.Equal(new[] { "Area: NotSupportedException" }, query("Exceptions Thrown", FindType(shipped, "Square")).ExecuteQueryForConsole());
             IMethodDeclaration area = FindType(shipped, "IShape").Methods.Cast<IMethodDeclaration>().Single();

@@ -165,9 +165,10 @@ namespace Reflector.NS058
                 {
                     continue;
                 }
-                // Expects every remaining field to have a literal initializer; Convert.ToUInt64
-                // throws on negative values.
-                flagValue = Convert.ToUInt64(((ILiteralExpression)field.Initializer).Value);
+                // Expects every remaining field to have a literal initializer. A negative value
+                // keeps the bits of its own type: an int -1 is 4294967295.
+                object value = ((ILiteralExpression)field.Initializer).Value;
+                flagValue = (value is ulong) ? (ulong)value : unchecked((ulong)Convert.ToInt64(value) & (value is sbyte ? 0xFFUL : value is short ? 0xFFFFUL : value is int ? 0xFFFFFFFFUL : ulong.MaxValue));
                 itemName = field.Name + " {" + flagValue.ToString() + "}";
                 lstEnumItems.Items.Add(itemName);
                 // Two fields with the same name and value give the same caption, and Add throws on
