@@ -142,12 +142,12 @@ namespace Reflector.Documentation
 
         private void Print(object sender, EventArgs e)
         {
-            htmlHost.ExecuteCut();
+            htmlHost.ExecutePrint();
         }
 
         private void PrintPreview(object sender, EventArgs e)
         {
-            htmlHost.ExecutePaste();
+            htmlHost.ExecutePrintPreview();
         }
 
         /// <summary>

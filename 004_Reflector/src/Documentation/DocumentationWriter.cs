@@ -57,11 +57,11 @@ namespace Reflector.Documentation {
         }
 
         private void OnPrint(object sender, EventArgs e) {
-            this.browser.ExecuteCut();
+            this.browser.ExecutePrint();
         }
 
         private void OnPrintPreview(object sender, EventArgs e) {
-            this.browser.ExecutePaste();
+            this.browser.ExecutePrintPreview();
         }
 
         private void OnBrowserDocument(object sender, ItemEventArgs e) {

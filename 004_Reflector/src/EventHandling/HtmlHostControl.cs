@@ -167,12 +167,12 @@ namespace Reflector.EventHandling {
 			this.UpdateStyle();
 		}
 		
-		public void ExecuteCut() {
-			this.ExecuteCommand(OleInterop.EditCommand.Cut);
+		public void ExecutePrint() {
+			this.ExecuteCommand(OleInterop.EditCommand.Print);
 		}
 		
-		public void ExecutePaste() {
-			this.ExecuteCommand(OleInterop.EditCommand.Paste);
+		public void ExecutePrintPreview() {
+			this.ExecuteCommand(OleInterop.EditCommand.PrintPreview);
 		}
 		
 		private void OnNavigating(NavigatingArgs e) {

@@ -11,12 +11,12 @@ namespace Reflector.EventHandling
     /// </summary>
     internal static class OleInterop
     {
-        /// <summary>OLECMDID values. Cut and Paste carry PRINT and PRINTPREVIEW: their only callers are the Print menus.</summary>
+        /// <summary>OLECMDID values.</summary>
         internal enum EditCommand
         {
-            Cut = 6,
+            Print = 6,
             Copy = 12,
-            Paste = 7
+            PrintPreview = 7
         }
 
         [Flags]
