@@ -148,6 +148,8 @@ namespace Sample {
         {
             AssemblyManager2 manager = new AssemblyManager2();
             IAssembly sample = manager.LoadFile(Path.Combine(Folder.Value, "Sample.dll"));
+            // A named resource: its type and name are strings, not IDs.
+            sample.Modules[0].UnmanagedResources.Add(new UnmanagedResource { Type = "DATA", Name = "NAMED", Language = 1033, Value = new byte[] { 1, 2, 3 } });
             string copy = Path.Combine(Folder.Value, "copy", "Sample.dll");
             Directory.CreateDirectory(Path.GetDirectoryName(copy));
             manager.SaveFile(sample, copy);
@@ -157,10 +159,10 @@ namespace Sample {
             Assert.Equal(
                 sample.Modules[0].Types.Cast<ITypeDeclaration>().Select(t => t.Namespace + "." + t.Name),
                 reloaded.Modules[0].Types.Cast<ITypeDeclaration>().Select(t => t.Namespace + "." + t.Name));
-            // The compiler gave Sample.dll a version resource, which the saved file keeps.
+            // The compiler gave Sample.dll a version resource, which the saved file keeps with the named one.
             Assert.Equal(
-                sample.Modules[0].UnmanagedResources.Cast<IUnmanagedResource>().Select(r => r.Type + "/" + r.Name + "/" + r.Language + ":" + r.Value.Length),
-                reloaded.Modules[0].UnmanagedResources.Cast<IUnmanagedResource>().Select(r => r.Type + "/" + r.Name + "/" + r.Language + ":" + r.Value.Length));
+                sample.Modules[0].UnmanagedResources.Cast<IUnmanagedResource>().Select(r => r.Type + "/" + r.Name + "/" + r.Language + ":" + BitConverter.ToString(r.Value)),
+                reloaded.Modules[0].UnmanagedResources.Cast<IUnmanagedResource>().Select(r => r.Type + "/" + r.Name + "/" + r.Language + ":" + BitConverter.ToString(r.Value)));
 
             // The runtime looks attributes up by their parent in the sorted table: Calc is
             // TypeDef row 2 and Add MethodDef row 2, and each keeps its own attribute.

@@ -163,7 +163,7 @@ namespace Reflector.Metadata
 
         /// <summary>
         /// Output order is directories, then one 16-byte data entry per resource, then the resource
-        /// bytes. Blob addresses are computed from baseAddress on that basis.
+        /// bytes and the name strings. Blob addresses are computed from baseAddress on that basis.
         /// </summary>
         public void Write(BinaryWriter output, uint baseAddress)
         {
@@ -180,10 +180,12 @@ namespace Reflector.Metadata
                 writer.WriteBytes(array[i].Value);
                 Align(writer, 8);
             }
+            // Name string offsets count from the end of the directories, so they skip the data
+            // entries. ResourceDirectoryNode.Write adds the size of the directories.
             IDictionary dictionary2 = new Hashtable();
             for (int j = 0; j < array.Length; j++)
             {
-                dictionary2.Add(array[j], writer.Position);
+                dictionary2.Add(array[j], (array.Length * 0x10) + writer.Position);
                 string type = array[j].Type as string;
                 if (type != null)
                 {
@@ -193,7 +195,7 @@ namespace Reflector.Metadata
             IDictionary dictionary3 = new Hashtable();
             for (int k = 0; k < array.Length; k++)
             {
-                dictionary3.Add(array[k], writer.Position);
+                dictionary3.Add(array[k], (array.Length * 0x10) + writer.Position);
                 string name = array[k].Name as string;
                 if (name != null)
                 {
@@ -205,7 +207,7 @@ namespace Reflector.Metadata
             ResourceDirectoryNode data = new ResourceDirectoryNode(0);
             for (int m = 0; m < this.resources.Count; m++)
             {
-                data.AddResource(this.resources[m], (int) dictionary[this.resources[m]]);
+                data.AddResource(this.resources[m], (int) dictionary[this.resources[m]], (int) dictionary2[this.resources[m]], (int) dictionary3[this.resources[m]]);
             }
             // Skips the data entries, one per resource at 16 bytes each, that sit before the
             // blobs.
@@ -235,6 +237,7 @@ namespace Reflector.Metadata
             private ushort namedEntryCount;
             private ushort idEntryCount;
             private ListDictionary entries;
+            private int nameOffset;
 
             public ResourceDirectoryNode(int level)
             {
@@ -284,13 +287,13 @@ namespace Reflector.Metadata
                 return array;
             }
 
-            public void AddResource(IUnmanagedResource resource, int offset)
+            public void AddResource(IUnmanagedResource resource, int offset, int typeOffset, int nameOffset)
             {
                 object key = null;
                 if (this.level == 0)
                 {
                     key = resource.Type;
-                    this.GetOrAddChild(key).AddResource(resource, offset);
+                    this.GetOrAddChild(key, typeOffset).AddResource(resource, offset, typeOffset, nameOffset);
                 }
                 else if (this.level != 1)
                 {
@@ -306,15 +309,16 @@ namespace Reflector.Metadata
                 else
                 {
                     key = resource.Name;
-                    this.GetOrAddChild(key).AddResource(resource, offset);
+                    this.GetOrAddChild(key, nameOffset).AddResource(resource, offset, typeOffset, nameOffset);
                 }
             }
 
             /// <summary>
             /// Reuses a child only for a key of the same kind (int or string) and equal value. A
-            /// new int key counts as an ID entry and a new string key as a named entry.
+            /// new int key counts as an ID entry and a new string key as a named entry, whose name
+            /// string is at nameOffset.
             /// </summary>
-            private UnmanagedResourceReader.ResourceDirectoryNode GetOrAddChild(object key)
+            private UnmanagedResourceReader.ResourceDirectoryNode GetOrAddChild(object key, int nameOffset)
             {
                 foreach (DictionaryEntry entry in this.entries)
                 {
@@ -336,6 +340,7 @@ namespace Reflector.Metadata
                     this.namedEntryCount += 1;
                 }
                 UnmanagedResourceReader.ResourceDirectoryNode nd = new UnmanagedResourceReader.ResourceDirectoryNode(this.level + 1);
+                nd.nameOffset = nameOffset;
                 this.entries.Add(key, nd);
                 return nd;
             }
@@ -376,7 +381,9 @@ namespace Reflector.Metadata
                         nd3.WriteHeader(writer);
                         foreach (DictionaryEntry entry in nd3.entries)
                         {
-                            writer.WriteUInt32((uint) ((int) entry.Key));
+                            // A string key is written as the high bit plus the section offset of its
+                            // name string, which lies past the directories.
+                            writer.WriteUInt32((entry.Key is string) ? ((uint) ((size + ((UnmanagedResourceReader.ResourceDirectoryNode) entry.Value).nameOffset) | -2147483648)) : ((uint) ((int) entry.Key)));
                             UnmanagedResourceReader.ResourceDirectoryNode nd4 = entry.Value as UnmanagedResourceReader.ResourceDirectoryNode;
                             if (nd4 != null)
                             {
