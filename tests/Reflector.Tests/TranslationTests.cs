@@ -20,6 +20,9 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 namespace Sample {
     public class Point { public int X; public int Y { get; set; } }
+    // Its enumerator is not IDisposable, so a foreach over it has no try/finally.
+    public sealed class Bag { public Walker GetEnumerator() { return new Walker(); } }
+    public sealed class Walker { private int i; public bool MoveNext() { this.i++; return this.i < 3; } public int Current { get { return this.i; } } }
     public class Shapes {
         private int count;
         public int Count { get { return this.count; } }
@@ -65,6 +68,7 @@ namespace Sample {
         public static List<int> Fill(List<int> other) { List<int> mine = new List<int>(); other.Add(1); return mine; }
         public static List<object> Self() { List<object> l = new List<object>(); l.Add(1); l.Add(l); return l; }
         public static void NotThree() { int y = Environment.TickCount; Console.WriteLine(y); int x = y; if (x != 3) { Console.WriteLine(""a""); } Console.WriteLine(y); }
+        public static int Walk(Bag b) { int s = 0; foreach (int x in b) { s += x; } return s; }
         public static string Pick() { int a = Environment.TickCount; int b = Environment.TickCount; if (a != 1) { switch (b) { case 2: return ""two""; case 3: return ""three""; } } else { Console.WriteLine(""one""); return ""one""; } return ""other""; }
     }
 }";
@@ -214,6 +218,11 @@ namespace Sample {
             Assert.Equal("Int32", ((ITypeReference) each.Variable.VariableType).Name);
             IAssignExpression add = Expression<IAssignExpression>(Statements(each.Body).Single());
             Assert.Equal(each.Variable.Name, Name(((IBinaryExpression) add.Expression).Right));
+
+            // e = b.GetEnumerator(); while (e.MoveNext()) { x = e.Current; ... } with no try round it.
+            IStatement[] walk = Body("Walk");
+            Assert.DoesNotContain(walk, s => s is IWhileStatement);
+            Assert.Equal("b", Name(Assert.IsAssignableFrom<IForEachStatement>(walk.Single(s => s is IForEachStatement)).Expression));
         }
 
         [Fact]

@@ -591,7 +591,7 @@ namespace Reflector.Translation
 					if ((assign != null) && (whileStatement != null))
 					{
 						IVariableDeclaration enumeratorVariable = TranslateHelper.GetVariableDeclaration(assign.Target);
-						IExpression target = this.GetEnumerableTarget(assign);
+						IExpression target = this.GetEnumerableTarget(assign.Expression);
 						if (((enumeratorVariable != null) && (target != null)) && this.IsMoveNextLoop(whileStatement, enumeratorVariable))
 						{
 							IAssignExpression currentAssign = TranslateHelper.GetAssignExp(whileStatement.Body.Statements[0]);
