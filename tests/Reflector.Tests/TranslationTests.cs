@@ -69,6 +69,7 @@ namespace Sample {
         public static List<object> Self() { List<object> l = new List<object>(); l.Add(1); l.Add(l); return l; }
         public static void NotThree() { int y = Environment.TickCount; Console.WriteLine(y); int x = y; if (x != 3) { Console.WriteLine(""a""); } Console.WriteLine(y); }
         public static int Walk(Bag b) { int s = 0; foreach (int x in b) { s += x; } return s; }
+        public static string Last(string[] a) { string last = """"; string[] copy = (string[]) a.Clone(); for (int i = 0; i < copy.Length; i++) { last = copy[i]; Console.WriteLine(last); } return last; }
         public static string Pick() { int a = Environment.TickCount; int b = Environment.TickCount; if (a != 1) { switch (b) { case 2: return ""two""; case 3: return ""three""; } } else { Console.WriteLine(""one""); return ""one""; } return ""other""; }
     }
 }";
@@ -223,6 +224,13 @@ namespace Sample {
             IStatement[] walk = Body("Walk");
             Assert.DoesNotContain(walk, s => s is IWhileStatement);
             Assert.Equal("b", Name(Assert.IsAssignableFrom<IForEachStatement>(walk.Single(s => s is IForEachStatement)).Expression));
+
+            // A for loop over an array local set just before it becomes a foreach; the item variable is read
+            // after the loop, so it keeps its declaration.
+            IStatement[] last = Body("Last");
+            IVariableDeclaration outer = ((IVariableReferenceExpression) Return(last.Last(), null).Expression).Variable.Resolve();
+            Assert.Contains(last, s => s is IExpressionStatement e && e.Expression is IVariableDeclarationExpression d && d.Variable == outer);
+            Assert.NotSame(outer, Assert.IsAssignableFrom<IForEachStatement>(last.Single(s => s is IForEachStatement)).Variable);
         }
 
         [Fact]

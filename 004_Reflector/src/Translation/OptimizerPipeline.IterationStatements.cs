@@ -664,7 +664,6 @@ namespace Reflector.Translation
 											if (!OptimizerPipeline.VariableUsageChecker.IsVariableUsedIn(arrayReference.Variable.Resolve(), forStatement.Body.Statements[0], method) &&
 												!OptimizerPipeline.VariableUsageChecker.IsVariableUsedIn(indexReference.Variable.Resolve(), forStatement.Body.Statements[0], method))
 											{
-												this.loopVariables.Add(itemVariable);
 												// When the item variable is also used outside the
 												// loop, a new declaration is substituted inside the
 												// body, so the foreach does not redeclare the outer
@@ -675,6 +674,7 @@ namespace Reflector.Translation
 													OptimizerPipeline.VariableReplacer replacer = new OptimizerPipeline.VariableReplacer(itemReference, TranslateHelper.CreateVarRefExp(itemVariable));
 													replacer.VisitBlockStatement(forStatement.Body);
 												}
+												this.loopVariables.Add(itemVariable);
 												IForEachStatement forEachStatement = new ForEachStatement(forStatement.Condition.StartIlOffset);
 												forEachStatement.Variable = itemVariable;
 												// Iterates the original expression directly, so the
