@@ -56,8 +56,8 @@ namespace Reflector.Common
 			base.Dispose(disposing);
 			if (disposing && this.bookmarks != null)
 			{
-				this.bookmarks.Subscribe(new EventHandler(this.HandleSubscribed));
-				this.bookmarks.Unsubscribe(new EventHandler(this.HandleUnsubscribed));
+				this.bookmarks.RemoveSubscribeHandler(new EventHandler(this.HandleSubscribed));
+				this.bookmarks.RemoveUnsubscribeHandler(new EventHandler(this.HandleUnsubscribed));
 			}
 		}
 

@@ -9,7 +9,7 @@ namespace Reflector.Common
     /// The bookmarks: a list of code identifiers kept in a configuration section, one per
     /// property named by its position ("0", "1", ...). Every change is written back to the
     /// section at once, and handlers hear of each bookmark added (Subscribe) or removed
-    /// (Unsubscribe).
+    /// (Unsubscribe) until they are taken off again.
     /// </summary>
     internal class ConfigurationBinder : ISubscriptionSource
     {
@@ -44,6 +44,18 @@ namespace Reflector.Common
         public void Unsubscribe(EventHandler handler)
         {
             this.removed += handler;
+        }
+
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        public void RemoveSubscribeHandler(EventHandler handler)
+        {
+            this.added -= handler;
+        }
+
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        public void RemoveUnsubscribeHandler(EventHandler handler)
+        {
+            this.removed -= handler;
         }
 
         public IStringCollection2 GetSubscriptions()

@@ -41,6 +41,10 @@ namespace Reflector.Common
         void Subscribe(EventHandler handler);
         [MethodImpl(MethodImplOptions.Synchronized)]
         void Unsubscribe(EventHandler handler);
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        void RemoveSubscribeHandler(EventHandler handler);
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        void RemoveUnsubscribeHandler(EventHandler handler);
         IStringCollection2 GetSubscriptions();
     }
 
